@@ -1,0 +1,50 @@
+using System;
+using System.Web;
+using Microsoft.Owin;
+using System.Threading.Tasks;
+
+namespace Belnolia.Api
+{
+    internal class VersionDecodingMiddleware : OwinMiddleware
+    {
+        public readonly Version DefaultVersion;
+
+        public VersionDecodingMiddleware(OwinMiddleware next, Version defaultVersion) : base(next)
+        {
+            DefaultVersion = defaultVersion;
+        }
+
+        public override async Task Invoke(IOwinContext context)
+        {
+            try
+            {
+                var acceptrequest = context.Request.Accept;
+                if (acceptrequest != null)
+                {
+                    var mt = acceptrequest.Split('/');
+                    if (mt.Length >= 2 && mt[0].Equals("application", StringComparison.OrdinalIgnoreCase) && mt[1].StartsWith("x-nixxisapi", StringComparison.OrdinalIgnoreCase))
+                    {
+                        // The prefix "x-nixxisapi" is 11 characters; when more follows, one
+                        // separator character after it is skipped too. For example,
+                        // "x-nixxisapi.2.0+json" gives ["2.0", "json"].
+                        var nextinfos = mt[1].Substring(mt[1].Length > 11 ? 12 : 11).Split('+');
+                        // If the key is already present, Add throws; the empty catch swallows
+                        // this, so the request still continues.
+                        context.Environment.Add("nixxisapi-requested", nextinfos[0]);
+
+                        if (nextinfos.Length > 1)
+                        {
+                            // The Accept header is rewritten only when a "+" suffix is given, so
+                            // "application/json" is restored here.
+                            context.Request.Accept = "application/" + nextinfos[1];
+                        }
+                    }
+                }
+            }
+            catch
+            { }
+
+            await Next.Invoke(context);
+        }
+    }
+}

@@ -1,0 +1,29 @@
+using System.Xml;
+
+namespace Belnolia.Client
+{
+    public static class Extensions
+    {
+        /// <summary>
+        /// Returns null for a null node, an empty or null attribute name, a text node, or an
+        /// attribute that is not present.
+        /// </summary>
+        public static string GetAttributeValue(this XmlNode node, string attributeName)
+        {
+            if (node == null || string.IsNullOrEmpty(attributeName))
+            {
+                return null;
+            }
+            if (node.NodeType == XmlNodeType.Text)
+            {
+                return null;
+            }
+            XmlAttribute temp = node.Attributes[attributeName];
+            if (temp == null)
+            {
+                return null;
+            }
+            return temp.Value;
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace LandaBex
+{
+	public interface IContactExtension
+	{
+		bool NewContact(ContactInfo cInfo);
+	}
+}
