@@ -1,0 +1,61 @@
+using System;
+using System.IO;
+
+namespace ZalriRex.ApplicationServer.Diagnostics
+{
+	/// <summary>
+	/// Writes each message whose level passes LogLevel as one line: time, level, source, text.
+	/// </summary>
+	public partial class ConsoleMonitoring : IMonitoring
+	{
+		private readonly TextWriter m_Writer;
+		private readonly object m_Lock = new object();
+
+		public ConsoleMonitoring() : this(Console.Out) { }
+
+		public ConsoleMonitoring(TextWriter writer)
+		{
+			m_Writer = writer;
+			LogLevel = MonitoringLevel.Medium;
+		}
+
+		public MonitoringLevel LogLevel { get; set; }
+
+		public void Log(string message) { Log(message, null, MonitoringLevel.Information); }
+		public void Log(string message, string source) { Log(message, source, MonitoringLevel.Information); }
+		public void Log(string message, MonitoringLevel level) { Log(message, null, level); }
+		public void Log(Exception exception) { Log(exception, null, MonitoringLevel.Exception); }
+		public void Log(Exception exception, string source) { Log(exception, source, MonitoringLevel.Exception); }
+		public void Log(Exception exception, string source, MonitoringLevel level) { Log(exception?.ToString(), source, level); }
+		public void Log(string message, Itkm kind) { Log(message, kind.ToString(), kind == Itkm.Warnings ? MonitoringLevel.Warning : MonitoringLevel.DebugAssert); }
+		public void Log(Exception exception, Itkm kind) { Log(exception?.ToString(), kind); }
+
+		public void Log(string message, string source, MonitoringLevel level)
+		{
+			if ((level & LogLevel) == 0)
+				return;
+			lock (m_Lock)
+			{
+				m_Writer.WriteLine("{0:yyyy-MM-dd HH:mm:ss.fff} [{1}]{2} {3}", DateTime.Now, level,
+					string.IsNullOrEmpty(source) ? "" : " " + source + ":", message);
+				m_Writer.Flush();
+			}
+		}
+	}
+
+	/// <summary>A monitor that writes nothing.</summary>
+	public class NullMonitoring : IMonitoring
+	{
+		public MonitoringLevel LogLevel { get; set; }
+
+		public void Log(string message) { }
+		public void Log(string message, string source) { }
+		public void Log(string message, MonitoringLevel level) { }
+		public void Log(string message, string source, MonitoringLevel level) { }
+		public void Log(Exception exception) { }
+		public void Log(Exception exception, string source) { }
+		public void Log(Exception exception, string source, MonitoringLevel level) { }
+		public void Log(string message, Itkm kind) { }
+		public void Log(Exception exception, Itkm kind) { }
+	}
+}
