@@ -30,13 +30,34 @@ namespace ZalriRex.ApplicationServer.Diagnostics
 		public void Log(string message, Itkm kind) { Log(message, kind.ToString(), kind == Itkm.Warnings ? MonitoringLevel.Warning : MonitoringLevel.DebugAssert); }
 		public void Log(Exception exception, Itkm kind) { Log(exception?.ToString(), kind); }
 
+		private static readonly MonitoringLevel[] s_Named =
+		{
+			MonitoringLevel.Critical, MonitoringLevel.Error, MonitoringLevel.Exception, MonitoringLevel.Alarm, MonitoringLevel.Warning,
+			MonitoringLevel.Important, MonitoringLevel.Notification, MonitoringLevel.Information, MonitoringLevel.Commands,
+			MonitoringLevel.Tracking, MonitoringLevel.Debug, MonitoringLevel.DebugAssert, MonitoringLevel.Verbose, MonitoringLevel.DeepInformation,
+		};
+		private static readonly string[] s_Names =
+		{
+			"Critical", "Error", "Exception", "Alarm", "Warning", "Important", "Notification", "Information", "Commands",
+			"Tracking", "Debug", "DebugAssert", "Verbose", "DeepInformation",
+		};
+
+		/// <summary>The name of the most severe level the value holds.</summary>
+		private static string LevelName(MonitoringLevel level)
+		{
+			for (int i = 0; i < s_Named.Length; i++)
+				if ((level & s_Named[i]) != 0)
+					return s_Names[i];
+			return ((int)level).ToString();
+		}
+
 		public void Log(string message, string source, MonitoringLevel level)
 		{
 			if ((level & LogLevel) == 0)
 				return;
 			lock (m_Lock)
 			{
-				m_Writer.WriteLine("{0:yyyy-MM-dd HH:mm:ss.fff} [{1}]{2} {3}", DateTime.Now, level,
+				m_Writer.WriteLine("{0:yyyy-MM-dd HH:mm:ss.fff} [{1}]{2} {3}", DateTime.Now, LevelName(level),
 					string.IsNullOrEmpty(source) ? "" : " " + source + ":", message);
 				m_Writer.Flush();
 			}
