@@ -426,6 +426,12 @@ namespace Belnolia.Applications
 					}
 				}
 
+				if (userAccount == null)
+				{
+					request.Reject((int)HttpStatusCode.BadRequest);
+					return;
+				}
+
 				var agent2 = this.AdminAccess.GetAgentByAccount(userAccount);
 
 				bool trustedAuthentication = false;

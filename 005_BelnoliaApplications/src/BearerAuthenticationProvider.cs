@@ -11,7 +11,7 @@ using System.Web;
 
 namespace Belnolia.Applications
 {
-    public class BearerAuthenticationProvider : IAuthenticationProvider
+    public partial class BearerAuthenticationProvider : IAuthenticationProvider
     {
         AuthenticationApp _App;
         private SortedList<string, ClaimsIdentity> _Identities = new SortedList<string, ClaimsIdentity>(1000);

@@ -6,12 +6,10 @@ using System.Text;
 using System.IO;
 using System.Text.RegularExpressions;
 
-using ZalriRex.MasterData;
 using Belnolia.Applications.AgentExtensions;
 using System.Collections.Specialized;
 
 using D = ZalriRex.Dispatcher;
-using T = ZalriRex.DatabaseDataType;
 using Belnolia.DispatcherWellKnown.Service;
 using ZalriRex.ApplicationServer;
 
@@ -138,11 +136,11 @@ namespace Belnolia.Applications
                 if (returnVal)
                 {
                     Monitoring.Log("HttpChatApp::Start:", ZalriRex.ApplicationServer.Diagnostics.MonitoringLevel.Information);
-                    if (Domain[@"##DBClient.Dispatcher##"] == null)
+                    if ((Domain[@"##DBClient.Dispatcher##"] ?? Domain["Dispatcher"]) == null)
                     {
                         Monitoring.Log("BaseApplication.Start:Dispatcher is offline; see SetupDomain.xml; cannot register the webpublisher application...", ZalriRex.ApplicationServer.Diagnostics.MonitoringLevel.Critical);
                     }
-                    m_DispatcherClient = new ZalriRex.Dispatcher.DispatcherClient(Domain[@"##DBClient.Dispatcher##"] as ZalriRex.Dispatcher.IDispatcher,
+                    m_DispatcherClient = new ZalriRex.Dispatcher.DispatcherClient((Domain[@"##DBClient.Dispatcher##"] ?? Domain["Dispatcher"]) as ZalriRex.Dispatcher.IDispatcher,
                         D.DispatcherItemTypes.Session | D.DispatcherItemTypes.Agent,
                         D.DispatcherEventTypes.All,
                         ZalriRex.Dispatcher.DispatcherDataModes.Token);
@@ -488,7 +486,7 @@ namespace Belnolia.Applications
                             }
                         }
                         StringBuilder stb = new StringBuilder();
-                        if (cmds[WellKnown.Command.GetEventsIndex] != null)
+                        if (cmds.ContainsKey(WellKnown.Command.GetEventsIndex))
                         {
                             SayFromMember(request, conversation, Convert.ToInt32(cmds[WellKnown.Command.GetEventsIndex]), stb);
                         }
@@ -532,7 +530,7 @@ namespace Belnolia.Applications
                             }
                         }
                         StringBuilder stb = new StringBuilder();
-                        if (cmds[WellKnown.Command.GetEventsIndex] != null)
+                        if (cmds.ContainsKey(WellKnown.Command.GetEventsIndex))
                         {
                             SayFromMember(request, conversation, Convert.ToInt32(cmds[WellKnown.Command.GetEventsIndex]), stb);
                         }
