@@ -1,7 +1,7 @@
 namespace ZalriRex.ApplicationServer
 {
 	/// <summary>What the server hands to an application's Load: its id, its settings and its domain.</summary>
-	public interface IApplicationDefinition
+	public partial interface IApplicationDefinition
 	{
 		string ApplicationID { get; }
 		SettingsCollection Settings { get; }

@@ -4,7 +4,7 @@ using System.Security.Principal;
 namespace ZalriRex.ApplicationServer
 {
 	/// <summary>The domain's way of identifying the caller of a request (HttpDomainSettings.AuthenticationProvider).</summary>
-	public interface IAuthenticationProvider
+	public partial interface IAuthenticationProvider
 	{
 		/// <summary>The caller's credentials read from the request, or null when it carries none that hold.</summary>
 		IUserCredentials Authenticate(IHttpRequest request);
@@ -14,7 +14,7 @@ namespace ZalriRex.ApplicationServer
 		string ReadIdentity(string token);
 	}
 
-	public interface IUserCredentials
+	public partial interface IUserCredentials
 	{
 		ZalriRex.AuthenticationMode Mode { get; }
 		IAuthenticationProvider Issuer { get; }

@@ -7,7 +7,7 @@ namespace ZalriRex.ApplicationServer
 	/// The objects that the applications of one domain share (the dispatcher, the admin access
 	/// point, ...), by key. Keys are case-insensitive.
 	/// </summary>
-	public interface IDomain
+	public partial interface IDomain
 	{
 		string DomainId { get; }
 		object this[string key] { get; set; }

@@ -6,7 +6,7 @@ using System.IO;
 namespace ZalriRex.ApplicationServer
 {
 	/// <summary>A request handed by the server to the application whose id leads its path.</summary>
-	public interface IHttpRequest
+	public partial interface IHttpRequest
 	{
 		Uri Url { get; }
 		string RawURL { get; }
@@ -26,12 +26,12 @@ namespace ZalriRex.ApplicationServer
 		void Redirect(string url);
 	}
 
-	public interface IHttpPacket
+	public partial interface IHttpPacket
 	{
 		HttpHeaderCollection Headers { get; }
 	}
 
-	public interface IHttpResponse : IHttpPacket
+	public partial interface IHttpResponse : IHttpPacket
 	{
 		int StatusCode { get; set; }
 		Stream GetResponseStream();
@@ -43,7 +43,7 @@ namespace ZalriRex.ApplicationServer
 	public delegate void HttpSessionDelegate(IHttpSession session);
 
 	/// <summary>Values kept for one client between requests (a cookie names the session).</summary>
-	public interface IHttpSession
+	public partial interface IHttpSession
 	{
 		string SessionID { get; }
 		bool IsNewSession { get; }
@@ -53,7 +53,7 @@ namespace ZalriRex.ApplicationServer
 		void Remove(string key);
 	}
 
-	public interface IHttpHeader
+	public partial interface IHttpHeader
 	{
 		string Name { get; }
 		string Value { get; }

@@ -72,19 +72,19 @@ namespace ZalriRex.Dispatcher
 	public delegate void DispatcherItemDelegate(DispatcherItemTypes itemType, string itemId);
 
 	/// <summary>One data value of an item.</summary>
-	public interface IDispatcherData
+	public partial interface IDispatcherData
 	{
 		string Key { get; }
 		object Value { get; }
 	}
 
 	/// <summary>The dispatcher the clients connect to.</summary>
-	public interface IDispatcher
+	public partial interface IDispatcher
 	{
 	}
 
 	/// <summary>What the statistics read and write through a dispatcher client.</summary>
-	public interface IDispatcherClient
+	public partial interface IDispatcherClient
 	{
 		void RegisterDataChangeTarget(DispatcherItemTypes itemType, string itemId, string name, DispatcherDataDelegate target);
 		object GetItemData(DispatcherItemTypes itemType, string itemId, string name);

@@ -65,7 +65,7 @@ namespace ZalriRex.ApplicationServer.Diagnostics
 	}
 
 	/// <summary>A monitor that writes nothing.</summary>
-	public class NullMonitoring : IMonitoring
+	public partial class NullMonitoring : IMonitoring
 	{
 		public MonitoringLevel LogLevel { get; set; }
 

@@ -43,7 +43,7 @@ namespace ZalriRex.ApplicationServer.Diagnostics
 		Warnings,
 	}
 
-	public interface IMonitoring
+	public partial interface IMonitoring
 	{
 		MonitoringLevel LogLevel { get; set; }
 
