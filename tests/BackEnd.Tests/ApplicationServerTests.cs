@@ -29,6 +29,48 @@ namespace BackEnd.Tests
 		public override bool Start() { return false; }
 	}
 
+	/// <summary>An application of the tests that installs a token check for the domain and serves only known callers.</summary>
+	public class PrivateApplication : BaseApplication, IAuthenticationProvider
+	{
+		public PrivateApplication(IDomain domain, HttpDomainSettings domainSettings) : base(domain, domainSettings) { }
+
+		public override bool Load(string appID, IApplicationDefinition appDefinition)
+		{
+			DomainSettings.AuthenticationProvider = this;
+			return base.Load(appID, appDefinition);
+		}
+
+		public override bool IsAuthorized(IHttpRequest request, IUserCredentials user) { return user != null; }
+
+		public override void ProcessRequest(IHttpRequest request) { request.Response.SendText("private"); }
+
+		public IUserCredentials Authenticate(IHttpRequest request)
+		{
+			return request.Headers["Authorization"]?.Value == "Bearer good" ? new Credentials() : null;
+		}
+
+		public int RequestAuthentication(IHttpRequest request)
+		{
+			request.Response.Headers.Set(new HttpHeader("WWW-Authenticate", "Bearer realm=\"" + request.Url.Host + "\""));
+			return 401;
+		}
+
+		public string SignAuthentication(IUserCredentials user) { return null; }
+		public string ReadIdentity(string token) { return null; }
+
+		private class Credentials : IUserCredentials
+		{
+			public ZalriRex.AuthenticationMode Mode { get { return ZalriRex.AuthenticationMode.Bearer; } }
+			public IAuthenticationProvider Issuer { get { return null; } }
+			public string UserId { get { return "A1"; } }
+			public string UserAccount { get { return "a1"; } }
+			public string SessionId { get { return null; } }
+			public DateTime IssuedAt { get { return DateTime.Now; } }
+			public DateTime ExpiresAt { get { return DateTime.Now; } }
+			public System.Security.Principal.IIdentity SystemIdentity { get { return null; } }
+		}
+	}
+
 	public class ApplicationServerTests
 	{
 		private static int FreePort()
@@ -50,7 +92,16 @@ namespace BackEnd.Tests
 
 		private static HttpStatusCode Get(string url, out string body)
 		{
+			string challenge;
+			return Get(url, null, out body, out challenge);
+		}
+
+		private static HttpStatusCode Get(string url, string authorization, out string body, out string challenge)
+		{
 			var request = (HttpWebRequest)WebRequest.Create(url);
+			if (authorization != null)
+				request.Headers["Authorization"] = authorization;
+			challenge = null;
 			try
 			{
 				using (var response = (HttpWebResponse)request.GetResponse())
@@ -62,6 +113,7 @@ namespace BackEnd.Tests
 			}
 			catch (WebException ex) when (ex.Response is HttpWebResponse response)
 			{
+				challenge = response.Headers["WWW-Authenticate"];
 				using (response)
 				using (var reader = new StreamReader(response.GetResponseStream()))
 					body = reader.ReadToEnd();
@@ -119,6 +171,33 @@ namespace BackEnd.Tests
 				Assert.Equal(HttpStatusCode.OK, Get("http://127.0.0.1:" + port + "/echo", out body));
 				Assert.Contains("Application missing not loaded", log.ToString());
 				Assert.Contains("Application down did not start", log.ToString());
+			}
+			finally
+			{
+				server.Stop();
+				File.Delete(path);
+			}
+		}
+
+		[Fact]
+		public void DomainAuthenticationProviderChallengesCallersTheApplicationRefuses()
+		{
+			int port;
+			string path = WriteSettings(
+				"<application id=\"private\" type=\"" + typeof(PrivateApplication).AssemblyQualifiedName + "\"/>" +
+				"<application id=\"echo\" type=\"" + typeof(EchoApplication).AssemblyQualifiedName + "\"/>", out port);
+			var server = new HostedServer(ServerSettings.Load(path), new NullMonitoring());
+			try
+			{
+				server.Load();
+				server.Start();
+
+				string body, challenge;
+				Assert.Equal(HttpStatusCode.Unauthorized, Get("http://127.0.0.1:" + port + "/private", "Bearer bad", out body, out challenge));
+				Assert.Equal("Bearer realm=\"127.0.0.1\"", challenge);
+				Assert.Equal(HttpStatusCode.OK, Get("http://127.0.0.1:" + port + "/private", "Bearer good", out body, out challenge));
+				Assert.Equal("private", body);
+				Assert.Equal(HttpStatusCode.OK, Get("http://127.0.0.1:" + port + "/echo", null, out body, out challenge));
 			}
 			finally
 			{

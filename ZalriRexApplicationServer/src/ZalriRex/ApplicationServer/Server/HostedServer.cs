@@ -235,6 +235,14 @@ namespace ZalriRex.ApplicationServer.Server
 			}
 			try
 			{
+				// With an authentication provider in the domain, the application decides from the
+				// caller's credentials; a refusal gets the provider's challenge.
+				IAuthenticationProvider provider = DomainSettings.AuthenticationProvider;
+				if (provider != null && !application.IsAuthorized(request, provider.Authenticate(request)))
+				{
+					request.Reject(provider.RequestAuthentication(request));
+					return;
+				}
 				application.ProcessRequest(request);
 			}
 			catch (Exception ex)

@@ -46,6 +46,7 @@ namespace ZalriRex.ApplicationServer.Server
 			Reject(statusCode, statusCode + " " + HttpStatusText(statusCode));
 		}
 
+		/// <summary>Sets the status and replaces the body by the text; the headers set so far stay.</summary>
 		public void Reject(int statusCode, string text)
 		{
 			m_Response.StatusCode = statusCode;
