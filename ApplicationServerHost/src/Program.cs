@@ -20,6 +20,10 @@ namespace ApplicationServerHost
 				return 2;
 			}
 
+			// Registered first: under Mono this sets up the terminal, which must not happen after the log has begun.
+			var stop = new ManualResetEvent(false);
+			Console.CancelKeyPress += (sender, e) => { e.Cancel = true; stop.Set(); };
+
 			var monitoring = new ConsoleMonitoring();
 			ServerSettings settings;
 			try
@@ -46,8 +50,6 @@ namespace ApplicationServerHost
 				return 1;
 			}
 
-			var stop = new ManualResetEvent(false);
-			Console.CancelKeyPress += (sender, e) => { e.Cancel = true; stop.Set(); };
 			new Thread(() =>
 			{
 				while (Console.In.ReadLine() != null) { }
