@@ -370,9 +370,10 @@ namespace Belnolia.Client
     public class ClientState : INotifyPropertyChanged
     {
         private HttpLink    m_Link;
-        private ClientMediaState m_VoiceState;
-        private ClientMediaState m_MailState;
-        private ClientMediaState m_ChatState;
+        // Each medium counts as not available until the agent is made available on it.
+        private ClientMediaState m_VoiceState = new ClientMediaState(false);
+        private ClientMediaState m_MailState = new ClientMediaState(false);
+        private ClientMediaState m_ChatState = new ClientMediaState(false);
         private string      m_LastAgentState = "";
         /// <summary>
         /// Starts at construction time, so elapsed time counts from then until SetLastAgentState

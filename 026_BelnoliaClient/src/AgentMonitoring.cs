@@ -40,6 +40,10 @@ namespace Belnolia.Client
 
             var data = m_ClientLink.GetResponseData(m_ClientLink.BuildRequest("~getinfo&fmt=uri", null, request));
 
+            // The reply carries key=value with the value escaped like the one SetPrivateInfo sends.
+            string value;
+            if (data.Valid && data.TryGetValue(key, out value) && value != null)
+                return Microsoft.JScript.GlobalObject.unescape(value);
             return null;
         }
 

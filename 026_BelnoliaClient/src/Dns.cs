@@ -18,8 +18,9 @@ namespace Belnolia.Client {
 			// The id is stored big-endian: 0x1234 becomes bytes 0x12, 0x34.
 			m_Header[0] = (byte) (id >> 8 & 255);
 			m_Header[1] = (byte) (id & 255);
-			m_Header[2] &= 159;
-			m_Header[2] |= (byte) ((byte) (ushort) opCode << 6);
+			// The opcode takes bits 3-6 of byte 2, below the QR bit.
+			m_Header[2] &= 135;
+			m_Header[2] |= (byte) ((byte) (ushort) opCode << 3);
 			IsRecursive = recursive;
 		}
 
@@ -68,13 +69,13 @@ namespace Belnolia.Client {
 
 		public bool IsInverted {
 			get {
-				return (int) (byte) ((int) m_Header[2] & 120) == 16;
+				return (int) (byte) ((int) m_Header[2] & 120) == 8;
 			}
 		}
 
 		public bool IsStatus {
 			get {
-				return (int) (byte) ((int) m_Header[2] & 120) == 32;
+				return (int) (byte) ((int) m_Header[2] & 120) == 16;
 			}
 		}
 
@@ -155,7 +156,9 @@ namespace Belnolia.Client {
 		private string[] m_NameParts;
 
 		public DnsName(string name) {
-			m_NameParts = name.TrimEnd('.').Split('.');
+			// The root name "." (or "") has no labels and is written as the single zero byte.
+			string trimmed = name.TrimEnd('.');
+			m_NameParts = trimmed.Length == 0 ? new string[0] : trimmed.Split('.');
 		}
 
 		public DnsName(byte[] buffer, ref int offset) {

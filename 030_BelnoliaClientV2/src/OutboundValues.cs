@@ -186,13 +186,15 @@ namespace Belnolia.ClientV2
                         {
                             remarks.Add(TranslationContext.Translate("Abandon rate is the limit"));
                         }
-                        if (DialRemark.Contains("Congestion ratio is abnormally high"))
-                        {
-                            remarks.Add(TranslationContext.Translate("Congestion ratio is abnormally high"));
-                        }
+                        // The longer congestion note contains the shorter one, so only one of
+                        // the two is kept.
                         if (DialRemark.Contains("Congestion ratio is abnormally high, peventing new dialing"))
                         {
                             remarks.Add(TranslationContext.Translate("Congestion ratio is abnormally high, peventing new dialing"));
+                        }
+                        else if (DialRemark.Contains("Congestion ratio is abnormally high"))
+                        {
+                            remarks.Add(TranslationContext.Translate("Congestion ratio is abnormally high"));
                         }
                         if (DialRemark.Contains("Limited by lines restrictions"))
                         {
