@@ -421,7 +421,9 @@ namespace Belnolia.Client.Admin
 					XmlNode node = m_Data.SelectSingleNode(m_DataPath);
 					if (node != null)
 					{
-						return Convert.ChangeType(node, m_PropertyType);
+						// Required settings convert the attribute value or element text.
+						string text = node.NodeType == System.Xml.XmlNodeType.Attribute ? node.Value : node.InnerText;
+						return Convert.ChangeType(text, m_PropertyType, System.Globalization.CultureInfo.InvariantCulture);
 					}
 				}
 			}

@@ -2,7 +2,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
-using NCS.Contacts;
 using Belnolia.Client.Admin;
 
 namespace Belnolia.Plugins.Client.Messaging
