@@ -60,11 +60,13 @@ namespace Belnolia.ClientV2
             }
         }
 
-        private Brush m_Brush;
+        // Held as object so that the class loads where WPF is absent (Mono); only the Brush
+        // accessors need PresentationCore.
+        private object m_Brush;
 
         public Brush Brush
         {
-            get { return m_Brush; }
+            get { return (Brush)m_Brush; }
             set
             {
                 m_Brush = value;
