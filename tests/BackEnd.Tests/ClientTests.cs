@@ -267,9 +267,20 @@ namespace BackEnd.Tests
                 state.TimerCallbackHandler(null);
                 Assert.StartsWith("00:00:0", state.LastAgentStateElapsed);
 
-                Assert.False(state[ZalriRex.MediaType.Voice | ZalriRex.MediaType.Chat].Available);
-                Assert.True(state[0].Available);
+                Assert.False(Media(state, "Voice, Chat").Available);
+                Assert.True(Media(state, "0").Available);
             }
+        }
+
+        /// <summary>
+        /// Reads ClientState[mediaType]. ZalriRex.MediaType is reached through the indexer's own
+        /// parameter type, as the server framework declares an enum of the same name.
+        /// </summary>
+        private static ClientState.ClientMediaState Media(ClientState state, string media)
+        {
+            var indexer = typeof(ClientState).GetProperty("Item");
+            var type = indexer.GetIndexParameters()[0].ParameterType;
+            return (ClientState.ClientMediaState)indexer.GetValue(state, new[] { Enum.Parse(type, media) });
         }
 
         [Fact]
