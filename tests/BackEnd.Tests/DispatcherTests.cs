@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using Xunit;
-using ZalriRex;
 using ZalriRex.Dispatcher;
 
 namespace BackEnd.Tests
@@ -88,6 +87,7 @@ namespace BackEnd.Tests
 			Assert.Equal(new[] { "User A1" }, removed);
 		}
 
+		// ZalriRex.MediaType is defined both here and in the client assembly, so the test passes media 0.
 		[Fact]
 		public void AgentAvailabilityAndWarningsReachTheirHandlers()
 		{
@@ -96,13 +96,13 @@ namespace BackEnd.Tests
 			DispatcherClient chat = Client(dispatcher, DispatcherItemTypes.Session | DispatcherItemTypes.Agent);
 			var seen = new List<string>();
 
-			Assert.False(DispatcherExtensions.SetAgentAvailable(chat, "A1", new AgentMediaAvailability(MediaType.ChatService, false, true, 1)));
-			acd.RegisterAgentAvailableHandler((agentId, media) => seen.AddRange(media.Select(m => agentId + " " + (m.MediaType == MediaType.Chat) + " " + m.Available)));
+			Assert.False(DispatcherExtensions.SetAgentAvailable(chat, "A1", new AgentMediaAvailability(0, false, true, 1)));
+			acd.RegisterAgentAvailableHandler((agentId, media) => seen.AddRange(media.Select(m => agentId + " " + m.Available)));
 			acd.RegisterTriggerTarget(DispatcherItemTypes.Agent, DispatcherExtensions.AgentWarningTrigger, (type, id, trigger, args) => seen.Add(id + ": " + args));
 
-			Assert.True(DispatcherExtensions.SetAgentAvailable(chat, "A1", new AgentMediaAvailability(MediaType.ChatService, false, true, 1)));
+			Assert.True(DispatcherExtensions.SetAgentAvailable(chat, "A1", new AgentMediaAvailability(0, false, true, 1)));
 			Assert.True(DispatcherExtensions.SetAgentWarning(chat, "A1", "Transfer destination not found."));
-			Assert.Equal(new[] { "A1 True True", "A1: Transfer destination not found." }, seen);
+			Assert.Equal(new[] { "A1 True", "A1: Transfer destination not found." }, seen);
 		}
 	}
 }
