@@ -1,3 +1,5 @@
+using Belnolia.Client;
+
 namespace LandaBex
 {
 	public interface IContactExtension

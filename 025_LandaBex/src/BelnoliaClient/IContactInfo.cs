@@ -1,0 +1,7 @@
+namespace BelnoliaClient
+{
+	/// <summary>The contact that a screen recorder records.</summary>
+	public interface IContactInfo
+	{
+	}
+}
