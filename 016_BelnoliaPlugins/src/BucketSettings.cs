@@ -336,9 +336,12 @@ namespace Belnolia.Plugins
       };
     }
 
-    private static string Translate( string text )
+    // The same context as the editor's, held here so the settings need no WPF class to translate.
+    private static readonly TranslationContext TranslationContext = new TranslationContext( "InfluxDBSettings" );
+
+    internal static string Translate( string text )
     {
-      return InfluxDBSettingsEditor.Translate( text );
+      return TranslationContext.Translate( text );
     }
 
     public static string Duration( long seconds )
@@ -378,7 +381,7 @@ namespace Belnolia.Plugins
       // returns the same instance.
       if ( !m_RefreshInterned.TryGetValue( seconds, out choice ) )
       {
-        choice = new DurationChoice( seconds, seconds == 0 ? InfluxDBSettingsEditor.Translate( "completed periods only" ) : BucketSettings.Duration( seconds ) );
+        choice = new DurationChoice( seconds, seconds == 0 ? BucketSettings.Translate( "completed periods only" ) : BucketSettings.Duration( seconds ) );
         m_RefreshInterned.Add( seconds, choice );
       }
       return choice;

@@ -41,7 +41,7 @@ namespace Belnolia.Plugins
             series += field.HistorySeries;
           }
 
-        return string.Format( InfluxDBSettingsEditor.Translate( "{0} in realtime, {1} in history — {2} history series per entity, in each history bucket" ), realtime_on, history_on, series );
+        return string.Format( BucketSettings.Translate( "{0} in realtime, {1} in history — {2} history series per entity, in each history bucket" ), realtime_on, history_on, series );
       }
     }
 
