@@ -32,8 +32,7 @@ namespace Belnolia.Plugins
         /// </summary>
         public static string BuildUri(string action, params string[] parameters)
         {
-            // The main window must implement IMainWindow, or this line throws.
-            var session = (Application.Current.MainWindow as Belnolia.Client.Admin.IMainWindow).AdminFrameSet.Session;
+            var session = CurrentSession;
 
             string uri = $"{session["influxdb"].Location}?action={Uri.EscapeDataString(action)}";
 
@@ -46,6 +45,24 @@ namespace Belnolia.Plugins
             return uri;
         }
 
+        /// <summary>
+        /// The session the calls go out with. Left null, it is the admin console's: its main window's.
+        /// </summary>
+        public static Belnolia.ISession Session { get; set; }
+
+        private static Belnolia.ISession CurrentSession
+        {
+            get { return Session ?? MainWindowSession(); }
+        }
+
+        // Apart, so that a session handed in never touches WPF.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static Belnolia.ISession MainWindowSession()
+        {
+            // The main window must implement IMainWindow, or this line throws.
+            return (Application.Current.MainWindow as Belnolia.Client.Admin.IMainWindow).AdminFrameSet.Session;
+        }
+
         private static async Task<string> GetAsync(string uri)
         {
             // At most two sends: the first and one retry after a 403.
@@ -53,7 +70,7 @@ namespace Belnolia.Plugins
             for (int retryCount = 0; ; retryCount++)
             {
                 // Read again every time, so the retry uses the current token.
-                var token = (Application.Current.MainWindow as Belnolia.Client.Admin.IMainWindow).AdminFrameSet.Session?.AuthenticationToken;
+                var token = CurrentSession?.AuthenticationToken;
 
                 using (var request = new HttpRequestMessage(HttpMethod.Get, uri))
                 {
@@ -130,7 +147,7 @@ namespace Belnolia.Plugins
             for (int retryCount = 0; ; retryCount++)
             {
                 // Read again every time, so the retry uses the current token.
-                var token = (Application.Current.MainWindow as Belnolia.Client.Admin.IMainWindow).AdminFrameSet.Session?.AuthenticationToken;
+                var token = CurrentSession?.AuthenticationToken;
 
                 using (var request = new HttpRequestMessage(HttpMethod.Post, uri))
                 {

@@ -15,8 +15,8 @@ namespace Belnolia.Plugins
 
     public enum TranscriberRecordingExtension
     {
-        wav,
-        mp3
+        Wav,
+        Mp3
     }
 
     [Editor(typeof(ZENDAVOTranscriberSettingsEditor), typeof(System.Windows.Controls.UserControl))]

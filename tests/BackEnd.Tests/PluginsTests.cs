@@ -1,5 +1,8 @@
+using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Linq;
+using System.Reflection;
 using Belnolia.Plugins;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -55,5 +58,89 @@ namespace BackEnd.Tests
             measurement.SetDefaults();
             Assert.False(measurement.Fields.Any(f => f.IsChanged));
         }
+
+        [Fact]
+        public void ClearingTheManitermCampaignClearsThePrefixChoiceFirst()
+        {
+            foreach (INotifyPropertyChanged settings in new INotifyPropertyChanged[] { new ManitermSettings(), new ManitermCarrierSettings() })
+            {
+                dynamic maniterm = settings;
+                Assert.Equal(ManitermAMDSettings.None, (ManitermAMDSettings)maniterm.AMDSettings);
+                maniterm.ManitermCampaign = "spring";
+                maniterm.ManitermCallerIdSelectionByPrefix = "+33";
+                maniterm.AMDSettings = ManitermAMDSettings.Always;
+
+                var told = new List<string>();
+                settings.PropertyChanged += (sender, e) => told.Add(e.PropertyName);
+                maniterm.ManitermCampaign = "";
+
+                Assert.Null(maniterm.ManitermCallerIdSelectionByPrefix);
+                Assert.Equal(new[] { "ManitermCallerIdSelectionByPrefix", "ManitermCampaign" }, told);
+                Assert.Equal(ManitermAMDSettings.Always, (ManitermAMDSettings)maniterm.AMDSettings);
+            }
+        }
+
+        [Fact]
+        public void TranscriberSettingsStartWithTheirDefaultsAndKeepWhatIsSet()
+        {
+            var settings = new ZENDAVOTranscriberSettings();
+            Assert.Equal("ZENDAVO_Transcriber", settings.Id);
+            Assert.Equal(new Dictionary<string, string> { { "default", "Main" } }, settings.RuleSets);
+            Assert.Equal(TranscriberRecordingSource.Uri, settings.RecordingSource);
+            Assert.Equal(TranscriberRecordingExtension.Wav, settings.RecordingExtension);
+            Assert.Equal("Belnolia.Plugins.ZENDAVOTranscriberApplication, ZENDAVO.Transcriber", settings.GetPluginType());
+
+            var told = new List<string>();
+            settings.PropertyChanged += (sender, e) => told.Add(e.PropertyName);
+            settings.RecordingExtension = TranscriberRecordingExtension.Mp3;
+            settings.NCCServiceUri = "http://127.0.0.1:8080/ncc";
+            settings.Password = "secret";
+            settings.RuleSets["sales"] = "Sales";
+            settings.ReloadRuleSets();
+
+            Assert.Equal(TranscriberRecordingExtension.Mp3, settings.RecordingExtension);
+            Assert.Equal("http://127.0.0.1:8080/ncc", settings.NCCServiceUri);
+            Assert.Equal("secret", settings.Password);
+            Assert.Equal(new[] { "default" }, settings.RuleSets.Keys.ToArray());
+            Assert.Equal(new[] { "RecordingExtension", "NCCServiceUri", "Password", "RuleSets" }, told);
+        }
+
+        [Fact]
+        public void SwitchingTheTranscriberWebhookOnPointsItAtTheAdminServer()
+        {
+            var settings = new ZENDAVOTranscriberSettings();
+            var usesWebhook = typeof(ZENDAVOTranscriberSettings).GetProperty("UsesWebhook", BindingFlags.NonPublic | BindingFlags.Instance);
+            AppDomain.CurrentDomain.SetData("SessionInfo", new FakeSession("token", "http://127.0.0.1:8088/admin/console?x=1"));
+            try
+            {
+                usesWebhook.SetValue(settings, true);
+                Assert.Equal("http://127.0.0.1:8088/zendavo_transcriber", settings.WebhookUri);
+                Assert.True((bool)usesWebhook.GetValue(settings));
+
+                usesWebhook.SetValue(settings, false);
+                Assert.Null(settings.WebhookUri);
+            }
+            finally
+            {
+                AppDomain.CurrentDomain.SetData("SessionInfo", null);
+            }
+        }
+    }
+
+    /// <summary>
+    /// The admin console's signed-in session, as the console hands it to the plugin editors: its token and
+    /// one location for every service key.
+    /// </summary>
+    class FakeSession : Belnolia.ISession, Belnolia.ISessionService
+    {
+        public FakeSession(string token, string location)
+        {
+            AuthenticationToken = token;
+            Location = location;
+        }
+
+        public string AuthenticationToken { get; set; }
+        public string Location { get; set; }
+        public Belnolia.ISessionService this[string service] { get { return this; } }
     }
 }
