@@ -10,7 +10,12 @@ namespace ZDK_NET
         Registered,
         Unregistered,
         Failure,
-        Unregistering
+        Unregistering,
+        Activating,
+        ActivatingFailed,
+        ActivatingSuccessful,
+        Disconnecting,
+        Disconnected
     };
 
     public enum ActivationStatus {
@@ -27,6 +32,7 @@ namespace ZDK_NET
         FailedSignCheck,
         Expired,
         NA,
+        Ok = Success,
     };
 
     public enum ActiveCallChange
@@ -46,18 +52,22 @@ namespace ZDK_NET
         Input,
         Output,
         InputAndOutput,
-        Unknown
+        Unknown,
+        OutputRinging,
+        InputOutput = InputAndOutput
     };
 
     public enum AudioFileFormat {
         WAV,
-        MP3
+        MP3,
+        Wav = WAV
     };
 
     public enum AudioOutputDeviceType {
         Normal,
         Ringing,
-        Disable
+        Disable,
+        Output
     };
 
     public enum AudioResampler {
@@ -167,7 +177,14 @@ namespace ZDK_NET
         Active,
         Held,
         EarlyMedia,
-        Terminated
+        Terminated,
+        ClientConnected,
+        ClientRinging,
+        ClientOnHold,
+        ServerAlerting,
+        Unknown,
+        Disconnected,
+        Redirected
     };
  
     public enum CallMediaChannel {
@@ -333,7 +350,12 @@ namespace ZDK_NET
         VeryBad,
         Bad,
         Normal,
-        Perfect
+        Perfect,
+        Unknown,
+        Average,
+        Good,
+        VeryGood,
+        Excellent
     };
 
     public enum NetworkType {
