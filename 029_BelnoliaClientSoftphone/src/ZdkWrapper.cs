@@ -618,7 +618,7 @@ namespace Belnolia.Client.Softphone
 			Trace.WriteLine(String.Format("Call extended error {0}", error.Message), "ZdkControl");
 		}
 
-		private void zzOnCallNetworkQualityLevel(Call call, int callChannel, NetworkQualityLevel qLevel)
+		private void zzOnCallNetworkQualityLevel(Call call, int callChannel, ZDK_NET.NetworkQualityLevel qLevel)
 		{
 			Belnolia.Client.Softphone.NetworkQualityLevel nqLevel = Belnolia.Client.Softphone.NetworkQualityLevel.Undefined;
 
