@@ -64,8 +64,8 @@ namespace Belnolia.Client.Softphone
 
 			m_OutputDevice.SelectionChanged += (s, a) => AudioEndpointControl.SetCurrentOutputDevice(AudioEndpointControl.GetDeviceByName((string)m_OutputDevice.SelectedValue));
 			m_InputDevice.SelectionChanged += (s, a) => AudioEndpointControl.SetCurrentInputDevice(AudioEndpointControl.GetDeviceByName((string)m_InputDevice.SelectedValue));
-			m_OutputLevel.ValueChanged += (s, a) => AudioEndpointControl.OutputLevel = Math.Max(a.NewValue, MinOutputLevel);
-			m_InputLevel.ValueChanged += (s, a) => AudioEndpointControl.MicLevel = Math.Max(a.NewValue, MinInputLevel);
+			m_OutputLevel.ValueChanged += (s, a) => AudioEndpointControl.OutputLevel = a.NewValue;
+			m_InputLevel.ValueChanged += (s, a) => AudioEndpointControl.MicLevel = a.NewValue;
 		}
 
 		private static void Fill(ComboBox box, List<Tuple<string, string>> devices, AudioDevice current)
