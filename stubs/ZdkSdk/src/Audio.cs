@@ -22,16 +22,12 @@ namespace ZDK_NET
 
     public class Sound
     {
-        internal Sound(string file, AudioFileFormat format, bool loop)
+        internal Sound(string file)
         {
             File = file;
-            Format = format;
-            Loop = loop;
         }
 
         internal string File { get; private set; }
-        internal AudioFileFormat Format { get; private set; }
-        internal bool Loop { get; private set; }
     }
 
     public class AudioEndpointControl
@@ -116,7 +112,7 @@ namespace ZDK_NET
         {
             if (!System.IO.File.Exists(file))
                 throw new FileNotFoundException("Sound file not found", file);
-            return new Sound(file, format, loop);
+            return new Sound(file);
         }
 
         /// <summary>

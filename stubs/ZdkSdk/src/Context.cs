@@ -102,22 +102,16 @@ namespace ZDK_NET
 
     public class ProxyConfig
     {
-        internal ProxyConfig(ProxyProtocolType protocol, ProxyModeType mode, string host, uint port, string user, string password)
+        internal ProxyConfig(ProxyModeType mode, string host, uint port)
         {
-            Protocol = protocol;
             Mode = mode;
             Host = host;
             Port = port;
-            User = user;
-            Password = password;
         }
 
-        internal ProxyProtocolType Protocol { get; private set; }
         internal ProxyModeType Mode { get; private set; }
         internal string Host { get; private set; }
         internal uint Port { get; private set; }
-        internal string User { get; private set; }
-        internal string Password { get; private set; }
     }
 
     public class ProxyManager
@@ -131,7 +125,7 @@ namespace ZDK_NET
         {
             if (mode == ProxyModeType.Manual && (String.IsNullOrEmpty(host) || port == 0))
                 return null;
-            return new ProxyConfig(protocol, mode, host, port, user, password);
+            return new ProxyConfig(mode, host, port);
         }
 
         public void SetProxyConfig(ProxyConfig config)
