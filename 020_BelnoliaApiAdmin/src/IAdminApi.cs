@@ -111,7 +111,7 @@ namespace Belnolia.Api.Admin
         SkillAgent GetSkillAgent(string authenticatedUser, string skillId, string agentId, bool allowOutdated = false);
         SkillAgent CreateOrUpdateSkillAgent(string authenticatedUser, string transactionId, string skillId, string agentId, SkillAgentData data, Func<SkillAgent, bool> validate);
         SkillAgent CreateOrReplaceSkillAgent(string authenticatedUser, string transactionId, string skillId, string agentId, SkillAgentData data, Func<SkillAgent, bool> validate);
-        bool DeleteSkillAgent(string authenticatedUser, string skillId, string transactionId, string agentId, Func<SkillAgent, bool> validate);
+        bool DeleteSkillAgent(string authenticatedUser, string transactionId, string skillId, string agentId, Func<SkillAgent, bool> validate);
         #endregion
 
         #region language
@@ -140,7 +140,7 @@ namespace Belnolia.Api.Admin
         LanguageAgent GetLanguageAgent(string authenticatedUser, string languageId, string agentId, bool allowOutdated = false);
         LanguageAgent CreateOrUpdateLanguageAgent(string authenticatedUser, string transactionId, string languageId, string agentId, LanguageAgentData data, Func<LanguageAgent, bool> validate);
         LanguageAgent CreateOrReplaceLanguageAgent(string authenticatedUser, string transactionId, string languageId, string agentId, LanguageAgentData data, Func<LanguageAgent, bool> validate);
-        bool DeleteLanguageAgent(string authenticatedUser, string languageId, string transactionId, string agentId, Func<LanguageAgent, bool> validate);
+        bool DeleteLanguageAgent(string authenticatedUser, string transactionId, string languageId, string agentId, Func<LanguageAgent, bool> validate);
         #endregion
 
         #region pause
@@ -182,7 +182,7 @@ namespace Belnolia.Api.Admin
         TeamAgent GetTeamAgent(string authenticatedUser, string teamId, string agentId, bool allowOutdated = false);
         TeamAgent CreateOrUpdateTeamAgent(string authenticatedUser, string transactionId, string teamId, string agentId, TeamAgentData data, Func<TeamAgent, bool> validate);
         TeamAgent CreateOrReplaceTeamAgent(string authenticatedUser, string transactionId, string teamId, string agentId, TeamAgentData data, Func<TeamAgent, bool> validate);
-        bool DeleteTeamAgent(string authenticatedUser, string teamId, string transactionId, string agentId, Func<TeamAgent, bool> validate);
+        bool DeleteTeamAgent(string authenticatedUser, string transactionId, string teamId, string agentId, Func<TeamAgent, bool> validate);
         #endregion
 
         #region queue
@@ -211,7 +211,7 @@ namespace Belnolia.Api.Admin
         TeamQueue GetTeamQueue(string authenticatedUser, string teamId, string queueId, bool allowOutdated = false);
         TeamQueue UpdateTeamQueue(string authenticatedUser, string transactionId, string teamId, string queueId, TeamQueueData data, Func<TeamQueue, bool> validate);
         TeamQueue CreateOrReplaceTeamQueue(string authenticatedUser, string transactionId, string teamId, string queueId, TeamQueueCreationData data, Func<TeamQueue, bool> validate);
-        bool DeleteTeamQueue(string authenticatedUser, string teamId, string transactionId, string queueId, Func<TeamQueue, bool> validate);
+        bool DeleteTeamQueue(string authenticatedUser, string transactionId, string teamId, string queueId, Func<TeamQueue, bool> validate);
         #endregion
 
         #region campain
@@ -482,7 +482,7 @@ namespace Belnolia.Api.Admin
         IEnumerable<RoleUserSummary> GetRoleUsersList(string authenticatedUser, string roleId, bool allowOutdated = false);
         RoleUser GetRoleUser(string authenticatedUser, string roleId, string userId, bool allowOutdated = false);
         RoleUser CreateRoleUser(string authenticatedUser, string transactionId, string roleId, string userId);
-        bool DeleteRoleUser(string authenticatedUser, string roleId, string transactionId, string userId, Func<RoleUser, bool> validate);
+        bool DeleteRoleUser(string authenticatedUser, string transactionId, string roleId, string userId, Func<RoleUser, bool> validate);
         #endregion
     }
 }
