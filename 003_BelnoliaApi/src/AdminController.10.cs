@@ -10,7 +10,6 @@ using Belnolia.Api.Core;
 using Belnolia.Api.Models;
 using Belnolia.Api.Core.Models;
 using System.Net;
-using Microsoft.Owin.Security;
 
 namespace Belnolia.Api
 {

@@ -6,10 +6,6 @@ using Belnolia.Api.Annotations;
 namespace Belnolia.Api
 {
 	/// <summary>Admin API</summary>
-	[Version(2016, 230)]
-	[RoutePrefix("admin")]
-	[BelnoliaAuthorize]
-	[Description("Admin API")]
 	public partial class AdminController : ApiController, IApiInterface, Admin.IApiUriBuilder
 	{
 	

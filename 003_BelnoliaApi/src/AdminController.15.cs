@@ -1,6 +1,5 @@
 using Belnolia.Api.Admin;
 using Belnolia.Api.Admin.Models;
-using NSwag.Generation.WebApi;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

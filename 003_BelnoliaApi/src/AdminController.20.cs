@@ -8,7 +8,6 @@ using Belnolia.Api.Annotations;
 using Belnolia.Api.Core;
 using Belnolia.Api.Models;
 using NSwag.Generation;
-using NSwag.Generation.WebApi;
 
 namespace Belnolia.Api
 {

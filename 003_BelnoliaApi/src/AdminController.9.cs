@@ -23,10 +23,6 @@ namespace Belnolia.Api
     ///  * Sheds (timetables)
     ///
     /// </summary>
-    [Version(2016, 230)]
-    [RoutePrefix("admin")]
-    [BelnoliaAuthorizeAttribute]
-    [Description("Admin API")]
     public partial class AdminController : ApiController, IApiInterface, IApiUriBuilder
     {
         #region Campaigns

@@ -10,10 +10,6 @@ using Belnolia.Api.Admin;
 
 namespace Belnolia.Api
 {
-    [Version(2016, 230)]
-    [RoutePrefix("admin")]
-    [BelnoliaAuthorize]
-    [Description("Admin API")]
     public partial class AdminController : ApiController, IApiInterface, IApiUriBuilder
     {
         #region AddressBooks
