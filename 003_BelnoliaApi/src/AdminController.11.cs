@@ -266,11 +266,10 @@ namespace Belnolia.Api
 
 				if (exists) {
 					// An updated prompt that has a parent is answered with a redirect to the child
-					// route instead of 200. The route values are named id for the parent and
-					// promptId for the child, and they must match the parameter names in the
-					// "AdminControllerGetPromptChild" route template. This path uses promptId as
-					// sent in the request.
-					if (result.Parent != null) return RedirectToRoute("AdminControllerGetPromptChild", new { id = result.Parent.Id, promptId = promptId });
+					// route instead of 200. The route values are named promptId for the parent and
+					// childId for the child, as in the "AdminControllerGetPromptChild" route
+					// template. This path uses promptId as sent in the request.
+					if (result.Parent != null) return RedirectToRoute("AdminControllerGetPromptChild", new { promptId = result.Parent.Id, childId = promptId });
 					return Ok(result);
 				}
 				// Reached only when the callback saw no existing prompt, whatever result holds.
@@ -313,7 +312,7 @@ namespace Belnolia.Api
 				// A new child prompt is answered with a redirect to its location under the parent,
 				// not with 201 and a body. The child id here comes from result.Id, the id assigned
 				// by the admin API.
-				if (result.Parent != null) return RedirectToRoute("AdminControllerGetPromptChild", new { id = result.Parent.Id, promptId = result.Id });
+				if (result.Parent != null) return RedirectToRoute("AdminControllerGetPromptChild", new { promptId = result.Parent.Id, childId = result.Id });
 				// A prompt without a parent gets 201 with a Location header built from the
 				// "AdminControllerGetPrompt" route name declared on GetPrompt, so renaming that
 				// route breaks this line.
@@ -359,7 +358,7 @@ namespace Belnolia.Api
 				// The parent check comes before the exists check, so a child prompt is always
 				// redirected, whether it was replaced or newly created. Only prompts without a
 				// parent get 200 or 201.
-				if (result.Parent != null) return RedirectToRoute("AdminControllerGetPromptChild", new { id = result.Parent.Id, promptId = result.Id });
+				if (result.Parent != null) return RedirectToRoute("AdminControllerGetPromptChild", new { promptId = result.Parent.Id, childId = result.Id });
 				if (exists) return Ok(result);
 				// A newly created top-level prompt gets 201 pointing at the read route for
 				// result.Id.

@@ -111,7 +111,7 @@ namespace Belnolia.Api
             {
                 // A null Parent means the child now stands as a top-level prompt, so the client is
                 // sent to the plain prompt route, with the child id used as that prompt's id.
-                return RedirectToRoute(@"AdminControllerGetPrompt", new { id = childId });
+                return RedirectToRoute(@"AdminControllerGetPrompt", new { promptId = childId });
             }
 
             // Ids are compared with ordinal, case-sensitive string equality, so ids that differ

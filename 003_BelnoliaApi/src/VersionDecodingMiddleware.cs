@@ -24,10 +24,12 @@ namespace Belnolia.Api
                     var mt = acceptrequest.Split('/');
                     if (mt.Length >= 2 && mt[0].Equals("application", StringComparison.OrdinalIgnoreCase) && mt[1].StartsWith("x-nixxisapi", StringComparison.OrdinalIgnoreCase))
                     {
-                        // The prefix "x-nixxisapi" is 11 characters; when more follows, one
-                        // separator character after it is skipped too. For example,
-                        // "x-nixxisapi.2.0+json" gives ["2.0", "json"].
-                        var nextinfos = mt[1].Substring(mt[1].Length > 11 ? 12 : 11).Split('+');
+                        // The prefix "x-nixxisapi" is 11 characters; a "." after it is skipped
+                        // too. For example, "x-nixxisapi.2.0+json" gives ["2.0", "json"], and
+                        // the prefix followed by "+json" gives ["", "json"] (no version: the default one).
+                        var nextinfos = mt[1].Substring(mt[1].Length > 11 && mt[1][11] == '.' ? 12 : 11).Split('+');
+                        if (nextinfos[0].Length == 0 && DefaultVersion != null)
+                            nextinfos[0] = DefaultVersion.ToString();
                         // If the key is already present, Add throws; the empty catch swallows
                         // this, so the request still continues.
                         context.Environment.Add("nixxisapi-requested", nextinfos[0]);

@@ -134,7 +134,8 @@ namespace Belnolia.Api.Admin.Data
 
         public CampaignField CreateCampaignField(string authenticatedUser, string transactionId, string campaignId, CampaignFieldCreationData data, Func<Campaign, bool> validate)
         {
-            if (validate != null && !validate(Get<Campaign>("Campaign", campaignId)))
+            var campaign = Get<Campaign>("Campaign", campaignId);
+            if ((validate != null && !validate(campaign)) || campaign == null)
                 return null;
             return Create<CampaignField>(authenticatedUser, transactionId, "CampaignField", data, CampaignFields, campaignId);
         }

@@ -198,7 +198,7 @@ namespace Belnolia.Api.Admin.Data
             lock (store.Sync)
             {
                 if (child != null && store.Get(transaction, child.ParentTable, parentId) == null)
-                    return default(T);
+                    throw new ArgumentException("Unknown " + child.ParentTable + " " + parentId, child.ParentProperty);
                 var key = Guid.NewGuid().ToString("N");
                 var record = ToRecord(data);
                 record["Id"] = key;
