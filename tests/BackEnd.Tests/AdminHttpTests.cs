@@ -265,6 +265,7 @@ namespace BackEnd.Tests
             Assert.Equal(HttpStatusCode.Accepted, staged.StatusCode);
             Assert.Empty(Json(Send("GET", "users")));
             Assert.Equal(transactionId, (string)Json(Send("GET", "transactions")).Single()["Id"]);
+            Assert.Equal("jane", (string)Json(Send("GET", "transactions/" + transactionId))["CreatedBy"]["Id"]);
             Assert.Equal(HttpStatusCode.NoContent, Send("PUT", "transactions/" + transactionId).StatusCode);
             var userId = (string)Json(Send("GET", "users")).Single()["Id"];
 
@@ -298,6 +299,17 @@ namespace BackEnd.Tests
             Assert.Equal(HttpStatusCode.NotFound, Send("GET", "agents/none/skills").StatusCode);
             Assert.Equal(HttpStatusCode.NotFound, Send("POST", "agents/none/skills/none", new { }).StatusCode);
             Assert.Equal(HttpStatusCode.NotFound, Send("GET", "transactions/none").StatusCode);
+        }
+
+        [Fact]
+        public void TheTokenNamesTheUserOfTheDomain()
+        {
+            var request = new HttpRequestMessage(HttpMethod.Get, "http://127.0.0.1/admin/agents");
+            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", "token-of-jane");
+            var user = application.Authenticate(request);
+            Assert.Equal("jane", user.Identity.Name);
+            Assert.Equal("acme", user.GetDomain());
+            Assert.Equal("acme\\jane", user.GetFullName());
         }
 
         [Fact]

@@ -25,6 +25,7 @@ namespace Belnolia.Api
     {
         public const string AdminDataFileSetting = "AdminDataFile";
         public const string DomainClaimType = "http://www.belnolia.net/api/claims/domain";
+        private const string CredentialsProperty = "ZalriRex.ApplicationServer.IUserCredentials";
 
         public ApiApplication()
         {
@@ -73,6 +74,9 @@ namespace Belnolia.Api
             foreach (HttpHeader header in request.Headers)
                 if (!message.Headers.TryAddWithoutValidation(header.Name, header.Value) && message.Content != null)
                     message.Content.Headers.TryAddWithoutValidation(header.Name, header.Value);
+            IAuthenticationProvider provider = DomainSettings == null ? null : DomainSettings.AuthenticationProvider;
+            if (provider != null)
+                message.Properties[CredentialsProperty] = provider.Authenticate(request);
 
             using (var invoker = new HttpMessageInvoker(Handler, false))
             using (HttpResponseMessage response = invoker.SendAsync(message, System.Threading.CancellationToken.None).Result)
@@ -90,22 +94,33 @@ namespace Belnolia.Api
         }
 
         /// <summary>
-        /// The caller named by a bearer token, as the domain's authentication provider reads it, with
-        /// the domain claim; null without a token, or when no provider accepts it.
+        /// The caller of a request, with the domain claim: as the domain's authentication provider
+        /// identified it when the request came through the server, else as the provider reads the
+        /// request's bearer token; null when there is no provider or it accepts no token.
         /// </summary>
-        public ClaimsPrincipal Authenticate(AuthenticationHeaderValue authorization)
+        public ClaimsPrincipal Authenticate(HttpRequestMessage request)
         {
             IAuthenticationProvider provider = DomainSettings == null ? null : DomainSettings.AuthenticationProvider;
-            if (provider == null || authorization == null || !String.Equals(authorization.Scheme, "Bearer", StringComparison.OrdinalIgnoreCase) || String.IsNullOrEmpty(authorization.Parameter))
+            if (provider == null)
                 return null;
-            string name;
-            try
+            string name = null;
+            object credentials;
+            if (request.Properties.TryGetValue(CredentialsProperty, out credentials))
+                name = credentials == null ? null : ((IUserCredentials)credentials).UserId;
+            else
             {
-                name = provider.ReadIdentity(authorization.Parameter);
-            }
-            catch (Exception)
-            {
-                name = null;
+                AuthenticationHeaderValue authorization = request.Headers.Authorization;
+                if (authorization != null && String.Equals(authorization.Scheme, "Bearer", StringComparison.OrdinalIgnoreCase) && !String.IsNullOrEmpty(authorization.Parameter))
+                {
+                    try
+                    {
+                        name = provider.ReadIdentity(authorization.Parameter);
+                    }
+                    catch (Exception)
+                    {
+                        name = null;
+                    }
+                }
             }
             if (name == null)
                 return null;

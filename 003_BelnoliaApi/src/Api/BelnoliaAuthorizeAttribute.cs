@@ -14,7 +14,7 @@ namespace Belnolia.Api
         {
             object value;
             var application = actionContext.ControllerContext.Configuration.Properties.TryGetValue("ApiApplication", out value) ? value as ApiApplication : null;
-            var principal = application == null ? null : application.Authenticate(actionContext.Request.Headers.Authorization);
+            var principal = application == null ? null : application.Authenticate(actionContext.Request);
             if (principal != null)
                 actionContext.RequestContext.Principal = principal;
             base.OnAuthorization(actionContext);
