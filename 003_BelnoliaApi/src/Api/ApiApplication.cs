@@ -69,7 +69,7 @@ namespace Belnolia.Api
         public override void ProcessRequest(IHttpRequest request)
         {
             var message = new HttpRequestMessage(new HttpMethod(request.Verb), request.Url);
-            if (request.RawData != null && request.WaitForCompletion(30000))
+            if (request.WaitForCompletion(30000) && request.RawData != null)
                 message.Content = new ByteArrayContent(request.RawData);
             foreach (HttpHeader header in request.Headers)
                 if (!message.Headers.TryAddWithoutValidation(header.Name, header.Value) && message.Content != null)
