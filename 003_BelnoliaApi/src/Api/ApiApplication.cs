@@ -18,8 +18,8 @@ namespace Belnolia.Api
     /// The application that hosts the Web API inside the application server. Its requests go through
     /// VersionDecodingMiddleware, then to Web API 2's HttpServer, whose attribute routes start at the
     /// server root: the application's id is the controllers' route prefix ("admin"), so every route
-    /// and every link the controllers build lies under its path. The admin API works over the admin
-    /// data file named by the setting AdminDataFile.
+    /// and every link the controllers build lies under its path. The admin API works over the domain's
+    /// admin data (AdminAccess), or else over the data file named by the setting AdminDataFile.
     /// </summary>
     public class ApiApplication : BaseApplication
     {
@@ -43,7 +43,8 @@ namespace Belnolia.Api
 
         public override bool Start()
         {
-            ApiManager = new ApiManager(new AdminApi(Settings[AdminDataFileSetting]));
+            var adminAccess = Domain == null ? null : Domain["AdminAccess"] as ZalriRex.Admin.AdminAccess;
+            ApiManager = new ApiManager(adminAccess != null ? new AdminApi(adminAccess.Store) : new AdminApi(Settings[AdminDataFileSetting]));
 
             var configuration = new HttpConfiguration();
             configuration.Properties["ApiApplication"] = this;

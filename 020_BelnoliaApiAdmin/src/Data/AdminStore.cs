@@ -37,6 +37,25 @@ namespace Belnolia.Api.Admin.Data
 
         public string FileName { get { return fileName; } }
 
+        /// <summary>Raised after committed data changed (a write without transaction, or a commit).</summary>
+        public event Action Changed;
+
+        /// <summary>The committed records of a table, by key.</summary>
+        public List<KeyValuePair<string, JObject>> Records(string table)
+        {
+            return List(null, table);
+        }
+
+        /// <summary>Changes a committed record's fields in place, then saves.</summary>
+        public void Update(string table, string key, Action<JObject> change)
+        {
+            JObject record = (JObject)Get(null, table, key)?.DeepClone();
+            if (record == null)
+                return;
+            change(record);
+            Set(null, table, key, record);
+        }
+
         internal object Sync { get { return sync; } }
 
         #region transactions
@@ -78,8 +97,10 @@ namespace Belnolia.Api.Admin.Data
                         Apply(change.Key.Item1, change.Key.Item2, change.Value);
                     Save();
                 }
-                return true;
             }
+            if (commit)
+                Changed?.Invoke();
+            return true;
         }
         #endregion
 
@@ -133,6 +154,7 @@ namespace Belnolia.Api.Admin.Data
                 Apply(table, key, record);
                 Save();
             }
+            Changed?.Invoke();
         }
 
         private void Apply(string table, string key, JObject record)

@@ -4,10 +4,8 @@ using System.Collections.Specialized;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Runtime.Serialization.Json;
-using System.Text;
-using System.Xml;
-using System.Xml.Linq;
+using Belnolia.Api.Admin.Data;
+using Newtonsoft.Json.Linq;
 
 namespace ZalriRex.Admin
 {
@@ -15,14 +13,12 @@ namespace ZalriRex.Admin
 
 	/// <summary>
 	/// The admin data as the server parts read it: the JSON file named by the "dataFile" setting, one object
-	/// per table ("Agent", "InboundActivity", "Queue", ...) holding the records by id. The agents' password
-	/// keys are written back to the file.
+	/// per table ("Agent", "InboundActivity", "Queue", ...) holding the records by id. It is the admin API's
+	/// store, so what the API commits is read here at once; the agents' password keys are written back to it.
 	/// </summary>
 	public partial class AdminAccess
 	{
 		private readonly object m_Sync = new object();
-		private readonly string m_DataFile;
-		private XElement m_Data = new XElement("root", new XAttribute("type", "object"));
 		private List<Agent> m_Agents = new List<Agent>();
 		private List<InboundActivity> m_InboundActivities = new List<InboundActivity>();
 		private List<Queue> m_Queues = new List<Queue>();
@@ -32,16 +28,14 @@ namespace ZalriRex.Admin
 		/// <summary>Built by the server as a domain object: "dataFile" names the admin data, "legacyKey" the secret of the older password form.</summary>
 		public AdminAccess(NameValueCollection settings)
 		{
-			m_DataFile = settings?["dataFile"];
 			LoginEncrypter = new LoginEncrypter(settings?["legacyKey"]);
-			if (!string.IsNullOrEmpty(m_DataFile) && File.Exists(m_DataFile))
-			{
-				using (var stream = File.OpenRead(m_DataFile))
-				using (var reader = JsonReaderWriterFactory.CreateJsonReader(stream, XmlDictionaryReaderQuotas.Max))
-					m_Data = XElement.Load(reader);
-			}
+			Store = new AdminStore(settings?["dataFile"]);
+			Store.Changed += Read;
 			Read();
 		}
+
+		/// <summary>The admin data that the admin API works on.</summary>
+		public AdminStore Store { get; private set; }
 
 		/// <summary>The admin data of a SQL Server database: not available in this build, whose admin data is a file.</summary>
 		public AdminAccess(ZalriRex.Data.DBConnectionProperties connectionProperties)
@@ -125,90 +119,77 @@ namespace ZalriRex.Admin
 			{
 				agent.PassKey = passKey;
 				agent.PasswordValidity = validity;
-
-				XElement record = Records("Agent").FirstOrDefault(r => string.Equals(Value(r, "Id") ?? Key(r), agent.Id, StringComparison.OrdinalIgnoreCase));
-				if (record != null)
-				{
-					SetValue(record, "PassKey", passKey);
-					SetValue(record, "PasswordValidity", validity.ToString("O", CultureInfo.InvariantCulture));
-				}
-
-				if (!string.IsNullOrEmpty(m_DataFile))
-				{
-					using (var stream = File.Create(m_DataFile))
-					using (var writer = JsonReaderWriterFactory.CreateJsonWriter(stream, Encoding.UTF8, true, true))
-						m_Data.WriteTo(writer);
-				}
 			}
+			KeyValuePair<string, JObject> record = Store.Records("Agent").FirstOrDefault(r => string.Equals(Value(r.Value, "Id") ?? r.Key, agent.Id, StringComparison.OrdinalIgnoreCase));
+			if (record.Value != null)
+				Store.Update("Agent", record.Key, r =>
+				{
+					r["PassKey"] = passKey;
+					r["PasswordValidity"] = validity.ToString("O", CultureInfo.InvariantCulture);
+				});
 		}
 
 		private void Read()
 		{
+			lock (m_Sync)
+				ReadRecords();
+		}
+
+		private void ReadRecords()
+		{
 			m_Agents = Records("Agent").Select(r => new Agent
 			{
-				Id = Value(r, "Id") ?? Key(r),
-				Account = Value(r, "Account"),
-				PassKey = Value(r, "PassKey"),
-				PasswordValidity = Date(Value(r, "PasswordValidity")),
-				ExternalEmployeeId = Value(r, "ExternalEmployeeId"),
-				FirstName = Value(r, "FirstName"),
-				LastName = Value(r, "LastName"),
-				Description = Value(r, "Description"),
-				DisplayText = Value(r, "DisplayText"),
-				ShortDisplayText = Value(r, "ShortDisplayText"),
+				Id = Value(r.Value, "Id") ?? r.Key,
+				Account = Value(r.Value, "Account"),
+				PassKey = Value(r.Value, "PassKey"),
+				PasswordValidity = Date(Value(r.Value, "PasswordValidity")),
+				ExternalEmployeeId = Value(r.Value, "ExternalEmployeeId"),
+				FirstName = Value(r.Value, "FirstName"),
+				LastName = Value(r.Value, "LastName"),
+				Description = Value(r.Value, "Description"),
+				DisplayText = Value(r.Value, "DisplayText"),
+				ShortDisplayText = Value(r.Value, "ShortDisplayText"),
 			}).ToList();
 
 			m_InboundActivities = Records("InboundActivity").Select(r => new InboundActivity
 			{
-				Id = Value(r, "Id") ?? Key(r),
-				Type = Media(Value(r, "Type")),
-				Active = Value(r, "Active") != "false",
-				Description = Value(r, "Description"),
-				Address = Value(r, "Address"),
-				CampaignId = Value(r, "CampaignId") ?? Value(r.Element("Campaign"), "Id"),
-				QueueId = Value(r, "QueueId") ?? Value(r.Element("Queue"), "Id"),
-				PluginId = Value(r, "PluginId"),
-				InitialProfit = Number(Value(r, "InitialProfit")),
-				AlternateInitialProfit = Number(Value(r, "AlternateInitialProfit")),
-				AlternateInitialProfitRule = Value(r, "AlternateInitialProfitRule"),
-				Reject = Value(r, "Reject") == "true",
+				Id = Value(r.Value, "Id") ?? r.Key,
+				Type = Media(Value(r.Value, "Type")),
+				Active = Value(r.Value, "Active") != "false",
+				Description = Value(r.Value, "Description"),
+				Address = Value(r.Value, "Address"),
+				CampaignId = Value(r.Value, "CampaignId") ?? Value(r.Value["Campaign"] as JObject, "Id"),
+				QueueId = Value(r.Value, "QueueId") ?? Value(r.Value["Queue"] as JObject, "Id"),
+				PluginId = Value(r.Value, "PluginId"),
+				InitialProfit = Number(Value(r.Value, "InitialProfit")),
+				AlternateInitialProfit = Number(Value(r.Value, "AlternateInitialProfit")),
+				AlternateInitialProfitRule = Value(r.Value, "AlternateInitialProfitRule"),
+				Reject = Value(r.Value, "Reject") == "true",
 			}).ToList();
 
 			m_Queues = Records("Queue").Select(r => new Queue
 			{
-				Id = Value(r, "Id") ?? Key(r),
-				ShortCode = Value(r, "ShortCode"),
-				Description = Value(r, "Description"),
+				Id = Value(r.Value, "Id") ?? r.Key,
+				ShortCode = Value(r.Value, "ShortCode"),
+				Description = Value(r.Value, "Description"),
 			}).ToList();
 		}
 
-		// JSON read as XML: an object's members are elements named by the key, or <item item="key"> where the key is no XML name.
-		private IEnumerable<XElement> Records(string table)
+		private IEnumerable<KeyValuePair<string, JObject>> Records(string table)
 		{
-			XElement tableElement = m_Data.Elements().FirstOrDefault(e => string.Equals(Key(e), table, StringComparison.OrdinalIgnoreCase));
-			return tableElement == null ? Enumerable.Empty<XElement>() : tableElement.Elements();
+			return Store.Records(table);
 		}
 
-		private static string Key(XElement element)
+		private static string Value(JObject record, string name)
 		{
-			return (string)element.Attribute("item") ?? element.Name.LocalName;
-		}
-
-		private static string Value(XElement record, string name)
-		{
-			XElement element = record?.Elements().FirstOrDefault(e => string.Equals(Key(e), name, StringComparison.OrdinalIgnoreCase));
-			if (element == null || (string)element.Attribute("type") == "null" || element.HasElements)
+			JToken token = record?.GetValue(name, StringComparison.OrdinalIgnoreCase);
+			if (token == null || token.Type == JTokenType.Null || token is JContainer)
 				return null;
-			return element.Value;
-		}
-
-		private static void SetValue(XElement record, string name, string value)
-		{
-			XElement element = record.Elements().FirstOrDefault(e => string.Equals(Key(e), name, StringComparison.OrdinalIgnoreCase));
-			if (element == null)
-				record.Add(element = new XElement(name));
-			element.SetAttributeValue("type", "string");
-			element.Value = value ?? "";
+			if (token.Type == JTokenType.Boolean)
+				return (bool)token ? "true" : "false";
+			if (token.Type == JTokenType.Date)
+				return ((DateTime)token).ToString("O", CultureInfo.InvariantCulture);
+			return Convert.ToString(((JValue)token).Value, CultureInfo.InvariantCulture);
 		}
 
 		private static DateTime Date(string value)
