@@ -72,6 +72,12 @@ namespace Belnolia.Applications
 			get { lock (m_Members) return new List<ConversationMemberInfo>(m_Members); }
 		}
 
+		/// <summary>The whole history at the time of the call.</summary>
+		public ChatEvent[] History
+		{
+			get { lock (m_History) return m_History.ToArray(); }
+		}
+
 		/// <summary>Every open conversation, of all applications.</summary>
 		public static IEnumerable<ChatConversation> Conversations
 		{
