@@ -7,12 +7,15 @@ using Belnolia.Api.Models;
 using Belnolia.Api.Models.Chat;
 using System;
 using System.ComponentModel;
+using System.Linq;
+using App = Belnolia.Applications;
 
 namespace Belnolia.Api
 {
     /// <summary>
     /// The prefix is fixed here, while the admin links read theirs at run time; routes below are
-    /// relative to it.
+    /// relative to it. The routes work on the conversations of the chat applications (ChatApp) of the
+    /// hosting application's domain; a party is a member of a conversation, known by its id.
     /// </summary>
     [BelnoliaAuthorize]
     [Version(2016, 230)]
@@ -32,8 +35,12 @@ namespace Belnolia.Api
         [SwaggerResponse(HttpStatusCode.InternalServerError, typeof(Exception))]
         public IHttpActionResult GetConversationsList([Description("Marker"), DefaultValue(null)] string fromMarker = null)
         {
-            // Always an empty list, whatever marker is given.
-            return Ok(new List<ChatConversationSummary>());
+            var list = new List<ChatConversationSummary>();
+            foreach (App.ChatApp chatApp in ChatApps())
+                foreach (App.ChatConversation conversation in App.ChatConversation.Conversations)
+                    if (App.ChatConversation.GetConversation(chatApp, conversation.ConversationId) == conversation && chatApp.IsConversationActive(conversation.ConversationId))
+                        list.Add(new ChatConversationSummary { Id = conversation.ConversationId, IsWaiting = conversation.IsWaiting });
+            return Ok(list);
         }
         
         [Route("conversations")]
@@ -42,8 +49,19 @@ namespace Belnolia.Api
         [SwaggerResponse(HttpStatusCode.InternalServerError, typeof(Exception))]
         public IHttpActionResult PostConversationsRequest([Description("Conversation request")] ChatConversationRequest conversationRequest)
         {
-            // The request body is not read; an empty conversation is returned with status 200.
-            return Ok(new ChatConversation());
+            App.ChatApp chatApp = ChatApps().FirstOrDefault();
+            if (chatApp == null)
+                return Missing("There is no chat application");
+            if (conversationRequest == null)
+                return BadRequest("A conversation request is required");
+            string partyId = conversationRequest.PartyId ?? Guid.NewGuid().ToString("N");
+            string conversationId = chatApp.BeginConversation(partyId, conversationRequest.DisplayName, null, false);
+            if (conversationId == null)
+                return BadRequest("The conversation could not begin");
+            ChatConversation reply = ToModel(chatApp, App.ChatConversation.GetConversation(chatApp, conversationId));
+            foreach (ChatParty party in reply.Parties.Where(p => p.Id == partyId))
+                party.Signature = Sign(conversationId, partyId);
+            return Ok(reply);
         }
 
         [Route("conversations/{conversationId}")]
@@ -52,9 +70,11 @@ namespace Belnolia.Api
         [SwaggerResponse(HttpStatusCode.InternalServerError, typeof(Exception))]
         public IHttpActionResult GetConversation([Description("Unique identifier of the conversation")] string conversationId)
         {
-            // Returns an empty conversation for any id, so an unknown id never gives a not-found
-            // result.
-            return Ok(new ChatConversation());
+            App.ChatApp chatApp;
+            App.ChatConversation conversation = FindConversation(conversationId, out chatApp);
+            if (conversation == null)
+                return Missing("Unknown conversation " + conversationId);
+            return Ok(ToModel(chatApp, conversation));
         }
 
         #endregion //Conversations
@@ -67,9 +87,13 @@ namespace Belnolia.Api
         [SwaggerResponse(HttpStatusCode.InternalServerError, typeof(Exception))]
         public IHttpActionResult GetConversationHistory([Description("Unique identifier of the conversation")] string conversationId, [Description("Marker"), DefaultValue(null)] string fromMarker = null)
         {
-            // Replies with a conversation, not the list of actions the response type declares, so
-            // the body and the published description disagree.
-            return Ok(new ChatConversation());
+            App.ChatApp chatApp;
+            App.ChatConversation conversation = FindConversation(conversationId, out chatApp);
+            if (conversation == null)
+                return Missing("Unknown conversation " + conversationId);
+            int from;
+            int.TryParse(fromMarker, out from);
+            return Ok(new List<ChatAction>(conversation.History.Where(e => e.EventIndex >= from).Select(ToModel)));
         }
 
 
@@ -81,9 +105,11 @@ namespace Belnolia.Api
         public IHttpActionResult PostConversation([Description("Unique identifier of the conversation")] string conversationId, 
             [Description("Action to add to the conversation")] SignedItem<ChatActionRequest> chatActionRequest)
         {
-            // The signed request is not checked or stored; the declared not-found response is
-            // never produced here.
-            return Ok(new ChatAction());
+            App.ChatApp chatApp;
+            App.ChatConversation conversation = FindConversation(conversationId, out chatApp);
+            if (conversation == null)
+                return Missing("Unknown conversation " + conversationId);
+            return Act(conversation, chatActionRequest == null || chatActionRequest.Item == null ? null : chatActionRequest.Item.PartyId, chatActionRequest);
         }
         #endregion
 
@@ -95,8 +121,11 @@ namespace Belnolia.Api
         [SwaggerResponse(HttpStatusCode.InternalServerError, typeof(Exception))]
         public IHttpActionResult GetParties([Description("Unique identifier of the conversation")] string conversationId)
         {
-            // Empty list for any conversation id.
-            return Ok(new List<ChatParty>());
+            App.ChatApp chatApp;
+            App.ChatConversation conversation = FindConversation(conversationId, out chatApp);
+            if (conversation == null)
+                return Missing("Unknown conversation " + conversationId);
+            return Ok(new List<ChatParty>(conversation.Members.Select(ToModel)));
         }
 
         /// <summary>
@@ -109,7 +138,24 @@ namespace Belnolia.Api
         public IHttpActionResult PostParty([Description("Unique identifier of the conversation")] string conversationId,
          [Description("Description of the party to add")]ChatPartyRequest partyRequest)
         {
-            return Ok(new ChatParty());
+            App.ChatApp chatApp;
+            App.ChatConversation conversation = FindConversation(conversationId, out chatApp);
+            if (conversation == null)
+                return Missing("Unknown conversation " + conversationId);
+            if (partyRequest == null)
+                return BadRequest("A party request is required");
+            // As a member that joins through the chat application's pages: announced, and the
+            // conversation no longer waits.
+            string partyId = partyRequest.PartyId ?? Guid.NewGuid().ToString("N");
+            string entering = chatApp.Settings["EnteringInformation"];
+            if (entering != null)
+                entering = string.Format(entering, partyRequest.DisplayName, string.Join(", ", conversation.Members.Select(m => m.DisplayName)));
+            if (!conversation.AddMember(partyId, partyRequest.DisplayName, partyRequest.AgentId, entering, null, true))
+                return BadRequest("The party is already in the conversation");
+            conversation.IsWaiting = false;
+            ChatParty party = ToModel(conversation.GetMember(partyId));
+            party.Signature = Sign(conversationId, partyId);
+            return Ok(party);
         }
 
         /// <summary>
@@ -122,12 +168,18 @@ namespace Belnolia.Api
         public IHttpActionResult GetParty([Description("Unique identifier of the conversation")] string conversationId,
          [Description("Unique identifier of the party")] string partyId)
         {
-            return Ok(new ChatParty());
+            App.ChatApp chatApp;
+            App.ChatConversation conversation = FindConversation(conversationId, out chatApp);
+            if (conversation == null)
+                return Missing("Unknown conversation " + conversationId);
+            App.ChatConversation.ConversationMemberInfo member = conversation.GetMember(partyId);
+            if (member == null)
+                return Missing("Unknown party " + partyId);
+            return Ok(ToModel(member));
         }
 
         /// <summary>
-        /// This and the get above share a route and differ only by verb prefix. The update body is
-        /// ignored.
+        /// This and the get above share a route and differ only by verb prefix.
         /// </summary>
         [Route("conversations/{conversationId}/parties/{partyId}")]
         [Description("Gets detailed information about a party in a chat conversation")]
@@ -138,23 +190,43 @@ namespace Belnolia.Api
             [Description("Unique identifier of the party")] string partyId,
             [Description("Changes requested to the party")]SignedItem<ChatPartyUpdate> partyUpdate)
         {
-            return Ok(new ChatParty());
+            App.ChatApp chatApp;
+            App.ChatConversation conversation = FindConversation(conversationId, out chatApp);
+            if (conversation == null)
+                return Missing("Unknown conversation " + conversationId);
+            App.ChatConversation.ConversationMemberInfo member = conversation.GetMember(partyId);
+            if (member == null)
+                return Missing("Unknown party " + partyId);
+            if (partyUpdate == null || partyUpdate.Item == null)
+                return BadRequest("A party update is required");
+            if (!IsSignedBy(partyUpdate, conversationId, partyId))
+                return StatusCode(HttpStatusCode.Forbidden);
+            if (partyUpdate.Item.Leave)
+                chatApp.LeaveConversation(conversationId, partyId);
+            return Ok(ToModel(member));
         }
 
 
         /// <summary>
-        /// The route holds a partyId but the method has no such parameter, so the party value in
-        /// the path goes unused and the reply does not depend on it.
+        /// What the party may read, from the marker's entry on, or else from where it last read.
         /// </summary>
         [Route("conversations/{conversationId}/parties/{partyId}/actions")]
         [Description("Gets the history of a chat conversation party")]
         [ResponseType(typeof(List<ChatAction>))]
         [SwaggerResponse(HttpStatusCode.NotFound, typeof(ErrorModel))]
         [SwaggerResponse(HttpStatusCode.InternalServerError, typeof(Exception))]
-        public IHttpActionResult GetPartyActions([Description("Unique identifier of the conversation")] string conversationId, [Description("Marker"), DefaultValue(null)] string fromMarker = null)
+        public IHttpActionResult GetPartyActions([Description("Unique identifier of the conversation")] string conversationId, [Description("Unique identifier of the party")] string partyId, [Description("Marker"), DefaultValue(null)] string fromMarker = null)
         {
-            // Always empty, so the declared not-found response never occurs.
-            return Ok(new List<ChatAction>());
+            App.ChatApp chatApp;
+            App.ChatConversation conversation = FindConversation(conversationId, out chatApp);
+            if (conversation == null)
+                return Missing("Unknown conversation " + conversationId);
+            int from;
+            int.TryParse(fromMarker, out from);
+            App.ChatEvent[] events = conversation.GetMyHistory(partyId, from);
+            if (events == null)
+                return Missing("Unknown party " + partyId);
+            return Ok(new List<ChatAction>(events.Select(ToModel)));
         }
 
         [Route("conversations/{conversationId}/parties/{partyId}/actions")]
@@ -166,8 +238,99 @@ namespace Belnolia.Api
           [Description("Unique identifier of the party")] string partyId,  
         [Description("Action to add to the party")] SignedItem<ChatActionRequest> chatActionRequest)
         {
-            // Answers with an empty action for any conversation, party and body.
-            return Ok(new ChatAction());
+            App.ChatApp chatApp;
+            App.ChatConversation conversation = FindConversation(conversationId, out chatApp);
+            if (conversation == null)
+                return Missing("Unknown conversation " + conversationId);
+            return Act(conversation, partyId, chatActionRequest);
+        }
+        #endregion
+
+        #region Helpers
+
+        /// <summary>The chat applications of the hosting application's domain, in the order of the settings.</summary>
+        private System.Collections.Generic.IEnumerable<App.ChatApp> ChatApps()
+        {
+            var api = RequestContext.Configuration.Properties["ApiApplication"] as ApiApplication;
+            return api.DomainSettings.Applications.Select(a => a.Application).OfType<App.ChatApp>();
+        }
+
+        private App.ChatConversation FindConversation(string conversationId, out App.ChatApp chatApp)
+        {
+            foreach (App.ChatApp candidate in ChatApps())
+            {
+                App.ChatConversation conversation = App.ChatConversation.GetConversation(candidate, conversationId);
+                if (conversation != null)
+                {
+                    chatApp = candidate;
+                    return conversation;
+                }
+            }
+            chatApp = null;
+            return null;
+        }
+
+        /// <summary>The party says or whispers the request's content.</summary>
+        private IHttpActionResult Act(App.ChatConversation conversation, string partyId, SignedItem<ChatActionRequest> request)
+        {
+            if (request == null || request.Item == null)
+                return BadRequest("An action request is required");
+            App.ChatConversation.ConversationMemberInfo member = conversation.GetMember(partyId);
+            if (member == null)
+                return Missing("Unknown party " + partyId);
+            if (!IsSignedBy(request, conversation.ConversationId, partyId))
+                return StatusCode(HttpStatusCode.Forbidden);
+            App.ChatEventType type;
+            if (!Enum.TryParse(request.Item.Type ?? "Say", true, out type) || !conversation.Say(member, (int)type, request.Item.Content))
+                return BadRequest("A party can only say or whisper");
+            return Ok(ToModel(conversation.History[member.LastTransmit]));
+        }
+
+        /// <summary>The signature of the requests of a party, made with the domain's EncryptionService (none without one).</summary>
+        private string Sign(string conversationId, string partyId)
+        {
+            var encryption = ((ApiApplication)RequestContext.Configuration.Properties["ApiApplication"]).Domain["EncryptionService"] as Belnolia.Cryptography.EncryptionService;
+            return encryption == null ? null : encryption.SignToken(conversationId + "/" + partyId);
+        }
+
+        private bool IsSignedBy<T>(SignedItem<T> item, string conversationId, string partyId)
+        {
+            var encryption = ((ApiApplication)RequestContext.Configuration.Properties["ApiApplication"]).Domain["EncryptionService"] as Belnolia.Cryptography.EncryptionService;
+            return encryption != null && encryption.VerifyToken(item.Signature) == conversationId + "/" + partyId;
+        }
+
+        private IHttpActionResult Missing(string message)
+        {
+            return Content(HttpStatusCode.NotFound, new ErrorModel { Message = message });
+        }
+
+        private static ChatConversation ToModel(App.ChatApp chatApp, App.ChatConversation conversation)
+        {
+            return new ChatConversation
+            {
+                Id = conversation.ConversationId,
+                IsWaiting = conversation.IsWaiting,
+                IsActive = chatApp.IsConversationActive(conversation.ConversationId),
+                Parties = conversation.Members.Select(ToModel).ToList()
+            };
+        }
+
+        private static ChatParty ToModel(App.ChatConversation.ConversationMemberInfo member)
+        {
+            return new ChatParty { Id = member.SessionId, DisplayName = member.DisplayName, AgentId = member.AgentId };
+        }
+
+        private static ChatAction ToModel(App.ChatEvent chatEvent)
+        {
+            return new ChatAction
+            {
+                Index = chatEvent.EventIndex,
+                Type = chatEvent.EventType.ToString(),
+                Flags = chatEvent.Flags,
+                From = chatEvent.From == null ? null : chatEvent.From.SessionId,
+                To = chatEvent.To == null ? null : chatEvent.To.SessionId,
+                Content = chatEvent.Content
+            };
         }
         #endregion
     }
