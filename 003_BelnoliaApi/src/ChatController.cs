@@ -289,14 +289,20 @@ namespace Belnolia.Api
         /// <summary>The signature of the requests of a party, made with the domain's EncryptionService (none without one).</summary>
         private string Sign(string conversationId, string partyId)
         {
-            var encryption = ((ApiApplication)RequestContext.Configuration.Properties["ApiApplication"]).Domain["EncryptionService"] as Belnolia.Cryptography.EncryptionService;
+            var encryption = Encryption();
             return encryption == null ? null : encryption.SignToken(conversationId + "/" + partyId);
         }
 
         private bool IsSignedBy<T>(SignedItem<T> item, string conversationId, string partyId)
         {
-            var encryption = ((ApiApplication)RequestContext.Configuration.Properties["ApiApplication"]).Domain["EncryptionService"] as Belnolia.Cryptography.EncryptionService;
+            var encryption = Encryption();
             return encryption != null && encryption.VerifyToken(item.Signature) == conversationId + "/" + partyId;
+        }
+
+        private Belnolia.Cryptography.EncryptionService Encryption()
+        {
+            var api = RequestContext.Configuration.Properties["ApiApplication"] as ApiApplication;
+            return api.Domain["EncryptionService"] as Belnolia.Cryptography.EncryptionService;
         }
 
         private IHttpActionResult Missing(string message)
