@@ -1,7 +1,7 @@
 namespace Belnolia.DispatcherWellKnown.Service
 {
 	/// <summary>Ids of the dispatcher's service items and the triggers that the chat and mail services fire.</summary>
-	public static class WellKnown
+	public static partial class WellKnown
 	{
 		public static class HttpChat
 		{
