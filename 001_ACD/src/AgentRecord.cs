@@ -5,7 +5,7 @@ using System.Linq;
 using ZalriRex;
 using ZalriRex.ACD;
 using ZalriRex.Admin;
-using NCS.Server;
+using ResourceText = A.NB;
 
 /// <summary>
 /// Per-agent routing state: team memberships with routed flags, skills, media types, the current
@@ -122,7 +122,7 @@ sealed class AgentRecord
             // Check for reservation timeout
             if (now.Subtract(CallStart).TotalSeconds > 60)
             {
-                ZalriRex.ACD.ACD.Monitoring.Log(string.Format(ResourceText.A(617), Tag), ResourceText.A(212));
+                ZalriRex.ACD.ACD.Monitoring.Log(string.Format(ResourceText.A(617), AgentId), ResourceText.A(212));
                 this.StartCall(null, null, 0L);
             }
         }
@@ -132,7 +132,7 @@ sealed class AgentRecord
             // Check for agent distribution timeout
             if (now.Subtract(lastMessageSent).TotalSeconds > 60)
             {
-                ZalriRex.ACD.ACD.Monitoring.Log(string.Format(ResourceText.A(801), Tag), ResourceText.A(212));
+                ZalriRex.ACD.ACD.Monitoring.Log(string.Format(ResourceText.A(801), AgentId), ResourceText.A(212));
                 isDistributing = false;
             }
         }
@@ -147,7 +147,7 @@ sealed class AgentRecord
     internal void AddMedia(MediaType media, String[] teams)
     {
         // add media type to agent
-        MediaTypesPriority = MediaTypesPriority | media;
+        Available = Available | media;
 
         if (teams == null)
         {
@@ -162,10 +162,10 @@ sealed class AgentRecord
 
         if (currentInteraction != null)
         {
-            ZalriRex.ACD.ACD.Monitoring.Log(string.Format(ResourceText.A(846), Tag), ResourceText.A(212));
+            ZalriRex.ACD.ACD.Monitoring.Log(string.Format(ResourceText.A(846), AgentId), ResourceText.A(212));
             this.StartCall(null, null, 0L);
         }
-        sState = AgentState.Available;
+        State = AgentState.Available;
     }
 
     internal bool IsIdleTooLong()
@@ -209,7 +209,7 @@ sealed class AgentRecord
         set { enablePreferredAgent = value; }
     }
 
-    internal string Id
+    internal string LocationId
     {
         get { return id; }
         set { id = value; }
@@ -295,12 +295,12 @@ sealed class AgentRecord
                 CallStart = start.Value;
             }
 
-            ZalriRex.ACD.ACD.Monitoring.Log(String.Format(ResourceText.A(1020), Tag, interaction.MainSkill), ResourceText.A(212));
+            ZalriRex.ACD.ACD.Monitoring.Log(String.Format(ResourceText.A(1020), AgentId, interaction.MainSkill), ResourceText.A(212));
 
             return;
         }
 
-        ZalriRex.ACD.ACD.Monitoring.Log(String.Format(ResourceText.A(1252), Tag), ResourceText.A(212));
+        ZalriRex.ACD.ACD.Monitoring.Log(String.Format(ResourceText.A(1252), AgentId), ResourceText.A(212));
     }
 
     internal bool IsAgentDistributing
@@ -331,7 +331,7 @@ sealed class AgentRecord
         set { agentPhone = value; }
     }
 
-    internal string Tag
+    internal string AgentId
     {
         get { return tag; }
     }
@@ -341,7 +341,7 @@ sealed class AgentRecord
         get { return account; }
     }
 
-    internal AgentState sState
+    internal AgentState State
     {
         get { return state; }
         set
@@ -389,7 +389,7 @@ sealed class AgentRecord
         set { isSuspended = value; }
     }
 
-    internal MediaType MediaTypesPriority
+    internal MediaType Available
     {
         get { return asMediaTypes; }
         set { asMediaTypes = value; }
@@ -542,5 +542,25 @@ sealed class AgentRecord
         // The map is filled aside and swapped in with one assignment, so GetSkillLevel never sees
         // it half built.
         this.skills = us;
+    }
+
+    // What the ACD's passes keep on the agent: forced picks, the distribution key, the items
+    // distributed and requested, and whether the agent is idle (may take a key).
+    internal bool PausedAvailable { get; set; }
+    internal bool PickNext { get; set; }
+    internal bool PickUrgent { get; set; }
+    internal string DistributionKey { get; set; }
+    internal string DistributedItemId { get; set; }
+    internal string RequestedItemId { get; set; }
+    internal bool IsIdle { get; set; } = true;
+
+    internal DateTime StateTime
+    {
+        get { return stateChangedTime; }
+    }
+
+    internal string Description
+    {
+        get { return account; }
     }
 }

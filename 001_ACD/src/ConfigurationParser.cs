@@ -3,7 +3,6 @@ using System.Collections.Generic;
 
 using ZalriRex.Admin;
 using ZalriRex.ACD;
-using NCS.Core;
 
 /// <summary>
 /// Caches the open/closed answer for one planning tag and asks the admin layer again only once the
@@ -176,7 +175,7 @@ sealed class Team
         get { return tagName; }
     }
 
-    internal float Weight
+    internal float Level
     {
         get { return weight; }
     }
@@ -225,4 +224,10 @@ sealed class TeamMembership
         get { return isPermanent; }
         set { isPermanent = value; }
     }
+
+    /// <summary>
+    /// Whether the agent's tokens allow the team (all teams while no tokens came): the items it
+    /// may pick are listed from eligible teams only.
+    /// </summary>
+    internal bool Eligible { get; set; } = true;
 }

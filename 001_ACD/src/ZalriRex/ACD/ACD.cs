@@ -513,14 +513,14 @@ namespace ZalriRex.ACD
                             States.TryGetValue(itemid, out ams);
                         if (ams != null)
                         {
-                            ams.Pause = bool.Parse(data as string);
+                            ams.IsSuspended = bool.Parse(data as string);
                             Monitoring.Log(string.Format(A.NB.A(2456),
                                 ams.AgentId,
-                                ams.Pause),
+                                ams.IsSuspended),
                                 A.NB.A(212));
                             // A paused agent is detached through StartCall with no item, the same
                             // call used when a distributed item leaves the queue.
-                            if (ams.Pause)
+                            if (ams.IsSuspended)
                                 ams.StartCall(null, null, 0L);
                         }
                     }
@@ -549,7 +549,7 @@ namespace ZalriRex.ACD
                             // teams whose id is in the list are. Eligible gates
                             // ComputeAgentsQueuesInfo, while Distribute uses Active.
                             string[] tokenlist = data as string[];
-                            foreach (TeamMembership am in ams.Members)
+                            foreach (TeamMembership am in ams.AgentTeams)
                             {
                                 if (tokenlist == null || tokenlist.Contains(am.Team.Id))
                                     am.Eligible = true;
@@ -591,7 +591,7 @@ namespace ZalriRex.ACD
                 mediatype |= media.MediaType;
             }
             if (mediatype != MediaType.None)
-                SetAgentMediaState(agentId, A.Z.Available, mediatype, tokenlist);
+                SetAgentMediaState(agentId, AgentState.Available, mediatype, tokenlist);
             // Only voice without RestrictOutbound schedules an availability check.
             if (!restrictoutbound && (mediatype & MediaType.Voice) == MediaType.Voice)
                 AddPendingCheck(agentId);
@@ -651,7 +651,7 @@ namespace ZalriRex.ACD
                             tokenlist = _DispatcherClient.GetItemData(itemtype, itemid, A.NB.A(2497)) as string[];
                         }
                         catch { }
-                        SetAgentMediaState(itemid, A.Z.Available, MediaType.Voice, tokenlist);
+                        SetAgentMediaState(itemid, AgentState.Available, MediaType.Voice, tokenlist);
                         // The availability check is skipped when the fourth element is true.
                         if (!EVAvailable)
                             AddPendingCheck(itemid);
@@ -789,7 +789,7 @@ namespace ZalriRex.ACD
                 {
                     if (ChangedDoneQueue[i].AgentId.Equals(id)
                         && (ChangedDoneQueue[i].Media & mediatype) == mediatype
-                        && ChangedDoneQueue[i].Action == A.Z.Available)
+                        && ChangedDoneQueue[i].Action == AgentState.Available)
                     {
                         ChangedDoneQueue.RemoveAt(i);
                         i--;
@@ -798,7 +798,7 @@ namespace ZalriRex.ACD
             }
         }
 
-        private void SetAgentMediaState(string agentId, A.Z state, MediaType mtype, string[] tokenlist)
+        private void SetAgentMediaState(string agentId, AgentState state, MediaType mtype, string[] tokenlist)
         {
             lock (ChangedDoneQueue)
             {
@@ -812,7 +812,7 @@ namespace ZalriRex.ACD
             }
         }
 
-        private void SetAgentMediaState(string agentId, A.Z state, MediaType mtype)
+        private void SetAgentMediaState(string agentId, AgentState state, MediaType mtype)
         {
             lock (ChangedDoneQueue)
             {
@@ -821,7 +821,7 @@ namespace ZalriRex.ACD
             }
         }
 
-        private void SetAgentMediaState(string id, A.Z state)
+        private void SetAgentMediaState(string id, AgentState state)
         {
             lock (ChangedDoneQueue)
             {
@@ -838,7 +838,7 @@ namespace ZalriRex.ACD
         {
             lock (ChangedDoneQueue)
             {
-                ChangedDoneQueue.Add(new AgentChange(id, A.Z.Removed));
+                ChangedDoneQueue.Add(new AgentChange(id, AgentState.Removed));
                 _PendingChanges++;
             }
         }
@@ -867,7 +867,7 @@ namespace ZalriRex.ACD
         {
             lock (ChangedDoneQueue)
             {
-                ChangedDoneQueue.Add(new AgentChange(agentId, A.Z.Command, command, extra));
+                ChangedDoneQueue.Add(new AgentChange(agentId, AgentState.Command, command, extra));
                 _PendingChanges++;
             }
         }
@@ -1303,7 +1303,7 @@ namespace ZalriRex.ACD
                     // either not PausedAvailable or is being given the key of the item already
                     // distributed to it. Acceptance sends the key to the agent; every other case
                     // sends null.
-                    if (state.State == A.Z.Available
+                    if (state.State == AgentState.Available
                         && (!state.PausedAvailable || item2.Value.Equals(state.DistributedItemId))
                         && (state.Available & MediaType.Voice) == MediaType.Voice)
                     {
@@ -1327,7 +1327,7 @@ namespace ZalriRex.ACD
                 {
                     switch (item2.Action)
                     {
-                        case A.Z.Command:
+                        case AgentState.Command:
                             {
                                 bool exists = false;
                                 lock (States)
@@ -1369,7 +1369,7 @@ namespace ZalriRex.ACD
                                     state.RequestedItemId = item2.Details;
                                 break;
                             }
-                        case A.Z.Removed:
+                        case AgentState.Removed:
                             {
                                 // Drops the cached queue text, so text for a returning agent is
                                 // published again.
@@ -1387,7 +1387,7 @@ namespace ZalriRex.ACD
                                 }
                                 break;
                             }
-                        case A.Z.Unavailable:
+                        case AgentState.Unavailable:
                             {
                                 bool found = false;
                                 lock (States)
@@ -1431,7 +1431,7 @@ namespace ZalriRex.ACD
                                 state.State = item2.Action;
                                 break;
                             }
-                        case A.Z.Available:
+                        case AgentState.Available:
                             {
                                 bool found = false;
                                 lock (States)
@@ -1450,8 +1450,8 @@ namespace ZalriRex.ACD
                                             state.PreferTeams(item2.Skills);
                                         state.PausedAvailable = false;
                                         Monitoring.Log(string.Format(A.NB.A(4056), item2.AgentId), A.NB.A(212));
-                                        state.Cooldown = 0L;
-                                        state.State = A.Z.Available;
+                                        state.TimeoutCounter = 0L;
+                                        state.State = AgentState.Available;
                                     }
                                     else
                                     {
@@ -1539,7 +1539,7 @@ namespace ZalriRex.ACD
                                     lock (States)
                                         States.TryGetValue(item.ExecutionTarget, out agent);
                                     if (agent != null)
-                                        agent.State = A.Z.Unavailable;
+                                        agent.State = AgentState.Unavailable;
                                     Monitoring.Log(string.Format(A.NB.A(4533), item.ExecutionTarget), A.NB.A(212));
                                 }
                             }
@@ -1570,7 +1570,7 @@ namespace ZalriRex.ACD
                                 }
                                 else
                                 {
-                                    target.State = A.Z.Unavailable;
+                                    target.State = AgentState.Unavailable;
                                     Monitoring.Log(string.Format(A.NB.A(4533), item.ExecutionTarget), A.NB.A(212));
                                 }
                             }
@@ -1578,7 +1578,7 @@ namespace ZalriRex.ACD
                             {
                                 Monitoring.Log(string.Format(A.NB.A(4699), item.ExecutionTarget), A.NB.A(212));
                             }
-                            else if (target.Pause)
+                            else if (target.IsSuspended)
                             {
                                 Monitoring.Log(string.Format(A.NB.A(4853), item.ExecutionTarget), A.NB.A(212));
                             }
@@ -1937,7 +1937,7 @@ namespace ZalriRex.ACD
                 _timer3_1loop1.Start();
                 // Agents marked not idle that hold no item are set back to idle at the end of this
                 // pass.
-                if (!state.IsIdle && state.CurrentItem == null)
+                if (!state.IsIdle && state.CurrentInteraction == null)
                 {
                     filteredAgents.Add(state);
                 }
@@ -1963,7 +1963,7 @@ namespace ZalriRex.ACD
                     // every pass. The maximum values rank it above every other level 2 offer built
                     // here, unless the evaluator raises one of those.
                     preferredAgents.Add(state);
-                    skills = state.Skills;
+                    skills = state.Statistics;
                     foreach (Queue q in queues.Values)
                     {
                         bool found = false;
@@ -1988,12 +1988,12 @@ namespace ZalriRex.ACD
                 _timer3_1loop2.Start();
                 // && binds tighter than ||: an Available agent with invol false, or any agent with
                 // PickNext or PickUrgent.
-                if (state.State == A.Z.Available && !invol || state.PickNext || state.PickUrgent)
+                if (state.State == AgentState.Available && !invol || state.PickNext || state.PickUrgent)
                 {
                     _timer3_1loop4.Start();
                     if (state.PickNext || state.PickUrgent)
                         forcedAgents.Add(state);
-                    skills = state.Skills;
+                    skills = state.Statistics;
 
                     // Items waiting in the agent's own queue.
                     Queue own = null;
@@ -2069,19 +2069,19 @@ namespace ZalriRex.ACD
                     _timer3_1loop5.Start();
 
                     // Items reachable through the agent's teams.
-                    foreach (TeamMembership membership in state.Members)
+                    foreach (TeamMembership membership in state.AgentTeams)
                     {
                         if (acdTrace != null && _VerboseTracing)
-                            acdTrace.AppendFormat(A.NB.A(9574), new object[] { membership.Team.Id, membership.Team.Name, membership.Weight, membership.Team.Level, membership.Active ? A.NB.A(9739) : A.NB.A(9722) });
+                            acdTrace.AppendFormat(A.NB.A(9574), new object[] { membership.Team.Id, membership.Team.TagName, membership.BaseLevel, membership.Team.Level, membership.IsRouted ? A.NB.A(9739) : A.NB.A(9722) });
                         if (acdTrace2 != null)
-                            acdTrace2.AppendFormat(A.NB.A(9752), new object[] { membership.Team.Id, membership.Team.Name, membership.Weight, membership.Team.Level, membership.Active });
+                            acdTrace2.AppendFormat(A.NB.A(9752), new object[] { membership.Team.Id, membership.Team.TagName, membership.BaseLevel, membership.Team.Level, membership.IsRouted });
                         // Team offers need a positive weight and an active membership. PickNext
                         // also uses inactive memberships.
-                        if (membership.Weight <= 0f || !(membership.Active || state.PickNext))
+                        if (membership.BaseLevel <= 0f || !(membership.IsRouted || state.PickNext))
                             continue;
                         foreach (ThresholdBonus rule in membership.Team.Rules)
                         {
-                            if (rule.Value <= 0f)
+                            if (rule.Factor <= 0f)
                                 continue;
                             Queue ruleQueue = rule.Queue;
                             // The queue media must be None, All, or fully covered by the agent's
@@ -2089,9 +2089,9 @@ namespace ZalriRex.ACD
                             if (!(ruleQueue.Media == MediaType.None || ruleQueue.Media == MediaType.All || (ruleQueue.Media & state.Available) == ruleQueue.Media || state.PickNext && ruleQueue.HighPriority))
                                 continue;
                             if (acdTrace != null && _VerboseTracing)
-                                acdTrace.AppendFormat(A.NB.A(9793), ruleQueue.Media, ruleQueue.HighPriority, rule.Value);
+                                acdTrace.AppendFormat(A.NB.A(9793), ruleQueue.Media, ruleQueue.HighPriority, rule.Factor);
                             if (acdTrace2 != null)
-                                acdTrace2.AppendFormat(A.NB.A(9933), ruleQueue.Media, rule.Value);
+                                acdTrace2.AppendFormat(A.NB.A(9933), ruleQueue.Media, rule.Factor);
                             for (int k = 0; k < ruleQueue.Items.Count; k++)
                             {
                                 Interaction entry = ruleQueue.Items[k];
@@ -2122,7 +2122,7 @@ namespace ZalriRex.ACD
                                         // Example: Rank 1, Weight 2, rule Value 3, affinity 0.4,
                                         // team Level 1 and cost 0.5 give 1.1 * 2 * 3 * 0.5 - 1 -
                                         // 0.5 = 1.8.
-                                        wait = (entry.Rank + 0.1f) * membership.Weight * rule.Value * (affinity + 0.1f) - membership.Team.Level - cost;
+                                        wait = (entry.Rank + 0.1f) * membership.BaseLevel * rule.Factor * (affinity + 0.1f) - membership.Team.Level - cost;
                                         bonus = entry.WaitTime;
                                         // skills is indexed by the queue channel value, so it must
                                         // be longer than the largest channel value in use.
@@ -2141,7 +2141,7 @@ namespace ZalriRex.ACD
                                         // With cost >= 0, an active membership and fitting media
                                         // add the offer. PickNext on a high-priority queue adds it
                                         // without the membership and media checks.
-                                        if ((cost >= 0f && membership.Active && (entry.Media & state.Available) == entry.Media) || (state.PickNext && ruleQueue.HighPriority))
+                                        if ((cost >= 0f && membership.IsRouted && (entry.Media & state.Available) == entry.Media) || (state.PickNext && ruleQueue.HighPriority))
                                         {
                                             if (cost >= 0f)
                                             {
@@ -2185,7 +2185,7 @@ namespace ZalriRex.ACD
                 int chatAgents = 0;
                 // Only Available agents count. Flag bits 4 and 2 of the media mask count as chat
                 // and mail here.
-                if (state.State == A.Z.Available)
+                if (state.State == AgentState.Available)
                 {
                     if ((state.Available & MediaType.Voice) == MediaType.Voice)
                         voiceAgents++;
@@ -2197,17 +2197,17 @@ namespace ZalriRex.ACD
                 // Counts are added once per rule of each membership with positive weight, so an
                 // agent reaching a queue through several rules is counted once per rule. Paused
                 // agents are not counted as logged, and inactive memberships add no media counts.
-                foreach (TeamMembership membership in state.Members)
+                foreach (TeamMembership membership in state.AgentTeams)
                 {
-                    if (membership.Weight <= 0f)
+                    if (membership.BaseLevel <= 0f)
                         continue;
                     foreach (ThresholdBonus rule in membership.Team.Rules)
                     {
-                        if (rule.Value <= 0f)
+                        if (rule.Factor <= 0f)
                             continue;
-                        if (!state.Pause)
+                        if (!state.IsSuspended)
                             rule.Queue.AddLoggedAgent();
-                        if (membership.Active)
+                        if (membership.IsRouted)
                         {
                             rule.Queue.AddVoiceAgents(voiceAgents);
                             rule.Queue.AddMailAgents(mailAgents);
@@ -2261,7 +2261,7 @@ namespace ZalriRex.ACD
                 object[] traceArgs = null;
                 if (distTrace != null || acdTrace2 != null)
                 {
-                    traceArgs = new object[] { pr.Entry.Id, pr.Agent.AgentId, pr.Reason, idleTooLong, pr.Agent.State, pr.Agent.PausedAvailable, pr.Agent.CurrentItem, pr.Agent.PickNext, pr.Agent.PickUrgent, pr.Agent.RequestedItemId, pr.Entry.Offered, pr.Agent.Cooldown, pr.Entry.Status, pr.Agent.DistributionKey, pr.Entry.DistributionKey };
+                    traceArgs = new object[] { pr.Entry.Id, pr.Agent.AgentId, pr.Reason, idleTooLong, pr.Agent.State, pr.Agent.PausedAvailable, pr.Agent.CurrentInteraction, pr.Agent.PickNext, pr.Agent.PickUrgent, pr.Agent.RequestedItemId, pr.Entry.Offered, pr.Agent.TimeoutCounter, pr.Entry.Status, pr.Agent.DistributionKey, pr.Entry.DistributionKey };
                 }
                 if (distTrace != null)
                     distTrace.AppendFormat(A.NB.A(11469), traceArgs);
@@ -2270,16 +2270,16 @@ namespace ZalriRex.ACD
                 // Offers are taken in rank order. One is used only if the agent is idle long
                 // enough and has no cooldown, the item has not been offered and has default
                 // status, and the agent's key is unset or equals the item's key.
-                if (idleTooLong && pr.Agent.Cooldown <= 0L)
+                if (idleTooLong && pr.Agent.TimeoutCounter <= 0L)
                 {
                     // Forced means PickNext, PickUrgent, or the item is the one the agent
                     // requested.
                     bool forced = pr.Agent.PickNext || pr.Agent.PickUrgent || pr.Agent.RequestedItemId != null && pr.Agent.RequestedItemId.Equals(pr.Entry.Id);
                     // Either a non-paused agent with no current item, or a forced agent not served
                     // yet this pass.
-                    if ((!pr.Agent.PausedAvailable && pr.Agent.CurrentItem == null || forced && !served.Contains(pr.Agent.AgentId))
+                    if ((!pr.Agent.PausedAvailable && pr.Agent.CurrentInteraction == null || forced && !served.Contains(pr.Agent.AgentId))
                         && !pr.Entry.Offered
-                        && (pr.Agent.State == A.Z.Available || forced)
+                        && (pr.Agent.State == AgentState.Available || forced)
                         && pr.Entry.Status == default(A.Y)
                         && (pr.Agent.DistributionKey == null || pr.Agent.DistributionKey.Equals(pr.Entry.DistributionKey)))
                     {
@@ -2450,15 +2450,15 @@ namespace ZalriRex.ACD
                         }
                     }
                 }
-                foreach (TeamMembership membership in _state.Members)
+                foreach (TeamMembership membership in _state.AgentTeams)
                 {
                     // Team items need Eligible (from tokens), not Active, plus a positive weight
                     // and rule value, a positive rule evaluation and a non-negative affinity.
-                    if (membership.Weight <= 0f || !membership.Eligible)
+                    if (membership.BaseLevel <= 0f || !membership.Eligible)
                         continue;
                     foreach (ThresholdBonus rule in membership.Team.Rules)
                     {
-                        if (rule.Value <= 0f)
+                        if (rule.Factor <= 0f)
                             continue;
                         for (int i = 0; i < rule.Queue.Items.Count; i++)
                         {
@@ -3392,6 +3392,14 @@ namespace ZalriRex.ACD
             return 0f;
         }
 
+        /// <summary>
+        /// An agent's own bias in the distribution figures; no bias is configured for any agent.
+        /// </summary>
+        internal float GetPersonDistBias(string agentId)
+        {
+            return 0f;
+        }
+
         internal A.X GetEvaluationMode()
         {
             return m_PreferredAgentDistMode;
@@ -3417,7 +3425,7 @@ namespace ZalriRex.ACD
                     States.TryGetValue(StationId, out agent);
                 if (agent != null)
                 {
-                    if (agent.State == A.Z.Available)
+                    if (agent.State == AgentState.Available)
                     {
                         MediaType mt = agent.Available & ~Mediatype;
                         if (mt == MediaType.None)
@@ -3425,7 +3433,7 @@ namespace ZalriRex.ACD
                             // This agent is unavailable from all queues, so reflect that.
                             agent.Available = MediaType.None;
                             agent.ClearPreferences();
-                            agent.State = A.Z.Unavailable;
+                            agent.State = AgentState.Unavailable;
                         }
                         else
                         {
@@ -3433,15 +3441,15 @@ namespace ZalriRex.ACD
                             agent.PausedAvailable = false;
                         }
                     }
-                    if (endOfDay && agent.CurrentItem != null)
+                    if (endOfDay && agent.CurrentInteraction != null)
                     {
-                        if (agent.CurrentItem.DistributedTo != null)
-                            agent.CurrentItem.DistributedTo = null;
+                        if (agent.CurrentInteraction.DistributedTo != null)
+                            agent.CurrentInteraction.DistributedTo = null;
                         agent.StartCall(null, null, 0L);
                     }
                 }
                 else
-                    SetAgentMediaState(StationId, A.Z.Unavailable, Mediatype);
+                    SetAgentMediaState(StationId, AgentState.Unavailable, Mediatype);
             }
             catch (Exception e)
             {
@@ -3461,11 +3469,11 @@ namespace ZalriRex.ACD
                 {
                     state.Available = MediaType.None;
                     state.ClearPreferences();
-                    state.State = A.Z.Unavailable;
+                    state.State = AgentState.Unavailable;
                 }
                 else
                 {
-                    SetAgentMediaState(Id, A.Z.Unavailable);
+                    SetAgentMediaState(Id, AgentState.Unavailable);
                 }
             }
             catch (Exception e)
@@ -3513,7 +3521,7 @@ namespace ZalriRex.ACD
                 if (state != null)
                 {
                     state.ClearPreferences();
-                    state.State = A.Z.Removed;
+                    state.State = AgentState.Removed;
                     state.DistributionKey = null;
                     QueueAgentRemoval(ObjectId);
                 }
@@ -4012,7 +4020,7 @@ namespace ZalriRex.ACD
         private sealed class AgentChange
         {
             internal string AgentId;
-            internal A.Z Action;
+            internal AgentState Action;
             internal MediaType Media;
             internal string[] Skills;
             internal string Value;
@@ -4023,25 +4031,25 @@ namespace ZalriRex.ACD
             /// <summary>
             /// A change created without media covers MediaType.All.
             /// </summary>
-            internal AgentChange(string agentId, A.Z action) : this(agentId, action, MediaType.All, (string[])null)
+            internal AgentChange(string agentId, AgentState action) : this(agentId, action, MediaType.All, (string[])null)
             {
             }
 
-            internal AgentChange(string agentId, A.Z action, A.A flags) : this(agentId, action, MediaType.All, (string[])null)
+            internal AgentChange(string agentId, AgentState action, A.A flags) : this(agentId, action, MediaType.All, (string[])null)
             {
                 Flags = flags;
             }
 
-            internal AgentChange(string agentId, A.Z action, A.A flags, string details) : this(agentId, action, flags)
+            internal AgentChange(string agentId, AgentState action, A.A flags, string details) : this(agentId, action, flags)
             {
                 Details = details;
             }
 
-            internal AgentChange(string agentId, A.Z action, MediaType media) : this(agentId, action, media, (string[])null)
+            internal AgentChange(string agentId, AgentState action, MediaType media) : this(agentId, action, media, (string[])null)
             {
             }
 
-            internal AgentChange(string agentId, A.Z action, MediaType media, string[] skills)
+            internal AgentChange(string agentId, AgentState action, MediaType media, string[] skills)
             {
                 AgentId = agentId;
                 Action = action;
