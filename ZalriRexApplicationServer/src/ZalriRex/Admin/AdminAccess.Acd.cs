@@ -9,7 +9,7 @@ namespace ZalriRex.Admin
 {
 	/// <summary>
 	/// What the ACD reads of the admin data: queues with their distribution settings, agents with
-	/// their teams, skills and languages, teams with their crosspoints, plannings and location costs,
+	/// their teams, skills and languages, teams with their queues (crosspoints), plannings and location costs,
 	/// and the events telling it of their changes. Watching starts with the first ACD event handler;
 	/// from then on each change of the store is compared with the last data read and raised.
 	/// </summary>
@@ -191,7 +191,13 @@ namespace ZalriRex.Admin
 					changes.Add(Tuple.Create(item, (T)null));
 		}
 
-		/// <summary>Adds the ACD's fields to the queues, agents and activities just read, and reads teams, plannings and locations.</summary>
+		/// <summary>
+		/// Adds the ACD's fields to the queues, agents and activities just read, and reads teams and
+		/// plannings. Teams serve the queues linked to them ("QueueTeam"), agents belong to the teams,
+		/// and have the skills and languages, linked to them ("AgentTeam", "AgentSkill",
+		/// "AgentLanguage"); a link's BaseLevel is 1 when it gives none, the wait bounds of a queue
+		/// link are open (-1). Location costs are the "TransportCost" links (Source to Location, Cost).
+		/// </summary>
 		private void ReadAcdRecords(Dictionary<string, Dictionary<string, string>> records)
 		{
 			Dictionary<string, JObject> queueRecords = Keyed(records, "Queue");
@@ -217,37 +223,40 @@ namespace ZalriRex.Admin
 				Open = Value(r.Value, "Open") != "false",
 			}).ToList();
 
-			m_Teams = Keyed(records, "Team").Select(r => new Team
+			List<JObject> queueTeams = Records("QueueTeam").Select(r => r.Value).ToList();
+			m_Teams = Keyed(records, "Team", "QueueTeam", queueTeams).Select(r => new Team
 			{
 				Id = r.Key,
 				Description = Value(r.Value, "Description"),
 				Cost = Float(Value(r.Value, "Cost"), 0f),
-				CrossPoints = Items(r.Value, "CrossPoints").Select(c => new TeamCrossPoint
+				CrossPoints = Linked(queueTeams, "Team", r.Key).Select(c => new TeamCrossPoint
 				{
-					QueueId = Value(c, "QueueId"),
-					Queue = m_Queues.FirstOrDefault(q => string.Equals(q.Id, Value(c, "QueueId"), StringComparison.OrdinalIgnoreCase)),
-					BaseLevel = Float(Value(c, "BaseLevel"), 0f),
-					PlanningId = Value(c, "PlanningId"),
+					QueueId = RefId(c, "Queue"),
+					Queue = m_Queues.FirstOrDefault(q => string.Equals(q.Id, RefId(c, "Queue"), StringComparison.OrdinalIgnoreCase)),
+					BaseLevel = Float(Value(c, "BaseLevel"), 1f),
+					PlanningId = RefId(c, "Planning") ?? Value(c, "PlanningId"),
 					MaxWaitTime = Float(Value(c, "MaxWaitTime"), -1f),
 					MinWaitTime = Float(Value(c, "MinWaitTime"), -1f),
 				}).Where(c => c.Queue != null).ToList(),
 			}).ToList();
 
-			Dictionary<string, JObject> agentRecords = Keyed(records, "Agent");
+			List<JObject> agentTeams = Records("AgentTeam").Select(r => r.Value).ToList();
+			List<JObject> agentSkills = Records("AgentSkill").Select(r => r.Value).ToList();
+			List<JObject> agentLanguages = Records("AgentLanguage").Select(r => r.Value).ToList();
+			Dictionary<string, JObject> agentRecords = Keyed(records, "Agent", "AgentTeam", agentTeams, "AgentSkill", agentSkills, "AgentLanguage", agentLanguages);
 			m_InactiveAgents = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 			foreach (Agent agent in m_Agents)
 			{
-				JObject r = agentRecords[agent.Id];
-				if (Value(r, "Active") == "false")
+				if (Value(agentRecords[agent.Id], "Active") == "false")
 					m_InactiveAgents.Add(agent.Id);
-				agent.AgentTeams = Items(r, "AgentTeams").Select(t => new AgentTeam
+				agent.AgentTeams = Linked(agentTeams, "Agent", agent.Id).Select(t => new AgentTeam
 				{
-					TeamId = Value(t, "TeamId"),
-					BaseLevel = Float(Value(t, "BaseLevel"), 0f),
-					Team = m_Teams.FirstOrDefault(team => string.Equals(team.Id, Value(t, "TeamId"), StringComparison.OrdinalIgnoreCase)),
+					TeamId = RefId(t, "Team"),
+					BaseLevel = Float(Value(t, "BaseLevel"), 1f),
+					Team = m_Teams.FirstOrDefault(team => string.Equals(team.Id, RefId(t, "Team"), StringComparison.OrdinalIgnoreCase)),
 				}).ToList();
-				agent.AgentSkills = Items(r, "AgentSkills").Select(s => new AgentSkill { SkillId = Value(s, "SkillId"), Level = Float(Value(s, "Level"), 0f) }).ToList();
-				agent.AgentLanguages = Items(r, "AgentLanguages").Select(l => new AgentLanguage { LanguageId = Value(l, "LanguageId"), Level = Float(Value(l, "Level"), 0f) }).ToList();
+				agent.AgentSkills = Linked(agentSkills, "Agent", agent.Id).Select(l => new AgentSkill { SkillId = RefId(l, "Skill"), Level = Float(Value(l, "Level"), 0f) }).ToList();
+				agent.AgentLanguages = Linked(agentLanguages, "Agent", agent.Id).Select(l => new AgentLanguage { LanguageId = RefId(l, "Language"), Level = Float(Value(l, "Level"), 0f) }).ToList();
 			}
 
 			Dictionary<string, JObject> activityRecords = Keyed(records, "InboundActivity");
@@ -259,31 +268,47 @@ namespace ZalriRex.Admin
 			}
 
 			m_LocationCosts = new Dictionary<string, Dictionary<string, float>>(StringComparer.OrdinalIgnoreCase);
-			foreach (KeyValuePair<string, JObject> location in Keyed(records, "Location"))
+			foreach (JObject cost in Records("TransportCost").Select(r => r.Value))
 			{
-				var costs = new Dictionary<string, float>(StringComparer.OrdinalIgnoreCase);
-				JObject given = location.Value.GetValue("Costs", StringComparison.OrdinalIgnoreCase) as JObject;
-				if (given != null)
-					foreach (JProperty cost in given.Properties())
-						costs[cost.Name] = Float(Value(given, cost.Name), 0f);
-				m_LocationCosts[location.Key] = costs;
+				string source = RefId(cost, "Source");
+				string destination = RefId(cost, "Location");
+				if (source == null || destination == null)
+					continue;
+				if (!m_LocationCosts.ContainsKey(source))
+					m_LocationCosts[source] = new Dictionary<string, float>(StringComparer.OrdinalIgnoreCase);
+				m_LocationCosts[source][destination] = Float(Value(cost, "Cost"), 0f);
 			}
 		}
 
-		/// <summary>The table's records by id (the record's Id, else its key); their text goes into records to tell changes.</summary>
-		private Dictionary<string, JObject> Keyed(Dictionary<string, Dictionary<string, string>> records, string table)
+		/// <summary>
+		/// The table's records by id (the record's Id, else its key). Their text, with that of the
+		/// links given (pairs of link table and its records) that name them, goes into records to tell changes.
+		/// </summary>
+		private Dictionary<string, JObject> Keyed(Dictionary<string, Dictionary<string, string>> records, string table, params object[] links)
 		{
 			var keyed = new Dictionary<string, JObject>(StringComparer.OrdinalIgnoreCase);
 			foreach (KeyValuePair<string, JObject> r in Records(table))
 				keyed[Value(r.Value, "Id") ?? r.Key] = r.Value;
-			records[table] = keyed.ToDictionary(r => r.Key, r => r.Value.ToString(Formatting.None), StringComparer.OrdinalIgnoreCase);
+			records[table] = keyed.ToDictionary(r => r.Key, r =>
+			{
+				string text = r.Value.ToString(Formatting.None);
+				for (int i = 0; i + 1 < links.Length; i += 2)
+					text += string.Concat(Linked((List<JObject>)links[i + 1], table, r.Key).Select(l => l.ToString(Formatting.None)));
+				return text;
+			}, StringComparer.OrdinalIgnoreCase);
 			return keyed;
 		}
 
-		private static IEnumerable<JObject> Items(JObject record, string name)
+		/// <summary>The link records whose reference of that name is the object.</summary>
+		private static IEnumerable<JObject> Linked(IEnumerable<JObject> links, string property, string id)
 		{
-			JArray items = record?.GetValue(name, StringComparison.OrdinalIgnoreCase) as JArray;
-			return items == null ? Enumerable.Empty<JObject>() : items.OfType<JObject>();
+			return links.Where(l => string.Equals(RefId(l, property), id, StringComparison.OrdinalIgnoreCase));
+		}
+
+		/// <summary>The id of a reference ({ "Id": ... }) of the record.</summary>
+		private static string RefId(JObject record, string property)
+		{
+			return Value(record?.GetValue(property, StringComparison.OrdinalIgnoreCase) as JObject, "Id");
 		}
 
 		private static float Float(string value, float missing)

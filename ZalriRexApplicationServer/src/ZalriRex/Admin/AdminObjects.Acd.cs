@@ -57,7 +57,7 @@ namespace ZalriRex.Admin
 		public DistributionMethod DistributionMethodValue { get; set; }
 	}
 
-	/// <summary>A team (table "Team"): its cost and the queues it serves (crosspoints).</summary>
+	/// <summary>A team (table "Team"): its cost and the queues it serves (crosspoints, the "QueueTeam" links).</summary>
 	public partial class Team
 	{
 		public string Id { get; set; }
