@@ -123,6 +123,19 @@ namespace BackEnd.Tests
         }
 
         [Fact]
+        public void AnItemQueuedAgainKeepsTheWaitSinceItsEnqueueTime()
+        {
+            Start(Sales);
+            client.SetItemData(DispatcherItemTypes.Queue, "I1", "NB.3092", DateTime.Now.AddSeconds(-30));
+            Queue("I1", "Q1");
+
+            var watch = Stopwatch.StartNew();
+            while (client.GetItemData(DispatcherItemTypes.Queue, "I1", "NB.5433") == null && watch.ElapsedMilliseconds < 5000)
+                Thread.Sleep(20);
+            Assert.InRange(DateTime.Now.Subtract((DateTime)client.GetItemData(DispatcherItemTypes.Queue, "I1", "NB.5433")).TotalSeconds, 29, 40);
+        }
+
+        [Fact]
         public void ARaisedPriorityIsOfferedFirst()
         {
             Start(Sales);

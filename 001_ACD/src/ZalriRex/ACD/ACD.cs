@@ -1090,11 +1090,11 @@ namespace ZalriRex.ACD
                         }
                     }
                 }
-                if (objs.Length > 18 && objs[17] != null)
+                if (objs.Length > 17 && objs[17] != null)
                 {
                     try
                     {
-                        DateTime originateTime = (DateTime)objs[18];
+                        DateTime originateTime = (DateTime)objs[17];
                         request.WaitSeconds += (float)DateTime.Now.Subtract(originateTime).TotalSeconds;
                     }
                     catch { }
