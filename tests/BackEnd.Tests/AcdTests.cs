@@ -165,7 +165,7 @@ namespace BackEnd.Tests
         }
 
         [Fact]
-        public void QueuesAndTeamsAddedToTheAdminDataAreDistributedTo()
+        public void QueuesAndTeamsAddedToTheAdminDataAreDistributedToAndDeletedQueuesNot()
         {
             Start("{\"Agent\":{\"A1\":{\"Id\":\"A1\",\"Account\":\"alice\"}}}");
             var domain = new ApplicationDomain("acme");
@@ -188,6 +188,12 @@ namespace BackEnd.Tests
                     Available("A1");
                     Queue("I1", queueId);
                     Assert.True(Seen("NB.532 I1 A1"));
+
+                    // A deleted queue takes no more items: they get no queue counts.
+                    string otherId = Newtonsoft.Json.Linq.JObject.Parse(send("POST", "queues").Content.ReadAsStringAsync().Result).Value<string>("Id");
+                    Assert.Equal(HttpStatusCode.NoContent, send("DELETE", "queues/" + otherId).StatusCode);
+                    Queue("I2", otherId);
+                    Assert.Null(client.GetItemData(DispatcherItemTypes.Queue, "I2", "NB.3250"));
                 }
             }
             finally

@@ -20,8 +20,10 @@ namespace ZalriRex.Admin
 		private List<Planning> m_Plannings = new List<Planning>();
 		private HashSet<string> m_InactiveAgents = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 		private Dictionary<string, Dictionary<string, float>> m_LocationCosts = new Dictionary<string, Dictionary<string, float>>(StringComparer.OrdinalIgnoreCase);
-		// The records as last read, by table and id, to tell what changed.
+		// The records as last read, by table and id, and the queues and agents then read, to tell what changed.
 		private Dictionary<string, Dictionary<string, string>> m_AcdRecords = new Dictionary<string, Dictionary<string, string>>();
+		private List<Queue> m_AcdQueues = new List<Queue>();
+		private List<Agent> m_AcdAgents = new List<Agent>();
 
 		private QueueAddedDelegate m_QueueAdded;
 		private QueueDeletedDelegate m_QueueDeleted;
@@ -126,16 +128,17 @@ namespace ZalriRex.Admin
 			{
 				first = m_AcdRecords.Count == 0;
 				var records = new Dictionary<string, Dictionary<string, string>>();
-				List<Queue> oldQueues = m_Queues;
+				// The store's own reader has already replaced the queues and agents; teams and plannings are read here.
 				List<Team> oldTeams = m_Teams;
 				List<Planning> oldPlannings = m_Plannings;
-				List<Agent> oldAgents = m_Agents;
 				ReadAcdRecords(records);
-				Compare(records, "Queue", m_Queues, oldQueues, q => q.Id, queues);
+				Compare(records, "Queue", m_Queues, m_AcdQueues, q => q.Id, queues);
 				Compare(records, "Team", m_Teams, oldTeams, t => t.Id, teams);
 				Compare(records, "Planning", m_Plannings, oldPlannings, p => p.Id, plannings);
-				Compare(records, "Agent", m_Agents, oldAgents, a => a.Id, agents);
+				Compare(records, "Agent", m_Agents, m_AcdAgents, a => a.Id, agents);
 				m_AcdRecords = records;
+				m_AcdQueues = m_Queues;
+				m_AcdAgents = m_Agents;
 			}
 			if (first)
 				return;
