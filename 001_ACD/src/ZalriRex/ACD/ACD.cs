@@ -503,7 +503,7 @@ namespace ZalriRex.ACD
             try
             {
                 // data must be a string that bool.Parse accepts. Anything else throws and is
-                // logged, and Pause stays unchanged.
+                // logged, and IsSuspended stays unchanged.
                 if (itemtype == DispatcherItemTypes.User)
                 {
                     if (valuename.Equals(A.NB.A(2441)))
@@ -547,7 +547,7 @@ namespace ZalriRex.ACD
                         {
                             // A null token list makes every membership eligible; otherwise only
                             // teams whose id is in the list are. Eligible gates
-                            // ComputeAgentsQueuesInfo, while Distribute uses Active.
+                            // ComputeAgentsQueuesInfo, while Distribute uses IsRouted.
                             string[] tokenlist = data as string[];
                             foreach (TeamMembership am in ams.AgentTeams)
                             {
@@ -1441,7 +1441,7 @@ namespace ZalriRex.ACD
                                     if (state != null)
                                     {
                                         // Media add up. Preferences come from the skills list, or
-                                        // all teams when it is null. Cooldown is reset, so
+                                        // all teams when it is null. TimeoutCounter is reset, so
                                         // Distribute may offer items to the agent at once.
                                         state.Available |= item2.Media;
                                         if (item2.Skills == null)
@@ -2119,7 +2119,7 @@ namespace ZalriRex.ACD
                                         // Team offers rank at level 0 unless the item's key equals
                                         // the agent's key, which lifts them to level 2.
                                         level = (entry.DistributionKey != null && entry.DistributionKey.Equals(state.DistributionKey)) ? 2 : 0;
-                                        // Example: Rank 1, Weight 2, rule Value 3, affinity 0.4,
+                                        // Example: Rank 1, BaseLevel 2, rule Factor 3, affinity 0.4,
                                         // team Level 1 and cost 0.5 give 1.1 * 2 * 3 * 0.5 - 1 -
                                         // 0.5 = 1.8.
                                         wait = (entry.Rank + 0.1f) * membership.BaseLevel * rule.Factor * (affinity + 0.1f) - membership.Team.Level - cost;
@@ -2452,7 +2452,7 @@ namespace ZalriRex.ACD
                 }
                 foreach (TeamMembership membership in _state.AgentTeams)
                 {
-                    // Team items need Eligible (from tokens), not Active, plus a positive weight
+                    // Team items need Eligible (from tokens), not IsRouted, plus a positive weight
                     // and rule value, a positive rule evaluation and a non-negative affinity.
                     if (membership.BaseLevel <= 0f || !membership.Eligible)
                         continue;
