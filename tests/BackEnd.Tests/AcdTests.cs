@@ -205,9 +205,12 @@ namespace BackEnd.Tests
         [Fact]
         public void WithoutALicenceOnlyTheAgentsAnUnlicensedInstallGetsAreDistributedTo()
         {
-            Start("{\"Agent\":{\"A1\":{\"Id\":\"A1\"},\"A2\":{\"Id\":\"A2\"},\"A3\":{\"Id\":\"A3\"}}}");
-            // The licence is read on the first timed pass, about a second after the start.
-            Thread.Sleep(1500);
+            Start("{\"Queue\":{\"Q1\":{\"Id\":\"Q1\"}},\"Agent\":{\"A1\":{\"Id\":\"A1\"},\"A2\":{\"Id\":\"A2\"},\"A3\":{\"Id\":\"A3\"}}}");
+            // The licence is read on the first pass before it distributes, which gives the item its place.
+            Queue("I0", "Q1");
+            var watch = Stopwatch.StartNew();
+            while (client.GetItemData(DispatcherItemTypes.Queue, "I0", "NB.17494") == null && watch.ElapsedMilliseconds < 5000)
+                Thread.Sleep(20);
             foreach (string agent in new[] { "A1", "A2", "A3" })
                 Available(agent);
 
