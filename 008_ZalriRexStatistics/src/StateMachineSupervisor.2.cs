@@ -80,7 +80,7 @@ namespace ZalriRex.Statistics
                 if (m_QueueList.TryGetValue(agentId, out Queue))
                 {
                     Queue.Description = String.Format(Strings.PersonnelQueueDescription, m_AgentList[agentId].Parameters.AgentAccount, m_AgentList[agentId].Parameters.AgentFirstName, m_AgentList[agentId].Parameters.AgentLastName);
-                    Queue.GroupKey = Common.SystemGroupKey;
+                    Queue.GroupKey = SystemGroupKey;
                     Queue.Type = QueueType.Personnel;
                 }
                 else
@@ -88,7 +88,7 @@ namespace ZalriRex.Statistics
                     m_QueueList.Add(agentId, new Queue());
                     m_QueueList[agentId].Id = agentId;
                     m_QueueList[agentId].Description = String.Format(Strings.PersonnelQueueDescription, m_AgentList[agentId].Parameters.AgentAccount, m_AgentList[agentId].Parameters.AgentFirstName, m_AgentList[agentId].Parameters.AgentLastName);
-                    m_QueueList[agentId].GroupKey = Common.SystemGroupKey;
+                    m_QueueList[agentId].GroupKey = SystemGroupKey;
                     m_QueueList[agentId].Type = QueueType.Personnel;
                 }
                 // The agent holds the same instance that is stored in m_QueueList, so changes made
@@ -106,7 +106,7 @@ namespace ZalriRex.Statistics
             base.DeleteAgentPersonnelQueue(agentId);
             ZalriRex.Admin.Queue queue = new ZalriRex.Admin.Queue();
             queue.Id = agentId;
-            ProcessQueueDelete(queue);
+            OnQueueDeleted(queue);
             if (m_AgentList.ContainsKey(agentId))
             {
                 // The agent may already be gone from m_AgentList, so the reference is cleared only
@@ -145,7 +145,7 @@ namespace ZalriRex.Statistics
                     }
                     // This is called on every refresh, whether or not Description actually
                     // changed.
-                    ProcessCampaignEntityNameChange(After.Id, After.Description);
+                    UpdateCampaignName(After.Id, After.Description);
                     OnSupervisionItemChanged(new SupervisionChangeEventArgs(After.Id, SupervisionDataClass.Campaign, SupervisionRefreshType.Parameter));
                 }
                 else
@@ -172,7 +172,7 @@ namespace ZalriRex.Statistics
                     {
                         campaigns[After.Id].Outbound.Add(outboundactivitiy.Id);
                     }
-                    ProcessCampaignEntityNameChange(After.Id, After.Description);
+                    UpdateCampaignName(After.Id, After.Description);
                     OnSupervisionItemAdded(new SupervisionEventArgs(After.Id, SupervisionDataClass.Campaign));
                 }
             }
@@ -218,7 +218,7 @@ namespace ZalriRex.Statistics
                 {
                     campaignEntry.Outbound.Add(outboundactivitiy.Id);
                 }
-                ProcessCampaignEntityNameChange(After.Id, After.Description);
+                UpdateCampaignName(After.Id, After.Description);
                 OnSupervisionItemChanged(new SupervisionChangeEventArgs(After.Id, SupervisionDataClass.Campaign, SupervisionRefreshType.Parameter));
             }
             else
@@ -238,7 +238,7 @@ namespace ZalriRex.Statistics
                     {
                         campaigns[After.Id].Outbound.Add(outboundactivitiy.Id);
                     }
-                    ProcessCampaignEntityNameChange(After.Id, After.Description);
+                    UpdateCampaignName(After.Id, After.Description);
                     OnSupervisionItemAdded(new SupervisionEventArgs(After.Id, SupervisionDataClass.Campaign));
                 }
             }
@@ -259,7 +259,7 @@ namespace ZalriRex.Statistics
             }
 
             teamDescription.Agents.Clear();
-            List<Agent> agentsinteam = m_AdminConnection.GetAgentsInTeam(After.Id);
+            List<Agent> agentsinteam = aa.GetAgentsInTeam(After.Id);
             foreach (Agent teamAgent in agentsinteam)
             {
                 teamDescription.Agents.Add(teamAgent.Id);

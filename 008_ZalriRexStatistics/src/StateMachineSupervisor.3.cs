@@ -105,7 +105,7 @@ public partial class StateMachineSupervisor : StateMachine
                 planqueue.History.MaxWaitingTime = date.Subtract(new DateTime(planqueue.RealTime.OldestEnqueue * TimeSpan.TicksPerSecond));
 
             // Integer division drops the sub-second part, matching the seconds unit used above.
-            planqueue.RealTime.OldestEnqueue = QueueLongestTime(queue.Id) / TimeSpan.TicksPerSecond;
+            planqueue.RealTime.OldestEnqueue = GetLongestQueueWaitTime(queue.Id) / TimeSpan.TicksPerSecond;
 
             // The check is repeated against the refreshed oldest enqueue time, so a call still
             // waiting can also raise the maximum.
@@ -118,7 +118,7 @@ public partial class StateMachineSupervisor : StateMachine
             {
                 if (ac.TryGetValue(inact.Id, out Inbound callcenter))
                 {
-                    callcenter.RealTime.OldestEnqueue = InboundLongestTime(inact.Id) / TimeSpan.TicksPerSecond;
+                    callcenter.RealTime.OldestEnqueue = GetLongestCampaignWaitTime(inact.Id) / TimeSpan.TicksPerSecond;
 
                     OnSupervisionItemChanged(new SupervisionChangeEventArgs(callcenter.Id, SupervisionDataClass.Inbound, SupervisionRefreshType.Realtime));
                 }

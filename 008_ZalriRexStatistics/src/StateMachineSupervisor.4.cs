@@ -421,14 +421,14 @@ namespace ZalriRex.Statistics
             {
                 case ContactDirection.Inbound:
                     {
-                        InsertSupervisionInboundHistory(ac[contact.Parameters.ActivityId], contact);
+                        UpdateInboundHistory(ac[contact.Parameters.ActivityId], contact);
                         OnSupervisionItemChanged(new SupervisionChangeEventArgs(contact.Parameters.ActivityId, SupervisionDataClass.Inbound, SupervisionRefreshType.Realtime | SupervisionRefreshType.History | SupervisionRefreshType.Production));
                         break;
                     }
 
                 case ContactDirection.Outbound:
                     {
-                        InsertSupervisionOutboundHistory(ae[contact.Parameters.ActivityId], contact);
+                        UpdateOutboundHistory(ae[contact.Parameters.ActivityId], contact);
                         // The outbound event leaves out Realtime, unlike inbound. A separate
                         // Realtime event follows only when the contact overflowed at least once.
                         OnSupervisionItemChanged(new SupervisionChangeEventArgs(contact.Parameters.ActivityId, SupervisionDataClass.Outbound, SupervisionRefreshType.History | SupervisionRefreshType.Production));
@@ -733,13 +733,13 @@ namespace ZalriRex.Statistics
 
         /// <summary>
         /// Returns each team with a cross point for the queue, in the order of
-        /// m_AdminSupervision.Teams. The break stops a team from being added twice. The list is
+        /// aa.Teams. The break stops a team from being added twice. The list is
         /// empty when no team matches.
         /// </summary>
         private List<Team> GetTeamsByCrossPoint(string queueId)
         {
             List<Team> resultados = new List<Team>();
-            foreach (Team t in m_AdminSupervision.Teams)
+            foreach (Team t in aa.Teams)
             {
                 foreach (TeamCrossPoint tq in t.CrossPoints)
                 {
@@ -761,7 +761,7 @@ namespace ZalriRex.Statistics
         private List<InboundActivity> GetActivitiesByCrossPoint(string queueId)
         {
             List<InboundActivity> resultados = new List<InboundActivity>();
-            foreach (InboundActivity t in m_AdminSupervision.InboundActivities)
+            foreach (InboundActivity t in aa.InboundActivities)
             {
                 foreach (ActivityQueue tq in t.ActivityQueues)
                 {
@@ -952,12 +952,12 @@ namespace ZalriRex.Statistics
                     newCampaign.Id = campaignId;
                     newCampaign.Inbound.Add(activityId);
 
-                    // The campaign is stored before RefreshCampaignsDS runs. If the refresh
+                    // The campaign is stored before UpdateCampaignName runs. If the refresh
                     // throws, the campaign stays in ag and the exception is only logged, never
                     // passed to the caller.
                     ag.Add(campaignId, newCampaign);
 
-                    RefreshCampaignsDS(campaignId, newCampaign.Description);
+                    UpdateCampaignName(campaignId, newCampaign.Description);
 
                     MonitoringLog("added campaign " + campaignId + " ok.", MonitoringLevel.DeepInformation);
                 }
@@ -985,7 +985,7 @@ namespace ZalriRex.Statistics
                 if (existe == false)
                 {
                     campaign.Inbound.Add(activityId);
-                    RefreshCampaignsDS(campaignId, campaign.Description);
+                    UpdateCampaignName(campaignId, campaign.Description);
                 }
             }
         }

@@ -140,19 +140,19 @@ namespace ZalriRex.Statistics {
             }
             // (roles | X) == roles holds only when every bit of X is already set in roles. Agents
             // carrying the System role skip the role-based states and fall through to readiness.
-            if ((agent.Parameters.UserRoles | UserRoles.System) != agent.Parameters.UserRoles) {
+            if ((agent.Parameters.UserRoles | AgentRoles.System) != agent.Parameters.UserRoles) {
                 // Order decides for combined roles: Supervisor wins over VirtualAgent, IPPOut and
                 // EBSP. For example, Supervisor|VirtualAgent gives Supervisor.
-                if ((agent.Parameters.UserRoles | UserRoles.Supervisor) == agent.Parameters.UserRoles) {
+                if ((agent.Parameters.UserRoles | AgentRoles.Supervisor) == agent.Parameters.UserRoles) {
                     return (AgentStates.Supervisor);
                 }
-                if ((agent.Parameters.UserRoles | UserRoles.VirtualAgent) == agent.Parameters.UserRoles) {
+                if ((agent.Parameters.UserRoles | AgentRoles.VirtualAgent) == agent.Parameters.UserRoles) {
                     return (AgentStates.VirtualAgent);
                 }
-                if ((agent.Parameters.UserRoles | UserRoles.IPPOut) == agent.Parameters.UserRoles) {
+                if ((agent.Parameters.UserRoles | AgentRoles.IPPOut) == agent.Parameters.UserRoles) {
                     return (AgentStates.AgentIPP);
                 }
-                if ((agent.Parameters.UserRoles | UserRoles.EBSP) == agent.Parameters.UserRoles) {
+                if ((agent.Parameters.UserRoles | AgentRoles.EBSP) == agent.Parameters.UserRoles) {
                     return (AgentStates.AgentEBSPOut);
                 }
             }

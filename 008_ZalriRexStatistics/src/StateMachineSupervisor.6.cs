@@ -479,7 +479,7 @@ namespace ZalriRex.Statistics
                             // start of 12,345,678,901 ticks becomes 1,234 s, then 12,340,000,000
                             // ticks, so about 0.57 s is dropped before the waiting time is
                             // measured.
-                            value3.RealTime.OldestEnqueue = this.EnqueueDateTime(info.QueueId) / TimeSpan.TicksPerSecond;
+                            value3.RealTime.OldestEnqueue = this.GetLongestQueueWaitTime(info.QueueId) / TimeSpan.TicksPerSecond;
                             if (info.UTCDateTime.Subtract(new DateTime(value3.RealTime.OldestEnqueue * TimeSpan.TicksPerSecond)) > value3.History.MaxWaitingTime)
                             {
                                 value3.History.MaxWaitingTime = info.UTCDateTime.Subtract(new DateTime(value3.RealTime.OldestEnqueue * TimeSpan.TicksPerSecond));
@@ -504,7 +504,7 @@ namespace ZalriRex.Statistics
                             // Outbound activities are not updated here.
                             if (ac.TryGetValue(cd1.Parameters.ActivityId, out Inbound value1))
                             {
-                                value1.RealTime.OldestEnqueue = this.ActivityEnqueueDateTime(cd1.Parameters.ActivityId) / TimeSpan.TicksPerSecond;
+                                value1.RealTime.OldestEnqueue = this.GetLongestCampaignWaitTime(cd1.Parameters.ActivityId) / TimeSpan.TicksPerSecond;
                                 this.OnSupervisionItemChanged(new SupervisionChangeEventArgs(value1.Id, SupervisionDataClass.Inbound, SupervisionRefreshType.Realtime));
                             }
                         }
@@ -526,7 +526,7 @@ namespace ZalriRex.Statistics
                                 {
                                     ad[info.QueueId].History.MaxQueueSize = ad[info.QueueId].RealTime.Waiting;
                                 }
-                                ad[info.QueueId].RealTime.OldestEnqueue = this.EnqueueDateTime(info.QueueId) / TimeSpan.TicksPerSecond;
+                                ad[info.QueueId].RealTime.OldestEnqueue = this.GetLongestQueueWaitTime(info.QueueId) / TimeSpan.TicksPerSecond;
 
                                 if (info.UTCDateTime.Subtract(new DateTime(ad[info.QueueId].RealTime.OldestEnqueue * TimeSpan.TicksPerSecond)) > ad[info.QueueId].History.MaxWaitingTime)
                                 {
@@ -551,7 +551,7 @@ namespace ZalriRex.Statistics
                                 }
                                 if (ac.TryGetValue(cd1.Parameters.ActivityId, out Inbound value2))
                                 {
-                                    value2.RealTime.OldestEnqueue = this.ActivityEnqueueDateTime(cd1.Parameters.ActivityId) / TimeSpan.TicksPerSecond;
+                                    value2.RealTime.OldestEnqueue = this.GetLongestCampaignWaitTime(cd1.Parameters.ActivityId) / TimeSpan.TicksPerSecond;
                                     this.OnSupervisionItemChanged(new SupervisionChangeEventArgs(value2.Id, SupervisionDataClass.Inbound, SupervisionRefreshType.Realtime));
                                 }
                                 MonitoringLog(m_MessageList.Message(21601), MonitoringLevel.Debug);
@@ -643,7 +643,7 @@ namespace ZalriRex.Statistics
                         {
                             value5.History.MaxQueueSize = value5.RealTime.Waiting;
                         } 
-                        value5.RealTime.OldestEnqueue = this.EnqueueDateTime(info.QueueId) / TimeSpan.TicksPerSecond;
+                        value5.RealTime.OldestEnqueue = this.GetLongestQueueWaitTime(info.QueueId) / TimeSpan.TicksPerSecond;
                         if (info.UTCDateTime.Subtract(new DateTime(value5.RealTime.OldestEnqueue * TimeSpan.TicksPerSecond)) > value5.History.MaxWaitingTime)
                         {
                             value5.History.MaxWaitingTime = info.UTCDateTime.Subtract(new DateTime(value5.RealTime.OldestEnqueue * TimeSpan.TicksPerSecond));
@@ -662,7 +662,7 @@ namespace ZalriRex.Statistics
 
                         if (ac.TryGetValue(value3.Parameters.ActivityId, out Inbound value4))
                         {
-                            value4.RealTime.OldestEnqueue = this.ActivityEnqueueDateTime(value3.Parameters.ActivityId) / TimeSpan.TicksPerSecond;
+                            value4.RealTime.OldestEnqueue = this.GetLongestCampaignWaitTime(value3.Parameters.ActivityId) / TimeSpan.TicksPerSecond;
                             this.OnSupervisionItemChanged(new SupervisionChangeEventArgs(value4.Id, SupervisionDataClass.Inbound, SupervisionRefreshType.Realtime));
                         }
                     }

@@ -3,7 +3,7 @@ using System.Collections.Concurrent;
 using ZalriRex.Data;
 using ZalriRex.Supervision;
 using ZalriRex.ApplicationServer.Diagnostics;
-using Microsoft.JScript;
+
 
 namespace ZalriRex.Statistics
 {
@@ -340,7 +340,7 @@ public partial class StateMachineSupervisor : StateMachine
         inbound.History.Sla_RatioHandledInTime = 0;
     }
 
-    G(contact);
+    UpdateProductionStatistics(contact);
   }
 
   /// <summary>
@@ -428,7 +428,7 @@ public partial class StateMachineSupervisor : StateMachine
       outbound.History.OverflowedCount += contact.OverflowList.Count;
     }
 
-    G(contact);
+    UpdateProductionStatistics(contact);
   }
 }
 }

@@ -342,12 +342,12 @@ namespace ZalriRex.Statistics
             // Handlers are attached before the replay of the current admin configuration below.
             // The Added handlers treat an already known id as an update, so an item seen twice
             // does not throw.
-            aa.AgentAddedEvent += new AgentAddedDelegate(this.H);
+            aa.AgentAddedEvent += new AgentAddedDelegate(this.ProcessAgentUpdate);
             aa.AgentDeletedEvent += new AgentDeletedDelegate(this.OnAgentDeleted);
             aa.AgentUpdatedEvent += new AgentUpdatedDelegate(this.OnAgentUpdated);
 
-            aa.InboundActivityAddedEvent += new InboundActivityAddedDelegate(this.OnInboundActivityAdded);
-            aa.InboundActivityDeletedEvent += new InboundActivityDeletedDelegate(this.OnInboundActivityDeleted);
+            aa.InboundActivityAddedEvent += new InboundActivityDelegate(this.OnInboundActivityAdded);
+            aa.InboundActivityDeletedEvent += new InboundActivityDelegate(this.OnInboundActivityDeleted);
             aa.InboundActivityUpdatedEvent += new InboundActivityUpdatedDelegate(this.OnInboundActivityUpdated);
 
             aa.OutboundActivityAddedEvent += new OutboundActivityAddedDelegate(this.OnOutboundActivityAdded);
@@ -358,21 +358,21 @@ namespace ZalriRex.Statistics
             aa.QueueDeletedEvent += new QueueDeletedDelegate(this.OnQueueDeleted);
             aa.QueueUpdatedEvent += new QueueUpdatedDelegate(this.OnQueueUpdated);
 
-            aa.TeamAddedEvent += new TeamAddedDelegate(this.H);
-            aa.TeamDeletedEvent += new TeamDeletedDelegate(this.G);
-            aa.TeamUpdatedEvent += new TeamUpdatedDelegate(this.O);
+            aa.TeamAddedEvent += new TeamAddedDelegate(this.ProcessTeamInsert);
+            aa.TeamDeletedEvent += new TeamDeletedDelegate(this.ProcessTeamDelete);
+            aa.TeamUpdatedEvent += new TeamUpdatedDelegate(this.ProcessTeamUpdate);
 
-            aa.CampaignAddedEvent += new CampaignAddedDelegate(this.H);
-            aa.CampaignDeletedEvent += new CampaignDeletedDelegate(this.G);
-            aa.CampaignUpdatedEvent += new CampaignUpdatedDelegate(this.N);
+            aa.CampaignAddedEvent += new CampaignAddedDelegate(this.ProcessCampaignInsert);
+            aa.CampaignDeletedEvent += new CampaignDeletedDelegate(this.ProcessCampaignDelete);
+            aa.CampaignUpdatedEvent += new CampaignUpdatedDelegate(this.ProcessCampaignUpdate);
 
-            aa.QualificationAddedEvent += new QualificationAddedDelegate(this.H);
-            aa.QualificationDeletedEvent += new QualificationDeletedDelegate(this.G);
-            aa.QualificationUpdatedEvent += new QualificationUpdateDelegate(this.P);
+            aa.QualificationAddedEvent += new QualificationAddedDelegate(this.ProcessQualificationInsert);
+            aa.QualificationDeletedEvent += new QualificationDeletedDelegate(this.ProcessQualificationDelete);
+            aa.QualificationUpdatedEvent += new QualificationUpdateDelegate(this.ProcessQualificationUpdate);
 
             foreach (ZalriRex.Admin.Team team in aa.Teams)
             {
-                this.H(team);
+                this.ProcessTeamInsert(team);
             }
             foreach (ZalriRex.Admin.Queue queue in aa.Queues)
             {
@@ -382,7 +382,7 @@ namespace ZalriRex.Statistics
             // _campaignList to fill CampaignName.
             foreach (ZalriRex.Admin.Campaign campaign in aa.Campaigns)
             {
-                this.H(campaign);
+                this.ProcessCampaignInsert(campaign);
             }
             foreach (InboundActivity activity in aa.InboundActivities)
             {
@@ -394,11 +394,11 @@ namespace ZalriRex.Statistics
             }
             foreach (global::ZalriRex.Admin.Agent agent in aa.Agents)
             {
-                this.H(agent);
+                this.ProcessAgentUpdate(agent);
             }
             foreach (ZalriRex.Admin.Qualification qualification in aa.Qualifications)
             {
-                this.H(qualification);
+                this.ProcessQualificationInsert(qualification);
             }
         }
 
@@ -410,9 +410,9 @@ namespace ZalriRex.Statistics
         {
             MonitoringLog(String.Format(m_MessageList.Message(20800), A.CO.A(16545)), MonitoringLevel.Information);
 
-            _DispatcherClient.RegisterDataChangeTarget(DispatcherItemTypes.Contacts, null, A.CO.A(16566), new DispatcherDataDelegate(G));
-            _DispatcherClient.RegisterDataChangeTarget(DispatcherItemTypes.Contacts, null, A.CO.A(16581), new DispatcherDataDelegate(H));
-            _DispatcherClient.RegisterDataChangeTarget(DispatcherItemTypes.ServerStates, null, A.CO.A(16581), new DispatcherDataDelegate(this.H));
+            _DispatcherClient.RegisterDataChangeTarget(DispatcherItemTypes.Contacts, null, A.CO.A(16566), new DispatcherDataDelegate(OnRealTimeStatisticsReceived));
+            _DispatcherClient.RegisterDataChangeTarget(DispatcherItemTypes.Contacts, null, A.CO.A(16581), new DispatcherDataDelegate(OnDispatcherOperationReceived));
+            _DispatcherClient.RegisterDataChangeTarget(DispatcherItemTypes.ServerStates, null, A.CO.A(16581), new DispatcherDataDelegate(this.OnDispatcherOperationReceived));
             _contactList = new SortedList<string, ContactDescription>();
             _inboundList = new SortedList<string, Inbound>();
             _queueList = new SortedList<string, Queue>();
