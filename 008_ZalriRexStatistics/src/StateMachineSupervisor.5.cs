@@ -344,7 +344,7 @@ namespace ZalriRex.Statistics {
                     AgentStateMediaItem currentAgentMediaState;
                     if (agent.ContactTypeState.TryGetValue(currentMedia, out currentAgentMediaState) == true) {
                         currentValue = currentAgentMediaState.Available;
-                        lastState.Add(currentMedia, currentValue);
+                        lastState[currentMedia] = currentValue;
                     }
                 }
             }
@@ -471,7 +471,7 @@ namespace ZalriRex.Statistics {
                     AgentStateMediaItem currentAgentMediaState;
                     if (agent.ContactTypeState.TryGetValue(currentMedia, out currentAgentMediaState) == true) {
                         currentValue = currentAgentMediaState.Available;
-                        lastState.Add(currentMedia, currentValue);
+                        lastState[currentMedia] = currentValue;
                     }
                 }
             }

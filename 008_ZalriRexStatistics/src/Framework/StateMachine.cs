@@ -266,17 +266,17 @@ namespace ZalriRex.Statistics
 
 		protected virtual void AgentReady(AgentReady info)
 		{
-			SetAvailable(info, info.Media, true);
+			SetAvailable(info.AgentId, info.EventId, info.UTCDateTime, info.TimezoneOffset, info.Media, true);
 		}
 
 		protected virtual void AgentNotReady(AgentNotReady info)
 		{
-			SetAvailable(info, info.Media, false);
+			SetAvailable(info.AgentId, info.EventId, info.UTCDateTime, info.TimezoneOffset, info.Media, false);
 		}
 
-		private void SetAvailable(AgentEvents info, MediaType media, bool available)
+		private void SetAvailable(string agentId, long eventId, DateTime date, TimeSpan timeZone, MediaType media, bool available)
 		{
-			AgentDescription agent = KnownAgent(info.AgentId);
+			AgentDescription agent = KnownAgent(agentId);
 			if (agent == null)
 				return;
 			foreach (AgentStateMediaItem item in agent.ContactTypeState.Values)
@@ -284,8 +284,8 @@ namespace ZalriRex.Statistics
 					item.Available = available;
 			if (available)
 				agent.Parameters.CurrentPauseId = null;
-			agent.CurrentEventId = info.EventId;
-			RefreshAgentState(agent, info.UTCDateTime, info.TimezoneOffset);
+			agent.CurrentEventId = eventId;
+			RefreshAgentState(agent, date, timeZone);
 		}
 
 		protected virtual void AgentTeamChange(AgentTeamChange info)
@@ -414,12 +414,14 @@ namespace ZalriRex.Statistics
 			RefreshAgentState(agent, date, timeZone);
 		}
 
+		/// <summary>The agent leaves the contact: released, it goes to the contact's past agents.</summary>
 		private void ReleaseAgent(ContactDescription contact, AgentDescription agent, DateTime date)
 		{
 			ContactAgentActionList actions;
 			if (contact.CurrentAgentList.TryGetValue(agent.Parameters.AgentId, out actions))
 			{
 				actions.Change(AgentContactAction.Released, date);
+				AgentContactActionChanged(contact, agent.Parameters.AgentId);
 				contact.CurrentAgentList.Remove(agent.Parameters.AgentId);
 				contact.HistoryAgentList.Add(actions);
 			}
@@ -474,36 +476,52 @@ namespace ZalriRex.Statistics
 				m_ContactList.Add(contactId, new ContactDescription(contactId, dte));
 		}
 
-		private void ContactOffered(ContactOffered info, ContactDirection direction)
+		/// <summary>A new contact of the activity, in system processing.</summary>
+		private void ContactOffered(string contactId, string activityId, string campaignId, MediaType type, ContactDirection direction, string originator, string destination, DateTime date)
 		{
 			ContactDescription contact;
-			if (!m_ContactList.TryGetValue(info.ContactId, out contact))
+			if (!m_ContactList.TryGetValue(contactId, out contact))
 			{
-				contact = new ContactDescription(info.ContactId, info.UTCDateTime);
-				m_ContactList.Add(info.ContactId, contact);
+				contact = new ContactDescription(contactId, date);
+				m_ContactList.Add(contactId, contact);
 			}
-			contact.Parameters.ActivityId = info.ActivityId;
-			contact.Parameters.CampaignId = info.CampaignId;
-			contact.Parameters.ContactType = info.ContactType;
+			contact.Parameters.ActivityId = activityId;
+			contact.Parameters.CampaignId = campaignId;
+			contact.Parameters.ContactType = type;
 			contact.Parameters.ContactDirection = direction;
-			contact.Parameters.Originator = info.Originator;
-			contact.Parameters.Destination = info.Destination;
-			ChangeContactState(contact, ContactState.SystemPreProcessing, info.UTCDateTime);
+			contact.Parameters.Originator = originator;
+			contact.Parameters.Destination = destination;
+			ChangeContactState(contact, ContactState.SystemPreProcessing, date);
 		}
 
-		protected virtual void PhoneContactOffered(PhoneContactOffered info) { ContactOffered(info, ContactDirection.Inbound); }
-		protected virtual void ChatContactOffered(ChatContactOffered info) { ContactOffered(info, ContactDirection.Inbound); }
-		protected virtual void EMailContactOffered(EMailContactOffered info) { ContactOffered(info, ContactDirection.Inbound); }
-		protected virtual void PhoneContactDialing(PhoneContactDialing info) { ContactOffered(info, ContactDirection.Outbound); }
+		protected virtual void PhoneContactOffered(PhoneContactOffered info)
+		{
+			ContactOffered(info.ContactId, info.ActivityId, info.CampaignId, info.ContactType, ContactDirection.Inbound, info.Originator, info.Destination, info.UTCDateTime);
+		}
 
-		protected virtual void StartIVR(StartIVR info) { ChangeState(info, ContactState.IvrFlow); }
-		protected virtual void EndIVR(EndIVR info) { ChangeState(info, ContactState.SystemPreProcessing); }
+		protected virtual void ChatContactOffered(ChatContactOffered info)
+		{
+			ContactOffered(info.ContactId, info.ActivityId, info.CampaignId, info.ContactType, ContactDirection.Inbound, info.Originator, info.Destination, info.UTCDateTime);
+		}
 
-		private void ChangeState(ContactEvents info, ContactState state)
+		protected virtual void EMailContactOffered(EMailContactOffered info)
+		{
+			ContactOffered(info.ContactId, info.ActivityId, info.CampaignId, info.ContactType, ContactDirection.Inbound, info.Originator, info.Destination, info.UTCDateTime);
+		}
+
+		protected virtual void PhoneContactDialing(PhoneContactDialing info)
+		{
+			ContactOffered(info.ContactId, info.ActivityId, info.CampaignId, info.ContactType, ContactDirection.Outbound, info.Originator, info.Destination, info.UTCDateTime);
+		}
+
+		protected virtual void StartIVR(StartIVR info) { ChangeState(info.ContactId, ContactState.IvrFlow, info.UTCDateTime); }
+		protected virtual void EndIVR(EndIVR info) { ChangeState(info.ContactId, ContactState.SystemPreProcessing, info.UTCDateTime); }
+
+		private void ChangeState(string contactId, ContactState state, DateTime date)
 		{
 			ContactDescription contact;
-			if (m_ContactList.TryGetValue(info.ContactId, out contact))
-				ChangeContactState(contact, state, info.UTCDateTime);
+			if (m_ContactList.TryGetValue(contactId, out contact))
+				ChangeContactState(contact, state, date);
 		}
 
 		protected virtual void Enqueue(Enqueue info)
@@ -564,7 +582,7 @@ namespace ZalriRex.Statistics
 
 		protected virtual void ContactHeld(ContactHeld info)
 		{
-			ChangeState(info, info.ContactHeldReason ? ContactState.AgentHoldOn : ContactState.AgentConnected);
+			ChangeState(info.ContactId, info.ContactHeldReason ? ContactState.AgentHoldOn : ContactState.AgentConnected, info.UTCDateTime);
 		}
 
 		protected virtual void ContactPreview(ContactPreview info)
@@ -625,7 +643,6 @@ namespace ZalriRex.Statistics
 			if (agent != null)
 			{
 				ReleaseAgent(contact, agent, info.UTCDateTime);
-				AgentContactActionChanged(contact, info.AgentId);
 				RefreshAgentState(agent, info.UTCDateTime, info.TimezoneOffset);
 			}
 			if (ContactWorkingAgentCount(contact) == 0)

@@ -5,8 +5,9 @@ namespace ZalriRex.Supervision
 {
 	public enum SupervisionDataClass { Agent, Queue, Inbound, Outbound, Team, Campaign, Contact, ContactHistory }
 
+	/// <summary>The parts of an item that changed; the real-time part is named Realtime or Status.</summary>
 	[Flags]
-	public enum SupervisionRefreshType { None = 0, Parameter = 0x1, Status = 0x2, History = 0x4, Production = 0x8, Realtime = 0x10 }
+	public enum SupervisionRefreshType { None = 0, Parameter = 0x1, Status = 0x2, Realtime = Status, History = 0x4, Production = 0x8 }
 
 	public enum DispatcherRefreshItem { Team, Queue, Inbound }
 

@@ -1,0 +1,111 @@
+using System;
+using System.Collections.Specialized;
+using System.IO;
+using System.Linq;
+using Xunit;
+using ZalriRex;
+using ZalriRex.Admin;
+using ZalriRex.Data;
+using ZalriRex.Dispatcher;
+using ZalriRex.Statistics;
+
+namespace BackEnd.Tests
+{
+    /// <summary>
+    /// The supervision state machine as the dispatcher drives it: the admin data comes from AdminAccess,
+    /// the events through ProcessEvent, and what it tells the supervisors goes out as dispatcher items.
+    /// </summary>
+    public class StatisticsTests : IDisposable
+    {
+        const string Centre = "{\"Queue\":{\"Q1\":{\"Id\":\"Q1\",\"Description\":\"Sales\",\"Type\":\"Voice\"}},"
+            + "\"Team\":{\"T1\":{\"Id\":\"T1\",\"Description\":\"Sellers\"}},"
+            + "\"QueueTeam\":{\"L1\":{\"Queue\":{\"Id\":\"Q1\"},\"Team\":{\"Id\":\"T1\"}}},"
+            + "\"Campaign\":{\"C1\":{\"Id\":\"C1\",\"Description\":\"Spring\"}},"
+            + "\"InboundActivity\":{\"IN1\":{\"Id\":\"IN1\",\"Description\":\"Hotline\",\"Type\":\"Voice\",\"CampaignId\":\"C1\",\"QueueId\":\"Q1\"}},"
+            + "\"Agent\":{\"A1\":{\"Id\":\"A1\",\"Account\":\"alice\"}},"
+            + "\"AgentTeam\":{\"L2\":{\"Agent\":{\"Id\":\"A1\"},\"Team\":{\"Id\":\"T1\"}}}}";
+
+        readonly string file = Path.Combine(Path.GetTempPath(), "stats-admin-" + Guid.NewGuid().ToString("N") + ".json");
+        readonly string folder = Path.Combine(Path.GetTempPath(), "stats-" + Guid.NewGuid().ToString("N"));
+        readonly MainDispatcher dispatcher = new MainDispatcher();
+        readonly DispatcherClient client;
+        readonly AdminAccess admin;
+        readonly StateMachineSupervisor supervisor;
+
+        public StatisticsTests()
+        {
+            client = new DispatcherClient(dispatcher, DispatcherItemTypes.All, DispatcherEventTypes.All, DispatcherDataModes.Cache);
+            File.WriteAllText(file, Centre);
+            admin = new AdminAccess(new NameValueCollection { { "dataFile", file } });
+            supervisor = new StateMachineSupervisor(client, admin, folder);
+        }
+
+        public void Dispose()
+        {
+            supervisor.Dispose();
+            admin.Stop();
+            File.Delete(file);
+            if (Directory.Exists(folder))
+                Directory.Delete(folder, true);
+        }
+
+        string[] Json(string id, string key)
+        {
+            supervisor.Publish();
+            return (string[])client.GetItemData(DispatcherItemTypes.Json, id, key);
+        }
+
+        [Fact]
+        public void TheAdminDataIsMirroredAndItsChangesReachTheDispatcher()
+        {
+            Assert.Equal("Sales", supervisor.Queue["Q1"].Description);
+            Assert.Equal(new[] { "Q1" }, supervisor.Teams["T1"].Queues);
+            Assert.Equal(new[] { "A1" }, supervisor.Teams["T1"].Agents);
+            Assert.Equal("Spring", supervisor.Inbound["IN1"].CampaignName);
+            Assert.True(supervisor.Agents.ContainsKey("A1"));
+
+            admin.Store.Update("Queue", "Q1", r => r["Description"] = "Sales and returns");
+
+            Assert.Equal("Sales and returns", supervisor.Queue["Q1"].Description);
+            Assert.Contains("Sales and returns", Json("Queue.Q1", supervisor.Queue["Q1"].DispatcherKey));
+        }
+
+        [Fact]
+        public void AnAgentReadyInATeamIsCountedInItsRealTimeFigures()
+        {
+            supervisor.ProcessEvent(new AgentLogin { AgentId = "A1" });
+            supervisor.ProcessEvent(new AgentTeamChange { AgentId = "A1", Teams = new[] { "T1" } });
+            supervisor.ProcessEvent(new AgentReady { AgentId = "A1", Media = MediaType.Voice });
+
+            TeamDescription team = supervisor.Teams["T1"];
+            Assert.Equal(1, team.RealTime.AgentInReady);
+            AgentDescription agent = supervisor.Agents["A1"];
+            Assert.Equal(agent.ToDispatcherValueArray(), Json("Agent.A1", agent.DispatcherKey));
+            Assert.Equal(AgentStates.Available, client.GetItemData(DispatcherItemTypes.AgentState, "A1", "AGENT_STATE"));
+
+            supervisor.ProcessEvent(new AgentNotReady { AgentId = "A1", Media = MediaType.Voice });
+            Assert.Equal(0, team.RealTime.AgentInReady);
+        }
+
+        [Fact]
+        public void AFinishedContactGoesToTheHistory()
+        {
+            DateTime start = DateTime.UtcNow;
+            supervisor.ProcessEvent(new AgentLogin { AgentId = "A1" });
+            supervisor.ProcessEvent(new PhoneContactOffered { ContactId = "K1", ActivityId = "IN1", CampaignId = "C1", ContactType = MediaType.Voice, UTCDateTime = start });
+            supervisor.ProcessEvent(new Enqueue { ContactId = "K1", QueueId = "Q1", RepresentativeCountAdjustment = 1, UTCDateTime = start.AddSeconds(1) });
+            supervisor.ProcessEvent(new Dequeue { ContactId = "K1", QueueId = "Q1", ActivityId = "IN1", Direction = ContactDirection.Inbound, Adjustment = 1, UTCDateTime = start.AddSeconds(6) });
+            supervisor.ProcessEvent(new AgentProcessing { AgentId = "A1", ContactId = "K1", UTCDateTime = start.AddSeconds(6) });
+            supervisor.ProcessEvent(new ContactDisconnected { ContactId = "K1", UTCDateTime = start.AddSeconds(66) });
+            supervisor.ProcessEvent(new ContactTerminated { ContactId = "K1", AgentId = "A1", UTCDateTime = start.AddSeconds(70) });
+
+            Assert.True(supervisor.ContactHistoryList.ContainsKey("K1"));
+            Assert.False(supervisor.Contacts.ContainsKey("K1"));
+            InboundHistory history = supervisor.Inbound["IN1"].History;
+            Assert.Equal(1, history.Receieved);
+            Assert.Equal(1, history.HandledByAgent);
+            Assert.Equal(1, supervisor.Queue["Q1"].History.Processed);
+            Assert.Equal(true, client.GetItemData(DispatcherItemTypes.Contact, "K1", "Finished"));
+        }
+    }
+}
