@@ -88,7 +88,7 @@ public partial class StateMachineSupervisor : StateMachine
           ac[info.ActivityId].Description = m_MessageList.Message(20400);
           ac[info.ActivityId].CampaignId = info.CampaignId;
           ac[info.ActivityId].CampaignName = "";
-          ac[info.ActivityId].MediaType = MediaType.Phone;
+          ac[info.ActivityId].MediaType = MediaType.Chat;
 
           MonitoringLog(m_MessageList.Message(21401), MonitoringLevel.Error);
           OnSupervisionItemAdded(new SupervisionEventArgs(info.ActivityId, SupervisionDataClass.Inbound));

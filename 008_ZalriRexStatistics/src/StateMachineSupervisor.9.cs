@@ -111,7 +111,7 @@ namespace ZalriRex.Statistics
                 _DispatcherPublisher.AddToQueue(state);
             }
 
-            LogDiffMsg("Supervision-DispatchingItems", string.Format("Add Supervision Item from {0} with {1} item delay. Calculated {2}. Dispatching Queue is {3}", ah.Count, itemCount, itemCountTrue, _DispatcherPublisher.GetQueueCount()));
+            LogDiffMsg("Supervision-DispatchingItems", string.Format("Add Supervision Item from {0} with {1} item delay. Calculated {2}. Dispatching Queue is {3}", mDispatcherCopy.Count, itemCount, itemCountTrue, _DispatcherPublisher.GetQueueCount()));
 
             // Dispatch new update
             bool sent = _DispatcherPublisher.AddToQueue(new DispatcherPublisherArg("rDispatcherSup", DispatcherItemTypes.SupGroup, DisptacherAction.Update));
@@ -387,7 +387,7 @@ namespace ZalriRex.Statistics
                     return m_ContactList;
 
                 case "mTeamList.xml":
-                    return ab;
+                    return af;
 
                 case "mOutboundList.xml":
                     return ae;

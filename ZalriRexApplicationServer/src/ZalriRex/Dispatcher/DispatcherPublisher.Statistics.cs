@@ -46,8 +46,8 @@ namespace ZalriRex.Dispatcher
 
 	/// <summary>
 	/// Publishes items to the dispatcher in the order queued: Add creates the item and writes its values,
-	/// Update writes them, Remove removes the item. Queued items are written by Flush (the host's or a
-	/// caller's thread), so the event processing never waits for the dispatcher.
+	/// Update writes them, Remove removes the item. Queued items are written by Flush (the state machine's
+	/// timer), each followed by its ItemDelay, so the event processing never waits for the dispatcher.
 	/// </summary>
 	public partial class DispatcherPublisher
 	{
@@ -89,6 +89,8 @@ namespace ZalriRex.Dispatcher
 				}
 				Publish(arg);
 				count++;
+				if (arg.ItemDelay > 0)
+					System.Threading.Thread.Sleep(arg.ItemDelay);
 			}
 		}
 
