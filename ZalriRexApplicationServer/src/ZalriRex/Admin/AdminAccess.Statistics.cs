@@ -200,7 +200,7 @@ namespace ZalriRex.Admin
 			}).ToList();
 			foreach (Campaign campaign in m_StatisticsCampaigns)
 				campaign.OutboundActivities = m_OutboundActivities.Where(o => string.Equals(o.CampaignId, campaign.Id, StringComparison.OrdinalIgnoreCase)).ToList();
-			m_Qualifications = Keyed(records, "Qualification").Select(r => new Qualification { Id = r.Key, Description = Value(r.Value, "Description") }).ToList();
+			m_Qualifications = Keyed(records, "Qualification").Select(r => new Qualification { Id = r.Key, CustomValue = Value(r.Value, "CustomValue"), Description = Value(r.Value, "Description") }).ToList();
 		}
 
 		private static void Groups(JObject record, Action<string, string, bool> set)
@@ -287,12 +287,5 @@ namespace ZalriRex.Admin
 		public MediaType MediaType { get; set; }
 		public DialingMode Mode { get; set; }
 		public bool Paused { get; set; }
-	}
-
-	/// <summary>A qualification (table "Qualification").</summary>
-	public partial class Qualification
-	{
-		public string Id { get; set; }
-		public string Description { get; set; }
 	}
 }
