@@ -90,6 +90,8 @@ namespace BackEnd.Tests
         [Fact]
         public void AFinishedContactGoesToTheHistory()
         {
+            object[] finished = null;
+            client.RegisterTriggerTarget(DispatcherItemTypes.Contact, DispatcherExtensions.ContactFinishedTrigger, (type, id, name, data) => finished = (object[])data);
             DateTime start = DateTime.UtcNow;
             supervisor.ProcessEvent(new AgentLogin { AgentId = "A1" });
             supervisor.ProcessEvent(new PhoneContactOffered { ContactId = "K1", ActivityId = "IN1", CampaignId = "C1", ContactType = MediaType.Voice, UTCDateTime = start });
@@ -105,7 +107,8 @@ namespace BackEnd.Tests
             Assert.Equal(1, history.Receieved);
             Assert.Equal(1, history.HandledByAgent);
             Assert.Equal(1, supervisor.Queue["Q1"].History.Processed);
-            Assert.Equal(true, client.GetItemData(DispatcherItemTypes.Contact, "K1", "Finished"));
+            Assert.Equal(TimeSpan.FromSeconds(5), finished[6]);
+            Assert.Equal(TimeSpan.FromSeconds(64), finished[7]);
         }
     }
 }

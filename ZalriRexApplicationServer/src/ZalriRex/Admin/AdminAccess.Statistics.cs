@@ -27,7 +27,7 @@ namespace ZalriRex.Admin
 	public partial class AdminAccess
 	{
 		private bool m_StatisticsWatching;
-		private List<OutboundActivity> m_OutboundActivities = new List<OutboundActivity>();
+		private List<OutboundActivity> m_StatisticsOutbound = new List<OutboundActivity>();
 		private List<Qualification> m_Qualifications = new List<Qualification>();
 		private List<Campaign> m_StatisticsCampaigns = new List<Campaign>();
 		private Dictionary<string, Dictionary<string, string>> m_StatisticsRecords = new Dictionary<string, Dictionary<string, string>>();
@@ -62,11 +62,6 @@ namespace ZalriRex.Admin
 		public IEnumerable<InboundActivity> InboundActivities
 		{
 			get { WatchStatistics(); lock (m_Sync) return m_InboundActivities.ToList(); }
-		}
-
-		public IEnumerable<OutboundActivity> OutboundActivities
-		{
-			get { WatchStatistics(); lock (m_Sync) return m_OutboundActivities.ToList(); }
 		}
 
 		public IEnumerable<Qualification> Qualifications
@@ -106,13 +101,13 @@ namespace ZalriRex.Admin
 			{
 				first = m_StatisticsRecords.Count == 0;
 				var records = new Dictionary<string, Dictionary<string, string>>();
-				List<OutboundActivity> oldOutbound = m_OutboundActivities;
+				List<OutboundActivity> oldOutbound = m_StatisticsOutbound;
 				List<Qualification> oldQualifications = m_Qualifications;
 				List<Campaign> oldCampaigns = m_StatisticsCampaigns;
 				ReadStatisticsRecords(records);
 				Compare(records, "Agent", m_Agents, m_StatisticsAgents, a => a.Id, agents);
 				Compare(records, "InboundActivity", m_InboundActivities, m_StatisticsInbound, a => a.Id, inbound);
-				Compare(records, "OutboundActivity", m_OutboundActivities, oldOutbound, a => a.Id, outbound);
+				Compare(records, "OutboundActivity", m_StatisticsOutbound, oldOutbound, a => a.Id, outbound);
 				Compare(records, "Campaign", m_StatisticsCampaigns, oldCampaigns, c => c.Id, campaigns);
 				Compare(records, "Qualification", m_Qualifications, oldQualifications, q => q.Id, qualifications);
 				m_StatisticsRecords = records;
@@ -165,7 +160,6 @@ namespace ZalriRex.Admin
 			{
 				JObject r = inboundRecords[activity.Id];
 				Groups(r, (g, s, a) => { activity.GroupKey = g; activity.SupGroupKey = s; });
-				activity.MediaType = activity.Type;
 				activity.SlaPercentageHandledInTime = Number(Value(r, "SlaPercentageHandledInTime"));
 				activity.SlaPercentageToHandle = Number(Value(r, "SlaPercentageToHandle"));
 				activity.SlaTime = Number(Value(r, "SlaTime"));
@@ -180,7 +174,7 @@ namespace ZalriRex.Admin
 				campaign.InboundActivities = m_InboundActivities.Where(i => string.Equals(i.CampaignId, r.Key, StringComparison.OrdinalIgnoreCase)).ToList();
 				return campaign;
 			}).ToList();
-			m_OutboundActivities = Keyed(records, "OutboundActivity").Select(r =>
+			m_StatisticsOutbound = Keyed(records, "OutboundActivity").Select(r =>
 			{
 				var activity = new OutboundActivity
 				{
@@ -189,17 +183,16 @@ namespace ZalriRex.Admin
 					CampaignId = Value(r.Value, "CampaignId") ?? Value(r.Value["Campaign"] as JObject, "Id"),
 					QueueId = Value(r.Value, "QueueId") ?? Value(r.Value["Queue"] as JObject, "Id"),
 					PluginId = Value(r.Value, "PluginId"),
-					Type = Media(Value(r.Value, "Type")),
+					Type = Value(r.Value, "Type") == null ? MediaType.Voice : Media(Value(r.Value, "Type")),
 					Paused = Value(r.Value, "Paused") == "true",
 				};
-				activity.MediaType = activity.Type;
 				DialingMode mode;
 				activity.Mode = Enum.TryParse(Value(r.Value, "Mode"), true, out mode) ? mode : DialingMode.None;
 				Groups(r.Value, (g, s, a) => { activity.GroupKey = g; activity.SupGroupKey = s; activity.Active = a; });
 				return activity;
 			}).ToList();
 			foreach (Campaign campaign in m_StatisticsCampaigns)
-				campaign.OutboundActivities = m_OutboundActivities.Where(o => string.Equals(o.CampaignId, campaign.Id, StringComparison.OrdinalIgnoreCase)).ToList();
+				campaign.OutboundActivities = m_StatisticsOutbound.Where(o => string.Equals(o.CampaignId, campaign.Id, StringComparison.OrdinalIgnoreCase)).ToList();
 			m_Qualifications = Keyed(records, "Qualification").Select(r => new Qualification { Id = r.Key, CustomValue = Value(r.Value, "CustomValue"), Description = Value(r.Value, "Description") }).ToList();
 		}
 
@@ -245,9 +238,13 @@ namespace ZalriRex.Admin
 
 	public partial class InboundActivity
 	{
+		public MediaType MediaType
+		{
+			get { return Type; }
+		}
+
 		public string GroupKey { get; set; }
 		public string SupGroupKey { get; set; }
-		public MediaType MediaType { get; set; }
 		public int SlaPercentageHandledInTime { get; set; }
 		public int SlaPercentageToHandle { get; set; }
 		/// <summary>Seconds.</summary>
@@ -257,35 +254,15 @@ namespace ZalriRex.Admin
 		public List<ActivityQueue> ActivityQueues { get; set; } = new List<ActivityQueue>();
 	}
 
-	/// <summary>How an outbound activity dials.</summary>
-	public enum DialingMode
+	public partial class OutboundActivity
 	{
-		None,
-		Preview,
-		Predictive,
-		Progressive,
-		CallCenter,
-		ConferenceInvite,
-		Ghost,
-		Callback,
-		ForcedCallback,
-	}
-
-	/// <summary>An outbound activity (table "OutboundActivity").</summary>
-	public partial class OutboundActivity : IActivity
-	{
-		public string Id { get; set; }
-		public MediaType Type { get; set; }
-		public System.Xml.XmlNode ProviderConfigSettings { get; set; }
-		public bool Active { get; set; } = true;
-		public string Description { get; set; }
-		public string CampaignId { get; set; }
-		public string QueueId { get; set; }
-		public string PluginId { get; set; }
 		public string GroupKey { get; set; }
 		public string SupGroupKey { get; set; }
-		public MediaType MediaType { get; set; }
-		public DialingMode Mode { get; set; }
-		public bool Paused { get; set; }
+		public string PluginId { get; set; }
+
+		public MediaType MediaType
+		{
+			get { return Type; }
+		}
 	}
 }

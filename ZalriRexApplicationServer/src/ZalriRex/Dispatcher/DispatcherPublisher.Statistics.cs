@@ -115,15 +115,18 @@ namespace ZalriRex.Dispatcher
 
 	public static partial class DispatcherExtensions
 	{
-		/// <summary>Keys of the contact's item that SetContactFinished writes.</summary>
-		public static readonly string[] ContactFinishedKeys = { "Finished", "ComDuration", "QualificationId", "EnqueueTime", "WrapupTime", "PreviewTime", "OnHoldTime", "QueueTime", "OnlineTime", "HoldTime" };
+		/// <summary>
+		/// Trigger fired on the contact's item by SetContactFinished; its argument is { communication duration,
+		/// qualification id, enqueue time, wrapup, preview, on hold, queue, online and hold durations }.
+		/// </summary>
+		public const string ContactFinishedTrigger = "@@ContactFinished";
 
-		/// <summary>Tells the dispatcher that the contact is finished, with its timings (on its Contact item).</summary>
-		public static bool SetContactFinished(DispatcherClient client, string contactId, TimeSpan comDuration, string qualificationId, DateTime enqueueTime,
+		/// <summary>Tells the dispatcher's clients that the contact is finished, with its timings.</summary>
+		public static bool SetContactFinished(this DispatcherClient client, string contactId, TimeSpan comDuration, string qualificationId, DateTime enqueueTime,
 			TimeSpan wrapup, TimeSpan preview, TimeSpan onHold, TimeSpan queue, TimeSpan online, TimeSpan hold)
 		{
-			return client.SetItemData(DispatcherItemTypes.Contact, contactId, ContactFinishedKeys,
-				new object[] { true, comDuration, qualificationId, enqueueTime, wrapup, preview, onHold, queue, online, hold });
+			return client.TriggerItem(DispatcherItemTypes.Contact, contactId, ContactFinishedTrigger,
+				new object[] { comDuration, qualificationId, enqueueTime, wrapup, preview, onHold, queue, online, hold });
 		}
 	}
 }
