@@ -61,34 +61,29 @@ namespace ZalriRex.Data
 		public DispatcherItemTypes Item { get; set; }
 	}
 
-	public partial class AgentEvents
+	/// <summary>Where and when an event of the state machine happened.</summary>
+	public abstract class StatisticsEvent
+	{
+		public long EventId { get; set; }
+		public string ServerId { get; set; }
+		public string SiteId { get; set; }
+		public DateTime UTCDateTime { get; set; } = DateTime.UtcNow;
+		public TimeSpan TimezoneOffset { get; set; }
+	}
+
+	public partial class AgentEvents : StatisticsEvent
 	{
 		public string AgentId { get; set; }
-		public long EventId { get; set; }
-		public string ServerId { get; set; }
-		public string SiteId { get; set; }
-		public DateTime UTCDateTime { get; set; } = DateTime.UtcNow;
-		public TimeSpan TimezoneOffset { get; set; }
 	}
 
-	public partial class QueueEvents
+	public partial class QueueEvents : StatisticsEvent
 	{
 		public string QueueId { get; set; }
-		public long EventId { get; set; }
-		public string ServerId { get; set; }
-		public string SiteId { get; set; }
-		public DateTime UTCDateTime { get; set; } = DateTime.UtcNow;
-		public TimeSpan TimezoneOffset { get; set; }
 	}
 
-	public partial class OutboundContactState
+	public partial class OutboundContactState : StatisticsEvent
 	{
 		public string ContactId { get; set; }
-		public long EventId { get; set; }
-		public string ServerId { get; set; }
-		public string SiteId { get; set; }
-		public DateTime UTCDateTime { get; set; } = DateTime.UtcNow;
-		public TimeSpan TimezoneOffset { get; set; }
 	}
 
 	public partial class AgentClientRoles : AgentEvents
@@ -96,295 +91,160 @@ namespace ZalriRex.Data
 		public int Roles { get; set; }
 	}
 
-	public partial class AgentLogin
+	public partial class AgentLogin : StatisticsEvent
 	{
 		public string AgentId { get; set; }
-		public long EventId { get; set; }
-		public string ServerId { get; set; }
-		public string SiteId { get; set; }
-		public DateTime UTCDateTime { get; set; } = DateTime.UtcNow;
-		public TimeSpan TimezoneOffset { get; set; }
 	}
 
-	public partial class AgentTeamChange
+	public partial class AgentTeamChange : StatisticsEvent
 	{
 		public string AgentId { get; set; }
 		public string[] Teams { get; set; }
-		public long EventId { get; set; }
-		public string ServerId { get; set; }
-		public string SiteId { get; set; }
-		public DateTime UTCDateTime { get; set; } = DateTime.UtcNow;
-		public TimeSpan TimezoneOffset { get; set; }
 	}
 
-	public partial class AgentSetPauseCodeId
+	public partial class AgentSetPauseCodeId : StatisticsEvent
 	{
 		public string AgentId { get; set; }
 		public string PauseCodeId { get; set; }
-		public long EventId { get; set; }
-		public string ServerId { get; set; }
-		public string SiteId { get; set; }
-		public DateTime UTCDateTime { get; set; } = DateTime.UtcNow;
-		public TimeSpan TimezoneOffset { get; set; }
 	}
 
-	public partial class AgentSetWaitingCodeId
+	public partial class AgentSetWaitingCodeId : StatisticsEvent
 	{
 		public string AgentId { get; set; }
 		public string WaitingCodeId { get; set; }
-		public long EventId { get; set; }
-		public string ServerId { get; set; }
-		public string SiteId { get; set; }
-		public DateTime UTCDateTime { get; set; } = DateTime.UtcNow;
-		public TimeSpan TimezoneOffset { get; set; }
 	}
 
-	public partial class AgentLogout
+	public partial class AgentLogout : StatisticsEvent
 	{
 		public string AgentId { get; set; }
-		public long EventId { get; set; }
-		public string ServerId { get; set; }
-		public string SiteId { get; set; }
-		public DateTime UTCDateTime { get; set; } = DateTime.UtcNow;
-		public TimeSpan TimezoneOffset { get; set; }
 	}
 
-	public partial class AgentSoftphoneNetworkInfo
+	public partial class AgentSoftphoneNetworkInfo : StatisticsEvent
 	{
 		public string AgentId { get; set; }
-		public long EventId { get; set; }
-		public string ServerId { get; set; }
-		public string SiteId { get; set; }
-		public DateTime UTCDateTime { get; set; } = DateTime.UtcNow;
-		public TimeSpan TimezoneOffset { get; set; }
 	}
 
-	public partial class AgentReady
+	public partial class AgentReady : StatisticsEvent
 	{
 		public string AgentId { get; set; }
 		public MediaType Media { get; set; }
-		public long EventId { get; set; }
-		public string ServerId { get; set; }
-		public string SiteId { get; set; }
-		public DateTime UTCDateTime { get; set; } = DateTime.UtcNow;
-		public TimeSpan TimezoneOffset { get; set; }
 	}
 
-	public partial class AgentNotReady
+	public partial class AgentNotReady : StatisticsEvent
 	{
 		public string AgentId { get; set; }
 		public MediaType Media { get; set; }
-		public long EventId { get; set; }
-		public string ServerId { get; set; }
-		public string SiteId { get; set; }
-		public DateTime UTCDateTime { get; set; } = DateTime.UtcNow;
-		public TimeSpan TimezoneOffset { get; set; }
 	}
 
-	public partial class AgentProcessing
+	public partial class AgentProcessing : StatisticsEvent
 	{
-		public long EventId { get; set; }
-		public string ServerId { get; set; }
-		public string SiteId { get; set; }
-		public DateTime UTCDateTime { get; set; } = DateTime.UtcNow;
-		public TimeSpan TimezoneOffset { get; set; }
 	}
 
-	public partial class AgentDialing
+	public partial class AgentDialing : StatisticsEvent
 	{
 		public string AgentId { get; set; }
 		public string ContactId { get; set; }
 		public string TeamId { get; set; }
-		public long EventId { get; set; }
-		public string ServerId { get; set; }
-		public string SiteId { get; set; }
-		public DateTime UTCDateTime { get; set; } = DateTime.UtcNow;
-		public TimeSpan TimezoneOffset { get; set; }
 	}
 
-	public partial class AgentUnreachable
+	public partial class AgentUnreachable : StatisticsEvent
 	{
 		public string ContactId { get; set; }
 		public string AgentId { get; set; }
-		public long EventId { get; set; }
-		public string ServerId { get; set; }
-		public string SiteId { get; set; }
-		public DateTime UTCDateTime { get; set; } = DateTime.UtcNow;
-		public TimeSpan TimezoneOffset { get; set; }
 	}
 
-	public partial class SetCustomerId
+	public partial class SetCustomerId : StatisticsEvent
 	{
 		public string ContactId { get; set; }
 		public string CustomerId { get; set; }
-		public long EventId { get; set; }
-		public string ServerId { get; set; }
-		public string SiteId { get; set; }
-		public DateTime UTCDateTime { get; set; } = DateTime.UtcNow;
-		public TimeSpan TimezoneOffset { get; set; }
 	}
 
-	public partial class ContactTopic
+	public partial class ContactTopic : StatisticsEvent
 	{
 		public string ContactId { get; set; }
-		public long EventId { get; set; }
-		public string ServerId { get; set; }
-		public string SiteId { get; set; }
-		public DateTime UTCDateTime { get; set; } = DateTime.UtcNow;
-		public TimeSpan TimezoneOffset { get; set; }
 	}
 
-	public partial class EndIVR
+	public partial class EndIVR : StatisticsEvent
 	{
 		public string ContactId { get; set; }
-		public long EventId { get; set; }
-		public string ServerId { get; set; }
-		public string SiteId { get; set; }
-		public DateTime UTCDateTime { get; set; } = DateTime.UtcNow;
-		public TimeSpan TimezoneOffset { get; set; }
 	}
 
-	public partial class IVRInfo
+	public partial class IVRInfo : StatisticsEvent
 	{
 		public string ContactId { get; set; }
-		public long EventId { get; set; }
-		public string ServerId { get; set; }
-		public string SiteId { get; set; }
-		public DateTime UTCDateTime { get; set; } = DateTime.UtcNow;
-		public TimeSpan TimezoneOffset { get; set; }
 	}
 
-	public partial class ActivityIsClosed
+	public partial class ActivityIsClosed : StatisticsEvent
 	{
-		public long EventId { get; set; }
-		public string ServerId { get; set; }
-		public string SiteId { get; set; }
-		public DateTime UTCDateTime { get; set; } = DateTime.UtcNow;
-		public TimeSpan TimezoneOffset { get; set; }
 	}
 
-	public partial class Overflow
+	public partial class Overflow : StatisticsEvent
 	{
 		public string ContactId { get; set; }
-		public long EventId { get; set; }
-		public string ServerId { get; set; }
-		public string SiteId { get; set; }
-		public DateTime UTCDateTime { get; set; } = DateTime.UtcNow;
-		public TimeSpan TimezoneOffset { get; set; }
 	}
 
-	public partial class StartIVR
+	public partial class StartIVR : StatisticsEvent
 	{
 		public string ContactId { get; set; }
-		public long EventId { get; set; }
-		public string ServerId { get; set; }
-		public string SiteId { get; set; }
-		public DateTime UTCDateTime { get; set; } = DateTime.UtcNow;
-		public TimeSpan TimezoneOffset { get; set; }
 	}
 
-	public partial class ContactPreview
+	public partial class ContactPreview : StatisticsEvent
 	{
 		public string ContactId { get; set; }
 		public string AgentId { get; set; }
-		public long EventId { get; set; }
-		public string ServerId { get; set; }
-		public string SiteId { get; set; }
-		public DateTime UTCDateTime { get; set; } = DateTime.UtcNow;
-		public TimeSpan TimezoneOffset { get; set; }
 	}
 
-	public partial class VoiceDisconnected
+	public partial class VoiceDisconnected : StatisticsEvent
 	{
 		public string ContactId { get; set; }
 		public string AgentId { get; set; }
-		public long EventId { get; set; }
-		public string ServerId { get; set; }
-		public string SiteId { get; set; }
-		public DateTime UTCDateTime { get; set; } = DateTime.UtcNow;
-		public TimeSpan TimezoneOffset { get; set; }
 	}
 
-	public partial class ContactTerminated
+	public partial class ContactTerminated : StatisticsEvent
 	{
 		public string ContactId { get; set; }
 		public string AgentId { get; set; }
-		public long EventId { get; set; }
-		public string ServerId { get; set; }
-		public string SiteId { get; set; }
-		public DateTime UTCDateTime { get; set; } = DateTime.UtcNow;
-		public TimeSpan TimezoneOffset { get; set; }
 	}
 
-	public partial class ChatMessage
+	public partial class ChatMessage : StatisticsEvent
 	{
 		public string ContactId { get; set; }
 		public string Originator { get; set; }
 		public string Destination { get; set; }
 		public MessageEventType MessageType { get; set; }
-		public long EventId { get; set; }
-		public string ServerId { get; set; }
-		public string SiteId { get; set; }
-		public DateTime UTCDateTime { get; set; } = DateTime.UtcNow;
-		public TimeSpan TimezoneOffset { get; set; }
 	}
 
-	public partial class ContactDisconnected
+	public partial class ContactDisconnected : StatisticsEvent
 	{
-		public long EventId { get; set; }
-		public string ServerId { get; set; }
-		public string SiteId { get; set; }
-		public DateTime UTCDateTime { get; set; } = DateTime.UtcNow;
-		public TimeSpan TimezoneOffset { get; set; }
 	}
 
-	public partial class ContactHeld
+	public partial class ContactHeld : StatisticsEvent
 	{
 		public string ContactId { get; set; }
 		public bool ContactHeldReason { get; set; }
-		public long EventId { get; set; }
-		public string ServerId { get; set; }
-		public string SiteId { get; set; }
-		public DateTime UTCDateTime { get; set; } = DateTime.UtcNow;
-		public TimeSpan TimezoneOffset { get; set; }
 	}
 
-	public partial class Dequeue
+	public partial class Dequeue : StatisticsEvent
 	{
 		public ContactDirection Direction { get; set; }
 		public string ActivityId { get; set; }
 		public int Adjustment { get; set; }
-		public long EventId { get; set; }
-		public string ServerId { get; set; }
-		public string SiteId { get; set; }
-		public DateTime UTCDateTime { get; set; } = DateTime.UtcNow;
-		public TimeSpan TimezoneOffset { get; set; }
 	}
 
-	public partial class Enqueue
+	public partial class Enqueue : StatisticsEvent
 	{
 		public int RepresentativeCountAdjustment { get; set; }
 		public QueueType QueueType { get; set; }
-		public long EventId { get; set; }
-		public string ServerId { get; set; }
-		public string SiteId { get; set; }
-		public DateTime UTCDateTime { get; set; } = DateTime.UtcNow;
-		public TimeSpan TimezoneOffset { get; set; }
 	}
 
-	public partial class QueuePositionChanged
+	public partial class QueuePositionChanged : StatisticsEvent
 	{
 		public string ContactId { get; set; }
 		public string QueueId { get; set; }
 		public int RepresentativeCountAdjustment { get; set; }
-		public long EventId { get; set; }
-		public string ServerId { get; set; }
-		public string SiteId { get; set; }
-		public DateTime UTCDateTime { get; set; } = DateTime.UtcNow;
-		public TimeSpan TimezoneOffset { get; set; }
 	}
 
-	public partial class PhoneContactOffered
+	public partial class PhoneContactOffered : StatisticsEvent
 	{
 		public string ContactId { get; set; }
 		public string ActivityId { get; set; }
@@ -392,20 +252,10 @@ namespace ZalriRex.Data
 		public MediaType ContactType { get; set; }
 		public string Destination { get; set; }
 		public string Originator { get; set; }
-		public long EventId { get; set; }
-		public string ServerId { get; set; }
-		public string SiteId { get; set; }
-		public DateTime UTCDateTime { get; set; } = DateTime.UtcNow;
-		public TimeSpan TimezoneOffset { get; set; }
 	}
 
-	public partial class ChatContactOffered
+	public partial class ChatContactOffered : StatisticsEvent
 	{
-		public long EventId { get; set; }
-		public string ServerId { get; set; }
-		public string SiteId { get; set; }
-		public DateTime UTCDateTime { get; set; } = DateTime.UtcNow;
-		public TimeSpan TimezoneOffset { get; set; }
 	}
 
 	public partial class EMailContactOffered
@@ -415,7 +265,7 @@ namespace ZalriRex.Data
 		public string SiteId { get; set; }
 	}
 
-	public partial class PhoneContactDialing
+	public partial class PhoneContactDialing : StatisticsEvent
 	{
 		public string ContactId { get; set; }
 		public string ActivityId { get; set; }
@@ -423,128 +273,63 @@ namespace ZalriRex.Data
 		public MediaType ContactType { get; set; }
 		public string Destination { get; set; }
 		public string Originator { get; set; }
-		public long EventId { get; set; }
-		public string ServerId { get; set; }
-		public string SiteId { get; set; }
-		public DateTime UTCDateTime { get; set; } = DateTime.UtcNow;
-		public TimeSpan TimezoneOffset { get; set; }
 	}
 
-	public partial class EventserverStateChange
+	public partial class EventserverStateChange : StatisticsEvent
 	{
-		public long EventId { get; set; }
-		public string ServerId { get; set; }
-		public string SiteId { get; set; }
-		public DateTime UTCDateTime { get; set; } = DateTime.UtcNow;
-		public TimeSpan TimezoneOffset { get; set; }
 	}
 
-	public partial class Reconnect
+	public partial class Reconnect : StatisticsEvent
 	{
-		public long EventId { get; set; }
-		public string ServerId { get; set; }
-		public string SiteId { get; set; }
-		public DateTime UTCDateTime { get; set; } = DateTime.UtcNow;
-		public TimeSpan TimezoneOffset { get; set; }
 	}
 
-	public partial class MonitorStart
+	public partial class MonitorStart : StatisticsEvent
 	{
 		public string AgentId { get; set; }
-		public long EventId { get; set; }
-		public string ServerId { get; set; }
-		public string SiteId { get; set; }
-		public DateTime UTCDateTime { get; set; } = DateTime.UtcNow;
-		public TimeSpan TimezoneOffset { get; set; }
 	}
 
-	public partial class MonitorEnd
+	public partial class MonitorEnd : StatisticsEvent
 	{
 		public string AgentId { get; set; }
-		public long EventId { get; set; }
-		public string ServerId { get; set; }
-		public string SiteId { get; set; }
-		public DateTime UTCDateTime { get; set; } = DateTime.UtcNow;
-		public TimeSpan TimezoneOffset { get; set; }
 	}
 
-	public partial class VoiceListeningStart
+	public partial class VoiceListeningStart : StatisticsEvent
 	{
 		public string AgentId { get; set; }
-		public long EventId { get; set; }
-		public string ServerId { get; set; }
-		public string SiteId { get; set; }
-		public DateTime UTCDateTime { get; set; } = DateTime.UtcNow;
-		public TimeSpan TimezoneOffset { get; set; }
 	}
 
-	public partial class VoiceListeningStop
+	public partial class VoiceListeningStop : StatisticsEvent
 	{
 		public string AgentId { get; set; }
-		public long EventId { get; set; }
-		public string ServerId { get; set; }
-		public string SiteId { get; set; }
-		public DateTime UTCDateTime { get; set; } = DateTime.UtcNow;
-		public TimeSpan TimezoneOffset { get; set; }
 	}
 
-	public partial class ViewScreenStart
+	public partial class ViewScreenStart : StatisticsEvent
 	{
 		public string AgentId { get; set; }
-		public long EventId { get; set; }
-		public string ServerId { get; set; }
-		public string SiteId { get; set; }
-		public DateTime UTCDateTime { get; set; } = DateTime.UtcNow;
-		public TimeSpan TimezoneOffset { get; set; }
 	}
 
-	public partial class ViewScreenStop
+	public partial class ViewScreenStop : StatisticsEvent
 	{
 		public string AgentId { get; set; }
-		public long EventId { get; set; }
-		public string ServerId { get; set; }
-		public string SiteId { get; set; }
-		public DateTime UTCDateTime { get; set; } = DateTime.UtcNow;
-		public TimeSpan TimezoneOffset { get; set; }
 	}
 
-	public partial class RecordingStart
+	public partial class RecordingStart : StatisticsEvent
 	{
 		public string AgentId { get; set; }
-		public long EventId { get; set; }
-		public string ServerId { get; set; }
-		public string SiteId { get; set; }
-		public DateTime UTCDateTime { get; set; } = DateTime.UtcNow;
-		public TimeSpan TimezoneOffset { get; set; }
 	}
 
-	public partial class RecordingStop
+	public partial class RecordingStop : StatisticsEvent
 	{
 		public string AgentId { get; set; }
-		public long EventId { get; set; }
-		public string ServerId { get; set; }
-		public string SiteId { get; set; }
-		public DateTime UTCDateTime { get; set; } = DateTime.UtcNow;
-		public TimeSpan TimezoneOffset { get; set; }
 	}
 
-	public partial class AddRecordingRequest
+	public partial class AddRecordingRequest : StatisticsEvent
 	{
 		public string AgentId { get; set; }
-		public long EventId { get; set; }
-		public string ServerId { get; set; }
-		public string SiteId { get; set; }
-		public DateTime UTCDateTime { get; set; } = DateTime.UtcNow;
-		public TimeSpan TimezoneOffset { get; set; }
 	}
 
-	public partial class RemoveRecordingRequest
+	public partial class RemoveRecordingRequest : StatisticsEvent
 	{
 		public string AgentId { get; set; }
-		public long EventId { get; set; }
-		public string ServerId { get; set; }
-		public string SiteId { get; set; }
-		public DateTime UTCDateTime { get; set; } = DateTime.UtcNow;
-		public TimeSpan TimezoneOffset { get; set; }
 	}
 }
