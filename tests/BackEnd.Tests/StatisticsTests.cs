@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Specialized;
 using System.IO;
-using System.Linq;
 using Xunit;
 using ZalriRex;
 using ZalriRex.Admin;
@@ -49,12 +48,6 @@ namespace BackEnd.Tests
                 Directory.Delete(folder, true);
         }
 
-        string[] Json(string id, string key)
-        {
-            supervisor.Publish();
-            return (string[])client.GetItemData(DispatcherItemTypes.Json, id, key);
-        }
-
         [Fact]
         public void TheAdminDataIsMirroredAndItsChangesReachTheDispatcher()
         {
@@ -62,12 +55,12 @@ namespace BackEnd.Tests
             Assert.Equal(new[] { "Q1" }, supervisor.Teams["T1"].Queues);
             Assert.Equal(new[] { "A1" }, supervisor.Teams["T1"].Agents);
             Assert.Equal("Spring", supervisor.Inbound["IN1"].CampaignName);
-            Assert.True(supervisor.Agents.ContainsKey("A1"));
 
             admin.Store.Update("Queue", "Q1", r => r["Description"] = "Sales and returns");
 
             Assert.Equal("Sales and returns", supervisor.Queue["Q1"].Description);
-            Assert.Contains("Sales and returns", Json("Queue.Q1", supervisor.Queue["Q1"].DispatcherKey));
+            supervisor.Publish();
+            Assert.Contains("Sales and returns", (string[])client.GetItemData(DispatcherItemTypes.Json, "Queue.Q1", supervisor.Queue["Q1"].DispatcherKey));
         }
 
         [Fact]
@@ -79,8 +72,7 @@ namespace BackEnd.Tests
 
             TeamDescription team = supervisor.Teams["T1"];
             Assert.Equal(1, team.RealTime.AgentInReady);
-            AgentDescription agent = supervisor.Agents["A1"];
-            Assert.Equal(agent.ToDispatcherValueArray(), Json("Agent.A1", agent.DispatcherKey));
+            supervisor.Publish();
             Assert.Equal(AgentStates.Available, client.GetItemData(DispatcherItemTypes.AgentState, "A1", "AGENT_STATE"));
 
             supervisor.ProcessEvent(new AgentNotReady { AgentId = "A1", Media = MediaType.Voice });
@@ -102,7 +94,6 @@ namespace BackEnd.Tests
             supervisor.ProcessEvent(new ContactTerminated { ContactId = "K1", AgentId = "A1", UTCDateTime = start.AddSeconds(70) });
 
             Assert.True(supervisor.ContactHistoryList.ContainsKey("K1"));
-            Assert.False(supervisor.Contacts.ContainsKey("K1"));
             InboundHistory history = supervisor.Inbound["IN1"].History;
             Assert.Equal(1, history.Receieved);
             Assert.Equal(1, history.HandledByAgent);

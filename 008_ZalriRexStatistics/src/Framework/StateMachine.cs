@@ -97,16 +97,6 @@ namespace ZalriRex.Statistics
 			remove { m_Supervision.SupervisionItemChanged -= value; }
 		}
 
-		public IDictionary<string, AgentDescription> Agents
-		{
-			get { return m_AgentList; }
-		}
-
-		public IDictionary<string, ContactDescription> Contacts
-		{
-			get { return m_ContactList; }
-		}
-
 		protected void MonitoringLog(string message, MonitoringLevel level)
 		{
 			Monitoring.Log(GetType().Name, message, level);
