@@ -97,6 +97,7 @@ namespace BackEnd.Tests
             InboundHistory history = supervisor.Inbound["IN1"].History;
             Assert.Equal(1, history.Receieved);
             Assert.Equal(1, history.HandledByAgent);
+            Assert.Equal(1, history.Waiting);
             Assert.Equal(1, supervisor.Queue["Q1"].History.Processed);
             Assert.Equal(TimeSpan.FromSeconds(5), finished[6]);
             Assert.Equal(TimeSpan.FromSeconds(64), finished[7]);

@@ -110,6 +110,7 @@ namespace ZalriRex.Statistics
 		public readonly DateTime Created;
 		public DateTime Ended;
 		public bool IsDisconnected;
+		/// <summary>Whether the contact waited in a queue (rather than going straight to an agent).</summary>
 		public bool sWaitInQueue;
 		public DateTime EnQueueTime;
 		public TimeSpan QueueTime;

@@ -64,11 +64,6 @@ namespace ZalriRex.Statistics
 			get { return "S.Production"; }
 		}
 
-		public double this[SupProduction item]
-		{
-			get { return m_Values[(int)item]; }
-		}
-
 		public void AddOneToValue(SupProduction item)
 		{
 			m_Values[(int)item]++;

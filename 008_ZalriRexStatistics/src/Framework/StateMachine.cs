@@ -78,6 +78,7 @@ namespace ZalriRex.Statistics
 		protected SupervisionNotifier m_Supervision = new SupervisionNotifier();
 		private readonly object m_Sync = new object();
 		private Timer m_Timer;
+		private int m_Publishing;
 
 		protected StateMachine(IDispatcherClient dispatcherClient)
 		{
@@ -108,14 +109,16 @@ namespace ZalriRex.Statistics
 			lock (m_Sync)
 			{
 				StateMachineDispatchSupValues();
-				if (m_Config.SendPeakValues)
-					SendPeakValuesToDispatcher();
+				SendPeakValuesToDispatcher();
 			}
 			_DispatcherPublisher.Flush();
 		}
 
+		/// <summary>Publishes, unless the last round (its items' delays) is still going on.</summary>
 		private void OnTimer(object state)
 		{
+			if (Interlocked.Exchange(ref m_Publishing, 1) == 1)
+				return;
 			try
 			{
 				Publish();
@@ -123,6 +126,10 @@ namespace ZalriRex.Statistics
 			catch (Exception exception)
 			{
 				MonitoringLog(exception.ToString(), MonitoringLevel.Error);
+			}
+			finally
+			{
+				m_Publishing = 0;
 			}
 		}
 
@@ -315,7 +322,6 @@ namespace ZalriRex.Statistics
 				item.Available = false;
 			agent.State = AgentStates.LogOff;
 			RefreshAgentState(agent, info.UTCDateTime, info.TimezoneOffset);
-			RemoveRealTimeTeamAgentInfo(agent);
 			DeleteAgent(info.AgentId);
 		}
 
@@ -324,14 +330,14 @@ namespace ZalriRex.Statistics
 			m_AgentList.Remove(agentId);
 		}
 
-		/// <summary>The agent takes the contact: it joins the contact's agents, talking.</summary>
+		/// <summary>The agent takes the contact: it joins the contact's agents, connected.</summary>
 		protected virtual void AgentProcessing(AgentProcessing info)
 		{
 			AgentDescription agent = KnownAgent(info.AgentId);
 			ContactDescription contact;
 			if (agent == null || !m_ContactList.TryGetValue(info.ContactId, out contact))
 				return;
-			SetAgentAction(contact, agent, AgentContactAction.Talking, info.UTCDateTime);
+			SetAgentAction(contact, agent, AgentContactAction.Connected, info.UTCDateTime);
 			ChangeContactState(contact, ContactState.AgentConnected, info.UTCDateTime);
 			RefreshAgentState(agent, info.UTCDateTime, info.TimezoneOffset);
 		}
@@ -449,7 +455,7 @@ namespace ZalriRex.Statistics
 				return ContactState.OverflowedContact;
 			if (contact.HistoryAgentList.Any(a => a.Connected) || contact.CurrentAgentList.Values.Any(a => a.Connected))
 				return ContactState.HandledByAgent;
-			if (contact.CurrentQueueList.Count > 0 || contact.sWaitInQueue)
+			if (contact.CurrentQueueList.Count > 0)
 				return ContactState.EndInQueue;
 			if (contact.ContactStateList.History.Any(s => s.Value == ContactState.IvrFlow))
 				return ContactState.EndInIVR;
@@ -526,7 +532,6 @@ namespace ZalriRex.Statistics
 				StartDateTime = info.UTCDateTime,
 				QueueType = info.QueueType,
 			});
-			contact.sWaitInQueue = true;
 			if (contact.EnQueueTime == default(DateTime))
 				contact.EnQueueTime = info.UTCDateTime;
 			ChangeContactState(contact, ContactState.SystemPending, info.UTCDateTime);
@@ -551,8 +556,8 @@ namespace ZalriRex.Statistics
 			queue.Duration = info.UTCDateTime - queue.StartDateTime;
 			queue.Adjustment = info.Adjustment;
 			contact.QueueTime += queue.Duration;
-			if (contact.CurrentQueueList.Count == 0)
-				contact.sWaitInQueue = false;
+			if (queue.Duration > TimeSpan.Zero)
+				contact.sWaitInQueue = true;
 			UpdateQueueHistory(queue, info.UTCDateTime, info.TimezoneOffset, contact.IsDisconnected, contact.OverflowList.Count > 0, null);
 		}
 
