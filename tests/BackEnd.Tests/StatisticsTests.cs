@@ -16,7 +16,7 @@ namespace BackEnd.Tests
     /// </summary>
     public class StatisticsTests : IDisposable
     {
-        const string Centre = "{\"Queue\":{\"Q1\":{\"Id\":\"Q1\",\"Description\":\"Sales\",\"Type\":\"Voice\"}},"
+        const string Centre = "{\"Queue\":{\"Q1\":{\"Id\":\"Q1\",\"Description\":\"Sales\",\"Type\":\"Voice\",\"GroupKey\":\"G1\"}},"
             + "\"Team\":{\"T1\":{\"Id\":\"T1\",\"Description\":\"Sellers\"}},"
             + "\"QueueTeam\":{\"L1\":{\"Queue\":{\"Id\":\"Q1\"},\"Team\":{\"Id\":\"T1\"}}},"
             + "\"Campaign\":{\"C1\":{\"Id\":\"C1\",\"Description\":\"Spring\"}},"
@@ -59,6 +59,7 @@ namespace BackEnd.Tests
             admin.Store.Update("Queue", "Q1", r => r["Description"] = "Sales and returns");
 
             Assert.Equal("Sales and returns", supervisor.Queue["Q1"].Description);
+            Assert.Equal("G1", supervisor.Queue["Q1"].GroupKey);
             supervisor.Publish();
             Assert.Contains("Sales and returns", (string[])client.GetItemData(DispatcherItemTypes.Json, "Queue.Q1", supervisor.Queue["Q1"].DispatcherKey));
         }

@@ -85,6 +85,15 @@ namespace ZalriRex.Admin
 					return;
 				m_StatisticsWatching = true;
 			}
+			// The fields go onto the objects just read before the ACD's reader tells of their changes.
+			bool acd;
+			lock (m_Sync)
+				acd = m_AcdWatching;
+			if (acd)
+				Store.Changed -= ReadAcd;
+			Store.Changed += AddStatisticsFields;
+			if (acd)
+				Store.Changed += ReadAcd;
 			Store.Changed += ReadStatistics;
 			ReadStatistics();
 		}
@@ -144,29 +153,11 @@ namespace ZalriRex.Admin
 		/// </summary>
 		private void ReadStatisticsRecords(Dictionary<string, Dictionary<string, string>> records)
 		{
-			Dictionary<string, JObject> agentRecords = Keyed(records, "Agent");
+			Keyed(records, "Agent");
+			Keyed(records, "InboundActivity");
+			AddStatisticsFields();
 			foreach (Team team in m_Teams)
 				team.GroupKey = Value(Records("Team").Where(r => string.Equals(Value(r.Value, "Id") ?? r.Key, team.Id, StringComparison.OrdinalIgnoreCase)).Select(r => r.Value).FirstOrDefault(), "GroupKey");
-			foreach (Agent agent in m_Agents)
-				Groups(agentRecords[agent.Id], (g, s, a) => { agent.GroupKey = g; agent.SupGroupKey = s; agent.Active = a; });
-			foreach (KeyValuePair<string, JObject> r in Records("Queue"))
-			{
-				Queue queue = m_Queues.FirstOrDefault(q => string.Equals(q.Id, Value(r.Value, "Id") ?? r.Key, StringComparison.OrdinalIgnoreCase));
-				if (queue != null)
-					Groups(r.Value, (g, s, a) => { queue.GroupKey = g; queue.SupGroupKey = s; queue.Active = a; });
-			}
-			Dictionary<string, JObject> inboundRecords = Keyed(records, "InboundActivity");
-			foreach (InboundActivity activity in m_InboundActivities)
-			{
-				JObject r = inboundRecords[activity.Id];
-				Groups(r, (g, s, a) => { activity.GroupKey = g; activity.SupGroupKey = s; });
-				activity.SlaPercentageHandledInTime = Number(Value(r, "SlaPercentageHandledInTime"));
-				activity.SlaPercentageToHandle = Number(Value(r, "SlaPercentageToHandle"));
-				activity.SlaTime = Number(Value(r, "SlaTime"));
-				activity.SlaMode = Number(Value(r, "SlaMode"));
-				activity.SlaIncludeOverflow = Value(r, "SlaIncludeOverflow") == "true";
-				activity.ActivityQueues = activity.QueueId == null ? new List<ActivityQueue>() : new List<ActivityQueue> { new ActivityQueue { QueueId = activity.QueueId } };
-			}
 			m_StatisticsCampaigns = Keyed(records, "Campaign").Select(r =>
 			{
 				var campaign = new Campaign { Id = r.Key, Description = Value(r.Value, "Description") };
@@ -194,6 +185,32 @@ namespace ZalriRex.Admin
 			foreach (Campaign campaign in m_StatisticsCampaigns)
 				campaign.OutboundActivities = m_StatisticsOutbound.Where(o => string.Equals(o.CampaignId, campaign.Id, StringComparison.OrdinalIgnoreCase)).ToList();
 			m_Qualifications = Keyed(records, "Qualification").Select(r => new Qualification { Id = r.Key, CustomValue = Value(r.Value, "CustomValue"), Description = Value(r.Value, "Description") }).ToList();
+		}
+
+		/// <summary>Adds the statistics' fields to the agents, queues and inbound activities that the store's reader made.</summary>
+		private void AddStatisticsFields()
+		{
+			lock (m_Sync)
+			{
+				foreach (KeyValuePair<string, JObject> r in Records("Agent"))
+					foreach (Agent agent in m_Agents.Where(a => string.Equals(a.Id, Value(r.Value, "Id") ?? r.Key, StringComparison.OrdinalIgnoreCase)))
+						Groups(r.Value, (g, s, a) => { agent.GroupKey = g; agent.SupGroupKey = s; agent.Active = a; });
+				foreach (KeyValuePair<string, JObject> r in Records("Queue"))
+					foreach (Queue queue in m_Queues.Where(q => string.Equals(q.Id, Value(r.Value, "Id") ?? r.Key, StringComparison.OrdinalIgnoreCase)))
+						Groups(r.Value, (g, s, a) => { queue.GroupKey = g; queue.SupGroupKey = s; queue.Active = a; });
+				foreach (KeyValuePair<string, JObject> record in Records("InboundActivity"))
+					foreach (InboundActivity activity in m_InboundActivities.Where(i => string.Equals(i.Id, Value(record.Value, "Id") ?? record.Key, StringComparison.OrdinalIgnoreCase)))
+					{
+						JObject r = record.Value;
+						Groups(r, (g, s, a) => { activity.GroupKey = g; activity.SupGroupKey = s; });
+						activity.SlaPercentageHandledInTime = Number(Value(r, "SlaPercentageHandledInTime"));
+						activity.SlaPercentageToHandle = Number(Value(r, "SlaPercentageToHandle"));
+						activity.SlaTime = Number(Value(r, "SlaTime"));
+						activity.SlaMode = Number(Value(r, "SlaMode"));
+						activity.SlaIncludeOverflow = Value(r, "SlaIncludeOverflow") == "true";
+						activity.ActivityQueues = activity.QueueId == null ? new List<ActivityQueue>() : new List<ActivityQueue> { new ActivityQueue { QueueId = activity.QueueId } };
+					}
+			}
 		}
 
 		private static void Groups(JObject record, Action<string, string, bool> set)
