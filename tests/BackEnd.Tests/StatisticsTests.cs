@@ -88,8 +88,8 @@ namespace BackEnd.Tests
             DateTime start = DateTime.UtcNow;
             supervisor.ProcessEvent(new AgentLogin { AgentId = "A1" });
             supervisor.ProcessEvent(new PhoneContactOffered { ContactId = "K1", ActivityId = "IN1", CampaignId = "C1", ContactType = MediaType.Voice, UTCDateTime = start });
-            supervisor.ProcessEvent(new Enqueue { ContactId = "K1", QueueId = "Q1", RepresentativeCountAdjustment = 1, UTCDateTime = start.AddSeconds(1) });
-            supervisor.ProcessEvent(new Dequeue { ContactId = "K1", QueueId = "Q1", ActivityId = "IN1", Direction = ContactDirection.Inbound, Adjustment = 1, UTCDateTime = start.AddSeconds(6) });
+            supervisor.ProcessEvent(new Enqueue { ContactId = "K1", QueueId = "Q1", UTCDateTime = start.AddSeconds(1) });
+            supervisor.ProcessEvent(new Dequeue { ContactId = "K1", QueueId = "Q1", ActivityId = "IN1", Direction = ContactDirection.Inbound, UTCDateTime = start.AddSeconds(6) });
             supervisor.ProcessEvent(new AgentProcessing { AgentId = "A1", ContactId = "K1", UTCDateTime = start.AddSeconds(6) });
             supervisor.ProcessEvent(new ContactDisconnected { ContactId = "K1", UTCDateTime = start.AddSeconds(66) });
             supervisor.ProcessEvent(new ContactTerminated { ContactId = "K1", AgentId = "A1", UTCDateTime = start.AddSeconds(70) });
@@ -100,8 +100,28 @@ namespace BackEnd.Tests
             Assert.Equal(1, history.HandledByAgent);
             Assert.Equal(1, history.Waiting);
             Assert.Equal(1, supervisor.Queue["Q1"].History.Processed);
+            Assert.Equal(0, supervisor.Queue["Q1"].RealTime.Waiting);
             Assert.Equal(TimeSpan.FromSeconds(5), finished[6]);
             Assert.Equal(TimeSpan.FromSeconds(64), finished[7]);
+        }
+
+        [Fact]
+        public void ACustomerHangingUpInTheQueueIsCountedAbandoned()
+        {
+            DateTime start = DateTime.UtcNow;
+            supervisor.ProcessEvent(new PhoneContactOffered { ContactId = "K2", ActivityId = "IN1", CampaignId = "C1", ContactType = MediaType.Voice, UTCDateTime = start });
+            supervisor.ProcessEvent(new Enqueue { ContactId = "K2", QueueId = "Q1", UTCDateTime = start.AddSeconds(1) });
+            Assert.Equal(1, supervisor.Queue["Q1"].RealTime.Waiting);
+
+            supervisor.ProcessEvent(new ContactDisconnected { ContactId = "K2", UTCDateTime = start.AddSeconds(31) });
+
+            QueueHistory queue = supervisor.Queue["Q1"].History;
+            Assert.Equal(0, supervisor.Queue["Q1"].RealTime.Waiting);
+            Assert.Equal(1, queue.Abandoned);
+            Assert.Equal(TimeSpan.FromSeconds(30), queue.AbandonedTime);
+            Assert.Equal(0, queue.Sla_RatioToHandle);
+            Assert.Equal(1, supervisor.Inbound["IN1"].History.EndInSystemProcessing);
+            Assert.True(supervisor.ContactHistoryList.ContainsKey("K2"));
         }
     }
 }

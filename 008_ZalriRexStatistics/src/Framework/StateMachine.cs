@@ -455,7 +455,7 @@ namespace ZalriRex.Statistics
 				return ContactState.OverflowedContact;
 			if (contact.HistoryAgentList.Any(a => a.Connected) || contact.CurrentAgentList.Values.Any(a => a.Connected))
 				return ContactState.HandledByAgent;
-			if (contact.CurrentQueueList.Count > 0)
+			if (contact.CurrentQueueList.Count > 0 || contact.EnQueueTime != default(DateTime))
 				return ContactState.EndInQueue;
 			if (contact.ContactStateList.History.Any(s => s.Value == ContactState.IvrFlow))
 				return ContactState.EndInIVR;
@@ -552,13 +552,19 @@ namespace ZalriRex.Statistics
 			ContactQueueInformation queue;
 			if (!m_ContactList.TryGetValue(info.ContactId, out contact) || !contact.CurrentQueueList.TryGetValue(info.QueueId, out queue))
 				return;
-			contact.CurrentQueueList.Remove(info.QueueId);
-			queue.Duration = info.UTCDateTime - queue.StartDateTime;
 			queue.Adjustment = info.Adjustment;
+			LeaveQueue(contact, queue, info.UTCDateTime, info.TimezoneOffset, contact.IsDisconnected);
+		}
+
+		/// <summary>The contact leaves the queue after its wait there; abandoned when the customer hung up.</summary>
+		private void LeaveQueue(ContactDescription contact, ContactQueueInformation queue, DateTime date, TimeSpan timeZone, bool abandoned)
+		{
+			contact.CurrentQueueList.Remove(queue.Id);
+			queue.Duration = date - queue.StartDateTime;
 			contact.QueueTime += queue.Duration;
 			if (queue.Duration > TimeSpan.Zero)
 				contact.sWaitInQueue = true;
-			UpdateQueueHistory(queue, info.UTCDateTime, info.TimezoneOffset, contact.IsDisconnected, contact.OverflowList.Count > 0, null);
+			UpdateQueueHistory(queue, date, timeZone, abandoned, contact.OverflowList.Count > 0, null);
 		}
 
 		protected virtual void UpdateQueueHistory(ContactQueueInformation queue, DateTime date, TimeSpan timeZone, bool abandoned, bool isToOverflow, ZalriRex.Admin.InboundActivity inact)
@@ -605,7 +611,7 @@ namespace ZalriRex.Statistics
 				contact.Parameters.CustomerId = info.CustomerId;
 		}
 
-		/// <summary>The customer hung up: the contact ends once no agent works on it any more.</summary>
+		/// <summary>The customer hung up: the contact ends once no agent works on it any more, leaving its queues abandoned.</summary>
 		protected virtual void ContactDisconnected(ContactDisconnected info)
 		{
 			ContactDescription contact;
@@ -614,7 +620,11 @@ namespace ZalriRex.Statistics
 			contact.IsDisconnected = true;
 			ChangeContactState(contact, ContactState.ClientTerminated, info.UTCDateTime);
 			if (ContactWorkingAgentCount(contact) == 0)
+			{
+				foreach (ContactQueueInformation queue in contact.CurrentQueueList.Values.ToList())
+					LeaveQueue(contact, queue, info.UTCDateTime, info.TimezoneOffset, true);
 				ContactFinished(contact, info.UTCDateTime, info.TimezoneOffset);
+			}
 		}
 
 		protected virtual void VoiceDisconnected(VoiceDisconnected info)
