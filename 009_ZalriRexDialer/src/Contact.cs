@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using ZalriRex.Admin;
 
-using DialerEngine;
 using ZalriRex.ApplicationServer.Cloud;
 using ZalriRex.ApplicationServer.Diagnostics;
 
@@ -29,7 +28,7 @@ namespace ZalriRex.Dialer
 		private string mDialGroup;
 		private ContactInformation mContactInformation;
 		private DialingState mState;
-		private DialerClient mDialerClient;
+		private DialerEngine.DialerClient mDialerClient;
 
 		private ZalriRex.MediaType mMedia;
 		private ContactDestinationRole mDestinationRole;
@@ -590,11 +589,11 @@ namespace ZalriRex.Dialer
 			{
 				try
 				{
-					IActivity a = mEngine.cc.Admin.GetActivity(mActivityId);
-					Campaign C = mEngine.cc.Admin.GetCampaign(a.CampaignId);
-					NumberFormat nmb1 = mEngine.cc.Admin.GetNumberFormat(C.NumberFormat);
-					Location L = mEngine.cc.Admin.GetLocation(mEngine.LocationId);
-					NumberFormat nmb2 = mEngine.cc.Admin.GetNumberFormat(L.NumberFormat);
+					IActivity a = mEngine.m_Engine.Admin.GetActivity(mActivityId);
+					Campaign C = mEngine.m_Engine.Admin.GetCampaign(a.CampaignId);
+					NumberFormat nmb1 = mEngine.m_Engine.Admin.GetNumberFormat(C.NumberFormat);
+					Location L = mEngine.m_Engine.Admin.GetLocation(mEngine.LocationId);
+					NumberFormat nmb2 = mEngine.m_Engine.Admin.GetNumberFormat(L.NumberFormat);
 					if(reverse) 
 					{
 						if(nmb1.Engine.CanConvertTo(nmb2.Engine))
@@ -886,7 +885,7 @@ namespace ZalriRex.Dialer
 										mContactInformation.CustomerId,
 										mContactInformation.Description,
                                         mActivityId,
-                                        mEngine.cc.GetAgentsInDialingGroup(this.mDialGroup),
+                                        mEngine.m_Engine.GetAgentsInDialingGroup(this.mDialGroup),
                                         false
                                     );
 							}
@@ -975,7 +974,7 @@ namespace ZalriRex.Dialer
 									mContactInformation.CustomerId,
 									mContactInformation.Description,
 									mActivityId,
-									mEngine.cc.GetAgentsInDialingGroup(this.mDialGroup),
+									mEngine.m_Engine.GetAgentsInDialingGroup(this.mDialGroup),
 									false
 								);
 						}
@@ -1056,7 +1055,7 @@ namespace ZalriRex.Dialer
                                 mContactInformation.CustomerId,
                                 mContactInformation.Description,
                                 mActivityId,
-                                mEngine.cc.GetAgentsInDialingGroup(this.mDialGroup),
+                                mEngine.m_Engine.GetAgentsInDialingGroup(this.mDialGroup),
                                 false
                             );
                         }

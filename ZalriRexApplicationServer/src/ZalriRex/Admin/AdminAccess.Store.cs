@@ -91,7 +91,8 @@ namespace ZalriRex.Admin
 		public IActivity GetActivity(string activityId)
 		{
 			lock (m_Sync)
-				return m_InboundActivities.FirstOrDefault(a => string.Equals(a.Id, activityId, StringComparison.OrdinalIgnoreCase));
+				return m_InboundActivities.FirstOrDefault(a => string.Equals(a.Id, activityId, StringComparison.OrdinalIgnoreCase))
+					?? (IActivity)GetOutboundActivity(activityId);
 		}
 
 		public Queue GetQueueByShortCode(string shortCode)
