@@ -47,7 +47,8 @@ namespace BackEnd.Tests
 				""User"": [ { ""Id"": ""005U1"", ""UserName"": ""dialer@example.com"", ""Password"": ""pw"" } ],
 				""Campaign"": [ { ""Id"": ""701C1"" } ],
 				""Lead"": [ { ""Id"": ""00QL1"", ""Phone"": ""0100000001"", ""MobilePhone"": """" } ],
-				""CampaignMember"": [ { ""Id"": ""00vM1"", ""CampaignId"": ""701C1"", ""LeadId"": ""00QL1"", """ + Status + @""": ""ToCall"", ""belnolia__Dialer_priority__c"": ""1"" } ]
+				""CampaignMember"": [ { ""Id"": ""00vM1"", ""CampaignId"": ""701C1"", ""LeadId"": ""00QL1"", """ + Status + @""": ""ToCall"", ""belnolia__Dialer_priority__c"": ""1"" } ],
+				""Task"": [ { ""Id"": ""00TT1"", ""WhatId"": ""701C1"", ""WhoId"": ""00QL1"", ""OwnerId"": ""005U1"", ""Subject"": ""Call"", ""Status"": ""Not Started"", ""Priority"": ""Normal"" } ]
 			}");
 			crm = new SoapServer(Path.Combine(folder, "crm.json"), FreePort());
 
@@ -56,6 +57,9 @@ namespace BackEnd.Tests
 				""Agent"": { ""A1"": { ""Id"": ""A1"", ""Account"": ""alice"", ""DisplayText"": ""Alice"" } },
 				""OutboundActivity"": { ""OUT1"": { ""Id"": ""OUT1"", ""Mode"": ""Progressive"", ""Type"": ""Voice"", ""QueueId"": ""Q1"", ""MaxDialAttempts"": 1,
 					""DataSources"": [ { ""Id"": ""L1"", ""Type"": ""ZalriRex.Dialer.SFContactsProvider, ZalriRex.Dialer"", ""Connection"": """ + crm.Url + @""",
+						""DataSource"": ""701C1"", ""Configuration"": """ + configuration + @""" } ] },
+					""OUT2"": { ""Id"": ""OUT2"", ""Mode"": ""Progressive"", ""Type"": ""Voice"", ""QueueId"": ""Q1"",
+					""DataSources"": [ { ""Id"": ""T1"", ""Type"": ""ZalriRex.Dialer.SFContactsProvider2, ZalriRex.Dialer"", ""Connection"": """ + crm.Url + @""",
 						""DataSource"": ""701C1"", ""Configuration"": """ + configuration + @""" } ] } }
 			}");
 			AdminAccess admin = new AdminAccess(new NameValueCollection { { "dataFile", Path.Combine(folder, "admin.json") } });
@@ -112,7 +116,7 @@ namespace BackEnd.Tests
 			Assert.True(activity.Handles("D1"));
 			Assert.Equal(1, activity.LinesInUse);
 			// The CRM gets the call as a task in progress on the lead.
-			JObject task = crm.Records("Task").Single();
+			JObject task = crm.Records("Task").Single(t => (string)t["CallObject"] == "NCS 2.2");
 			Assert.Equal("00QL1", (string)task["WhoId"]);
 			Assert.Equal("In Progress", (string)task["Status"]);
 		}
@@ -170,6 +174,17 @@ namespace BackEnd.Tests
 			activity.SetContactTerminated("D1", "A1");
 
 			Assert.Equal("A1", (string)Member()["Last_agent__c"]);
+		}
+
+		[Fact]
+		public void TheTaskModelClaimsTheDueCallTasksOfTheDialerUser()
+		{
+			Contact[] contacts = dialer.GetActivityEngine("OUT2").ContactsManager.GetNextContacts(1, null);
+
+			Assert.Equal("00TT1", contacts.Single().ContactId);
+			Assert.Equal("0100000001", contacts[0].Destination);
+			Assert.Equal("In Progress", (string)crm.Records("Task").Single(t => (string)t["Id"] == "00TT1")["Status"]);
+			Assert.Empty(dialer.GetActivityEngine("OUT2").ContactsManager.GetNextContacts(1, null));
 		}
 
 		[Fact]
