@@ -48,12 +48,6 @@ namespace ZalriRex.Admin
 				}).FirstOrDefault();
 		}
 
-		public Qualification GetQualification(string qualificationId)
-		{
-			return Records("Qualification").Where(r => string.Equals(Value(r.Value, "Id") ?? r.Key, qualificationId, StringComparison.OrdinalIgnoreCase))
-				.Select(r => new Qualification { Id = Value(r.Value, "Id") ?? r.Key, Description = Value(r.Value, "Description") }).FirstOrDefault();
-		}
-
 		public Location GetLocation(string locationId)
 		{
 			return Records("Location").Where(r => string.Equals(Value(r.Value, "Id") ?? r.Key, locationId, StringComparison.OrdinalIgnoreCase))

@@ -131,13 +131,6 @@ namespace ZalriRex.Admin
 		public string NumberFormat { get; set; }
 	}
 
-	/// <summary>A qualification (table "Qualification"): what an agent says a contact came to.</summary>
-	public partial class Qualification
-	{
-		public string Id { get; set; }
-		public string Description { get; set; }
-	}
-
 	/// <summary>A location (table "Location"): the number format of its numbers.</summary>
 	public partial class Location
 	{
