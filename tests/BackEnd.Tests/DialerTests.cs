@@ -55,6 +55,7 @@ namespace BackEnd.Tests
 			string configuration = "<cfg><Credentials Login=\\\"dialer@example.com\\\" Password=\\\"pw\\\"/><Fields LastAgentId=\\\"Last_agent__c\\\"/></cfg>";
 			File.WriteAllText(Path.Combine(folder, "admin.json"), @"{
 				""Agent"": { ""A1"": { ""Id"": ""A1"", ""Account"": ""alice"", ""DisplayText"": ""Alice"" } },
+				""Qualification"": { ""QF1"": { ""Id"": ""QF1"", ""Description"": ""Interested"" } },
 				""OutboundActivity"": { ""OUT1"": { ""Id"": ""OUT1"", ""Mode"": ""Progressive"", ""Type"": ""Voice"", ""QueueId"": ""Q1"", ""MaxDialAttempts"": 1,
 					""DataSources"": [ { ""Id"": ""L1"", ""Type"": ""ZalriRex.Dialer.SFContactsProvider, ZalriRex.Dialer"", ""Connection"": """ + crm.Url + @""",
 						""DataSource"": ""701C1"", ""Configuration"": """ + configuration + @""" } ] },
@@ -163,6 +164,20 @@ namespace BackEnd.Tests
 			Assert.Equal("Excluded", (string)member[Status]);
 			Assert.Equal("A1", (string)member["Last_agent__c"]);
 			Assert.Null(member["belnolia__Dialer_target_handler__c"]);
+		}
+
+		[Fact]
+		public void TheQualificationIsWrittenToTheRecordAndTheEndOfTheContactCompletesItsTask()
+		{
+			DialFirstContact();
+
+			activity.ContactQualificationGiven("D1", "QF1", false, 1, true);
+			activity.SetContactTerminated("D1", "A1");
+
+			Assert.Equal("QF1", (string)Member()["Status"]);
+			JObject task = crm.Records("Task").Single(t => (string)t["CallObject"] == "NCS 2.2");
+			Assert.Equal("Completed", (string)task["Status"]);
+			Assert.Equal("Handled by Alice: Interested", (string)task["CallDisposition"]);
 		}
 
 		[Fact]
