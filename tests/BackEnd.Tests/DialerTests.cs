@@ -228,6 +228,11 @@ namespace BackEnd.Tests
 
 			Assert.Null(dispatcher.GetItemData(DispatcherItemTypes.User, "A1", "DialerLock"));
 			Assert.True(ready.Available);
+
+			ready = null;
+			Assert.True(agent.SetLocked(dialer, "D3", false));
+			agent.SetUnlocked(dialer, true);
+			Assert.Null(ready);
 		}
 	}
 }
