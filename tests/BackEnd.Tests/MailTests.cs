@@ -100,7 +100,7 @@ namespace BackEnd.Tests
 		}
 
 		/// <summary>The mail server stand-in as its own process, on free ports, over a temporary maildrop and outbox.</summary>
-		private sealed class MailServerStandIn : IDisposable
+		internal sealed class MailServerStandIn : IDisposable
 		{
 			private readonly Process m_Process;
 			public readonly string Folder = Path.Combine(Path.GetTempPath(), "mail-" + Guid.NewGuid().ToString("N"));

@@ -31,7 +31,7 @@ namespace BackEnd.Tests
 				Run("dotnet", "build \"" + project + "\" -c Debug").WaitForExit();
 
 			string postgres = Environment.GetEnvironmentVariable("BACKEND_POSTGRES") ?? "127.0.0.1:5432";
-			m_Process = Run("mono", "\"" + exe + "\" --port 0 --postgres " + postgres);
+			m_Process = Run("mono", "\"" + exe + "\" --port 0 --postgres " + postgres + " --trace " + (Environment.GetEnvironmentVariable("BACKEND_TDS_TRACE") == "1"));
 			string first = m_Process.StandardOutput.ReadLine();
 			Assert.StartsWith("listening on ", first);
 			Port = int.Parse(first.Substring("listening on ".Length));

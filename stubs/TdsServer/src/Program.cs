@@ -1,8 +1,9 @@
 // Stands in for SQL Server, which can't be had here: a TDS listener on 127.0.0.1 for System.Data.SqlClient
 // that runs the statements on PostgreSQL (through Npgsql).
-// mono TdsServer.exe [--port n] [--postgres host:port] [--user name --password word] [--database name]
+// mono TdsServer.exe [--port n] [--postgres host:port] [--user name --password word] [--database name] [--trace true]
 // Each login opens a PostgreSQL connection to the login's database (or --database when it names none), with the
 // login's user and password, or --user/--password when given. Port 0 (the default) takes a free port.
+// --trace true writes each statement as run on PostgreSQL, and each error, to the standard error.
 // The first line written is "listening on <port>"; end of input stops it.
 using System;
 using System.Net;
@@ -26,8 +27,9 @@ namespace TdsServer
 					case "--user": settings.User = args[i + 1]; break;
 					case "--password": settings.Password = args[i + 1]; break;
 					case "--database": settings.Database = args[i + 1]; break;
+					case "--trace": settings.Trace = bool.Parse(args[i + 1]); break;
 					default:
-						Console.Error.WriteLine("usage: TdsServer.exe [--port n] [--postgres host:port] [--user name --password word] [--database name]");
+						Console.Error.WriteLine("usage: TdsServer.exe [--port n] [--postgres host:port] [--user name --password word] [--database name] [--trace true]");
 						return 2;
 				}
 			}
@@ -63,5 +65,6 @@ namespace TdsServer
 		public string User;
 		public string Password;
 		public string Database = "postgres";
+		public bool Trace;
 	}
 }

@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using Npgsql;
 using NpgsqlTypes;
 
@@ -24,7 +25,7 @@ namespace TdsServer
 		private readonly NetworkStream m_Stream;
 		private readonly ServerSettings m_Settings;
 		private NpgsqlConnection m_Connection;
-		private string m_Database;
+		private string m_Database, m_User, m_Password;
 
 		public TdsSession(TcpClient client, ServerSettings settings)
 		{
@@ -173,24 +174,14 @@ namespace TdsServer
 			if (m_Database.Length == 0)
 				m_Database = m_Settings.Database;
 
-			string[] server = m_Settings.Postgres.Split(':');
-			var builder = new NpgsqlConnectionStringBuilder
-			{
-				Host = server[0],
-				Port = server.Length > 1 ? int.Parse(server[1]) : 5432,
-				Username = m_Settings.User ?? user,
-				Password = m_Settings.User != null ? m_Settings.Password : Encoding.Unicode.GetString(password),
-				Database = m_Database.ToLowerInvariant(),
-				Pooling = false,
-			};
+			m_User = m_Settings.User ?? user;
+			m_Password = m_Settings.User != null ? m_Settings.Password : Encoding.Unicode.GetString(password);
 			try
 			{
-				m_Connection = new NpgsqlConnection(builder.ConnectionString);
-				m_Connection.Open();
+				Connect(m_Database);
 			}
 			catch (Exception e) when (e is NpgsqlException || e is IOException || e is SocketException)
 			{
-				m_Connection = null;
 				reply.Error(18456, 14, "Login failed for user '" + user + "'. " + e.Message);
 				reply.Done(0xFD, DoneError, 0, 0);
 				return false;
@@ -216,6 +207,48 @@ namespace TdsServer
 			return true;
 		}
 
+		/// <summary>Opens the PostgreSQL database of that name (in lower case), with SQL Server's system objects.</summary>
+		private void Connect(string database)
+		{
+			string[] server = m_Settings.Postgres.Split(':');
+			var builder = new NpgsqlConnectionStringBuilder
+			{
+				Host = server[0],
+				Port = server.Length > 1 ? int.Parse(server[1]) : 5432,
+				Username = m_User,
+				Password = m_Password,
+				Database = database.ToLowerInvariant(),
+				SearchPath = "public,sys",
+				Pooling = false,
+			};
+			var connection = new NpgsqlConnection(builder.ConnectionString);
+			try
+			{
+				connection.Open();
+				try
+				{
+					SystemObjects.Install(connection);
+				}
+				catch (PostgresException e) when (e.SqlState != "42501")
+				{
+					SystemObjects.Install(connection);	// another session put them there at the same time
+				}
+				catch (PostgresException)
+				{
+					// a database the user may not create in (such as postgres) goes without them
+				}
+			}
+			catch
+			{
+				connection.Dispose();
+				throw;
+			}
+			if (m_Connection != null)
+				m_Connection.Dispose();
+			m_Connection = connection;
+			m_Database = database;
+		}
+
 		#endregion
 
 		#region requests
@@ -229,6 +262,23 @@ namespace TdsServer
 		{
 			int start = SkipAllHeaders(message);
 			string text = Encoding.Unicode.GetString(message, start, message.Length - start);
+			Match use = Regex.Match(text, @"^\s*use\s+\[?([^\];]+?)\]?\s*;?\s*$", RegexOptions.IgnoreCase);
+			if (use.Success)
+			{
+				string old = m_Database;
+				try
+				{
+					Connect(use.Groups[1].Value);
+					reply.EnvChange(1, m_Database, old);
+					reply.Done(0xFD, 0, 0, 0);
+				}
+				catch (NpgsqlException e)
+				{
+					reply.Error(911, 16, e.Message);
+					reply.Done(0xFD, DoneError, 0, 0);
+				}
+				return;
+			}
 			Execute(text, new List<NpgsqlParameter>(), reply, false);
 		}
 
@@ -313,7 +363,9 @@ namespace TdsServer
 			byte done = rpc ? (byte) 0xFF : (byte) 0xFD;
 			try
 			{
-				string translated = TSqlTranslator.Translate(text);
+				string translated = TSqlTranslator.Translate(text, (schema, name) => SystemObjects.Procedure(m_Connection, schema, name));
+				if (m_Settings.Trace)
+					Console.Error.WriteLine("tds: " + translated.Replace("\n", " "));
 				if (translated.Trim().Length == 0)
 				{
 					reply.Done(done, 0, 0, 0);
@@ -351,6 +403,8 @@ namespace TdsServer
 			}
 			catch (PostgresException e)
 			{
+				if (m_Settings.Trace)
+					Console.Error.WriteLine("tds: error " + e.SqlState + ": " + e.MessageText);
 				reply.Error(ErrorNumber(e.SqlState), 16, e.MessageText);
 				reply.Done(rpc ? (byte) 0xFE : (byte) 0xFD, DoneError, 0, 0);
 			}
