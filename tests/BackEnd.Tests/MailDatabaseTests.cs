@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Concurrent;
 using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using Belnolia.DispatcherWellKnown.Service;
 using Xunit;
@@ -18,13 +20,18 @@ namespace BackEnd.Tests
 		private const string ProviderKey = "Provider:ZalriRex.Tools.Mail.Pop3MailProvider, ZalriRex.ApplicationServer;Id:";
 		private readonly TdsServerStandIn database = new TdsServerStandIn();
 		private readonly MailTests.MailServerStandIn mailServer = new MailTests.MailServerStandIn();
-		private readonly SignOnServer server;
+		private SignOnServer server;
 
 		public MailDatabaseTests()
 		{
 			File.WriteAllText(Path.Combine(mailServer.MailDrop, "m1.eml"),
 				"From: Ann Lee <ann@example.org>\r\nTo: support@example.com\r\nSubject: Late order\r\nDate: Mon, 14 Dec 2026 10:00:00 +0000\r\n\r\nMy order is late.\r\n");
-			server = new SignOnServer((settings, folder) =>
+			server = Start();
+		}
+
+		private SignOnServer Start()
+		{
+			return new SignOnServer((settings, folder) =>
 			{
 				string admin = Path.Combine(folder, "admin.json");
 				File.WriteAllText(admin, File.ReadAllText(admin).Replace("\"InboundActivity\":{",
@@ -42,6 +49,24 @@ namespace BackEnd.Tests
 			database.Dispose();
 		}
 
+		/// <summary>Stands in for the ACD: takes the contacts that are queued, and tells their ids.</summary>
+		private ConcurrentQueue<string> Queued()
+		{
+			var queued = new ConcurrentQueue<string>();
+			var acd = new DispatcherClient(server.Server.Dispatcher, DispatcherItemTypes.Contact, DispatcherEventTypes.All, DispatcherDataModes.Read);
+			acd.RegisterTriggerTarget(DispatcherItemTypes.Contact, "@@QueueContact", (DispatcherTriggerDelegate) ((type, id, trigger, parameters) => queued.Enqueue(id)));
+			return queued;
+		}
+
+		private object WaitForStatus(int wanted)
+		{
+			var watch = Stopwatch.StartNew();
+			object status = null;
+			while (watch.Elapsed < TimeSpan.FromSeconds(30) && !Equals(status = Scalar("SELECT [InzStatus] FROM [dbo].[DispatcherContact] WHERE [LinkId] = N'm1'"), wanted))
+				Thread.Sleep(200);
+			return status;
+		}
+
 		private object Scalar(string statement)
 		{
 			using (var connection = new SqlConnection(database.ConnectionString()))
@@ -54,21 +79,35 @@ namespace BackEnd.Tests
 		[Fact]
 		public void AFetchedMail_IsStoredAndQueuedAsADispatcherContact()
 		{
-			string queued = null;
-			var acd = new DispatcherClient(server.Server.Dispatcher, DispatcherItemTypes.Contact, DispatcherEventTypes.All, DispatcherDataModes.Read);
-			acd.RegisterTriggerTarget(DispatcherItemTypes.Contact, "@@QueueContact", (DispatcherTriggerDelegate) ((type, id, trigger, parameters) => queued = id));
+			ConcurrentQueue<string> queued = Queued();
+
+			Assert.Equal(1, WaitForStatus(1));
+			string taskId = (string) Scalar("SELECT [ID] FROM [dbo].[DispatcherContact] WHERE [LinkId] = N'm1'");
+			Assert.Contains(taskId, queued);
+			Assert.Equal("MAIL1", Scalar("SELECT [CampaignId] FROM [dbo].[DispatcherContact] WHERE [LinkId] = N'm1'"));
+			var dispatcher = new DispatcherClient(server.Server.Dispatcher, DispatcherItemTypes.Contact, DispatcherEventTypes.All, DispatcherDataModes.Read);
+			Assert.Equal("Q1", dispatcher.GetItemData(DispatcherItemTypes.Contact, taskId, WellKnown.Contact.QueueID));
+			Assert.Equal("Late order", dispatcher.GetItemData(DispatcherItemTypes.Contact, taskId, "Attribute4"));
+		}
+
+		[Fact]
+		public void ARestart_FindsItsDatabaseAndQueuesTheWaitingMailAgain()
+		{
+			Queued();
+			Assert.Equal(1, WaitForStatus(1));
+			string taskId = (string) Scalar("SELECT [ID] FROM [dbo].[DispatcherContact] WHERE [LinkId] = N'm1'");
+			server.Dispose();
+
+			server = Start();
+			ConcurrentQueue<string> queued = Queued();
 
 			var watch = Stopwatch.StartNew();
-			object status = null;
-			while (watch.Elapsed < TimeSpan.FromSeconds(30) && !Equals(status = Scalar("SELECT [InzStatus] FROM [dbo].[DispatcherContact] WHERE [LinkId] = N'm1'"), 1))
+			while (watch.Elapsed < TimeSpan.FromSeconds(30) && !queued.Contains(taskId))
 				Thread.Sleep(200);
-
-			Assert.Equal(1, status);
-			string taskId = (string) Scalar("SELECT [ID] FROM [dbo].[DispatcherContact] WHERE [LinkId] = N'm1'");
-			Assert.Equal(taskId, queued);
-			Assert.Equal("MAIL1", Scalar("SELECT [CampaignId] FROM [dbo].[DispatcherContact] WHERE [LinkId] = N'm1'"));
-			Assert.Equal("Q1", acd.GetItemData(DispatcherItemTypes.Contact, taskId, WellKnown.Contact.QueueID));
-			Assert.Equal("Late order", acd.GetItemData(DispatcherItemTypes.Contact, taskId, "Attribute4"));
+			Assert.Contains(taskId, queued);
+			var dispatcher = new DispatcherClient(server.Server.Dispatcher, DispatcherItemTypes.Contact, DispatcherEventTypes.All, DispatcherDataModes.Read);
+			Assert.Equal("Q1", dispatcher.GetItemData(DispatcherItemTypes.Contact, taskId, WellKnown.Contact.QueueID));
+			Assert.Equal(1, Scalar("SELECT COUNT(*) FROM [dbo].[DispatcherContact]"));
 		}
 	}
 }
