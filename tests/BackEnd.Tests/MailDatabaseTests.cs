@@ -13,12 +13,12 @@ namespace BackEnd.Tests
 {
 	/// <summary>
 	/// The mail controller (006) online: its mail database on the SQL Server stand-in (stubs/TdsServer over
-	/// PostgreSQL), its mailbox on the mail server stand-in, the mailbox's inbound activity in the admin data.
+	/// PostgreSQL), which it creates, its mailbox on the mail server stand-in, the mailbox's inbound activity in the admin data.
 	/// </summary>
 	public class MailDatabaseTests : IDisposable
 	{
 		private const string ProviderKey = "Provider:ZalriRex.Tools.Mail.Pop3MailProvider, ZalriRex.ApplicationServer;Id:";
-		private readonly TdsServerStandIn database = new TdsServerStandIn();
+		private readonly TdsServerStandIn database = new TdsServerStandIn(false);
 		private readonly MailTests.MailServerStandIn mailServer = new MailTests.MailServerStandIn();
 		private SignOnServer server;
 

@@ -10,7 +10,7 @@ namespace BackEnd.Tests
 	/// The SQL Server stand-in (stubs/TdsServer) as its own process, running the statements on PostgreSQL, which
 	/// the setting BACKEND_POSTGRES points at (host:port, 127.0.0.1:5432 unless set; role and password in
 	/// BACKEND_POSTGRES_USER / BACKEND_POSTGRES_PASSWORD, backend / backend unless set). It creates a database of
-	/// its own through the stand-in and drops it at the end.
+	/// its own through the stand-in (or leaves that to its user) and drops it at the end.
 	/// </summary>
 	public sealed class TdsServerStandIn : IDisposable
 	{
@@ -20,7 +20,7 @@ namespace BackEnd.Tests
 		public readonly int Port;
 		public readonly string Database = "tds_" + Guid.NewGuid().ToString("N").Substring(0, 12);
 
-		public TdsServerStandIn()
+		public TdsServerStandIn(bool createDatabase = true)
 		{
 			string root = AppDomain.CurrentDomain.BaseDirectory;
 			while (!File.Exists(Path.Combine(root, "stubs", "TdsServer", "TdsServer.csproj")))
@@ -35,7 +35,8 @@ namespace BackEnd.Tests
 			string first = m_Process.StandardOutput.ReadLine();
 			Assert.StartsWith("listening on ", first);
 			Port = int.Parse(first.Substring("listening on ".Length));
-			Execute("postgres", "CREATE DATABASE " + Database);
+			if (createDatabase)
+				Execute("postgres", "CREATE DATABASE " + Database);
 		}
 
 		public string ConnectionString(string database = null, string password = null)
@@ -63,7 +64,7 @@ namespace BackEnd.Tests
 		{
 			try
 			{
-				Execute("postgres", "DROP DATABASE " + Database);
+				Execute("postgres", "DROP DATABASE IF EXISTS " + Database);
 			}
 			finally
 			{
