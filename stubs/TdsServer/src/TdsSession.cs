@@ -408,9 +408,10 @@ namespace TdsServer
 				reply.Error(ErrorNumber(e.SqlState), 16, e.MessageText);
 				reply.Done(rpc ? (byte) 0xFE : (byte) 0xFD, DoneError, 0, 0);
 			}
-			catch (Exception e) when (e is NpgsqlException || e is InvalidCastException || e is NotSupportedException
-				|| e is ArgumentException || e is FormatException || e is OverflowException || e is InvalidOperationException)
+			catch (Exception e)	// a statement that can't be translated, or a value that can't be sent
 			{
+				if (m_Settings.Trace)
+					Console.Error.WriteLine("tds: error " + e);
 				reply.Error(50000, 16, e.Message);
 				reply.Done(rpc ? (byte) 0xFE : (byte) 0xFD, DoneError, 0, 0);
 			}
