@@ -4,7 +4,6 @@ using ZalriRex.Data;
 using ZalriRex.Supervision;
 using ZalriRex.ApplicationServer.Diagnostics;
 
-
 namespace ZalriRex.Statistics
 {
 public partial class StateMachineSupervisor : StateMachine
