@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using ZalriRex.Data;
 using ZalriRex.Supervision;
 using ZalriRex.ApplicationServer.Diagnostics;
+using Microsoft.JScript;
 
 namespace ZalriRex.Statistics
 {
