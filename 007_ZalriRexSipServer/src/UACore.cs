@@ -2002,7 +2002,7 @@ namespace ZalriRex.SipServer
                                     {
                                         if (c.IsHoldingCalls)
                                         {
-                                            c.Conversation.Retrieve(c);
+                                            c.Conversation.Retrieve(c.Conversation.SipParties[c]);
                                         }
                                         else
                                         {

@@ -28,7 +28,9 @@ namespace ZalriRex.ApplicationServer
 		Customer = 2,
 		AbsorbHold = 4,
 		Conference = 8,
-		Internal = 16
+		Internal = 16,
+		/// <summary>A second agent: the one consulted by the agent of the conversation.</summary>
+		Agent2 = 32
 	}
 
 	/// <summary>The kinds of resources a conversation is connected to.</summary>
@@ -151,6 +153,8 @@ namespace ZalriRex.ApplicationServer
 	{
 		string this[string key] { get; set; }
 		int Count { get; }
+		void Add(string key, string value);
+		void Clear();
 		NameValueCollection ToNameValueCollection();
 	}
 
