@@ -1990,7 +1990,7 @@ namespace ZalriRex.SipServer
                                     Monitoring.Log(e, "TransactionStarted");
                                 }
 
-                                if (c.State == PartyState.Active)
+                                if (c.State == PartyState.Connected)
                                 {
                                     if (c.RemoteSdp.VoiceDirection == SessionDescription.SessionDirection.inactive ||
                                       c.RemoteSdp.VoiceDirection == SessionDescription.SessionDirection.sendonly)

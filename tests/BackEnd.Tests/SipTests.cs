@@ -1,0 +1,389 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.RegularExpressions;
+using Xunit;
+using ZalriRex.ApplicationServer;
+using ZalriRex.ApplicationServer.Configuration;
+using ZalriRex.ApplicationServer.Diagnostics;
+using ZalriRex.SipServer;
+
+namespace BackEnd.Tests
+{
+	/// <summary>The SIP server (007): a UACore on a loopback UDP channel, SIP peers played by the test over UDP.</summary>
+	public class SipTests : IDisposable
+	{
+		private const string Sdp = "v=0\r\no=- 1 1 IN IP4 127.0.0.1\r\ns=-\r\nc=IN IP4 127.0.0.1\r\nt=0 0\r\nm=audio {0} RTP/AVP 0\r\na=sendrecv\r\n";
+		private readonly SipServerSettings settings;
+		private readonly SipProcessor transport;
+		private readonly UACore core;
+		private readonly SipPeer peer = new SipPeer();
+
+		public SipTests()
+		{
+			if (AppDomain.CurrentDomain.GetData("Monitoring") == null)
+				AppDomain.CurrentDomain.SetData("Monitoring", new NullMonitoring());
+			TestControllerMaster.Controller = new TestController();
+			settings = new SipServerSettings
+			{
+				Domain = new ApplicationDomain("sip"),
+				ControllerType = typeof(TestControllerMaster).AssemblyQualifiedName,
+				Channels = new[] { new ChannelSettings { Id = "udp", Udp = true, PublicAddress = "127.0.0.1" } },
+				AuthenticationSettings = new[] { new SipAuthenticationSettings { Key = "server@pbx", User = "server", Password = "secret" } },
+			};
+			transport = new SipProcessor(settings);
+			core = new UACore(transport, settings);
+			transport.Start(core);
+			peer.Server = new IPEndPoint(IPAddress.Loopback, settings.Channels[0].PublicPort);
+		}
+
+		public void Dispose()
+		{
+			core.Stop(2000);
+			transport.Stop();
+			peer.Dispose();
+		}
+
+		private static TestController Controller { get { return TestControllerMaster.Controller; } }
+
+		[Fact]
+		public void OptionsIsAnsweredWithTheMethodsAndEventPackages()
+		{
+			peer.Send(peer.Request("OPTIONS", "sip:server@127.0.0.1", "opt1", "a1", null, 1));
+			string reply = peer.ReceiveFinal("OPTIONS");
+			Assert.StartsWith("SIP/2.0 200", reply);
+			Assert.Contains("Allow: INVITE,ACK,CANCEL,OPTIONS,BYE,INFO,SUBSCRIBE,NOTIFY,MESSAGE", reply);
+			Assert.Contains("Allow-Events: message-summary,refer,presence", reply);
+			Assert.Contains("Accept: application/sdp", reply);
+		}
+
+		[Fact]
+		public void RequestsOutsideAnyDialogOrWithAMissingHeaderAreRefused()
+		{
+			peer.Send(peer.Request("BYE", "sip:server@127.0.0.1", "nodlg", "a1", "b1", 1));
+			Assert.StartsWith("SIP/2.0 481", peer.ReceiveFinal("BYE"));
+
+			peer.Send(peer.Request("REFER", "sip:server@127.0.0.1", "refer1", "a1", null, 1, "Contact: <sip:a@127.0.0.1>\r\n"));
+			Assert.StartsWith("SIP/2.0 400", peer.ReceiveFinal("REFER"));
+
+			peer.Send(peer.Request("SUBSCRIBE", "sip:server@127.0.0.1", "sub1", "a1", null, 1, "Event: presence\r\nExpires: 10\r\n"));
+			string tooShort = peer.ReceiveFinal("SUBSCRIBE");
+			Assert.StartsWith("SIP/2.0 423", tooShort);
+			Assert.Contains("Min-Expires: 60", tooShort);
+
+			peer.Send(peer.Request("SUBSCRIBE", "sip:server@127.0.0.1", "sub2", "a1", null, 1, "Event: dialog\r\nExpires: 600\r\n"));
+			Assert.StartsWith("SIP/2.0 489", peer.ReceiveFinal("SUBSCRIBE"));
+		}
+
+		[Fact]
+		public void RegisterBindsTheAddressOfRecordToTheContact()
+		{
+			string contact = "sip:agent7@127.0.0.1:" + peer.Port;
+			peer.Send(peer.Request("REGISTER", "sip:127.0.0.1", "reg1", "r1", null, 1, "Contact: <" + contact + ">\r\nExpires: 300\r\n", null, "sip:agent7@127.0.0.1"));
+			string reply = peer.ReceiveFinal("REGISTER");
+			Assert.StartsWith("SIP/2.0 200", reply);
+			Assert.Contains("<" + contact + ">;expires=", reply);
+			Assert.Equal(contact, core.UriByRegistrationId("sip:agent7@127.0.0.1"));
+			Assert.Equal("sip:agent7@127.0.0.1", core.RegistrationIdByUri(contact));
+		}
+
+		[Fact]
+		public void AnIncomingCallIsOfferedConnectedToTheControllersDestinationAndHungUp()
+		{
+			using (SipPeer agent = new SipPeer { Server = peer.Server })
+			{
+				Controller.OnOffered = (conversation, party) => ((SipConversation)conversation).MakeCall(party, new Destination("sip:agent@127.0.0.1:" + agent.Port, PartyRole.Agent, "agent1"));
+				peer.Send(peer.Request("INVITE", "sip:queue@127.0.0.1", "call1", "c1", null, 1, "Contact: <sip:customer@127.0.0.1:" + peer.Port + ">\r\nContent-Type: application/sdp\r\n", string.Format(Sdp, 4000)));
+
+				string invite = agent.ReceiveRequest("INVITE");
+				Assert.Contains("m=audio 4000", invite);
+				agent.Send(agent.Reply(invite, 180, "Ringing", "ag1", null, null));
+				Assert.StartsWith("SIP/2.0 180", peer.ReceiveResponse("INVITE", 180));
+				agent.Send(agent.Reply(invite, 200, "OK", "ag1", "Contact: <sip:agent@127.0.0.1:" + agent.Port + ">\r\nContent-Type: application/sdp\r\n", string.Format(Sdp, 5000)));
+				Assert.StartsWith("ACK ", agent.ReceiveRequest("ACK"));
+
+				string answer = peer.ReceiveResponse("INVITE", 200);
+				Assert.Contains("m=audio 5000", answer);
+				string toTag = SipPeer.Tag(answer, "To");
+				peer.Send(peer.Request("ACK", "sip:queue@127.0.0.1", "call1", "c1", toTag, 1));
+				Controller.WaitFor("Connected customer", "Connected agent");
+
+				peer.Send(peer.Request("BYE", "sip:queue@127.0.0.1", "call1", "c1", toTag, 2));
+				Assert.StartsWith("SIP/2.0 200", peer.ReceiveFinal("BYE"));
+				Controller.WaitFor("Disconnected customer");
+			}
+		}
+
+		[Fact]
+		public void ACancelledIncomingCallGets487AndIsDisconnected()
+		{
+			peer.Send(peer.Request("INVITE", "sip:queue@127.0.0.1", "call2", "c2", null, 1, "Contact: <sip:customer@127.0.0.1:" + peer.Port + ">\r\nContent-Type: application/sdp\r\n", string.Format(Sdp, 4000)));
+			Controller.WaitFor("Offered customer");
+			peer.Send(peer.Request("CANCEL", "sip:queue@127.0.0.1", "call2", "c2", null, 1, null, null, null, peer.LastBranch));
+			Assert.StartsWith("SIP/2.0 200", peer.ReceiveFinal("CANCEL"));
+			Assert.StartsWith("SIP/2.0 487", peer.ReceiveFinal("INVITE"));
+			Controller.WaitFor("Disconnected customer");
+		}
+
+		[Fact]
+		public void DtmfAndPropertiesSentInTheDialogReachTheController()
+		{
+			string toTag = AnsweredCall("call3");
+
+			peer.Send(peer.Request("INFO", "sip:queue@127.0.0.1", "call3", "c3", toTag, 2, "Content-Type: application/dtmf-relay\r\n", "Signal=5\r\nDuration=160\r\n"));
+			Assert.StartsWith("SIP/2.0 200", peer.ReceiveFinal("INFO"));
+			Controller.WaitFor("Dtmf 5");
+
+			peer.Send(peer.Request("MESSAGE", "sip:queue@127.0.0.1", "call3", "c3", toTag, 3, "Content-Type: text/plain\r\n", "x-cr-con=C42&lang=fr"));
+			Assert.StartsWith("SIP/2.0 200", peer.ReceiveFinal("MESSAGE"));
+			Controller.WaitFor("Data lang=fr");
+		}
+
+		[Fact]
+		public void AReinviteFromTheDeviceWithSendonlyHoldsTheOtherParty()
+		{
+			using (SipPeer agent = new SipPeer { Server = peer.Server })
+			{
+				Controller.OnOffered = (conversation, party) => ((SipConversation)conversation).MakeCall(party, new Destination("sip:agent@127.0.0.1:" + agent.Port, PartyRole.Agent, "agent1"));
+				peer.Send(peer.Request("INVITE", "sip:queue@127.0.0.1", "call4", "c4", null, 1, "Contact: <sip:customer@127.0.0.1:" + peer.Port + ">\r\nContent-Type: application/sdp\r\n", string.Format(Sdp, 4000)));
+				string invite = agent.ReceiveRequest("INVITE");
+				agent.Send(agent.Reply(invite, 200, "OK", "ag4", "Contact: <sip:agent@127.0.0.1:" + agent.Port + ">\r\nContent-Type: application/sdp\r\n", string.Format(Sdp, 5000)));
+				agent.ReceiveRequest("ACK");
+				string toTag = SipPeer.Tag(peer.ReceiveResponse("INVITE", 200), "To");
+				peer.Send(peer.Request("ACK", "sip:queue@127.0.0.1", "call4", "c4", toTag, 1));
+				Controller.WaitFor("Connected customer", "Connected agent");
+
+				// The agent's phone puts the call on hold: the customer's leg gets a send-only offer.
+				string agentCall = SipPeer.Header(invite, "Call-ID");
+				string serverTag = SipPeer.Tag(invite, "From");
+				agent.Send(agent.Request("INVITE", "sip:server@127.0.0.1", agentCall, "ag4", serverTag, 2, "Contact: <sip:agent@127.0.0.1:" + agent.Port + ">\r\nContent-Type: application/sdp\r\n", string.Format(Sdp, 5000).Replace("sendrecv", "sendonly")));
+				Assert.StartsWith("SIP/2.0 200", agent.ReceiveFinal("INVITE"));
+				string hold = peer.ReceiveRequest("INVITE");
+				Assert.Contains("a=sendonly", hold);
+				peer.Send(peer.Reply(hold, 200, "OK", null, "Content-Type: application/sdp\r\n", string.Format(Sdp, 4000).Replace("sendrecv", "recvonly")));
+				Assert.StartsWith("ACK ", peer.ReceiveRequest("ACK"));
+				Controller.WaitFor("Held customer");
+			}
+		}
+
+		[Fact]
+		public void MakeCallDialsTheDestinationAndAnswersItsChallengeWithTheConfiguredCredential()
+		{
+			ConversationResult result = core.MakeCall(new Destination("sip:pbx@127.0.0.1:" + peer.Port, PartyRole.Customer, "customer"), Controller, new System.Collections.Specialized.NameValueCollection { { "x-cr-con", "C7" } }, null);
+			Assert.True(result.IsSuccess);
+
+			string invite = peer.ReceiveRequest("INVITE");
+			Assert.Contains("From: <sip:server@127.0.0.1", invite);
+			peer.Send(peer.Reply(invite, 407, "Proxy Authentication Required", "p1", "Proxy-Authenticate: Digest realm=\"pbx\", nonce=\"abc123\"\r\n", null));
+			Assert.StartsWith("ACK ", peer.ReceiveRequest("ACK"));
+
+			string again = peer.ReceiveRequest("INVITE");
+			Assert.Equal(SipPeer.Header(invite, "Call-ID"), SipPeer.Header(again, "Call-ID"));
+			string authorization = SipPeer.Header(again, "Proxy-Authorization");
+			string ha1 = Md5("server:pbx:secret"), ha2 = Md5("INVITE:sip:pbx@127.0.0.1:" + peer.Port);
+			Assert.Contains("response=\"" + Md5(ha1 + ":abc123:" + ha2) + "\"", authorization);
+
+			// The answer carries the offer (the INVITE had none): the ACK answers it.
+			peer.Send(peer.Reply(again, 200, "OK", "p2", "Contact: <sip:pbx@127.0.0.1:" + peer.Port + ">\r\nContent-Type: application/sdp\r\n", string.Format(Sdp, 6000)));
+			string ack = peer.ReceiveRequest("ACK");
+			Assert.Contains("m=audio 6000", ack);
+			Controller.WaitFor("Connected customer");
+			Assert.Equal("C7", result.Conversation.Properties["x-cr-con"]);
+		}
+
+		private string AnsweredCall(string callId)
+		{
+			Controller.OnOffered = (conversation, party) => ((SipParty)party).BlackHole();
+			string tag = callId.Replace("call", "c");
+			peer.Send(peer.Request("INVITE", "sip:queue@127.0.0.1", callId, tag, null, 1, "Contact: <sip:customer@127.0.0.1:" + peer.Port + ">\r\nContent-Type: application/sdp\r\n", string.Format(Sdp, 4000)));
+			string answer = peer.ReceiveResponse("INVITE", 200);
+			string toTag = SipPeer.Tag(answer, "To");
+			peer.Send(peer.Request("ACK", "sip:queue@127.0.0.1", callId, tag, toTag, 1));
+			Controller.WaitFor("Connected customer");
+			return toTag;
+		}
+
+		private static string Md5(string text)
+		{
+			using (var md5 = System.Security.Cryptography.MD5.Create())
+				return string.Concat(md5.ComputeHash(Encoding.UTF8.GetBytes(text)).Select(b => b.ToString("x2")));
+		}
+
+		/// <summary>A SIP user agent played by the test: sends what it is told, reads what comes.</summary>
+		private sealed class SipPeer : IDisposable
+		{
+			private readonly UdpClient socket = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+			private readonly List<string> pending = new List<string>();
+
+			public IPEndPoint Server { get; set; }
+			public int Port { get { return ((IPEndPoint)socket.Client.LocalEndPoint).Port; } }
+			public string LastBranch { get; private set; }
+
+			public string Request(string method, string uri, string callId, string fromTag, string toTag, int cseq, string headers = null, string body = null, string toUri = null, string branch = null)
+			{
+				LastBranch = branch ?? "z9hG4bK" + Guid.NewGuid().ToString("N").Substring(0, 12);
+				string to = toUri ?? uri;
+				return method + " " + uri + " SIP/2.0\r\n"
+					+ "Via: SIP/2.0/UDP 127.0.0.1:" + Port + ";branch=" + LastBranch + "\r\n"
+					+ "From: <sip:customer@127.0.0.1>;tag=" + fromTag + "\r\n"
+					+ "To: <" + to + ">" + (toTag == null ? "" : ";tag=" + toTag) + "\r\n"
+					+ "Call-ID: " + callId + "\r\n"
+					+ "CSeq: " + cseq + " " + (method == "ACK" ? "ACK" : method) + "\r\n"
+					+ "Max-Forwards: 70\r\n"
+					+ (headers ?? "")
+					+ "Content-Length: " + Encoding.UTF8.GetByteCount(body ?? "") + "\r\n\r\n" + (body ?? "");
+			}
+
+			public string Reply(string request, int code, string reason, string toTag, string headers, string body)
+			{
+				StringBuilder sb = new StringBuilder("SIP/2.0 " + code + " " + reason + "\r\n");
+				foreach (string name in new[] { "Via", "From", "To", "Call-ID", "CSeq" })
+					foreach (string line in request.Split(new[] { "\r\n" }, StringSplitOptions.None).Where(l => l.StartsWith(name + ":", StringComparison.OrdinalIgnoreCase)))
+						sb.Append(name == "To" && toTag != null && !line.Contains("tag=") ? line + ";tag=" + toTag : line).Append("\r\n");
+				sb.Append(headers ?? "").Append("Content-Length: " + Encoding.UTF8.GetByteCount(body ?? "") + "\r\n\r\n").Append(body ?? "");
+				return sb.ToString();
+			}
+
+			public void Send(string message)
+			{
+				byte[] data = Encoding.UTF8.GetBytes(message);
+				socket.Send(data, data.Length, Server);
+			}
+
+			private string Receive(Func<string, bool> wanted)
+			{
+				DateTime end = DateTime.Now.AddSeconds(10);
+				while (true)
+				{
+					string found = pending.FirstOrDefault(wanted);
+					if (found != null)
+					{
+						pending.Remove(found);
+						return found;
+					}
+					int left = (int)end.Subtract(DateTime.Now).TotalMilliseconds;
+					if (left <= 0)
+						throw new TimeoutException("Nothing expected came; got: " + string.Join(" | ", pending.Select(p => p.Split('\r')[0])));
+					socket.Client.ReceiveTimeout = left;
+					IPEndPoint from = null;
+					try
+					{
+						pending.Add(Encoding.UTF8.GetString(socket.Receive(ref from)));
+					}
+					catch (SocketException)
+					{
+					}
+				}
+			}
+
+			public string ReceiveRequest(string method)
+			{
+				return Receive(m => m.StartsWith(method + " "));
+			}
+
+			public string ReceiveResponse(string method, int code)
+			{
+				return Receive(m => m.StartsWith("SIP/2.0 " + code + " ") && Header(m, "CSeq").EndsWith(" " + method));
+			}
+
+			public string ReceiveFinal(string method)
+			{
+				return Receive(m => m.StartsWith("SIP/2.0 ") && !m.StartsWith("SIP/2.0 1") && Header(m, "CSeq").EndsWith(" " + method));
+			}
+
+			public static string Header(string message, string name)
+			{
+				Match m = Regex.Match(message, "^" + Regex.Escape(name) + ":\\s*(.*?)\r$", RegexOptions.Multiline | RegexOptions.IgnoreCase);
+				return m.Success ? m.Groups[1].Value : null;
+			}
+
+			public static string Tag(string message, string header)
+			{
+				Match m = Regex.Match(Header(message, header) ?? "", "tag=([^;>\\s]+)");
+				return m.Success ? m.Groups[1].Value : null;
+			}
+
+			public void Dispose()
+			{
+				socket.Close();
+			}
+		}
+	}
+
+	/// <summary>Hands every conversation the test's controller (the SIP server builds it by type name).</summary>
+	public class TestControllerMaster : ICtiControllerMaster
+	{
+		public static TestController Controller;
+		public SipServerSettings Settings { get; set; }
+		public ICtiCore Core { get; set; }
+		public ICtiController GetController(ICtiConversation conversation) { return Controller; }
+		public ICtiController[] Controllers { get { return new ICtiController[] { Controller }; } }
+	}
+
+	/// <summary>Records what the SIP server reports, as "Event role"; acts on an offered party when told to.</summary>
+	public class TestController : ICtiController
+	{
+		private readonly BlockingCollection<string> events = new BlockingCollection<string>();
+		private readonly List<string> seen = new List<string>();
+		public Action<ICtiConversation, ICtiParty> OnOffered;
+
+		private static string Who(ICtiParty party)
+		{
+			return party.IsRoleCustomer ? "customer" : party.IsRoleAgent ? "agent" : party.Address;
+		}
+
+		/// <summary>Waits until each of the events has come (in any order).</summary>
+		public void WaitFor(params string[] expected)
+		{
+			DateTime end = DateTime.Now.AddSeconds(10);
+			while (expected.Any(e => !seen.Contains(e)))
+			{
+				string next;
+				if (!events.TryTake(out next, (int)Math.Max(0, end.Subtract(DateTime.Now).TotalMilliseconds)))
+					throw new TimeoutException("Missing " + string.Join(", ", expected.Where(e => !seen.Contains(e))) + "; seen " + string.Join(", ", seen));
+				seen.Add(next);
+			}
+		}
+
+		public void EvtPartyOffered(ICtiConversation conversation, ICtiParty party)
+		{
+			events.Add("Offered " + Who(party));
+			OnOffered?.Invoke(conversation, party);
+		}
+
+		public void EvtPartyConnected(ICtiConversation conversation, ICtiParty party) { events.Add("Connected " + Who(party)); }
+		public void EvtHiddenPartyConnected(ICtiConversation conversation, ICtiParty party) { }
+		public void EvtPartyHeld(ICtiConversation conversation, ICtiParty party) { events.Add("Held " + Who(party)); }
+		public void EvtPartyDialing(ICtiConversation conversation, ICtiParty party) { }
+		public void EvtPartyRinging(ICtiConversation conversation, ICtiParty party) { }
+		public void EvtPartyDisconnected(ICtiConversation conversation, ICtiParty party, int clearInfo) { events.Add("Disconnected " + Who(party)); }
+		public void EvtHiddenPartyDisconnected(ICtiConversation conversation, ICtiParty party, int clearInfo) { }
+		public void EvtConferenceStatusChanged(ICtiConversation conversation, bool conference) { }
+		public void EvtConversationDataChanged(ICtiConversation conversation, IConversationProperties properties)
+		{
+			foreach (string key in properties.ToNameValueCollection().AllKeys)
+				events.Add("Data " + key + "=" + properties[key]);
+		}
+		public void EvtTransferring(ICtiConversation from, ICtiParty[] removed, ICtiConversation to, ICtiParty[] added) { }
+		public void EvtDtmfReceived(ICtiConversation conversation, ICtiParty party, string signal) { events.Add("Dtmf " + signal); }
+		public void EvtTransferSucceeded(ICtiConversation conversation) { }
+		public void EvtTransferFailed(ICtiConversation conversation) { }
+		public bool EvtPopupRequested(ICtiConversation conversation, ICtiParty party, string destination) { return false; }
+		public bool EvtPopupRequested(string requestor, string destination) { return false; }
+		public bool EvtTransferRequested(ICtiConversation conversation, ICtiParty party, string destination) { return false; }
+		public bool EvtMakeCallRequested(string requestor, Destination destination) { return false; }
+		public bool EvtSubscriptionRequested(string resource, string subscriber, string eventPackage) { return true; }
+		public void EvtSubscriptionInitiated(object subscription) { }
+		public void EvtSubscriptionTerminated(object subscription) { }
+		public void EvtNotificationReceived(object subscription) { }
+		public Destination GetResource(ICtiConversation conversation, PartyRole role) { return null; }
+		public Destination GetInternalDestinationMapping(ICtiConversation conversation, Destination destination, string internalDestination) { return destination; }
+		public void StatPhoneContactRecordingStart(string contactId, string fileName, string sequence) { }
+		public void StatPhoneContactRecordingStop(string contactId) { }
+		public string TraceInfo { get { return ""; } }
+	}
+}
