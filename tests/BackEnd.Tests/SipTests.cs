@@ -1,15 +1,19 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 using Xunit;
 using ZalriRex.ApplicationServer;
 using ZalriRex.ApplicationServer.Configuration;
 using ZalriRex.ApplicationServer.Diagnostics;
+using ZalriRex.ApplicationServer.Server;
+using ZalriRex.Dispatcher;
 using ZalriRex.SipServer;
 
 namespace BackEnd.Tests
@@ -22,18 +26,34 @@ namespace BackEnd.Tests
 		private readonly SipProcessor transport;
 		private readonly UACore core;
 		private readonly SipPeer peer = new SipPeer();
+		private readonly TcpListener pbx = new TcpListener(IPAddress.Loopback, 0);
+		private readonly string folder = Path.Combine(Path.GetTempPath(), "siptests-" + Guid.NewGuid().ToString("N"));
+		private readonly HostedServer server;
 
 		public SipTests()
 		{
-			if (AppDomain.CurrentDomain.GetData("Monitoring") == null)
-				AppDomain.CurrentDomain.SetData("Monitoring", new NullMonitoring());
+			// The application server around it: the PBX add-on (recording managers), the admin data
+			// (a gateway resource at the test peer's address, recorded through the test's PBX) and the dispatcher.
+			pbx.Start();
+			Directory.CreateDirectory(folder);
+			File.WriteAllText(Path.Combine(folder, "admin.json"), "{\"Resource\":{\"gw1\":{\"Id\":\"gw1\",\"Role\":\"Gateway\",\"Address\":\"sip:gw@127.0.0.1:" + peer.Port
+				+ "\",\"RecordingUri\":\"RE.1;127.0.0.1;" + ((IPEndPoint)pbx.LocalEndpoint).Port + ";admin;secret\"}}}");
+			var serverSettings = new ServerSettings();
+			serverSettings.AddOns.Add(new ServerSettings.Entry { TypeName = "ZalriRex.Asterisk.AsteriskAddon, ZalriRex.Asterisk" });
+			var admin = new ServerSettings.Entry { Id = "AdminAccess", TypeName = "ZalriRex.Admin.AdminAccess, ZalriRex.ApplicationServer" };
+			admin.Settings.Add(new KeyValuePair<string, string>("dataFile", Path.Combine(folder, "admin.json")));
+			serverSettings.DomainObjects.Add(admin);
+			server = new HostedServer(serverSettings, new NullMonitoring());
+			server.Load();
+
 			TestControllerMaster.Controller = new TestController();
 			settings = new SipServerSettings
 			{
-				Domain = new ApplicationDomain("sip"),
+				Domain = server.Domain,
 				ControllerType = typeof(TestControllerMaster).AssemblyQualifiedName,
 				Channels = new[] { new ChannelSettings { Id = "udp", Udp = true, PublicAddress = "127.0.0.1" } },
 				AuthenticationSettings = new[] { new SipAuthenticationSettings { Key = "server@pbx", User = "server", Password = "secret" } },
+				RecordingFolderName = "rec",
 			};
 			transport = new SipProcessor(settings);
 			core = new UACore(transport, settings);
@@ -46,6 +66,9 @@ namespace BackEnd.Tests
 			core.Stop(2000);
 			transport.Stop();
 			peer.Dispose();
+			pbx.Stop();
+			server.Stop();
+			Directory.Delete(folder, true);
 		}
 
 		private static TestController Controller { get { return TestControllerMaster.Controller; } }
@@ -193,6 +216,57 @@ namespace BackEnd.Tests
 			Assert.Contains("m=audio 6000", ack);
 			Controller.WaitFor("Connected customer");
 			Assert.Equal("C7", result.Conversation.Properties["x-cr-con"]);
+		}
+
+		[Fact]
+		public void RecordingIsStartedAndStoppedThroughThePbxManagerOfTheCallersResource()
+		{
+			string toTag = AnsweredCall("call5");
+			peer.Send(peer.Request("MESSAGE", "sip:queue@127.0.0.1", "call5", "c5", toTag, 2, "Content-Type: text/plain\r\n", "x-cr-rec=R17.1&x-cr-mon=SIP/7001-1&x-cr-con=C9"));
+			Assert.StartsWith("SIP/2.0 200", peer.ReceiveFinal("MESSAGE"));
+			Controller.WaitFor("Data x-cr-mon=SIP/7001-1");
+			var received = new StringBuilder();
+			var pbxThread = new Thread(() =>
+			{
+				using (TcpClient client = pbx.AcceptTcpClient())
+				using (NetworkStream stream = client.GetStream())
+				{
+					var reader = new StreamReader(stream, Encoding.ASCII);
+					byte[] greeting = Encoding.ASCII.GetBytes("Manager Interface\r\n");
+					stream.Write(greeting, 0, greeting.Length);
+					for (int block = 0; block < 3; block++)
+					{
+						string line;
+						while ((line = reader.ReadLine()) != null && line.Length > 0)
+							received.Append(line).Append('|');
+						byte[] answer = Encoding.ASCII.GetBytes("Response: Success\r\n\r\n");
+						stream.Write(answer, 0, answer.Length);
+					}
+				}
+			});
+			pbxThread.Start();
+			AppDomain.CurrentDomain.SetData("ApplicationServer", server);
+
+			SipConversation conversation = Controller.Conversation;
+			Assert.Equal(1, conversation.StartRecording(0, RecordingAuthorizationMode.noforce, new RecordingSettings(), false));
+			Assert.True(conversation.StopRecording());
+			pbxThread.Join(5000);
+			Assert.Equal("Action: Login|Username: admin|Secret: secret|Action: COMMAND|Command: MixMonitor start SIP/7001-1 rec/R17.wav|Action: COMMAND|Command: MixMonitor stop SIP/7001-1|", received.ToString());
+			Controller.WaitFor("RecordingStart C9 rec/R17.wav 0", "RecordingStop C9");
+		}
+
+		[Fact]
+		public void PropertiesMergedThroughTheDispatcherReachTheControllerAndArePublishedOnTheContact()
+		{
+			var userData = new SortedList<ConversationExtraData, object> { { ConversationExtraData.dispatcher_guid, "C7" } };
+			ConversationResult result = core.MakeCall(new Destination("sip:pbx@127.0.0.1:" + peer.Port, PartyRole.Customer, "customer"), Controller, new System.Collections.Specialized.NameValueCollection { { "x-cr-con", "C7" } }, userData);
+			Assert.True(result.IsSuccess);
+			var dispatcher = new DispatcherClient((IDispatcher)server.Domain["Dispatcher"], DispatcherItemTypes.Contact, DispatcherEventTypes.All, DispatcherDataModes.Cache);
+
+			dispatcher.TriggerItem(DispatcherItemTypes.Contact, "C7", Belnolia.DispatcherWellKnown.Contact.Triggers.MergeProperties, new System.Collections.Specialized.NameValueCollection { { "x-cr-con", "C7" }, { "lang", "nl" } });
+			Controller.WaitFor("Data lang=nl");
+			var published = (System.Collections.Specialized.NameValueCollection)dispatcher.GetItemData(DispatcherItemTypes.Contact, "C7", Belnolia.DispatcherWellKnown.Contact.Data.Properties);
+			Assert.Equal("nl", published["lang"]);
 		}
 
 		private string AnsweredCall(string callId)
@@ -349,8 +423,11 @@ namespace BackEnd.Tests
 			}
 		}
 
+		public SipConversation Conversation;
+
 		public void EvtPartyOffered(ICtiConversation conversation, ICtiParty party)
 		{
+			Conversation = (SipConversation)conversation;
 			events.Add("Offered " + Who(party));
 			OnOffered?.Invoke(conversation, party);
 		}
@@ -382,8 +459,8 @@ namespace BackEnd.Tests
 		public void EvtNotificationReceived(object subscription) { }
 		public Destination GetResource(ICtiConversation conversation, PartyRole role) { return null; }
 		public Destination GetInternalDestinationMapping(ICtiConversation conversation, Destination destination, string internalDestination) { return destination; }
-		public void StatPhoneContactRecordingStart(string contactId, string fileName, string sequence) { }
-		public void StatPhoneContactRecordingStop(string contactId) { }
+		public void StatPhoneContactRecordingStart(string contactId, string fileName, string sequence) { events.Add("RecordingStart " + contactId + " " + fileName + " " + sequence); }
+		public void StatPhoneContactRecordingStop(string contactId) { events.Add("RecordingStop " + contactId); }
 		public string TraceInfo { get { return ""; } }
 	}
 }
