@@ -269,6 +269,50 @@ namespace BackEnd.Tests
 			Assert.Equal("nl", published["lang"]);
 		}
 
+		[Fact]
+		public void AnAnswerThatIsNeverAcknowledgedIsSentAgainThenTheCallIsHungUp()
+		{
+			settings.T1 = 20;
+			settings.T2 = 80;
+			Controller.OnOffered = (conversation, party) => ((SipParty)party).BlackHole();
+			peer.Send(peer.Request("INVITE", "sip:queue@127.0.0.1", "call6", "c6", null, 1, "Contact: <sip:customer@127.0.0.1:" + peer.Port + ">\r\nContent-Type: application/sdp\r\n", string.Format(Sdp, 4000)));
+			string first = peer.ReceiveResponse("INVITE", 200);
+			Assert.Contains("a=inactive", first);
+			Assert.Equal(first, peer.ReceiveResponse("INVITE", 200));
+
+			string bye = peer.ReceiveRequest("BYE");
+			Assert.Equal("call6", SipPeer.Header(bye, "Call-ID"));
+			peer.Send(peer.Reply(bye, 200, "OK", null, null, null));
+			Controller.WaitFor("Disconnected customer");
+		}
+
+		[Fact]
+		public void TransferByReinviteMovesThePartyToANewConversationConnectedToTheDestination()
+		{
+			using (SipPeer agent = new SipPeer { Server = peer.Server })
+			{
+				string toTag = AnsweredCall("call7");
+				SipConversation first = Controller.Conversation;
+				ConversationResult result = first.Transfer((ICtiParty)null, new Destination("sip:agent@127.0.0.1:" + agent.Port, PartyRole.Agent, "agent1"), Controller);
+				Assert.True(result.IsSuccess);
+				Assert.NotSame(first, result.Conversation);
+
+				string invite = agent.ReceiveRequest("INVITE");
+				Assert.Contains("m=audio 4000", invite);
+				agent.Send(agent.Reply(invite, 200, "OK", "ag7", "Contact: <sip:agent@127.0.0.1:" + agent.Port + ">\r\nContent-Type: application/sdp\r\n", string.Format(Sdp, 5000)));
+				agent.ReceiveRequest("ACK");
+
+				// The customer's leg is given the agent's media in a re-INVITE of its dialog.
+				string reinvite = peer.ReceiveRequest("INVITE");
+				Assert.Equal(toTag, SipPeer.Tag(reinvite, "From"));
+				Assert.Contains("m=audio 5000", reinvite);
+				peer.Send(peer.Reply(reinvite, 200, "OK", null, "Content-Type: application/sdp\r\n", string.Format(Sdp, 4000)));
+				peer.ReceiveRequest("ACK");
+				Controller.WaitFor("Transferring", "Connected agent", "TransferSucceeded");
+				Assert.Same(result.Conversation, result.Conversation.Customer.Conversation);
+			}
+		}
+
 		private string AnsweredCall(string callId)
 		{
 			Controller.OnOffered = (conversation, party) => ((SipParty)party).BlackHole();
@@ -445,9 +489,9 @@ namespace BackEnd.Tests
 			foreach (string key in properties.ToNameValueCollection().AllKeys)
 				events.Add("Data " + key + "=" + properties[key]);
 		}
-		public void EvtTransferring(ICtiConversation from, ICtiParty[] removed, ICtiConversation to, ICtiParty[] added) { }
+		public void EvtTransferring(ICtiConversation from, ICtiParty[] removed, ICtiConversation to, ICtiParty[] added) { events.Add("Transferring"); }
 		public void EvtDtmfReceived(ICtiConversation conversation, ICtiParty party, string signal) { events.Add("Dtmf " + signal); }
-		public void EvtTransferSucceeded(ICtiConversation conversation) { }
+		public void EvtTransferSucceeded(ICtiConversation conversation) { events.Add("TransferSucceeded"); }
 		public void EvtTransferFailed(ICtiConversation conversation) { }
 		public bool EvtPopupRequested(ICtiConversation conversation, ICtiParty party, string destination) { return false; }
 		public bool EvtPopupRequested(string requestor, string destination) { return false; }
