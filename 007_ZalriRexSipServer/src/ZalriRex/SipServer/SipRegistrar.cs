@@ -125,8 +125,8 @@ namespace ZalriRex.SipServer
     /// <summary>The counters of all SIP server instances of the process.</summary>
     public static partial class SipServer
     {
-        public static readonly ZalriRex.Tools.Diagnostics.PerformanceCounter SipCallsCounter = new ZalriRex.Tools.Diagnostics.PerformanceCounter("SipCalls");
-        public static readonly ZalriRex.Tools.Diagnostics.PerformanceCounter SipConversationsCounter = new ZalriRex.Tools.Diagnostics.PerformanceCounter("SipConversations");
+        public static readonly ZalriRex.Tools.Diagnostics.PerformanceCounter SipCallsCounter = new ZalriRex.Tools.Diagnostics.PerformanceCounter("SIP Server", "SipCalls", "_Total");
+        public static readonly ZalriRex.Tools.Diagnostics.PerformanceCounter SipConversationsCounter = new ZalriRex.Tools.Diagnostics.PerformanceCounter("SIP Server", "SipConversations", "_Total");
     }
 }
 
@@ -140,7 +140,7 @@ namespace ZalriRex.ApplicationServer.Diagnostics.PerformanceCounters
         {
             foreach (System.Reflection.FieldInfo field in typeof(ZalriRex.SipServer.UACore).GetFields())
                 if (field.FieldType == typeof(ZalriRex.Tools.Diagnostics.PerformanceCounter) && (create || field.GetValue(core) == null))
-                    field.SetValue(core, new ZalriRex.Tools.Diagnostics.PerformanceCounter(key + "." + field.Name));
+                    field.SetValue(core, new ZalriRex.Tools.Diagnostics.PerformanceCounter("SIP Server", field.Name, key));
         }
     }
 }
