@@ -243,8 +243,10 @@ namespace ZalriRex.SipServer
             }
             if (response.Is2xx)
             {
-                m_Core.Transport.Process(response);
+                // The core starts retransmitting the 2xx when it handles the completion; the 2xx goes
+                // out after that, on the same queue, so its ACK always finds the retransmission to stop.
                 m_Core.TransactionCompleted(this, response);
+                m_Core.m_ServerInviteTransactionHandler.Enqueue(response, r => m_Core.Transport.Process((SipMessage)r));
                 if (SetTerminated())
                     m_Core.TransactionTerminated(this, response);
                 return;
