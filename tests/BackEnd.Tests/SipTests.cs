@@ -287,6 +287,15 @@ namespace BackEnd.Tests
 		}
 
 		[Fact]
+		public void AnAcknowledgedAnswerIsNotSentAgain()
+		{
+			settings.T1 = 20;
+			settings.T2 = 80;
+			AnsweredCall("call8");
+			Assert.True(peer.NothingFor(2000, m => m.StartsWith("BYE ") || m.StartsWith("SIP/2.0 200")));
+		}
+
+		[Fact]
 		public void TransferByReinviteMovesThePartyToANewConversationConnectedToTheDestination()
 		{
 			using (SipPeer agent = new SipPeer { Server = peer.Server })
@@ -395,6 +404,33 @@ namespace BackEnd.Tests
 					catch (SocketException)
 					{
 					}
+				}
+			}
+
+			/// <summary>True when nothing of the kind comes within the time.</summary>
+			public bool NothingFor(int milliseconds, Func<string, bool> unwanted)
+			{
+				try
+				{
+					DateTime end = DateTime.Now.AddMilliseconds(milliseconds);
+					while (DateTime.Now < end)
+					{
+						socket.Client.ReceiveTimeout = Math.Max(1, (int)end.Subtract(DateTime.Now).TotalMilliseconds);
+						IPEndPoint from = null;
+						try
+						{
+							if (unwanted(Encoding.UTF8.GetString(socket.Receive(ref from))))
+								return false;
+						}
+						catch (SocketException)
+						{
+						}
+					}
+					return true;
+				}
+				finally
+				{
+					socket.Client.ReceiveTimeout = 0;
 				}
 			}
 
