@@ -296,6 +296,45 @@ namespace BackEnd.Tests
 		}
 
 		[Fact]
+		public void ATransferAskedByThePhoneWithReferIsDoneAndReportedInNotify()
+		{
+			using (SipPeer agent = new SipPeer { Server = peer.Server })
+			using (SipPeer target = new SipPeer { Server = peer.Server })
+			{
+				Controller.OnOffered = (conversation, party) => ((SipConversation)conversation).MakeCall(party, new Destination("sip:agent@127.0.0.1:" + agent.Port, PartyRole.Agent, "agent1"));
+				Controller.OnTransferRequested = (conversation, party, destination) => ((SipConversation)conversation).Transfer(party, new Destination("sip:" + destination + "@127.0.0.1:" + target.Port, PartyRole.Agent, "agent2"), Controller).IsSuccess;
+				peer.Send(peer.Request("INVITE", "sip:queue@127.0.0.1", "call9", "c9", null, 1, "Contact: <sip:customer@127.0.0.1:" + peer.Port + ">\r\nContent-Type: application/sdp\r\n", string.Format(Sdp, 4000)));
+				string invite = agent.ReceiveRequest("INVITE");
+				agent.Send(agent.Reply(invite, 200, "OK", "ag9", "Contact: <sip:agent@127.0.0.1:" + agent.Port + ">\r\nContent-Type: application/sdp\r\n", string.Format(Sdp, 5000)));
+				agent.ReceiveRequest("ACK");
+				string toTag = SipPeer.Tag(peer.ReceiveResponse("INVITE", 200), "To");
+				peer.Send(peer.Request("ACK", "sip:queue@127.0.0.1", "call9", "c9", toTag, 1));
+				Controller.WaitFor("Connected customer", "Connected agent");
+
+				agent.Send(agent.Request("REFER", "sip:server@127.0.0.1", SipPeer.Header(invite, "Call-ID"), "ag9", SipPeer.Tag(invite, "From"), 2, "Contact: <sip:agent@127.0.0.1:" + agent.Port + ">\r\nRefer-To: <sip:2000@127.0.0.1>\r\n"));
+				Assert.StartsWith("SIP/2.0 202", agent.ReceiveFinal("REFER"));
+				string trying = agent.ReceiveRequest("NOTIFY");
+				Assert.Contains("SIP/2.0 100", trying);
+				agent.Send(agent.Reply(trying, 200, "OK", null, null, null));
+
+				string transferred = target.ReceiveRequest("INVITE");
+				Assert.Contains("m=audio 4000", transferred);
+				// The target answers a moment later, as a person does: the core links the REFER's subscription to
+				// the transfer on its own queue once the 202 is sent.
+				Thread.Sleep(300);
+				target.Send(target.Reply(transferred, 200, "OK", "t9", "Contact: <sip:2000@127.0.0.1:" + target.Port + ">\r\nContent-Type: application/sdp\r\n", string.Format(Sdp, 7000)));
+				target.ReceiveRequest("ACK");
+				string reinvite = peer.ReceiveRequest("INVITE");
+				Assert.Contains("m=audio 7000", reinvite);
+				peer.Send(peer.Reply(reinvite, 200, "OK", null, "Content-Type: application/sdp\r\n", string.Format(Sdp, 4000)));
+
+				string done = agent.Receive(m => m.StartsWith("NOTIFY ") && SipPeer.Header(m, "Subscription-State").StartsWith("terminated"));
+				Assert.EndsWith("\r\n\r\nSIP/2.0 200 OK\r\n", done);
+				Controller.WaitFor("TransferSucceeded");
+			}
+		}
+
+		[Fact]
 		public void TransferByReinviteMovesThePartyToANewConversationConnectedToTheDestination()
 		{
 			using (SipPeer agent = new SipPeer { Server = peer.Server })
@@ -381,7 +420,7 @@ namespace BackEnd.Tests
 				socket.Send(data, data.Length, Server);
 			}
 
-			private string Receive(Func<string, bool> wanted)
+			public string Receive(Func<string, bool> wanted)
 			{
 				DateTime end = DateTime.Now.AddSeconds(10);
 				while (true)
@@ -531,7 +570,8 @@ namespace BackEnd.Tests
 		public void EvtTransferFailed(ICtiConversation conversation) { }
 		public bool EvtPopupRequested(ICtiConversation conversation, ICtiParty party, string destination) { return false; }
 		public bool EvtPopupRequested(string requestor, string destination) { return false; }
-		public bool EvtTransferRequested(ICtiConversation conversation, ICtiParty party, string destination) { return false; }
+		public Func<ICtiConversation, ICtiParty, string, bool> OnTransferRequested;
+		public bool EvtTransferRequested(ICtiConversation conversation, ICtiParty party, string destination) { return OnTransferRequested != null && OnTransferRequested(conversation, party, destination); }
 		public bool EvtMakeCallRequested(string requestor, Destination destination) { return false; }
 		public bool EvtSubscriptionRequested(string resource, string subscriber, string eventPackage) { return true; }
 		public void EvtSubscriptionInitiated(object subscription) { }

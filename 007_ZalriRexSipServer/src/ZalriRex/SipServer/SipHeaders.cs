@@ -177,6 +177,9 @@ namespace ZalriRex.SipServer
     public partial class IdentityHeader : SipAddressHeader
     {
         public IdentityHeader(string text) : base(text) { }
+
+        /// <summary>The SIP URI, or null when the header names something else (e.g. a web page).</summary>
+        public new SipURI Uri { get { return base.Uri.IsValid ? base.Uri : null; } }
     }
 
     /// <summary>Replaces: call-id;to-tag=x;from-tag=y (RFC 3891); DialogKey as SipDialog keys its dialogs.</summary>
