@@ -361,6 +361,39 @@ namespace BackEnd.Tests
 			}
 		}
 
+		[Fact]
+		public void AnAcceptedSubscriptionIsAnsweredWithItsExpiryAndAFirstNotify()
+		{
+			peer.Send(peer.Request("SUBSCRIBE", "sip:agent7@127.0.0.1", "sub3", "s3", null, 1, "Contact: <sip:customer@127.0.0.1:" + peer.Port + ">\r\nEvent: presence\r\nExpires: 600\r\n"));
+			string accepted = peer.ReceiveFinal("SUBSCRIBE");
+			Assert.StartsWith("SIP/2.0 200", accepted);
+			Assert.Equal("600", SipPeer.Header(accepted, "Expires"));
+			string notify = peer.ReceiveRequest("NOTIFY");
+			Assert.Equal("sub3", SipPeer.Header(notify, "Call-ID"));
+			Assert.Equal(SipPeer.Tag(accepted, "To"), SipPeer.Tag(notify, "From"));
+			Assert.StartsWith("active", SipPeer.Header(notify, "Subscription-State"));
+			Controller.WaitFor("SubscriptionInitiated presence");
+		}
+
+		[Fact]
+		public void ASubscriptionTheControllerAsksForDeliversTheNotifications()
+		{
+			core.InitiateSubscription("box1", "sip:agent7@127.0.0.1:" + peer.Port, "message-summary", 600);
+			string subscribe = peer.ReceiveRequest("SUBSCRIBE");
+			Assert.Equal("message-summary;id=box1", SipPeer.Header(subscribe, "Event"));
+			Assert.Equal("600", SipPeer.Header(subscribe, "Expires"));
+			peer.Send(peer.Reply(subscribe, 200, "OK", "mwi1", "Contact: <sip:agent7@127.0.0.1:" + peer.Port + ">\r\nExpires: 600\r\n", null));
+			Controller.WaitFor("SubscriptionInitiated message-summary");
+
+			string callId = SipPeer.Header(subscribe, "Call-ID");
+			string notify = "NOTIFY sip:server@127.0.0.1 SIP/2.0\r\nVia: SIP/2.0/UDP 127.0.0.1:" + peer.Port + ";branch=z9hG4bKmwi2\r\nFrom: <sip:agent7@127.0.0.1>;tag=mwi1\r\n"
+				+ "To: <sip:server@127.0.0.1>;tag=" + SipPeer.Tag(subscribe, "From") + "\r\nCall-ID: " + callId + "\r\nCSeq: 1 NOTIFY\r\nEvent: message-summary;id=box1\r\n"
+				+ "Subscription-State: active;expires=600\r\nContent-Type: application/simple-message-summary\r\nContent-Length: 20\r\n\r\nMessages-Waiting: ye";
+			peer.Send(notify);
+			Assert.StartsWith("SIP/2.0 200", peer.ReceiveFinal("NOTIFY"));
+			Controller.WaitFor("Notification message-summary Messages-Waiting: ye");
+		}
+
 		private string AnsweredCall(string callId)
 		{
 			Controller.OnOffered = (conversation, party) => ((SipParty)party).BlackHole();
@@ -574,9 +607,13 @@ namespace BackEnd.Tests
 		public bool EvtTransferRequested(ICtiConversation conversation, ICtiParty party, string destination) { return OnTransferRequested != null && OnTransferRequested(conversation, party, destination); }
 		public bool EvtMakeCallRequested(string requestor, Destination destination) { return false; }
 		public bool EvtSubscriptionRequested(string resource, string subscriber, string eventPackage) { return true; }
-		public void EvtSubscriptionInitiated(object subscription) { }
+		public void EvtSubscriptionInitiated(object subscription) { events.Add("SubscriptionInitiated " + ((Subscription)subscription).EventName); }
 		public void EvtSubscriptionTerminated(object subscription) { }
-		public void EvtNotificationReceived(object subscription) { }
+		public void EvtNotificationReceived(object subscription)
+		{
+			var summary = ((Subscription)subscription).EventPackageHandler as MessageSummaryEventHandler;
+			events.Add("Notification " + ((Subscription)subscription).EventName + (summary == null ? "" : " " + summary.LastBody));
+		}
 		public Destination GetResource(ICtiConversation conversation, PartyRole role) { return null; }
 		public Destination GetInternalDestinationMapping(ICtiConversation conversation, Destination destination, string internalDestination) { return destination; }
 		public void StatPhoneContactRecordingStart(string contactId, string fileName, string sequence) { events.Add("RecordingStart " + contactId + " " + fileName + " " + sequence); }
