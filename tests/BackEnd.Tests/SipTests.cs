@@ -394,6 +394,24 @@ namespace BackEnd.Tests
 			Controller.WaitFor("Notification message-summary Messages-Waiting: ye");
 		}
 
+		[Fact]
+		public void TheServerRegistersAtTheRegistrationAddressAnsweringTheChallenge()
+		{
+			settings.RegistrationAddress = "sip:server@127.0.0.1:" + peer.Port;
+			// The cleaner thread makes its first round 10 s after the start.
+			string register = peer.Receive(m => m.StartsWith("REGISTER "), 20);
+			Assert.StartsWith("REGISTER sip:127.0.0.1:" + peer.Port + " ", register);
+			peer.Send(peer.Reply(register, 401, "Unauthorized", "reg2", "WWW-Authenticate: Digest realm=\"pbx\", nonce=\"n0nce\"\r\n", null));
+
+			string again = peer.ReceiveRequest("REGISTER");
+			Assert.Equal(SipPeer.Header(register, "Call-ID"), SipPeer.Header(again, "Call-ID"));
+			Assert.Equal("2 REGISTER", SipPeer.Header(again, "CSeq"));
+			string ha1 = Md5("server:pbx:secret"), ha2 = Md5("REGISTER:sip:127.0.0.1:" + peer.Port);
+			Assert.Contains("response=\"" + Md5(ha1 + ":n0nce:" + ha2) + "\"", SipPeer.Header(again, "Authorization"));
+			peer.Send(peer.Reply(again, 200, "OK", "reg2", "Expires: 600\r\n", null));
+			Assert.True(peer.NothingFor(1500, m => m.StartsWith("REGISTER ")));
+		}
+
 		private string AnsweredCall(string callId)
 		{
 			Controller.OnOffered = (conversation, party) => ((SipParty)party).BlackHole();
@@ -453,9 +471,9 @@ namespace BackEnd.Tests
 				socket.Send(data, data.Length, Server);
 			}
 
-			public string Receive(Func<string, bool> wanted)
+			public string Receive(Func<string, bool> wanted, int seconds = 10)
 			{
-				DateTime end = DateTime.Now.AddSeconds(10);
+				DateTime end = DateTime.Now.AddSeconds(seconds);
 				while (true)
 				{
 					string found = pending.FirstOrDefault(wanted);

@@ -4,7 +4,7 @@ using System.Threading;
 
 namespace ZalriRex.Tools.Collections
 {
-	/// <summary>Runs actions once their time has come, each on the thread pool; a pending one can be removed.</summary>
+	/// <summary>Runs actions once their time has come, each on the thread pool; a pending one can be removed. It ticks only while something is pending.</summary>
 	public partial class AsyncExecutionTimer : IDisposable
 	{
 		private readonly object m_Sync = new object();
@@ -13,7 +13,7 @@ namespace ZalriRex.Tools.Collections
 
 		public AsyncExecutionTimer()
 		{
-			m_Timer = new Timer(Tick, null, 20, 20);
+			m_Timer = new Timer(Tick, null, Timeout.Infinite, Timeout.Infinite);
 		}
 
 		/// <summary>Runs the action after the delay; dispose the result to cancel it.</summary>
@@ -27,6 +27,8 @@ namespace ZalriRex.Tools.Collections
 				if (!m_Due.TryGetValue(due, out list))
 					m_Due.Add(due, list = new List<Action>());
 				list.Add(entry.Run);
+				if (m_Due.Count == 1 && list.Count == 1)
+					m_Timer.Change(20, 20);
 			}
 			return entry;
 		}
@@ -51,6 +53,8 @@ namespace ZalriRex.Tools.Collections
 					ready.AddRange(m_Due.Values[0]);
 					m_Due.RemoveAt(0);
 				}
+				if (m_Due.Count == 0)
+					m_Timer.Change(Timeout.Infinite, Timeout.Infinite);
 			}
 			foreach (Action action in ready)
 				ThreadPool.QueueUserWorkItem(_ => action());
