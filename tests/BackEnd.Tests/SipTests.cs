@@ -412,6 +412,20 @@ namespace BackEnd.Tests
 			Assert.True(peer.NothingFor(1500, m => m.StartsWith("REGISTER ")));
 		}
 
+		[Fact]
+		public void ACallRingingLongerThanTheTransactionTimeoutCanStillBeAnswered()
+		{
+			settings.T1 = 20;
+			settings.T2 = 80;
+			core.MakeCall(new Destination("sip:pbx@127.0.0.1:" + peer.Port, PartyRole.Customer, "customer"), Controller, new System.Collections.Specialized.NameValueCollection(), null);
+			string invite = peer.ReceiveRequest("INVITE");
+			peer.Send(peer.Reply(invite, 180, "Ringing", "r10", null, null));
+			Thread.Sleep(64 * 20 + 700);
+			peer.Send(peer.Reply(invite, 200, "OK", "r10", "Contact: <sip:pbx@127.0.0.1:" + peer.Port + ">\r\nContent-Type: application/sdp\r\n", string.Format(Sdp, 6000)));
+			Assert.StartsWith("ACK ", peer.ReceiveRequest("ACK"));
+			Controller.WaitFor("Connected customer");
+		}
+
 		private string AnsweredCall(string callId)
 		{
 			Controller.OnOffered = (conversation, party) => ((SipParty)party).BlackHole();

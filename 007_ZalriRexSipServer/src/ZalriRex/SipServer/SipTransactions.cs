@@ -423,9 +423,10 @@ namespace ZalriRex.SipServer
             }
             response.Transaction = this;
             response.Request = InitialRequest;
-            StopRetransmits();
             if (response.Is1xx)
             {
+                // Proceeding: the INVITE waits for its final response as long as the callee rings.
+                StopTimers();
                 StateDescription = "Proceeding";
                 SipDialog dialog = null;
                 if (response.StatusCode > 100 && response.SipHeaders.To.Parameters.Tag != null)
@@ -445,6 +446,7 @@ namespace ZalriRex.SipServer
                 IsCompleted = true;
                 StateDescription = response.Is2xx ? "Accepted" : "Completed";
             }
+            StopRetransmits();
             if (response.Is2xx)
             {
                 if (m_Core.GetDialog(InitialRequest, response) == null && InitialRequest.SipHeaders.To.Parameters.Tag == null)
