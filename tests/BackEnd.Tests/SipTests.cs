@@ -426,6 +426,74 @@ namespace BackEnd.Tests
 			Controller.WaitFor("Connected customer");
 		}
 
+		[Fact]
+		public void AnOfferedCallIsRedirectedWithTheConversationIdInTheNewAddress()
+		{
+			Controller.OnOffered = (conversation, party) => ((SipConversation)conversation).Redirect(new Destination("sip:other@127.0.0.1", PartyRole.Customer, "other"));
+			peer.Send(peer.Request("INVITE", "sip:queue@127.0.0.1", "call11", "c11", null, 1, "Contact: <sip:customer@127.0.0.1:" + peer.Port + ">\r\nContent-Type: application/sdp\r\n", string.Format(Sdp, 4000)));
+			string moved = peer.ReceiveFinal("INVITE");
+			Assert.StartsWith("SIP/2.0 302", moved);
+			Assert.Equal("<sip:other@127.0.0.1?x-cr-id=" + Controller.Conversation.Id + ">", SipPeer.Header(moved, "Contact"));
+			peer.Send(peer.Request("ACK", "sip:queue@127.0.0.1", "call11", "c11", SipPeer.Tag(moved, "To"), 1, null, null, null, peer.LastBranch));
+			Controller.WaitFor("Disconnected customer");
+		}
+
+		[Fact]
+		public void TheControllerHoldsAndRetrievesTheOtherPartyOfTheAgent()
+		{
+			using (SipPeer agent = new SipPeer { Server = peer.Server })
+			{
+				string agentInvite;
+				string toTag = BridgedCall("call12", agent, out agentInvite);
+				SipConversation conversation = Controller.Conversation;
+
+				Assert.True(conversation.Hold(conversation.Agent).IsSuccess);
+				string hold = peer.ReceiveRequest("INVITE");
+				Assert.Contains("a=sendonly", hold);
+				peer.Send(peer.Reply(hold, 200, "OK", null, "Content-Type: application/sdp\r\n", string.Format(Sdp, 4000).Replace("sendrecv", "recvonly")));
+				Controller.WaitFor("Held customer");
+
+				Controller.Forget();
+				Assert.True(conversation.Retrieve(conversation.Agent).IsSuccess);
+				string retrieve = peer.Receive(m => m.StartsWith("INVITE ") && m.Contains("a=sendrecv"));
+				Assert.Contains("m=audio 5000", retrieve);
+				peer.Send(peer.Reply(retrieve, 200, "OK", null, "Content-Type: application/sdp\r\n", string.Format(Sdp, 4000)));
+				Controller.WaitFor("Connected customer");
+			}
+		}
+
+		[Fact]
+		public void ClearingTheConversationHangsUpEveryLeg()
+		{
+			using (SipPeer agent = new SipPeer { Server = peer.Server })
+			{
+				string agentInvite;
+				BridgedCall("call13", agent, out agentInvite);
+				Assert.Equal(2, Controller.Conversation.Clear().Parties.Length);
+				string bye = peer.ReceiveRequest("BYE");
+				peer.Send(peer.Reply(bye, 200, "OK", null, null, null));
+				string agentBye = agent.ReceiveRequest("BYE");
+				Assert.Equal(SipPeer.Header(agentInvite, "Call-ID"), SipPeer.Header(agentBye, "Call-ID"));
+				agent.Send(agent.Reply(agentBye, 200, "OK", null, null, null));
+				Controller.WaitFor("Disconnected customer", "Disconnected agent");
+			}
+		}
+
+		/// <summary>A customer's call (from the peer) connected by the controller to the agent's phone; returns the customer's dialog tag.</summary>
+		private string BridgedCall(string callId, SipPeer agent, out string agentInvite)
+		{
+			Controller.OnOffered = (conversation, party) => ((SipConversation)conversation).MakeCall(party, new Destination("sip:agent@127.0.0.1:" + agent.Port, PartyRole.Agent, "agent1"));
+			string tag = callId.Replace("call", "c");
+			peer.Send(peer.Request("INVITE", "sip:queue@127.0.0.1", callId, tag, null, 1, "Contact: <sip:customer@127.0.0.1:" + peer.Port + ">\r\nContent-Type: application/sdp\r\n", string.Format(Sdp, 4000)));
+			agentInvite = agent.ReceiveRequest("INVITE");
+			agent.Send(agent.Reply(agentInvite, 200, "OK", "ag" + tag, "Contact: <sip:agent@127.0.0.1:" + agent.Port + ">\r\nContent-Type: application/sdp\r\n", string.Format(Sdp, 5000)));
+			agent.ReceiveRequest("ACK");
+			string toTag = SipPeer.Tag(peer.ReceiveResponse("INVITE", 200), "To");
+			peer.Send(peer.Request("ACK", "sip:queue@127.0.0.1", callId, tag, toTag, 1));
+			Controller.WaitFor("Connected customer", "Connected agent");
+			return toTag;
+		}
+
 		private string AnsweredCall(string callId)
 		{
 			Controller.OnOffered = (conversation, party) => ((SipParty)party).BlackHole();
@@ -592,6 +660,12 @@ namespace BackEnd.Tests
 		private static string Who(ICtiParty party)
 		{
 			return party.IsRoleCustomer ? "customer" : party.IsRoleAgent ? "agent" : party.Address;
+		}
+
+		/// <summary>Forgets the events seen so far.</summary>
+		public void Forget()
+		{
+			seen.Clear();
 		}
 
 		/// <summary>Waits until each of the events has come (in any order).</summary>
