@@ -479,6 +479,28 @@ namespace BackEnd.Tests
 			}
 		}
 
+		[Fact]
+		public void AConferenceConnectsTheAgentAndTheCustomerToTheControllersBridge()
+		{
+			using (SipPeer agent = new SipPeer { Server = peer.Server })
+			using (SipPeer bridge = new SipPeer { Server = peer.Server })
+			{
+				string agentInvite;
+				BridgedCall("call14", agent, out agentInvite);
+				Controller.Resource = new Destination("sip:conf@127.0.0.1:" + bridge.Port, PartyRole.Conference, "sip:conf@127.0.0.1:" + bridge.Port);
+				SipConversation conversation = Controller.Conversation;
+
+				PartyArrayResult result = conversation.Conference(conversation.Agent);
+				Assert.Equal(2, result.Parties.Length);
+				Controller.WaitFor("Conference True");
+				string[] legs = { bridge.ReceiveRequest("INVITE"), bridge.ReceiveRequest("INVITE") };
+				Assert.Single(legs, l => l.Contains("m=audio 5000"));
+				Assert.Single(legs, l => l.Contains("m=audio 4000"));
+				Assert.Equal(2, legs.Select(l => SipPeer.Header(l, "Call-ID")).Distinct().Count());
+				Assert.True(conversation.IsConference);
+			}
+		}
+
 		/// <summary>A customer's call (from the peer) connected by the controller to the agent's phone; returns the customer's dialog tag.</summary>
 		private string BridgedCall(string callId, SipPeer agent, out string agentInvite)
 		{
@@ -697,7 +719,7 @@ namespace BackEnd.Tests
 		public void EvtPartyRinging(ICtiConversation conversation, ICtiParty party) { }
 		public void EvtPartyDisconnected(ICtiConversation conversation, ICtiParty party, int clearInfo) { events.Add("Disconnected " + Who(party)); }
 		public void EvtHiddenPartyDisconnected(ICtiConversation conversation, ICtiParty party, int clearInfo) { }
-		public void EvtConferenceStatusChanged(ICtiConversation conversation, bool conference) { }
+		public void EvtConferenceStatusChanged(ICtiConversation conversation, bool conference) { events.Add("Conference " + conference); }
 		public void EvtConversationDataChanged(ICtiConversation conversation, IConversationProperties properties)
 		{
 			foreach (string key in properties.ToNameValueCollection().AllKeys)
@@ -720,7 +742,8 @@ namespace BackEnd.Tests
 			var summary = ((Subscription)subscription).EventPackageHandler as MessageSummaryEventHandler;
 			events.Add("Notification " + ((Subscription)subscription).EventName + (summary == null ? "" : " " + summary.LastBody));
 		}
-		public Destination GetResource(ICtiConversation conversation, PartyRole role) { return null; }
+		public Destination Resource;
+		public Destination GetResource(ICtiConversation conversation, PartyRole role) { return role == PartyRole.Conference ? Resource : null; }
 		public Destination GetInternalDestinationMapping(ICtiConversation conversation, Destination destination, string internalDestination) { return destination; }
 		public void StatPhoneContactRecordingStart(string contactId, string fileName, string sequence) { events.Add("RecordingStart " + contactId + " " + fileName + " " + sequence); }
 		public void StatPhoneContactRecordingStop(string contactId) { events.Add("RecordingStop " + contactId); }
