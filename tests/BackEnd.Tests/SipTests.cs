@@ -516,6 +516,19 @@ namespace BackEnd.Tests
 			return toTag;
 		}
 
+		[Fact]
+		public void ACallWhoseDialogThePhoneNoLongerKnowsIsEnded()
+		{
+			settings.ValidDialogCheck = 1;
+			AnsweredCall("call15");
+			// The cleaner thread makes its first round 10 s after the start.
+			string info = peer.Receive(m => m.StartsWith("INFO "), 20);
+			Assert.Equal("call15", SipPeer.Header(info, "Call-ID"));
+			peer.Send(peer.Reply(info, 481, "Call/Transaction Does Not Exist", null, null, null));
+			Assert.StartsWith("BYE ", peer.ReceiveRequest("BYE"));
+			Controller.WaitFor("Disconnected customer");
+		}
+
 		private string AnsweredCall(string callId)
 		{
 			Controller.OnOffered = (conversation, party) => ((SipParty)party).BlackHole();
