@@ -51,7 +51,7 @@ namespace BackEnd.Tests
 			{
 				Domain = server.Domain,
 				ControllerType = typeof(TestControllerMaster).AssemblyQualifiedName,
-				Channels = new[] { new ChannelSettings { Id = "udp", Udp = true, PublicAddress = "127.0.0.1" } },
+				Channels = new[] { new ChannelSettings { Id = "udp", Udp = true, PublicAddress = "127.0.0.1" }, new ChannelSettings { Id = "tcp", Udp = false, PublicAddress = "127.0.0.1" } },
 				AuthenticationSettings = new[] { new SipAuthenticationSettings { Key = "server@pbx", User = "server", Password = "secret" } },
 				RecordingFolderName = "rec",
 			};
@@ -527,6 +527,62 @@ namespace BackEnd.Tests
 			peer.Send(peer.Reply(info, 481, "Call/Transaction Does Not Exist", null, null, null));
 			Assert.StartsWith("BYE ", peer.ReceiveRequest("BYE"));
 			Controller.WaitFor("Disconnected customer");
+		}
+
+		[Fact]
+		public void RequestsAndCallsGoOverTheTcpChannel()
+		{
+			using (var client = new TcpClient())
+			{
+				client.Connect(IPAddress.Loopback, settings.Channels[1].PublicPort);
+				NetworkStream stream = client.GetStream();
+				string options = peer.Request("OPTIONS", "sip:server@127.0.0.1", "tcp1", "t1", null, 1).Replace("SIP/2.0/UDP", "SIP/2.0/TCP");
+				byte[] data = Encoding.UTF8.GetBytes(options);
+				stream.Write(data, 0, data.Length);
+				Assert.StartsWith("SIP/2.0 200", ReadTcp(stream));
+			}
+
+			var pbxSide = new TcpListener(IPAddress.Loopback, 0);
+			pbxSide.Start();
+			try
+			{
+				int port = ((IPEndPoint)pbxSide.LocalEndpoint).Port;
+				core.MakeCall(new Destination("sip:pbx@127.0.0.1:" + port + ";transport=tcp", PartyRole.Customer, "customer"), Controller, new System.Collections.Specialized.NameValueCollection(), null);
+				using (TcpClient connection = pbxSide.AcceptTcpClient())
+				{
+					NetworkStream stream = connection.GetStream();
+					string invite = ReadTcp(stream);
+					Assert.StartsWith("INVITE sip:pbx@127.0.0.1:" + port, invite);
+					Assert.StartsWith("SIP/2.0/TCP 127.0.0.1:" + settings.Channels[1].PublicPort, SipPeer.Header(invite, "Via"));
+					byte[] ok = Encoding.UTF8.GetBytes(peer.Reply(invite, 200, "OK", "tcp2", "Contact: <sip:pbx@127.0.0.1:" + port + ";transport=tcp>\r\nContent-Type: application/sdp\r\n", string.Format(Sdp, 6000)));
+					stream.Write(ok, 0, ok.Length);
+					Assert.StartsWith("ACK ", ReadTcp(stream));
+					Controller.WaitFor("Connected customer");
+				}
+			}
+			finally
+			{
+				pbxSide.Stop();
+			}
+		}
+
+		/// <summary>One SIP message from a TCP stream (headers, then Content-Length bytes).</summary>
+		private static string ReadTcp(NetworkStream stream)
+		{
+			stream.ReadTimeout = 10000;
+			var head = new StringBuilder();
+			while (!head.ToString().EndsWith("\r\n\r\n"))
+			{
+				int b = stream.ReadByte();
+				if (b < 0)
+					throw new IOException("Connection closed");
+				head.Append((char)b);
+			}
+			Match length = Regex.Match(head.ToString(), "^Content-Length:\\s*(\\d+)", RegexOptions.Multiline | RegexOptions.IgnoreCase);
+			byte[] body = new byte[length.Success ? int.Parse(length.Groups[1].Value) : 0];
+			for (int read = 0; read < body.Length;)
+				read += stream.Read(body, read, body.Length - read);
+			return head + Encoding.UTF8.GetString(body);
 		}
 
 		private string AnsweredCall(string callId)

@@ -113,7 +113,7 @@ namespace ZalriRex.SipServer
             SipRequest request = new SipRequest(method, RemoteTarget.ToString());
             ZalriRex.ApplicationServer.Configuration.ChannelSettings channel = Channel ?? m_Core.GetBestChannel(RemoteTarget, true);
             string sentBy = channel == null ? LocalContact.Host + (LocalContact.Port > 0 ? ":" + LocalContact.Port : "") : channel.PublicAddress + ":" + channel.PublicPort;
-            request.SipHeaders.Via.Add(new ViaHeader("SIP/2.0/UDP", sentBy, SipMessage.NewBranch()));
+            request.SipHeaders.Via.Add(new ViaHeader(channel == null || channel.Udp ? "SIP/2.0/UDP" : "SIP/2.0/TCP", sentBy, SipMessage.NewBranch()));
             request.SipHeaders.From = new SipAddressHeader(LocalUri);
             request.SipHeaders.From.Parameters.Tag = LocalTag;
             request.SipHeaders.To = new SipAddressHeader(RemoteUri);
@@ -124,7 +124,7 @@ namespace ZalriRex.SipServer
             if (method == SipRequest.Method.INVITE || method == SipRequest.Method.SUBSCRIBE || method == SipRequest.Method.REFER || method == SipRequest.Method.NOTIFY)
                 request.SipHeaders.Contact.Add(new SipAddressHeader(LocalContact));
             request.Channel = channel;
-            request.RemoteEndPoint = SipProcessor.Resolve(RemoteTarget) ?? RemoteEndPoint;
+            request.RemoteEndPoint = (channel != null && !channel.Udp ? RemoteEndPoint : null) ?? SipProcessor.Resolve(RemoteTarget) ?? RemoteEndPoint;
             request.Dialog = this;
             return request;
         }

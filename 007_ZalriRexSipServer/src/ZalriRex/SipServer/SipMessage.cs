@@ -207,7 +207,9 @@ namespace ZalriRex.SipServer
         public static SipRequest FromUri(SipURI uri, SipServerSettings settings, ChannelSettings channel, string originator)
         {
             SipRequest request = new SipRequest(Method.INVITE, StripHeaders(uri).ToString());
-            string host = channel == null ? "127.0.0.1" : channel.PublicAddress;
+            if (channel == null && settings.Channels.Length > 0)
+                channel = settings.Channels[0];
+            string host = channel == null ? uri.Host : channel.PublicAddress;
             int port = channel == null ? 5060 : channel.PublicPort;
             string transport = channel == null || channel.Udp ? "UDP" : "TCP";
             request.Channel = channel;
