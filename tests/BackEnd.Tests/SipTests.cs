@@ -585,6 +585,23 @@ namespace BackEnd.Tests
 			return head + Encoding.UTF8.GetString(body);
 		}
 
+		[Fact]
+		public void ClearingARingingOutgoingCallCancelsIt()
+		{
+			ConversationResult result = core.MakeCall(new Destination("sip:pbx@127.0.0.1:" + peer.Port, PartyRole.Customer, "customer"), Controller, new System.Collections.Specialized.NameValueCollection(), null);
+			string invite = peer.ReceiveRequest("INVITE");
+			peer.Send(peer.Reply(invite, 180, "Ringing", "r16", null, null));
+			Controller.WaitFor("Ringing customer");
+
+			((SipConversation)result.Conversation).Clear();
+			string cancel = peer.ReceiveRequest("CANCEL");
+			Assert.Equal(SipPeer.Header(invite, "Via"), SipPeer.Header(cancel, "Via"));
+			peer.Send(peer.Reply(cancel, 200, "OK", "r16", null, null));
+			peer.Send(peer.Reply(invite, 487, "Request Terminated", "r16", null, null));
+			Assert.StartsWith("ACK ", peer.ReceiveRequest("ACK"));
+			Controller.WaitFor("Disconnected customer");
+		}
+
 		private string AnsweredCall(string callId)
 		{
 			Controller.OnOffered = (conversation, party) => ((SipParty)party).BlackHole();
@@ -785,7 +802,7 @@ namespace BackEnd.Tests
 		public void EvtHiddenPartyConnected(ICtiConversation conversation, ICtiParty party) { }
 		public void EvtPartyHeld(ICtiConversation conversation, ICtiParty party) { events.Add("Held " + Who(party)); }
 		public void EvtPartyDialing(ICtiConversation conversation, ICtiParty party) { }
-		public void EvtPartyRinging(ICtiConversation conversation, ICtiParty party) { }
+		public void EvtPartyRinging(ICtiConversation conversation, ICtiParty party) { events.Add("Ringing " + Who(party)); }
 		public void EvtPartyDisconnected(ICtiConversation conversation, ICtiParty party, int clearInfo) { events.Add("Disconnected " + Who(party)); }
 		public void EvtHiddenPartyDisconnected(ICtiConversation conversation, ICtiParty party, int clearInfo) { }
 		public void EvtConferenceStatusChanged(ICtiConversation conversation, bool conference) { events.Add("Conference " + conference); }
