@@ -37,7 +37,8 @@ namespace BackEnd.Tests
 			pbx.Start();
 			Directory.CreateDirectory(folder);
 			File.WriteAllText(Path.Combine(folder, "admin.json"), "{\"Resource\":{\"gw1\":{\"Id\":\"gw1\",\"Role\":\"Gateway\",\"Address\":\"sip:gw@127.0.0.1:" + peer.Port
-				+ "\",\"RecordingUri\":\"RE.1;127.0.0.1;" + ((IPEndPoint)pbx.LocalEndpoint).Port + ";admin;secret\"}}}");
+				+ "\",\"RecordingUri\":\"RE.1;127.0.0.1;" + ((IPEndPoint)pbx.LocalEndpoint).Port + ";admin;secret\"}},"
+				+ "\"Phone\":{\"P1\":{\"Id\":\"P1\",\"ShortCode\":\"7001\",\"Address\":\"sip:7001@127.0.0.1\",\"ComputedLocationId\":\"L1\",\"Register\":true}}}");
 			var serverSettings = new ServerSettings();
 			serverSettings.AddOns.Add(new ServerSettings.Entry { TypeName = "ZalriRex.Asterisk.AsteriskAddon, ZalriRex.Asterisk" });
 			var admin = new ServerSettings.Entry { Id = "AdminAccess", TypeName = "ZalriRex.Admin.AdminAccess, ZalriRex.ApplicationServer" };
@@ -600,6 +601,23 @@ namespace BackEnd.Tests
 			peer.Send(peer.Reply(invite, 487, "Request Terminated", "r16", null, null));
 			Assert.StartsWith("ACK ", peer.ReceiveRequest("ACK"));
 			Controller.WaitFor("Disconnected customer");
+		}
+
+		[Fact]
+		public void AnAgentLoggedInAtARegisteredPhoneIsReachedThroughItsAssociation()
+		{
+			string contact = "sip:7001@127.0.0.1:" + peer.Port;
+			peer.Send(peer.Request("REGISTER", "sip:127.0.0.1", "reg3", "r3", null, 1, "Contact: <" + contact + ">\r\nExpires: 300\r\n", null, "sip:7001@127.0.0.1"));
+			Assert.StartsWith("SIP/2.0 200", peer.ReceiveFinal("REGISTER"));
+
+			Assert.Equal("7001", core.PhoneExists("7001"));
+			bool found;
+			Assert.Equal("L1", core.SetAssociationId("7001", "A1", out found, false));
+			Assert.True(found);
+			Assert.Equal(contact, core.UriByAssociationId("A1"));
+
+			core.RemoveAssociationId("A1");
+			Assert.Null(core.UriByAssociationId("A1"));
 		}
 
 		private string AnsweredCall(string callId)
