@@ -620,6 +620,21 @@ namespace BackEnd.Tests
 			Assert.Null(core.UriByAssociationId("A1"));
 		}
 
+		[Fact]
+		public void AReferOutsideAnyDialogAsksTheControllerToCallOrToOpenAPage()
+		{
+			Controller.Accept = true;
+			peer.Send(peer.Request("REFER", "sip:server@127.0.0.1", "refer2", "f2", null, 1, "Contact: <sip:7001@127.0.0.1:" + peer.Port + ">\r\nRefer-To: <sip:555@127.0.0.1>\r\n"));
+			Assert.StartsWith("SIP/2.0 202", peer.ReceiveFinal("REFER"));
+			Controller.WaitFor("MakeCallRequested sip:7001@127.0.0.1:" + peer.Port + " sip:555@127.0.0.1");
+			Assert.Contains("SIP/2.0 100", peer.ReceiveRequest("NOTIFY"));
+
+			Controller.Accept = false;
+			peer.Send(peer.Request("REFER", "sip:server@127.0.0.1", "refer3", "f3", null, 1, "Contact: <sip:7001@127.0.0.1:" + peer.Port + ">\r\nRefer-To: <http://crm.example/contact/7>\r\n"));
+			Assert.StartsWith("SIP/2.0 500", peer.ReceiveFinal("REFER"));
+			Controller.WaitFor("PopupRequested sip:7001@127.0.0.1:" + peer.Port + " <http://crm.example/contact/7>");
+		}
+
 		private string AnsweredCall(string callId)
 		{
 			Controller.OnOffered = (conversation, party) => ((SipParty)party).BlackHole();
@@ -834,10 +849,11 @@ namespace BackEnd.Tests
 		public void EvtTransferSucceeded(ICtiConversation conversation) { events.Add("TransferSucceeded"); }
 		public void EvtTransferFailed(ICtiConversation conversation) { }
 		public bool EvtPopupRequested(ICtiConversation conversation, ICtiParty party, string destination) { return false; }
-		public bool EvtPopupRequested(string requestor, string destination) { return false; }
+		public bool Accept;
+		public bool EvtPopupRequested(string requestor, string destination) { events.Add("PopupRequested " + requestor + " " + destination); return Accept; }
 		public Func<ICtiConversation, ICtiParty, string, bool> OnTransferRequested;
 		public bool EvtTransferRequested(ICtiConversation conversation, ICtiParty party, string destination) { return OnTransferRequested != null && OnTransferRequested(conversation, party, destination); }
-		public bool EvtMakeCallRequested(string requestor, Destination destination) { return false; }
+		public bool EvtMakeCallRequested(string requestor, Destination destination) { events.Add("MakeCallRequested " + requestor + " " + destination.RawValue); return Accept; }
 		public bool EvtSubscriptionRequested(string resource, string subscriber, string eventPackage) { return true; }
 		public void EvtSubscriptionInitiated(object subscription) { events.Add("SubscriptionInitiated " + ((Subscription)subscription).EventName); }
 		public void EvtSubscriptionTerminated(object subscription) { }
