@@ -635,6 +635,19 @@ namespace BackEnd.Tests
 			Controller.WaitFor("PopupRequested sip:7001@127.0.0.1:" + peer.Port + " <http://crm.example/contact/7>");
 		}
 
+		[Fact]
+		public void AReinviteOfNoDialogOrWithAnOlderSequenceIsRefused()
+		{
+			peer.Send(peer.Request("INVITE", "sip:queue@127.0.0.1", "nodialog", "c17", "gone", 1, "Contact: <sip:customer@127.0.0.1:" + peer.Port + ">\r\n"));
+			Assert.StartsWith("SIP/2.0 481", peer.ReceiveFinal("INVITE"));
+
+			string toTag = AnsweredCall("call18");
+			peer.Send(peer.Request("INVITE", "sip:queue@127.0.0.1", "call18", "c18", toTag, 0, "Contact: <sip:customer@127.0.0.1:" + peer.Port + ">\r\nContent-Type: application/sdp\r\n", string.Format(Sdp, 4000)));
+			string refused = peer.ReceiveFinal("INVITE");
+			Assert.StartsWith("SIP/2.0 500", refused);
+			Assert.Equal("0 INVITE", SipPeer.Header(refused, "CSeq"));
+		}
+
 		private string AnsweredCall(string callId)
 		{
 			Controller.OnOffered = (conversation, party) => ((SipParty)party).BlackHole();
