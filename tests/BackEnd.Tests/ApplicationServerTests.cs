@@ -206,15 +206,9 @@ namespace BackEnd.Tests
 			}
 		}
 
-		[Fact]
-		public void AsteriskAddOnsRecordingManagerLogsInAndSendsTheRecordingCommands()
+		/// <summary>Plays the PBX's manager interface for one connection: greets, then answers three blocks with success, keeping their lines.</summary>
+		internal static Thread PlayPbx(TcpListener pbx, StringBuilder received)
 		{
-			int port;
-			string path = WriteSettings("<addOn type=\"ZalriRex.Asterisk.AsteriskAddon, ZalriRex.Asterisk\"/>", out port);
-			var server = new HostedServer(ServerSettings.Load(path), new NullMonitoring());
-			var pbx = new TcpListener(IPAddress.Loopback, 0);
-			pbx.Start();
-			var received = new StringBuilder();
 			var pbxThread = new Thread(() =>
 			{
 				using (TcpClient client = pbx.AcceptTcpClient())
@@ -234,6 +228,19 @@ namespace BackEnd.Tests
 				}
 			});
 			pbxThread.Start();
+			return pbxThread;
+		}
+
+		[Fact]
+		public void AsteriskAddOnsRecordingManagerLogsInAndSendsTheRecordingCommands()
+		{
+			int port;
+			string path = WriteSettings("<addOn type=\"ZalriRex.Asterisk.AsteriskAddon, ZalriRex.Asterisk\"/>", out port);
+			var server = new HostedServer(ServerSettings.Load(path), new NullMonitoring());
+			var pbx = new TcpListener(IPAddress.Loopback, 0);
+			pbx.Start();
+			var received = new StringBuilder();
+			Thread pbxThread = PlayPbx(pbx, received);
 			try
 			{
 				server.Load();

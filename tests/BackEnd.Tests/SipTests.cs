@@ -227,25 +227,7 @@ namespace BackEnd.Tests
 			Assert.StartsWith("SIP/2.0 200", peer.ReceiveFinal("MESSAGE"));
 			Controller.WaitFor("Data x-cr-mon=SIP/7001-1");
 			var received = new StringBuilder();
-			var pbxThread = new Thread(() =>
-			{
-				using (TcpClient client = pbx.AcceptTcpClient())
-				using (NetworkStream stream = client.GetStream())
-				{
-					var reader = new StreamReader(stream, Encoding.ASCII);
-					byte[] greeting = Encoding.ASCII.GetBytes("Manager Interface\r\n");
-					stream.Write(greeting, 0, greeting.Length);
-					for (int block = 0; block < 3; block++)
-					{
-						string line;
-						while ((line = reader.ReadLine()) != null && line.Length > 0)
-							received.Append(line).Append('|');
-						byte[] answer = Encoding.ASCII.GetBytes("Response: Success\r\n\r\n");
-						stream.Write(answer, 0, answer.Length);
-					}
-				}
-			});
-			pbxThread.Start();
+			Thread pbxThread = ApplicationServerTests.PlayPbx(pbx, received);
 			AppDomain.CurrentDomain.SetData("ApplicationServer", server);
 
 			SipConversation conversation = Controller.Conversation;
