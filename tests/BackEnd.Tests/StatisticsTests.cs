@@ -1,9 +1,10 @@
 using System;
-using System.Collections.Specialized;
 using System.IO;
 using Xunit;
 using ZalriRex;
 using ZalriRex.Admin;
+using ZalriRex.ApplicationServer.Diagnostics;
+using ZalriRex.ApplicationServer.Server;
 using ZalriRex.Data;
 using ZalriRex.Dispatcher;
 using ZalriRex.Statistics;
@@ -26,24 +27,34 @@ namespace BackEnd.Tests
 
         readonly string file = Path.Combine(Path.GetTempPath(), "stats-admin-" + Guid.NewGuid().ToString("N") + ".json");
         readonly string folder = Path.Combine(Path.GetTempPath(), "stats-" + Guid.NewGuid().ToString("N"));
-        readonly MainDispatcher dispatcher = new MainDispatcher();
+        readonly string settings;
+        readonly HostedServer server;
         readonly DispatcherClient client;
         readonly AdminAccess admin;
         readonly StateMachineSupervisor supervisor;
 
+        /// <summary>The server loads and starts the statistics application of a settings file, which builds the supervisor.</summary>
         public StatisticsTests()
         {
-            client = new DispatcherClient(dispatcher, DispatcherItemTypes.All, DispatcherEventTypes.All, DispatcherDataModes.Cache);
             File.WriteAllText(file, Centre);
-            admin = new AdminAccess(new NameValueCollection { { "dataFile", file } });
-            supervisor = new StateMachineSupervisor(client, admin, folder);
+            int port;
+            settings = ApplicationServerTests.WriteSettings("<application id=\"statistics\" type=\"ZalriRex.Statistics.StatisticsApplication, ZalriRex.Statistics\">"
+                + "<setting name=\"stateFolder\" value=\"" + folder + "\"/></application>", out port,
+                "<object key=\"AdminAccess\" type=\"ZalriRex.Admin.AdminAccess, ZalriRex.ApplicationServer\"><setting name=\"dataFile\" value=\"" + file + "\"/></object>");
+            server = new HostedServer(ServerSettings.Load(settings), new NullMonitoring());
+            server.Load();
+            server.Start();
+            admin = (AdminAccess)server.Domain["AdminAccess"];
+            supervisor = ((StatisticsApplication)server.GetApplication("statistics")).Supervisor;
+            client = new DispatcherClient(server.Dispatcher, DispatcherItemTypes.All, DispatcherEventTypes.All, DispatcherDataModes.Cache);
         }
 
         public void Dispose()
         {
-            supervisor.Dispose();
+            server.Stop();
             admin.Stop();
             File.Delete(file);
+            File.Delete(settings);
             if (Directory.Exists(folder))
                 Directory.Delete(folder, true);
         }
@@ -62,6 +73,7 @@ namespace BackEnd.Tests
             Assert.Equal("G1", supervisor.Queue["Q1"].GroupKey);
             supervisor.Publish();
             Assert.Contains("Sales and returns", (string[])client.GetItemData(DispatcherItemTypes.Json, "Queue.Q1", supervisor.Queue["Q1"].DispatcherKey));
+            Assert.Contains("Hotline", (string[])client.GetItemData(DispatcherItemTypes.MonitoredObject, "StringResources.StateMachine_Supervision_Diapcher_Identifier_Format", supervisor.Inbound["IN1"].DispatcherKey));
         }
 
         [Fact]

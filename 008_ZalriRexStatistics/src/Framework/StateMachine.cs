@@ -100,7 +100,7 @@ namespace ZalriRex.Statistics
 
 		protected void MonitoringLog(string message, MonitoringLevel level)
 		{
-			Monitoring.Log(GetType().Name, message, level);
+			Monitoring.Log(message, GetType().Name, level);
 		}
 
 		/// <summary>Publishes what is held for the dispatcher now (the timer does it every DispatchPeriod).</summary>
