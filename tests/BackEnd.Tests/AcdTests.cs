@@ -15,6 +15,8 @@ using ZalriRex.ACD;
 using ZalriRex.Admin;
 using ZalriRex.ApplicationServer;
 using ZalriRex.ApplicationServer.Configuration;
+using ZalriRex.ApplicationServer.Diagnostics;
+using ZalriRex.ApplicationServer.Server;
 using ZalriRex.Dispatcher;
 
 namespace BackEnd.Tests
@@ -42,15 +44,20 @@ namespace BackEnd.Tests
 
         readonly string file = Path.Combine(Path.GetTempPath(), "acd-admin-" + Guid.NewGuid().ToString("N") + ".json");
         readonly MainDispatcher dispatcher = new MainDispatcher();
-        readonly DispatcherClient client;
+        DispatcherClient client;
         readonly List<string> seen = new List<string>();
         AdminAccess admin;
         ACD acd;
 
         public AcdTests()
         {
-            // Plays the items' owners and the agents' desktops.
-            client = new DispatcherClient(dispatcher, DispatcherItemTypes.All, DispatcherEventTypes.All, DispatcherDataModes.Cache);
+            Watch(dispatcher);
+        }
+
+        // Plays the items' owners and the agents' desktops.
+        void Watch(IDispatcher on)
+        {
+            client = new DispatcherClient(on, DispatcherItemTypes.All, DispatcherEventTypes.All, DispatcherDataModes.Cache);
             foreach (string trigger in new[] { "NB.532", "offer", "NB.2533", DispatcherExtensions.ServiceWarningTrigger })
                 client.RegisterTriggerTarget(trigger, (type, id, name, data) =>
                 {
@@ -113,13 +120,29 @@ namespace BackEnd.Tests
         [Fact]
         public void AWaitingItemIsOfferedToTheAvailableAgentOfItsQueuesTeam()
         {
-            Start(Sales);
-            Available("A1");
-            Queue("I1", "Q1", "NB.426=offer;NB.475=User");
+            // The ACD as the server builds it from a settings file, on the domain's admin data and dispatcher.
+            File.WriteAllText(file, Sales);
+            int port;
+            string path = ApplicationServerTests.WriteSettings("<application id=\"acd\" type=\"ZalriRex.ACD.AcdApplication, ZalriRex.ACD\"/>", out port,
+                "<object key=\"AdminAccess\" type=\"ZalriRex.Admin.AdminAccess, ZalriRex.ApplicationServer\"><setting name=\"dataFile\" value=\"" + file + "\"/></object>");
+            var server = new HostedServer(ServerSettings.Load(path), new NullMonitoring());
+            Watch(server.Dispatcher);
+            try
+            {
+                server.Load();
+                server.Start();
+                Available("A1");
+                Queue("I1", "Q1", "NB.426=offer;NB.475=User");
 
-            Assert.True(Seen("offer A1 I1"));
-            Assert.Equal("A1", client.GetItemData(DispatcherItemTypes.Queue, "I1", "NB.17433"));
-            Assert.Equal("T1", client.GetItemData(DispatcherItemTypes.Queue, "I1", "NB.17448"));
+                Assert.True(Seen("offer A1 I1"));
+                Assert.Equal("A1", client.GetItemData(DispatcherItemTypes.Queue, "I1", "NB.17433"));
+                Assert.Equal("T1", client.GetItemData(DispatcherItemTypes.Queue, "I1", "NB.17448"));
+            }
+            finally
+            {
+                server.Stop();
+                File.Delete(path);
+            }
         }
 
         [Fact]
