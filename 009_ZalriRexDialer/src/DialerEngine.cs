@@ -25,6 +25,7 @@ namespace ZalriRex.Dialer
 		private readonly Dictionary<string, Agent> m_Agents = new Dictionary<string, Agent>(StringComparer.OrdinalIgnoreCase);
 		private readonly DBConnectionProperties m_ConnectionProperties;
 		private Timer m_CleanTimer;
+		private readonly object m_DialLock = new object();
 
 		internal DispatcherClient m_MainDispatcher;
 
@@ -56,7 +57,7 @@ namespace ZalriRex.Dialer
 		{
 			foreach (OutboundActivity activity in Admin.OutboundActivities.Where(a => a.Active))
 			{
-				ActivityEngine engine = new ActivityEngine(new DialerActivity(this, activity, Monitoring), m_ConnectionProperties, this);
+				ActivityEngine engine = new ActivityEngine(new DialerActivity(this, activity, Monitoring), m_ConnectionProperties, this) { Monitoring = Monitoring };
 				lock (m_Activities)
 					m_Activities[activity.Id] = engine;
 			}
@@ -86,6 +87,41 @@ namespace ZalriRex.Dialer
 				{
 					Monitoring.Log(ex, "Dialer");
 				}
+			}
+		}
+
+		/// <summary>
+		/// Dials the next contact of each active, unpaused activity that has no dial of its own running, under an id
+		/// the dialer gives (the dialer's own dial ids are formatted with a hidden string).
+		/// </summary>
+		public void DialIdleActivities()
+		{
+			if (!Monitor.TryEnter(m_DialLock))
+				return;
+			try
+			{
+				ActivityEngine[] engines;
+				lock (m_Activities)
+					engines = m_Activities.Values.ToArray();
+				foreach (ActivityEngine engine in engines.Where(e => e.IsActive && !e.IsPaused && e.m_ContactsTable.Count == 0))
+				{
+					try
+					{
+						foreach (Contact contact in engine.ContactsManager.GetNextContacts(1, null))
+						{
+							contact.DialerClient = Client;
+							engine.DialLocked(contact, null, Guid.NewGuid().ToString("N"));
+						}
+					}
+					catch (Exception ex)
+					{
+						Monitoring.Log(ex, "Dialer");
+					}
+				}
+			}
+			finally
+			{
+				Monitor.Exit(m_DialLock);
 			}
 		}
 

@@ -82,11 +82,11 @@ namespace BackEnd.Tests
 			return port;
 		}
 
-		private static string WriteSettings(string body, out int port)
+		internal static string WriteSettings(string body, out int port, string domainObjects = "")
 		{
 			port = FreePort();
 			string path = Path.Combine(Path.GetTempPath(), "appserver-" + Guid.NewGuid().ToString("N") + ".xml");
-			File.WriteAllText(path, "<applicationServer><listen address=\"127.0.0.1\" port=\"" + port + "\"/><domain id=\"test\"/>" + body + "</applicationServer>");
+			File.WriteAllText(path, "<applicationServer><listen address=\"127.0.0.1\" port=\"" + port + "\"/><domain id=\"test\">" + domainObjects + "</domain>" + body + "</applicationServer>");
 			return path;
 		}
 

@@ -10,6 +10,8 @@ using SFContactsProvider.SFS;
 using Xunit;
 using ZalriRex;
 using ZalriRex.Admin;
+using ZalriRex.ApplicationServer.Diagnostics;
+using ZalriRex.ApplicationServer.Server;
 using ZalriRex.Dialer;
 using ZalriRex.Dispatcher;
 
@@ -102,24 +104,39 @@ namespace BackEnd.Tests
 		}
 
 		[Fact]
-		public void DialLockedFetchesTheContactLocksItInTheCrmAndHandsTheDialToTheDispatcher()
+		public void TheServersDialerFetchesTheContactLocksItInTheCrmAndHandsTheDialToTheDispatcher()
 		{
-			string trigger = null;
-			dispatcher.RegisterTriggerTarget(DispatcherItemTypes.Contact, "Dial", (type, id, name, data) => trigger = id);
+			int port;
+			string path = ApplicationServerTests.WriteSettings("<application id=\"dialer\" type=\"ZalriRex.Dialer.DialerApplication, ZalriRex.Dialer\"/>", out port,
+				"<object key=\"AdminAccess\" type=\"ZalriRex.Admin.AdminAccess, ZalriRex.ApplicationServer\"><setting name=\"dataFile\" value=\"" + Path.Combine(folder, "admin.json") + "\"/></object>");
+			HostedServer server = new HostedServer(ServerSettings.Load(path), new NullMonitoring());
+			DispatcherClient client = new DispatcherClient(server.Dispatcher, DispatcherItemTypes.All, DispatcherEventTypes.All, DispatcherDataModes.Cache);
+			string dialId = null;
+			ManualResetEvent dialed = new ManualResetEvent(false);
+			client.RegisterTriggerTarget(DispatcherItemTypes.Contact, "Dial", (type, id, name, data) =>
+			{
+				if ((string)client.GetItemData(DispatcherItemTypes.Contact, id, "ActivityId") == "OUT1") { dialId = id; dialed.Set(); }
+			});
+			try
+			{
+				server.Load();
+				server.Start();
 
-			Contact contact = DialFirstContact();
-
-			Assert.Equal("Excluded", (string)Member()[Status]);
-			Assert.Equal("D1", trigger);
-			Assert.Equal("0100000001", dispatcher.GetItemData(DispatcherItemTypes.Contact, "D1", "Destination"));
-			Assert.Equal("A1", dispatcher.GetItemData(DispatcherItemTypes.Contact, "D1", "LockId"));
-			Assert.Equal("00vM1", dispatcher.GetItemData(DispatcherItemTypes.Contact, "D1", "ContactId"));
-			Assert.True(activity.Handles("D1"));
-			Assert.Equal(1, activity.LinesInUse);
-			// The CRM gets the call as a task in progress on the lead.
-			JObject task = crm.Records("Task").Single(t => (string)t["CallObject"] == "NCS 2.2");
-			Assert.Equal("00QL1", (string)task["WhoId"]);
-			Assert.Equal("In Progress", (string)task["Status"]);
+				Assert.True(dialed.WaitOne(10000));
+				Assert.Equal("Excluded", (string)Member()[Status]);
+				Assert.Equal("0100000001", client.GetItemData(DispatcherItemTypes.Contact, dialId, "Destination"));
+				Assert.Equal("00vM1", client.GetItemData(DispatcherItemTypes.Contact, dialId, "ContactId"));
+				Assert.True(((DialerApplication)server.GetApplication("dialer")).Engine.GetActivityEngine("OUT1").Handles(dialId));
+				// The CRM gets the call as a task in progress on the lead.
+				JObject task = crm.Records("Task").Single(t => (string)t["CallObject"] == "NCS 2.2");
+				Assert.Equal("00QL1", (string)task["WhoId"]);
+				Assert.Equal("In Progress", (string)task["Status"]);
+			}
+			finally
+			{
+				server.Stop();
+				File.Delete(path);
+			}
 		}
 
 		[Fact]
