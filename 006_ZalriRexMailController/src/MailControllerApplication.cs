@@ -2564,7 +2564,7 @@ namespace ZalriRex.MailController
 				{
 					if (!arguments.ContainsKey(strParamNoInjection))
 					{
-						IMailContext mailContext		= new InjectedMailContext();
+						IMailContext mailContext		= GetMailContext(new BaseMailAddress(arguments [strArgTo]).Address) ?? new InjectedMailContext();
 						BaseMailItem mailItem			= new BaseMailItem(mailContext);
 						BaseMailAddress fromAddress		= new BaseMailAddress();
 						BaseMailAddress toAddress		= new BaseMailAddress();

@@ -58,11 +58,11 @@ namespace BackEnd.Tests
 			return queued;
 		}
 
-		private object WaitForStatus(int wanted)
+		private object WaitForStatus(int wanted, string mail = "[LinkId] = N'm1'")
 		{
 			var watch = Stopwatch.StartNew();
 			object status = null;
-			while (watch.Elapsed < TimeSpan.FromSeconds(30) && !Equals(status = Scalar("SELECT [InzStatus] FROM [dbo].[DispatcherContact] WHERE [LinkId] = N'm1'"), wanted))
+			while (watch.Elapsed < TimeSpan.FromSeconds(30) && !Equals(status = Scalar("SELECT [InzStatus] FROM [dbo].[DispatcherContact] WHERE " + mail), wanted))
 				Thread.Sleep(200);
 			return status;
 		}
@@ -88,6 +88,18 @@ namespace BackEnd.Tests
 			var dispatcher = new DispatcherClient(server.Server.Dispatcher, DispatcherItemTypes.Contact, DispatcherEventTypes.All, DispatcherDataModes.Read);
 			Assert.Equal("Q1", dispatcher.GetItemData(DispatcherItemTypes.Contact, taskId, WellKnown.Contact.QueueID));
 			Assert.Equal("Late order", dispatcher.GetItemData(DispatcherItemTypes.Contact, taskId, "Attribute4"));
+		}
+
+		[Fact]
+		public void AnInjectedMail_IsStoredAndQueuedLikeAFetchedOne()
+		{
+			ConcurrentQueue<string> queued = Queued();
+
+			Assert.Equal("OK", server.Send("GET", "mail/?cmd=InjectMail&from=bob@example.org&to=support@example.com&subject=Hello&emlcnt=Hi").Body);
+
+			Assert.Equal(1, WaitForStatus(1, "[Subject] = N'Hello'"));
+			Assert.Contains((string) Scalar("SELECT [ID] FROM [dbo].[DispatcherContact] WHERE [Subject] = N'Hello'"), queued);
+			Assert.Equal("MAIL1", Scalar("SELECT [CampaignId] FROM [dbo].[DispatcherContact] WHERE [Subject] = N'Hello'"));
 		}
 
 		[Fact]
