@@ -108,7 +108,7 @@ namespace Belnolia.Applications
                 using(var conn = new LdapConnection(identifier, cred, auType))
                 {
                     // Kerberos binds request both sealing and signing on the session.
-                    if ((auType & AuthType.Kerberos) != 0)
+                    if (auType == AuthType.Kerberos)
                     {
                         conn.SessionOptions.Sealing = true;
                         conn.SessionOptions.Signing = true;
