@@ -8,7 +8,7 @@ port=${1:-3389}
 dir=${BACKEND_SLAPD_DIR:-/tmp/backend-slapd-$port}
 if [ -f "$dir/slapd.pid" ] && kill -0 "$(cat "$dir/slapd.pid")" 2>/dev/null; then
   kill "$(cat "$dir/slapd.pid")"
-  for i in $(seq 1 20); do kill -0 "$(cat "$dir/slapd.pid")" 2>/dev/null || break; sleep 0.5; done
+  for i in $(seq 1 20); do kill -0 "$(cat "$dir/slapd.pid" 2>/dev/null)" 2>/dev/null || break; sleep 0.5; done
 fi
 rm -rf "$dir"
 mkdir -p "$dir/data"
