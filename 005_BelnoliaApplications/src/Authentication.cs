@@ -282,6 +282,15 @@ namespace Belnolia.Applications
 
 							if (doc != null)
 							{
+								var agentNode = doc.SelectSingleNode("AgentLogin/agent");
+
+								if (agentNode != null)
+								{
+									var tokenAttrib = doc.CreateAttribute("token");
+									tokenAttrib.Value = DomainSettings.AuthenticationProvider.SignAuthentication(new UserCredentials { UserId = agent.Id, UserAccount = agent.Account, SessionId = request.SessionID });
+									agentNode.Attributes.Append(tokenAttrib);
+								}
+
 								request.Response.Headers.Add("Content-Type", "text/xml");
 
 								doc.Save(request.Response.GetResponseStream());

@@ -22,6 +22,8 @@ namespace BackEnd.Tests
 				var alice = server.Send("GET", "ldap/?action=authenticate&username=alice&password=Dir-Alice-1");
 				Assert.Equal(200, alice.Status);
 				Assert.Equal("A1", alice.Xml().SelectSingleNode("AgentLogin/agent/@id").Value);
+				var provider = (Belnolia.Applications.BearerAuthenticationProvider)server.Server.DomainSettings.AuthenticationProvider;
+				Assert.Equal("A1", provider.ReadIdentity(alice.Xml().SelectSingleNode("AgentLogin/agent/@token").Value));
 				Assert.Equal(403, server.Send("GET", "ldap/?action=authenticate&username=alice&password=Dir-Bob-1").Status);
 				Assert.Equal("B2", server.Send("GET", "ldap/?action=authenticate&username=bob&password=Dir-Bob-1").Xml().SelectSingleNode("AgentLogin/agent/@id").Value);
 			}
