@@ -73,7 +73,7 @@ namespace BackEnd.Tests
 
 	public class ApplicationServerTests
 	{
-		private static int FreePort()
+		internal static int FreePort()
 		{
 			var listener = new TcpListener(IPAddress.Loopback, 0);
 			listener.Start();

@@ -116,29 +116,56 @@ namespace BackEnd.Tests
 		}
 
 		[Fact]
-		public void AnIncomingCallIsOfferedConnectedToTheControllersDestinationAndHungUp()
+		public void TheServerOfASettingsFileConnectsACallBetweenTwoRegisteredPhonesAndEndsBothLegs()
 		{
-			using (SipPeer agent = new SipPeer { Server = peer.Server })
+			// The SIP server as the application server builds it from its settings, with the project's controller.
+			int sipPort = ApplicationServerTests.FreePort();
+			File.WriteAllText(Path.Combine(folder, "phones.json"), "{\"Phone\":{\"P1\":{\"Id\":\"P1\",\"ShortCode\":\"7001\",\"Address\":\"sip:7001@127.0.0.1\"},\"P2\":{\"Id\":\"P2\",\"ShortCode\":\"7002\",\"Address\":\"sip:7002@127.0.0.1\"}}}");
+			string path = Path.Combine(folder, "settings.xml");
+			File.WriteAllText(path, "<applicationServer><listen address=\"127.0.0.1\" port=\"" + ApplicationServerTests.FreePort() + "\"/><domain id=\"test\">"
+				+ "<object key=\"AdminAccess\" type=\"ZalriRex.Admin.AdminAccess, ZalriRex.ApplicationServer\"><setting name=\"dataFile\" value=\"" + Path.Combine(folder, "phones.json") + "\"/></object></domain>"
+				+ "<application id=\"sip\" type=\"ZalriRex.SipServer.SipServerApplication, ZalriRex.SipServer\"><setting name=\"Port\" value=\"" + sipPort + "\"/>"
+				+ "<setting name=\"ControllerType\" value=\"ZalriRex.SipServer.PhoneControllerMaster, ZalriRex.SipServer\"/></application></applicationServer>");
+			var host = new HostedServer(ServerSettings.Load(path), new NullMonitoring());
+			var sip = new IPEndPoint(IPAddress.Loopback, sipPort);
+			using (SipPeer caller = new SipPeer { Server = sip })
+			using (SipPeer callee = new SipPeer { Server = sip })
 			{
-				Controller.OnOffered = (conversation, party) => ((SipConversation)conversation).MakeCall(party, new Destination("sip:agent@127.0.0.1:" + agent.Port, PartyRole.Agent, "agent1"));
-				peer.Send(peer.Request("INVITE", "sip:queue@127.0.0.1", "call1", "c1", null, 1, "Contact: <sip:customer@127.0.0.1:" + peer.Port + ">\r\nContent-Type: application/sdp\r\n", string.Format(Sdp, 4000)));
+				host.Load();
+				host.Start();
+				try
+				{
+					foreach (var phone in new[] { Tuple.Create(caller, "7001"), Tuple.Create(callee, "7002") })
+					{
+						phone.Item1.Send(phone.Item1.Request("REGISTER", "sip:127.0.0.1", "reg" + phone.Item2, "r1", null, 1, "Contact: <sip:" + phone.Item2 + "@127.0.0.1:" + phone.Item1.Port + ">\r\nExpires: 300\r\n", null, "sip:" + phone.Item2 + "@127.0.0.1"));
+						Assert.StartsWith("SIP/2.0 200", phone.Item1.ReceiveFinal("REGISTER"));
+					}
 
-				string invite = agent.ReceiveRequest("INVITE");
-				Assert.Contains("m=audio 4000", invite);
-				agent.Send(agent.Reply(invite, 180, "Ringing", "ag1", null, null));
-				Assert.StartsWith("SIP/2.0 180", peer.ReceiveResponse("INVITE", 180));
-				agent.Send(agent.Reply(invite, 200, "OK", "ag1", "Contact: <sip:agent@127.0.0.1:" + agent.Port + ">\r\nContent-Type: application/sdp\r\n", string.Format(Sdp, 5000)));
-				Assert.StartsWith("ACK ", agent.ReceiveRequest("ACK"));
+					caller.Send(caller.Request("INVITE", "sip:9999@127.0.0.1", "nobody", "c0", null, 1, "Contact: <sip:7001@127.0.0.1:" + caller.Port + ">\r\n"));
+					Assert.StartsWith("SIP/2.0 480", caller.ReceiveFinal("INVITE"));
 
-				string answer = peer.ReceiveResponse("INVITE", 200);
-				Assert.Contains("m=audio 5000", answer);
-				string toTag = SipPeer.Tag(answer, "To");
-				peer.Send(peer.Request("ACK", "sip:queue@127.0.0.1", "call1", "c1", toTag, 1));
-				Controller.WaitFor("Connected customer", "Connected agent");
+					caller.Send(caller.Request("INVITE", "sip:7002@127.0.0.1", "call1", "c1", null, 1, "Contact: <sip:7001@127.0.0.1:" + caller.Port + ">\r\nContent-Type: application/sdp\r\n", string.Format(Sdp, 4000)));
+					string invite = callee.ReceiveRequest("INVITE");
+					Assert.StartsWith("INVITE sip:7002@127.0.0.1:" + callee.Port + " ", invite);
+					Assert.Contains("m=audio 4000", invite);
+					callee.Send(callee.Reply(invite, 180, "Ringing", "b1", null, null));
+					caller.ReceiveResponse("INVITE", 180);
+					callee.Send(callee.Reply(invite, 200, "OK", "b1", "Contact: <sip:7002@127.0.0.1:" + callee.Port + ">\r\nContent-Type: application/sdp\r\n", string.Format(Sdp, 5000)));
+					Assert.StartsWith("ACK ", callee.ReceiveRequest("ACK"));
+					string answer = caller.ReceiveResponse("INVITE", 200);
+					Assert.Contains("m=audio 5000", answer);
+					caller.Send(caller.Request("ACK", "sip:7002@127.0.0.1", "call1", "c1", SipPeer.Tag(answer, "To"), 1));
 
-				peer.Send(peer.Request("BYE", "sip:queue@127.0.0.1", "call1", "c1", toTag, 2));
-				Assert.StartsWith("SIP/2.0 200", peer.ReceiveFinal("BYE"));
-				Controller.WaitFor("Disconnected customer");
+					caller.Send(caller.Request("BYE", "sip:7002@127.0.0.1", "call1", "c1", SipPeer.Tag(answer, "To"), 2));
+					Assert.StartsWith("SIP/2.0 200", caller.ReceiveFinal("BYE"));
+					string bye = callee.ReceiveRequest("BYE");
+					Assert.Equal(SipPeer.Header(invite, "Call-ID"), SipPeer.Header(bye, "Call-ID"));
+					callee.Send(callee.Reply(bye, 200, "OK", null, null, null));
+				}
+				finally
+				{
+					host.Stop();
+				}
 			}
 		}
 
