@@ -21,7 +21,10 @@ namespace ZalriRex.SipServer
             LastActive = call;
             Number = id;
             Role = call.Role;
+            // A call that joins already answered (moved by a transfer) keeps its state, so that its end is reported.
             m_State = PartyState.Null;
+            PartyState old;
+            Update(out old);
         }
 
         public SipCall LastActive { get; private set; }
