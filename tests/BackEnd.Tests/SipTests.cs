@@ -341,6 +341,11 @@ namespace BackEnd.Tests
 				string done = agent.Receive(m => m.StartsWith("NOTIFY ") && SipPeer.Header(m, "Subscription-State").StartsWith("terminated"));
 				Assert.EndsWith("\r\n\r\nSIP/2.0 200 OK\r\n", done);
 				Controller.WaitFor("TransferSucceeded");
+
+				// The customer, moved to the new conversation, hangs up there.
+				peer.Send(peer.Request("BYE", "sip:queue@127.0.0.1", "call9", "c9", toTag, 2));
+				Assert.StartsWith("SIP/2.0 200", peer.ReceiveFinal("BYE"));
+				Controller.WaitFor("Disconnected customer");
 			}
 		}
 
