@@ -16,8 +16,6 @@ namespace ZalriRex.SipServer
 
         public SipServerApplication(IDomain domain, HttpDomainSettings domainSettings) : base(domain, domainSettings) { }
 
-        public UACore Core { get { return m_Core; } }
-
         public override bool Start()
         {
             string address = Settings["Address"] ?? "127.0.0.1";
