@@ -26,9 +26,9 @@ namespace ZalriRex.SipServer
 
     /// <summary>
     /// Plain call control between the phones of the admin data: a call to the extension (short code or id)
-    /// of a registered phone is connected to it, any other call is cleared; a party that hangs up clears its
-    /// conversation; a transfer a phone asks for (REFER) goes to the extension it names. Resources come from
-    /// the admin data's resources of that role. Other events are ignored.
+    /// of a registered phone is connected to it, any other call is cleared; when a party hangs up, the other
+    /// legs are hung up; a transfer a phone asks for (REFER) goes to the extension it names. Resources come
+    /// from the admin data's resources whose Role names the role asked, else none. Other events are ignored.
     /// </summary>
     public class PhoneController : ICtiController
     {
@@ -72,7 +72,8 @@ namespace ZalriRex.SipServer
 
         public Destination GetResource(ICtiConversation conversation, PartyRole role)
         {
-            Resource resource = ((AdminAccess)m_Core.Settings.Domain["AdminAccess"]).Resources.FirstOrDefault(r => string.Equals(r.Role, role.ToString(), StringComparison.OrdinalIgnoreCase));
+            AdminAccess admin = m_Core.Settings.Domain["AdminAccess"] as AdminAccess;
+            Resource resource = admin == null ? null : admin.Resources.FirstOrDefault(r => string.Equals(r.Role, role.ToString(), StringComparison.OrdinalIgnoreCase));
             return resource == null ? null : new Destination(resource.Address, role, resource.Id);
         }
 
