@@ -124,7 +124,7 @@ namespace BackEnd.Tests
             File.WriteAllText(file, Sales);
             int port;
             string path = ApplicationServerTests.WriteSettings("<application id=\"acd\" type=\"ZalriRex.ACD.AcdApplication, ZalriRex.ACD\"/>", out port,
-                "<object key=\"AdminAccess\" type=\"ZalriRex.Admin.AdminAccess, ZalriRex.ApplicationServer\"><setting name=\"dataFile\" value=\"" + file + "\"/></object>");
+                file);
             var server = new HostedServer(ServerSettings.Load(path), new NullMonitoring());
             Watch(server.Dispatcher);
             try

@@ -82,10 +82,12 @@ namespace BackEnd.Tests
 			return port;
 		}
 
-		internal static string WriteSettings(string body, out int port, string domain = "")
+		/// <summary>A settings file of the body's applications, with the admin data of the file in the domain when one is given.</summary>
+		internal static string WriteSettings(string body, out int port, string adminDataFile = null)
 		{
 			port = FreePort();
 			string path = Path.Combine(Path.GetTempPath(), "appserver-" + Guid.NewGuid().ToString("N") + ".xml");
+			string domain = adminDataFile == null ? "" : "<object key=\"AdminAccess\" type=\"ZalriRex.Admin.AdminAccess, ZalriRex.ApplicationServer\"><setting name=\"dataFile\" value=\"" + adminDataFile + "\"/></object>";
 			File.WriteAllText(path, "<applicationServer><listen address=\"127.0.0.1\" port=\"" + port + "\"/><domain id=\"test\">" + domain + "</domain>" + body + "</applicationServer>");
 			return path;
 		}

@@ -108,7 +108,7 @@ namespace BackEnd.Tests
 		{
 			int port;
 			string path = ApplicationServerTests.WriteSettings("<application id=\"dialer\" type=\"ZalriRex.Dialer.DialerApplication, ZalriRex.Dialer\"/>", out port,
-				"<object key=\"AdminAccess\" type=\"ZalriRex.Admin.AdminAccess, ZalriRex.ApplicationServer\"><setting name=\"dataFile\" value=\"" + Path.Combine(folder, "admin.json") + "\"/></object>");
+				Path.Combine(folder, "admin.json"));
 			HostedServer server = new HostedServer(ServerSettings.Load(path), new NullMonitoring());
 			DispatcherClient client = new DispatcherClient(server.Dispatcher, DispatcherItemTypes.All, DispatcherEventTypes.All, DispatcherDataModes.Cache);
 			string dialId = null;

@@ -121,11 +121,9 @@ namespace BackEnd.Tests
 			// The SIP server as the application server builds it from its settings, with the project's controller.
 			int sipPort = ApplicationServerTests.FreePort();
 			File.WriteAllText(Path.Combine(folder, "phones.json"), "{\"Phone\":{\"P1\":{\"Id\":\"P1\",\"ShortCode\":\"7001\",\"Address\":\"sip:7001@127.0.0.1\"},\"P2\":{\"Id\":\"P2\",\"ShortCode\":\"7002\",\"Address\":\"sip:7002@127.0.0.1\"}}}");
-			string path = Path.Combine(folder, "settings.xml");
-			File.WriteAllText(path, "<applicationServer><listen address=\"127.0.0.1\" port=\"" + ApplicationServerTests.FreePort() + "\"/><domain id=\"test\">"
-				+ "<object key=\"AdminAccess\" type=\"ZalriRex.Admin.AdminAccess, ZalriRex.ApplicationServer\"><setting name=\"dataFile\" value=\"" + Path.Combine(folder, "phones.json") + "\"/></object></domain>"
-				+ "<application id=\"sip\" type=\"ZalriRex.SipServer.SipServerApplication, ZalriRex.SipServer\"><setting name=\"Port\" value=\"" + sipPort + "\"/>"
-				+ "<setting name=\"ControllerType\" value=\"ZalriRex.SipServer.PhoneControllerMaster, ZalriRex.SipServer\"/></application></applicationServer>");
+			int port;
+			string path = ApplicationServerTests.WriteSettings("<application id=\"sip\" type=\"ZalriRex.SipServer.SipServerApplication, ZalriRex.SipServer\"><setting name=\"Port\" value=\"" + sipPort + "\"/>"
+				+ "<setting name=\"ControllerType\" value=\"ZalriRex.SipServer.PhoneControllerMaster, ZalriRex.SipServer\"/></application>", out port, Path.Combine(folder, "phones.json"));
 			var host = new HostedServer(ServerSettings.Load(path), new NullMonitoring());
 			var sip = new IPEndPoint(IPAddress.Loopback, sipPort);
 			using (SipPeer caller = new SipPeer { Server = sip })
@@ -165,6 +163,7 @@ namespace BackEnd.Tests
 				finally
 				{
 					host.Stop();
+					File.Delete(path);
 				}
 			}
 		}

@@ -40,7 +40,7 @@ namespace BackEnd.Tests
             int port;
             settings = ApplicationServerTests.WriteSettings("<application id=\"statistics\" type=\"ZalriRex.Statistics.StatisticsApplication, ZalriRex.Statistics\">"
                 + "<setting name=\"stateFolder\" value=\"" + folder + "\"/></application>", out port,
-                "<object key=\"AdminAccess\" type=\"ZalriRex.Admin.AdminAccess, ZalriRex.ApplicationServer\"><setting name=\"dataFile\" value=\"" + file + "\"/></object>");
+                file);
             server = new HostedServer(ServerSettings.Load(settings), new NullMonitoring());
             server.Load();
             server.Start();
