@@ -74,6 +74,12 @@ namespace BackEnd.Tests
             supervisor.Publish();
             Assert.Contains("Sales and returns", (string[])client.GetItemData(DispatcherItemTypes.Json, "Queue.Q1", supervisor.Queue["Q1"].DispatcherKey));
             Assert.Contains("Hotline", (string[])client.GetItemData(DispatcherItemTypes.MonitoredObject, "StringResources.StateMachine_Supervision_Diapcher_Identifier_Format", supervisor.Inbound["IN1"].DispatcherKey));
+
+            // The inbound activities' changes reach it too.
+            admin.Store.Update("InboundActivity", "IN1", r => r["Description"] = "Helpdesk");
+            Assert.Equal("Helpdesk", supervisor.Inbound["IN1"].Description);
+            Assert.True(new Belnolia.Api.Admin.Data.AdminApi(admin.Store).DeleteInboundActivity("jane", null, null, "IN1", a => true, true));
+            Assert.False(supervisor.Inbound.ContainsKey("IN1"));
         }
 
         [Fact]

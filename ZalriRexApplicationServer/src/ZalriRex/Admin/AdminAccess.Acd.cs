@@ -132,10 +132,10 @@ namespace ZalriRex.Admin
 				List<Team> oldTeams = m_Teams;
 				List<Planning> oldPlannings = m_Plannings;
 				ReadAcdRecords(records);
-				Compare(records, "Queue", m_Queues, m_AcdQueues, q => q.Id, queues);
-				Compare(records, "Team", m_Teams, oldTeams, t => t.Id, teams);
-				Compare(records, "Planning", m_Plannings, oldPlannings, p => p.Id, plannings);
-				Compare(records, "Agent", m_Agents, m_AcdAgents, a => a.Id, agents);
+				Compare(m_AcdRecords, records, "Queue", m_Queues, m_AcdQueues, q => q.Id, queues);
+				Compare(m_AcdRecords, records, "Team", m_Teams, oldTeams, t => t.Id, teams);
+				Compare(m_AcdRecords, records, "Planning", m_Plannings, oldPlannings, p => p.Id, plannings);
+				Compare(m_AcdRecords, records, "Agent", m_Agents, m_AcdAgents, a => a.Id, agents);
 				m_AcdRecords = records;
 				m_AcdQueues = m_Queues;
 				m_AcdAgents = m_Agents;
@@ -174,11 +174,11 @@ namespace ZalriRex.Admin
 			}
 		}
 
-		/// <summary>Pairs (old, new) of the objects whose record was added (old null), deleted (new null) or changed.</summary>
-		private void Compare<T>(Dictionary<string, Dictionary<string, string>> records, string table, List<T> current, List<T> previous, Func<T, string> id, List<Tuple<T, T>> changes) where T : class
+		/// <summary>Pairs (old, new) of the objects whose record was added (old null), deleted (new null) or changed since the earlier records.</summary>
+		private static void Compare<T>(Dictionary<string, Dictionary<string, string>> earlier, Dictionary<string, Dictionary<string, string>> records, string table, List<T> current, List<T> previous, Func<T, string> id, List<Tuple<T, T>> changes) where T : class
 		{
 			Dictionary<string, string> before;
-			if (!m_AcdRecords.TryGetValue(table, out before))
+			if (!earlier.TryGetValue(table, out before))
 				before = new Dictionary<string, string>();
 			Dictionary<string, string> now = records[table];
 			foreach (T item in current)

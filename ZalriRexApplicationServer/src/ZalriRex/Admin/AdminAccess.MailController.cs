@@ -9,9 +9,10 @@ namespace ZalriRex.Admin
 
 	public partial class AdminAccess
 	{
-		public event InboundActivityDelegate InboundActivityAddedEvent;
-		public event InboundActivityDelegate InboundActivityDeletedEvent;
-		public event InboundActivityUpdatedDelegate InboundActivityUpdatedEvent;
+		// Raised by the statistics' watcher (AdminAccess.Statistics.cs), which compares the inbound activities after each change.
+		public event InboundActivityDelegate InboundActivityAddedEvent { add { WatchStatistics(); m_InboundAdded += value; } remove { m_InboundAdded -= value; } }
+		public event InboundActivityDelegate InboundActivityDeletedEvent { add { WatchStatistics(); m_InboundDeleted += value; } remove { m_InboundDeleted -= value; } }
+		public event InboundActivityUpdatedDelegate InboundActivityUpdatedEvent { add { WatchStatistics(); m_InboundUpdated += value; } remove { m_InboundUpdated -= value; } }
 
 		/// <summary>The campaigns (table "Campaign").</summary>
 		public IEnumerable<Campaign> Campaigns

@@ -114,11 +114,11 @@ namespace ZalriRex.Admin
 				List<Qualification> oldQualifications = m_Qualifications;
 				List<Campaign> oldCampaigns = m_StatisticsCampaigns;
 				ReadStatisticsRecords(records);
-				Compare(records, "Agent", m_Agents, m_StatisticsAgents, a => a.Id, agents);
-				Compare(records, "InboundActivity", m_InboundActivities, m_StatisticsInbound, a => a.Id, inbound);
-				Compare(records, "OutboundActivity", m_StatisticsOutbound, oldOutbound, a => a.Id, outbound);
-				Compare(records, "Campaign", m_StatisticsCampaigns, oldCampaigns, c => c.Id, campaigns);
-				Compare(records, "Qualification", m_Qualifications, oldQualifications, q => q.Id, qualifications);
+				Compare(m_StatisticsRecords, records, "Agent", m_Agents, m_StatisticsAgents, a => a.Id, agents);
+				Compare(m_StatisticsRecords, records, "InboundActivity", m_InboundActivities, m_StatisticsInbound, a => a.Id, inbound);
+				Compare(m_StatisticsRecords, records, "OutboundActivity", m_StatisticsOutbound, oldOutbound, a => a.Id, outbound);
+				Compare(m_StatisticsRecords, records, "Campaign", m_StatisticsCampaigns, oldCampaigns, c => c.Id, campaigns);
+				Compare(m_StatisticsRecords, records, "Qualification", m_Qualifications, oldQualifications, q => q.Id, qualifications);
 				m_StatisticsRecords = records;
 				m_StatisticsAgents = m_Agents;
 				m_StatisticsInbound = m_InboundActivities;
