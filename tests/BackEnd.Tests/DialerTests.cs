@@ -126,7 +126,9 @@ namespace BackEnd.Tests
 				Assert.Equal("Excluded", (string)Member()[Status]);
 				Assert.Equal("0100000001", client.GetItemData(DispatcherItemTypes.Contact, dialId, "Destination"));
 				Assert.Equal("00vM1", client.GetItemData(DispatcherItemTypes.Contact, dialId, "ContactId"));
-				Assert.True(((DialerApplication)server.GetApplication("dialer")).Engine.GetActivityEngine("OUT1").Handles(dialId));
+				// The activity engine takes the dial, and the CRM its task, just after the Dial trigger: wait for them.
+				Assert.True(SpinWait.SpinUntil(() => ((DialerApplication)server.GetApplication("dialer")).Engine.GetActivityEngine("OUT1").Handles(dialId), 10000));
+				Assert.True(SpinWait.SpinUntil(() => crm.Records("Task").Any(t => (string)t["CallObject"] == "NCS 2.2"), 10000));
 				// The CRM gets the call as a task in progress on the lead.
 				JObject task = crm.Records("Task").Single(t => (string)t["CallObject"] == "NCS 2.2");
 				Assert.Equal("00QL1", (string)task["WhoId"]);
