@@ -8,6 +8,7 @@ using System.Threading;
 using Belnolia.DispatcherWellKnown.Service;
 using Xunit;
 using ZalriRex.Dispatcher;
+using ZalriRex.Statistics;
 
 namespace BackEnd.Tests
 {
@@ -39,6 +40,7 @@ namespace BackEnd.Tests
 				settings.Applications.Add(SignOnServer.Entry("mail", "ZalriRex.MailController.MailControllerApplication, ZalriRex.MailController",
 					"DBConnection", database.ConnectionString(), "AttachmentDirectory", folder, ProviderKey + "pop3",
 					"Server=127.0.0.1;Port=" + mailServer.Pop3Port + ";User=user;Password=password;Address=support@example.com;SmtpPort=" + mailServer.SmtpPort));
+				settings.Applications.Add(SignOnServer.Entry("statistics", "ZalriRex.Statistics.StatisticsApplication, ZalriRex.Statistics", "stateFolder", Path.Combine(folder, "statistics")));
 			});
 		}
 
@@ -94,12 +96,17 @@ namespace BackEnd.Tests
 		public void AnInjectedMail_IsStoredAndQueuedLikeAFetchedOne()
 		{
 			ConcurrentQueue<string> queued = Queued();
+			Assert.Equal(1, WaitForStatus(1));
+			Inbound activity = ((StatisticsApplication)server.Server.GetApplication("statistics")).Supervisor.Inbound["MAIL1"];
+			int offered = activity.RealTime.SystemPreprocessing;
 
 			Assert.Equal("OK", server.Send("GET", "mail/?cmd=InjectMail&from=bob@example.org&to=support@example.com&subject=Hello&emlcnt=Hi").Body);
 
 			Assert.Equal(1, WaitForStatus(1, "[Subject] = N'Hello'"));
 			Assert.Contains((string) Scalar("SELECT [ID] FROM [dbo].[DispatcherContact] WHERE [Subject] = N'Hello'"), queued);
 			Assert.Equal("MAIL1", Scalar("SELECT [CampaignId] FROM [dbo].[DispatcherContact] WHERE [Subject] = N'Hello'"));
+			// Its offer (@@ContactEvent) reaches the statistics: one more email of the activity.
+			Assert.Equal(offered + 1, activity.RealTime.SystemPreprocessing);
 		}
 
 		[Fact]

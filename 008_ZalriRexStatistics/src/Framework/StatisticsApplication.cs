@@ -8,7 +8,8 @@ namespace ZalriRex.Statistics
 {
 	/// <summary>
 	/// Hosts the supervision state machine in the application server: Start builds it on the domain's
-	/// dispatcher and AdminAccess with the state folder of the setting "stateFolder"; Unload disposes it.
+	/// dispatcher and AdminAccess with the state folder of the setting "stateFolder", and hands it the
+	/// contact events that the parts send as the trigger @@ContactEvent on a contact's item; Unload disposes it.
 	/// </summary>
 	public class StatisticsApplication : BaseApplication
 	{
@@ -21,6 +22,8 @@ namespace ZalriRex.Statistics
 			var client = new DispatcherClient(Domain["Dispatcher"] as IDispatcher, DispatcherItemTypes.All, DispatcherEventTypes.All, DispatcherDataModes.Cache);
 			Supervisor = new StateMachineSupervisor(client, Domain["AdminAccess"] as AdminAccess, Settings["stateFolder"]);
 			Supervisor.Monitoring = Monitoring;
+			// Belnolia.DispatcherWellKnown.Service.WellKnown.Contact.Event: its parameter is a ZalriRex.Data event object.
+			client.RegisterTriggerTarget(DispatcherItemTypes.Contact, "@@ContactEvent", (type, id, trigger, parameters) => Supervisor?.ProcessEvent(parameters));
 			Monitoring.Log("Statistics supervisor started (state folder " + Settings["stateFolder"] + ")", ApplicationID, MonitoringLevel.Information);
 			return true;
 		}

@@ -14,6 +14,8 @@ namespace ZalriRex.Dispatcher
 	{
 		private readonly Dictionary<string, Dictionary<string, object>> m_Items = new Dictionary<string, Dictionary<string, object>>(StringComparer.OrdinalIgnoreCase);
 		private readonly List<DispatcherClient> m_Clients = new List<DispatcherClient>();
+		// The items that AddItem added: data written to an item before does not add it.
+		private readonly HashSet<string> m_Added = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
 		private static string ItemKey(DispatcherItemTypes itemType, string itemId)
 		{
@@ -43,14 +45,16 @@ namespace ZalriRex.Dispatcher
 				return m_Items.ContainsKey(ItemKey(itemType, itemId));
 		}
 
+		/// <summary>True the first time the item is added, also when data was written to it before; false once added.</summary>
 		internal bool AddItem(DispatcherItemTypes itemType, string itemId)
 		{
 			lock (m_Items)
 			{
 				string key = ItemKey(itemType, itemId);
-				if (m_Items.ContainsKey(key))
+				if (!m_Added.Add(key))
 					return false;
-				m_Items.Add(key, new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase));
+				if (!m_Items.ContainsKey(key))
+					m_Items.Add(key, new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase));
 			}
 			return true;
 		}
@@ -59,6 +63,7 @@ namespace ZalriRex.Dispatcher
 		{
 			lock (m_Items)
 			{
+				m_Added.Remove(ItemKey(itemType, itemId));
 				if (!m_Items.Remove(ItemKey(itemType, itemId)))
 					return false;
 			}
