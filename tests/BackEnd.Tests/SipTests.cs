@@ -336,6 +336,8 @@ namespace BackEnd.Tests
 				string reinvite = peer.ReceiveRequest("INVITE");
 				Assert.Contains("m=audio 7000", reinvite);
 				peer.Send(peer.Reply(reinvite, 200, "OK", null, "Content-Type: application/sdp\r\n", string.Format(Sdp, 4000)));
+				// TransferSucceeded comes before this re-INVITE: the customer hangs up only once its 200 is acknowledged.
+				peer.ReceiveRequest("ACK");
 
 				string done = agent.Receive(m => m.StartsWith("NOTIFY ") && SipPeer.Header(m, "Subscription-State").StartsWith("terminated"));
 				Assert.EndsWith("\r\n\r\nSIP/2.0 200 OK\r\n", done);
