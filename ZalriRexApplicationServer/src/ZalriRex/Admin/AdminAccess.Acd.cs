@@ -142,15 +142,7 @@ namespace ZalriRex.Admin
 			}
 			if (first)
 				return;
-			foreach (var change in queues)
-			{
-				if (change.Item1 == null)
-					m_QueueAdded?.Invoke(change.Item2);
-				else if (change.Item2 == null)
-					m_QueueDeleted?.Invoke(change.Item1);
-				else
-					m_QueueUpdated?.Invoke(change.Item1, change.Item2);
-			}
+			Raise(queues, q => m_QueueAdded?.Invoke(q), q => m_QueueDeleted?.Invoke(q), (a, b) => m_QueueUpdated?.Invoke(a, b));
 			foreach (var change in agents)
 			{
 				if (change.Item1 == null)
@@ -158,15 +150,7 @@ namespace ZalriRex.Admin
 				else if (change.Item2 != null)
 					m_AgentUpdated?.Invoke(change.Item1, change.Item2);
 			}
-			foreach (var change in teams)
-			{
-				if (change.Item1 == null)
-					m_TeamAdded?.Invoke(change.Item2);
-				else if (change.Item2 == null)
-					m_TeamDeleted?.Invoke(change.Item1);
-				else
-					m_TeamUpdated?.Invoke(change.Item1, change.Item2);
-			}
+			Raise(teams, t => m_TeamAdded?.Invoke(t), t => m_TeamDeleted?.Invoke(t), (a, b) => m_TeamUpdated?.Invoke(a, b));
 			foreach (var change in plannings)
 			{
 				if (change.Item1 != null && change.Item2 != null)
