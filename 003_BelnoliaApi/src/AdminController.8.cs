@@ -330,6 +330,11 @@ namespace Belnolia.Api
 					return StatusCode(HttpStatusCode.Forbidden);
 				}
 				
+				if (item == null)
+				{
+					return NotFound();
+				}
+				
 				// The activity id for the Location header comes from the created item, because
 				// this route carries no activity id. The route name must match the Name given on
 				// GetOutboundActivity.
@@ -393,6 +398,11 @@ namespace Belnolia.Api
 				catch (UnauthorizedAccessException)
 				{
 					return StatusCode(HttpStatusCode.Forbidden);
+				}
+				
+				if (item == null)
+				{
+					return NotFound();
 				}
 				
 				// A replaced activity is returned with 200 and no Location header. A newly created

@@ -299,6 +299,7 @@ namespace BackEnd.Tests
             Assert.Equal(HttpStatusCode.NotFound, Send("GET", "agents/none/skills").StatusCode);
             Assert.Equal(HttpStatusCode.NotFound, Send("POST", "agents/none/skills/none", new { }).StatusCode);
             Assert.Equal(HttpStatusCode.NotFound, Send("GET", "transactions/none").StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, Send("PUT", "campaigns/none/outboundactivities/o1", new { Description = "o" }).StatusCode);
         }
 
         [Fact]
