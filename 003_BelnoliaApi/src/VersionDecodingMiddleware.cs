@@ -21,7 +21,7 @@ namespace Belnolia.Api
                 var acceptrequest = context.Request.Accept;
                 if (acceptrequest != null)
                 {
-                    var mt = acceptrequest.Split('/');
+                    var mt = (Array.Find(acceptrequest.Split(','), s => s.Trim().StartsWith("application/x-nixxisapi", StringComparison.OrdinalIgnoreCase)) ?? string.Empty).Split(';')[0].Trim().Split('/');
                     if (mt.Length >= 2 && mt[0].Equals("application", StringComparison.OrdinalIgnoreCase) && mt[1].StartsWith("x-nixxisapi", StringComparison.OrdinalIgnoreCase))
                     {
                         // The prefix "x-nixxisapi" is 11 characters; a "." after it is skipped
