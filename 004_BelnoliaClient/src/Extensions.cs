@@ -5,8 +5,8 @@ namespace Belnolia.Client
     public static class Extensions
     {
         /// <summary>
-        /// Returns null for a null node, an empty or null attribute name, a text node, or an
-        /// attribute that is not present.
+        /// Returns null for a null node, an empty or null attribute name, a text node or any other
+        /// node without attributes, or an attribute that is not present.
         /// </summary>
         public static string GetAttributeValue(this XmlNode node, string attributeName)
         {
@@ -14,7 +14,7 @@ namespace Belnolia.Client
             {
                 return null;
             }
-            if (node.NodeType == XmlNodeType.Text)
+            if (node.NodeType == XmlNodeType.Text || node.Attributes == null)
             {
                 return null;
             }
