@@ -41,15 +41,22 @@ namespace Belnolia.Client
             }
 
             List<Rectangle> taskBarLocations = GetTaskBarLocationPerScreen();
+            double scaleX;
+            double scaleY;
+            using (Graphics graphics = Graphics.FromHwnd(IntPtr.Zero))
+            {
+                scaleX = graphics.DpiX / 96.0;
+                scaleY = graphics.DpiY / 96.0;
+            }
             foreach (Rectangle taskbarScreen in taskBarLocations)
             {
-                // The window rectangle is truncated to whole units and compared against screen
-                // rectangles, which are in pixels.
+                // The window rectangle is scaled to pixels and truncated to whole units to match
+                // the screen rectangles, which are in pixels.
                 Rectangle windowRectangle = new Rectangle(
-                                            (int)window.Left,
-                                            (int)window.Top,
-                                            (int)window.Width,
-                                            (int)window.Height);
+                                            (int)(window.Left * scaleX),
+                                            (int)(window.Top * scaleY),
+                                            (int)(window.Width * scaleX),
+                                            (int)(window.Height * scaleY));
 
                 // forces escape in case of a unrepairable window
                 int count = 25;
@@ -67,39 +74,39 @@ namespace Belnolia.Client
                     //window width is more than a clean intersection with the taskbar
                     //which means that instead of going outside the screen, we should shove the window up/down
                     //window height in this case is less than the intersection.
-                    if (resultant.Width < window.Width || taskbarScreen.Contains(windowRectangle))
+                    if (resultant.Width < windowRectangle.Width || taskbarScreen.Contains(windowRectangle))
                     {
-                        // Only a taskbar starting at X 0 pushes the window right; any other
-                        // position pushes it left by the overlap width.
-                        if (taskbarScreen.Left == 0)
+                        // Only a taskbar starting at its screen's left edge pushes the window right;
+                        // any other position pushes it left by the overlap width.
+                        if (taskbarScreen.Left == Screen.FromRectangle(taskbarScreen).Bounds.Left)
                         {
-                            window.Left = window.Left + resultant.Width;
+                            window.Left = window.Left + resultant.Width / scaleX;
                         }
                         else
                         {
-                            window.Left = window.Left - resultant.Width;
+                            window.Left = window.Left - resultant.Width / scaleX;
                         }
                     }
 
-                    if (resultant.Height < window.Height || taskbarScreen.Contains(windowRectangle))
+                    if (resultant.Height < windowRectangle.Height || taskbarScreen.Contains(windowRectangle))
                     {
-                        // Only a taskbar starting at Y 0 pushes the window down; any other
-                        // position pushes it up by the overlap height.
-                        if (taskbarScreen.Top == 0)
+                        // Only a taskbar starting at its screen's top edge pushes the window down;
+                        // any other position pushes it up by the overlap height.
+                        if (taskbarScreen.Top == Screen.FromRectangle(taskbarScreen).Bounds.Top)
                         {
-                            window.Top = window.Top + resultant.Height;
+                            window.Top = window.Top + resultant.Height / scaleY;
                         }
                         else
                         {
-                            window.Top = window.Top - resultant.Height;
+                            window.Top = window.Top - resultant.Height / scaleY;
                         }
                     }
 
                     windowRectangle = new Rectangle(
-                                            (int)window.Left,
-                                            (int)window.Top,
-                                            (int)window.Width,
-                                            (int)window.Height);
+                                            (int)(window.Left * scaleX),
+                                            (int)(window.Top * scaleY),
+                                            (int)(window.Width * scaleX),
+                                            (int)(window.Height * scaleY));
                 }
             }
         }
