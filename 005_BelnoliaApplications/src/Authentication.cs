@@ -234,6 +234,8 @@ namespace Belnolia.Applications
 								currentPasskey = this.EncryptionService.PersistentDecrypt(agent.PassKey);
 								saveNewPassKey = this.EncryptionService.PersistentEncrypt(newPassword);
 							}
+							else
+								saveNewPassKey = newPassword;
 
 							if (currentPasskey == oldPassword)
 							{
