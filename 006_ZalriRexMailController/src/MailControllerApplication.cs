@@ -1217,7 +1217,7 @@ namespace ZalriRex.MailController
 									{
 										try
 										{
-											int ix					= data.Title.IndexOf(':', 13);
+											int ix					= data.Title.IndexOf(':', 12);
 
 											if (ix < 0)
 												ix					= data.Title.IndexOf(' ');
@@ -1229,7 +1229,7 @@ namespace ZalriRex.MailController
 											}
 											else
 											{
-												data.ContentType	= int.Parse(data.Title.Substring(13, ix - 13));
+												data.ContentType	= int.Parse(data.Title.Substring(12, ix - 12));
 												data.Title			= data.Title.Substring(ix + 1);
 											}
 										}
@@ -2350,7 +2350,7 @@ namespace ZalriRex.MailController
 							{
 								if (reader.Read())
 								{
-									quote			= string.Concat(new string [] { strQuoteHeader, reader ["CallTime"].ToString(), strQuoteFrom, reader ["From"].ToString(), strQuoteSubject, reader ["Subject"].ToString(), strQuoteBody, HttpUtility.HtmlEncode(reader ["TextBody"].ToString()).Replace(strHtmlEnd, strHtmlBreak) });
+									quote			= string.Concat(new string [] { strQuoteHeader, reader ["CallTime"].ToString(), strQuoteFrom, HttpUtility.HtmlEncode(reader ["From"].ToString()), strQuoteSubject, HttpUtility.HtmlEncode(reader ["Subject"].ToString()), strQuoteBody, HttpUtility.HtmlEncode(reader ["TextBody"].ToString()).Replace(strHtmlEnd, strHtmlBreak) });
 								}
 							}
 							finally
@@ -2843,23 +2843,31 @@ namespace ZalriRex.MailController
 				SqlConnection connection		= m_DBConnection.CreateConnection();
 				connection.MonitorConnection();
 				connection.Open();
-				SqlCommand command				= connection.CreateCommand();
-				command.CommandText				= string.Format(strDisconnectedMail, defaultSchema);
-				command.CommandType				= CommandType.Text;
-				SqlParameter commandID			= command.Parameters.Add(new SqlParameter(strID, taskID));
 
-				if (command.ExecuteNonQuery() == 1)
+				try
 				{
-					m_Dispatcher.TriggerItem(DispatcherItemTypes.Agent, agentID, strTriggerReleaseContact, taskID);
+					SqlCommand command				= connection.CreateCommand();
+					command.CommandText				= string.Format(strDisconnectedMail, defaultSchema);
+					command.CommandType				= CommandType.Text;
+					SqlParameter commandID			= command.Parameters.Add(new SqlParameter(strID, taskID));
 
-					ContactDisconnected disconnected = new ContactDisconnected()
+					if (command.ExecuteNonQuery() == 1)
 					{
-						ContactId				= taskID,
-						DisconnectParty			= DisconnectParty.Customer,
-						MappedReason			= MappedReason.Cancel 
-					};
+						m_Dispatcher.TriggerItem(DispatcherItemTypes.Agent, agentID, strTriggerReleaseContact, taskID);
 
-					bool success = m_Dispatcher.TriggerItem(DispatcherItemTypes.Contact, taskID, DispatcherWellKnown.Service.WellKnown.Contact.Event, disconnected);
+						ContactDisconnected disconnected = new ContactDisconnected()
+						{
+							ContactId				= taskID,
+							DisconnectParty			= DisconnectParty.Customer,
+							MappedReason			= MappedReason.Cancel 
+						};
+
+						bool success = m_Dispatcher.TriggerItem(DispatcherItemTypes.Contact, taskID, DispatcherWellKnown.Service.WellKnown.Contact.Event, disconnected);
+					}
+				}
+				finally
+				{
+					connection.Close();
 				}
 			}
 			catch (Exception ex)
@@ -2985,7 +2993,7 @@ namespace ZalriRex.MailController
 													if (attachment != null)
 													{
 														string fullFilePath		= Path.Combine(Assembly.GetEntryAssembly().Location.Substring(0, Assembly.GetEntryAssembly().Location.LastIndexOf('\\') + 1), attachment.Location.Replace('/', '\\'));
-														Attachment attach		= new Attachment(attachment.Location);
+														Attachment attach		= new Attachment(fullFilePath);
 														attach.ContentDisposition.FileName = Path.GetFileName(fullFilePath);
 														message.Attachments.Add(attach);
 													}
@@ -3166,7 +3174,7 @@ namespace ZalriRex.MailController
 										if (attachment != null)
 										{
 											string fullFilePath		= Path.Combine(Assembly.GetEntryAssembly().Location.Substring(0, Assembly.GetEntryAssembly().Location.LastIndexOf('\\') + 1), attachment.Location.Replace('/', '\\'));
-											Attachment attach		= new Attachment(attachment.Location);
+											Attachment attach		= new Attachment(fullFilePath);
 											attach.ContentDisposition.FileName = Path.GetFileName(fullFilePath);
 											message.Attachments.Add(attach);
 										}
