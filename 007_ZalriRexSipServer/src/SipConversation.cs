@@ -2830,7 +2830,8 @@ namespace ZalriRex.SipServer
                 SipParty party = GetRelatedParty(toReplace) as SipParty;
                 if (party == null)
                     party = GetUnconstrainedRelatedParty(toReplace) as SipParty;
-                Monitoring.Log(String.Format("After replace, {0}({1}) will be connected to {2}({3})",replacement.ID,replacement.Conversation.Id,party.ID,party.Conversation.Id),"SipConversation");
+                if (party != null)
+                    Monitoring.Log(String.Format("After replace, {0}({1}) will be connected to {2}({3})",replacement.ID,replacement.Conversation.Id,party.ID,party.Conversation.Id),"SipConversation");
                 SipParty replacedParty = toReplace as SipParty;
                 SipParty replacementParty = replacement as SipParty;
 
