@@ -1168,7 +1168,7 @@ namespace ZalriRex.Dialer
 							{
 								m_ContactsTable.Add(dialId, contact);
 								SetDialingStarted(dialId);
-								if ((m_MainActivity.Mode != DialingMode.Predictive) && !contact.SearchMode)
+								if ((m_MainActivity.Mode != DialingMode.Predictive) && !contact.SearchMode && !((contact.ContactInformation != null) && (contact.ContactInformation.DialingModeOverride == (int)DialingMode.Predictive)))
 								{
 									LinesInUseIncrement(dialId);
 									DialingCounterIncrement(contact.LockId);
@@ -1194,9 +1194,9 @@ namespace ZalriRex.Dialer
 					try
 					{
 						removed = m_ContactsTable.Remove(contact.DialId);
-						// An abandoned dial keeps its line and dialing counter here. Only
-						// Disconnected releases them in this branch.
-						if ((removed) && (reason != DialDisconnectionReason.Abandoned))
+						// Both Disconnected and Abandoned release the line and dialing counter
+						// in this branch.
+						if (removed)
 						{
 							LinesInUseDecrement(contact.DialId);
 							try
@@ -1442,7 +1442,8 @@ namespace ZalriRex.Dialer
 					// writing any outcome.
 					if ((!contact.ContactReasonIsCallback) && (!contact.Cancelled))
 					{
-						contact.ContactInformation.TargetDestination = null;
+						if (contact.ContactInformation != null)
+							contact.ContactInformation.TargetDestination = null;
 						if (contact.HasDestination && (!contact.SearchMode && m_MainActivity.Mode != DialingMode.Predictive) && (m_MainActivity.DialAttempsRules == 0))
 						{
 							// The state is put back to Ready before Dial is called again on the
@@ -1458,7 +1459,7 @@ namespace ZalriRex.Dialer
 								{
 									m_ContactsTable.Add(dialId2, contact);
 									SetDialingStarted(dialId2);
-									if ((m_MainActivity.Mode != DialingMode.Predictive) && !contact.SearchMode)
+									if ((m_MainActivity.Mode != DialingMode.Predictive) && !contact.SearchMode && !((contact.ContactInformation != null) && (contact.ContactInformation.DialingModeOverride == (int)DialingMode.Predictive)))
 									{
 										LinesInUseIncrement(dialId2);
 										DialingCounterIncrement(contact.LockId);
@@ -1596,7 +1597,7 @@ namespace ZalriRex.Dialer
 						ctct.State = DialingState.Dialing;
 						// in predictive or search mode, lines were not counted when the dial was placed,
 						// count them now that the dial is running
-						if ((!IsInbound) && ((AdminActivity as OutboundActivity).Mode == DialingMode.Predictive || ctct.SearchMode))
+						if ((!IsInbound) && ((AdminActivity as OutboundActivity).Mode == DialingMode.Predictive || ctct.SearchMode || ((ctct.ContactInformation != null) && (ctct.ContactInformation.DialingModeOverride == (int)DialingMode.Predictive))))
 						{
 							LinesInUseIncrement(ctct.DialId);
 							DialingCounterIncrement(ctct.LockId);

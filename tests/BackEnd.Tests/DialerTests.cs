@@ -159,6 +159,17 @@ namespace BackEnd.Tests
 		}
 
 		[Fact]
+		public void AnAbandonedDialReleasesItsLine()
+		{
+			DialFirstContact();
+			Assert.Equal(1, activity.LinesInUse);
+
+			activity.DialingProgress("D1", dialer.Client, DialingState.Ready, DialDisconnectionReason.Abandoned, null);
+
+			Assert.Equal(0, activity.LinesInUse);
+		}
+
+		[Fact]
 		public void ACallbackAskedForByTheAgentIsWrittenToTheCrmRecord()
 		{
 			DialFirstContact();
