@@ -84,17 +84,20 @@ namespace ZalriRex.Dialer
 
 		public void SetUnlocked(DialerEngine engine, bool triggerReady)
 		{
-			engine.DispatchUnlockAgent(_id);
-			// Unlocking makes the agent eligible again for the next SetLocked.
-			_lockingAllowed = true;
-			_locked = null;
-			// Ready is dispatched only when both the flag stored by SetLocked and the caller's
-			// flag are true. The stored flag is then cleared, so a later unlock will not send
-			// Ready again.
-			if(_triggerReady & triggerReady)
+			lock(_lockSelf)
 			{
-				_triggerReady = false;
-				engine.DispatchReadyVoice(_id);
+				engine.DispatchUnlockAgent(_id);
+				// Unlocking makes the agent eligible again for the next SetLocked.
+				_lockingAllowed = true;
+				_locked = null;
+				// Ready is dispatched only when both the flag stored by SetLocked and the caller's
+				// flag are true. The stored flag is then cleared, so a later unlock will not send
+				// Ready again.
+				if(_triggerReady & triggerReady)
+				{
+					_triggerReady = false;
+					engine.DispatchReadyVoice(_id);
+				}
 			}
 		}
 
