@@ -447,6 +447,7 @@ namespace ZalriRex.Dialer
 			if (_provider != null)
 				_provider.Dispose();
 
+			_bVerified = false;
 			try
 			{
 				if (string.IsNullOrEmpty(_engine.DialerSettings.ContactsProviderType))
@@ -470,7 +471,7 @@ namespace ZalriRex.Dialer
 					}
 				}
 				// This runs after the outbound fields are copied, so for outbound activities the
-				// category passed here is this update's value. _bVerified changes only when the
+				// category passed here is this update's value. _bVerified stays false unless the
 				// provider implements IBlackListVerifier.
 				if (_provider is IBlackListVerifier)
 					_bVerified = ((IBlackListVerifier) _provider).InitBlackListVerification(_engine.GetBlackListProvider(adminData.Id), _blackListCategory);
