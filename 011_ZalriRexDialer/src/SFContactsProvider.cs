@@ -943,9 +943,9 @@ namespace ZalriRex.Dialer
                 elem.AppendChild(doc.CreateTextNode(XmlConvert.ToString(PriorityToSet)));
                 updates.Add(elem);
                 elem = doc.CreateElement(FieldDialStartDate);
-                // Unspecified mode writes no offset, unlike the zone-qualified format the retry
+                // Local mode writes the local UTC offset, like the zone-qualified format the retry
                 // methods use.
-                elem.AppendChild(doc.CreateTextNode(XmlConvert.ToString(dialStartDate, XmlDateTimeSerializationMode.Unspecified)));
+                elem.AppendChild(doc.CreateTextNode(XmlConvert.ToString(dialStartDate, XmlDateTimeSerializationMode.Local)));
                 updates.Add(elem);
                 elem = doc.CreateElement(FieldStatus);
                 elem.AppendChild(doc.CreateTextNode("ToCallback"));
