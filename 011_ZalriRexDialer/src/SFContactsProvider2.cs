@@ -215,7 +215,7 @@ namespace ZalriRex.Dialer
             }
         }
         /// <summary>
-        /// m_Admin is only set by this overload. Agent lookups in GetTargetedCallbacks,
+        /// m_Admin is only set by this overload. Agent lookups in GetContact, GetTargetedCallbacks,
         /// SuggestNextActionIsCallback and SetContactTerminated go through it.
         /// </summary>
         public void Initialize(string id, string connection, string dataSource, System.Xml.XmlNodeList configuration, NameValueCollection extraData, ZalriRex.Admin.AdminAccess admin)
@@ -291,9 +291,25 @@ namespace ZalriRex.Dialer
                                         // CustomerId is not left empty.
                                         ci.CustomerId = string.IsNullOrEmpty(strLeadOrContactId) ? q.Id : strLeadOrContactId;
                                         ci.IsCallback = true;
-                                        // The Salesforce OwnerId text goes in as TargetHandler
-                                        // unchanged; no agent lookup is done on this path.
-                                        ci.TargetHandler = q.Any[2].InnerText;
+                                        // The Salesforce OwnerId is mapped to its agent Id, as in
+                                        // GetTargetedCallbacks; when no agent is found, no
+                                        // TargetHandler is set.
+                                        string agentAccount = GetSalesforceAccountFromUserId(q.Any[2].InnerText);
+                                        if (!string.IsNullOrEmpty(agentAccount))
+                                        {
+                                            string agentId = null;
+                                            try
+                                            {
+                                                agentId = m_Admin.GetAgentByAccount(agentAccount).Id;
+                                            }
+                                            catch
+                                            {
+                                            }
+                                            if (!string.IsNullOrEmpty(agentId))
+                                            {
+                                                ci.TargetHandler = agentId;
+                                            }
+                                        }
                                         // Find the phone and mobilephone of the Lead first
                                         if (FillContactDestination("Lead", strLeadOrContactId, ci) == false)
                                         {
