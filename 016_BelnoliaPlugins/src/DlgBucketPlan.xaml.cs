@@ -142,10 +142,14 @@ namespace Belnolia.Plugins
                 if (response != null && !string.IsNullOrEmpty(response.Reload))
                     messages.Add(response.Reload);
 
-                Status.Text = string.Join(Environment.NewLine, messages);
-
                 // Reloading makes the plan as now stored the new baseline.
                 await LoadAsync();
+
+                // The reload's own status follows the outcome of the apply.
+                if (!string.IsNullOrEmpty(Status.Text))
+                    messages.Add(Status.Text);
+
+                Status.Text = string.Join(Environment.NewLine, messages);
             }
             catch (Exception error)
             {
