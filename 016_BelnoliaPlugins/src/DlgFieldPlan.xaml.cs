@@ -215,10 +215,14 @@ namespace Belnolia.Plugins
                         messages.Add(response.Summary);
                 }
 
-                Status.Text = string.Join(Environment.NewLine, messages);
-
                 // The reload resets the baseline to what the plugin now holds.
                 await LoadAsync();
+
+                // The reload's own status follows the outcome of the apply.
+                if (!string.IsNullOrEmpty(Status.Text))
+                    messages.Add(Status.Text);
+
+                Status.Text = string.Join(Environment.NewLine, messages);
             }
             catch (Exception error)
             {
