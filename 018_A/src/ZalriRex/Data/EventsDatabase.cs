@@ -503,7 +503,7 @@ namespace ZalriRex.Data
 					// retry the connection
 					if (iReturn < 0)
 					{
-						_monitoring.Log(string.Format(StringResources.Get(953), link.LastException.ToString(), nLoop.ToString()), StringResources.Get(1097), MonitoringLevel.Error);
+						Monitoring.Log(string.Format(StringResources.Get(953), link.LastException.ToString(), nLoop.ToString()), StringResources.Get(1097), MonitoringLevel.Error);
 						System.Threading.Thread.Sleep(_timeOutOnConnectError);
 					}
 					
