@@ -117,6 +117,8 @@ namespace Belnolia.Client
 						m_ComplexityEx = new Regex(node.InnerText);
 					}
 
+					if (m_CryptoProvider != null && settingsNode.SelectSingleNode("Crypto/RSAKeyValue") != null)
+						Boolean.TryParse(settingsNode.SelectSingleNode("Crypto").GetAttributeValue("encrypttransport"), out m_EncryptTransport);
 					if (m_CryptoProvider == null)
 					{
 						XmlNode crypto = settingsNode.SelectSingleNode("Crypto");
