@@ -413,12 +413,12 @@ namespace Belnolia.Client
             if (pauseCodeId != m_LastPauseCodeId)
             {
                 m_LastPauseCodeId = pauseCodeId;
-                this.OnPropertyChanged(new PropertyChangedEventArgs("LastPauseCodeId"));
+                this.OnPropertyChanged(new PropertyChangedEventArgs("LastAgentPauseCode"));
             }
             if (pauseDescription != m_LastPauseDescription)
             {
                 m_LastPauseDescription = pauseDescription;
-                this.OnPropertyChanged(new PropertyChangedEventArgs("LastPauseDescription"));
+                this.OnPropertyChanged(new PropertyChangedEventArgs("LastAgentPauseDescription"));
             }
         }
 

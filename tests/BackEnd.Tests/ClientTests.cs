@@ -263,7 +263,7 @@ namespace BackEnd.Tests
                 var changes = new List<string>();
                 state.PropertyChanged += (s, e) => changes.Add(e.PropertyName);
                 state.SetLastAgentState(default(AgentsStateCode), "Paused", start, "p2", "Lunch");
-                Assert.Equal(new[] { "LastPauseCodeId" }, changes);
+                Assert.Equal(new[] { "LastAgentPauseCode" }, changes);
                 state.TimerCallbackHandler(null);
                 Assert.StartsWith("00:00:0", state.LastAgentStateElapsed);
 
