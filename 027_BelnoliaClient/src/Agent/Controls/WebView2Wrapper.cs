@@ -333,8 +333,9 @@ namespace Belnolia.Client.Agent.Controls
                     }
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                Trace.WriteLine(ex.ToString());
             }
         }
     }
