@@ -773,6 +773,8 @@ namespace Belnolia.Client.Softphone
 		/// <summary>
 		/// Dispose the whole ZDKNet implementation.
 		/// </summary>
+		[HandleProcessCorruptedStateExceptions]
+		[SecurityCritical]
 		public void Dispose()
 		{
 			if (_disposed)
