@@ -384,6 +384,9 @@ namespace Belnolia.Api
                     return StatusCode(HttpStatusCode.Forbidden);
                 }
 
+                if (updated == null)
+                    return NotFound();
+
                 // 200 for a replaced activity, 201 with a Location built from campaignId and the
                 // new activity id for a created one.
                 if (exists)

@@ -300,6 +300,7 @@ namespace BackEnd.Tests
             Assert.Equal(HttpStatusCode.NotFound, Send("POST", "agents/none/skills/none", new { }).StatusCode);
             Assert.Equal(HttpStatusCode.NotFound, Send("GET", "transactions/none").StatusCode);
             Assert.Equal(HttpStatusCode.NotFound, Send("PUT", "campaigns/none/outboundactivities/o1", new { Description = "o" }).StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, Send("PUT", "campaigns/none/inboundactivities/i1", new { Description = "i" }).StatusCode);
         }
 
         [Fact]
