@@ -1522,8 +1522,7 @@ namespace ZalriRex.SipServer
         {
             get
             {
-                ICtiParty[] t = m_CtiParties.ToArray(false);
-                return t;
+                return m_CtiParties.ToArray(false);
             }
         }
 
@@ -1534,8 +1533,7 @@ namespace ZalriRex.SipServer
         {
             get
             {
-                ICtiParty[] t = m_CtiParties.ToArray(true);
-                return t;
+                return m_CtiParties.ToArray(true);
             }
         }
 

@@ -314,8 +314,7 @@ namespace ZalriRex.Dialer
 
         public SystemDataInformation GetSystemDataInformation(MediaType media, string activity)
         {
-            SystemDataInformation res = null;
-            return res;
+            return null;
         }
 
         /// <summary>
