@@ -63,37 +63,37 @@ namespace Belnolia.Client {
 
 		public bool IsStandard {
 			get {
-				return (int) (byte) ((int) m_Header[2] & 120) == 0;
+				return (byte) (m_Header[2] & 120) == 0;
 			}
 		}
 
 		public bool IsInverted {
 			get {
-				return (int) (byte) ((int) m_Header[2] & 120) == 8;
+				return (byte) (m_Header[2] & 120) == 8;
 			}
 		}
 
 		public bool IsStatus {
 			get {
-				return (int) (byte) ((int) m_Header[2] & 120) == 16;
+				return (byte) (m_Header[2] & 120) == 16;
 			}
 		}
 
 		public bool IsAuthoritativeAnswer {
 			get {
-				return ((int) m_Header[2] & 4) != 0;
+				return (m_Header[2] & 4) != 0;
 			}
 		}
 
 		public bool IsMessageTruncated {
 			get {
-				return ((int) m_Header[2] & 2) != 0;
+				return (m_Header[2] & 2) != 0;
 			}
 		}
 
 		public bool IsRecursive {
 			get {
-				return ((int) m_Header[2] & 1) != 0;
+				return (m_Header[2] & 1) != 0;
 			}
 			set {
 				if (value)
@@ -108,7 +108,7 @@ namespace Belnolia.Client {
 		/// </summary>
 		public int RequestCount {
 			get {
-				return (int) m_Header[4] << 8 | (int) m_Header[5];
+				return m_Header[4] << 8 | m_Header[5];
 			}
 			set {
 				m_Header[4] = (byte) (value >> 8 & 255);
@@ -118,7 +118,7 @@ namespace Belnolia.Client {
 
 		public int ResponseCount {
 			get {
-				return (int) m_Header[6] << 8 | (int) m_Header[7];
+				return m_Header[6] << 8 | m_Header[7];
 			}
 			set {
 				m_Header[6] = (byte) (value >> 8 & 255);
@@ -128,7 +128,7 @@ namespace Belnolia.Client {
 
 		public int NSCount {
 			get {
-				return (int) m_Header[8] << 8 | (int) m_Header[9];
+				return m_Header[8] << 8 | m_Header[9];
 			}
 			set {
 				m_Header[8] = (byte) (value >> 8 & 255);
@@ -138,7 +138,7 @@ namespace Belnolia.Client {
 
 		public int AdditionalCount {
 			get {
-				return (int) m_Header[10] << 8 | (int) m_Header[11];
+				return m_Header[10] << 8 | m_Header[11];
 			}
 			set {
 				m_Header[10] = (byte) (value >> 8 & 255);
@@ -178,8 +178,8 @@ namespace Belnolia.Client {
 			// Reads length-prefixed labels until a zero byte. A byte with either of its top two
 			// bits set starts a two-byte pointer instead: 0xC0 0x0C gives offset 12.
 			while ((length = buffer[offset++]) != 0) {
-				if (((int) length & 192) != 0) {
-					int pointer = ((int) length & 63) << 8 | (int) buffer[offset++];
+				if ((length & 192) != 0) {
+					int pointer = (length & 63) << 8 | buffer[offset++];
 					// Each pointer must point strictly below the previous limit, so every jump
 					// moves backward. A loop of pointers therefore throws instead of spinning
 					// forever.
@@ -193,8 +193,8 @@ namespace Belnolia.Client {
 					offset = pointer;
 					continue;
 				}
-				list.Add((object) Encoding.ASCII.GetString(buffer, offset, (int) length));
-				offset += (int) length;
+				list.Add(Encoding.ASCII.GetString(buffer, offset, length));
+				offset += length;
 			}
 			// The caller resumes after the name as written here, not after the labels reached
 			// through pointers.
@@ -276,11 +276,11 @@ namespace Belnolia.Client {
 			// Both names vary in length, so the five 32-bit big-endian values start wherever the
 			// second name ends.
 			m_Responsible = new DnsName(m_Resource.m_DataBuffer, ref offset);
-			m_Serial = (uint) ((int) m_Resource.m_DataBuffer[offset++] << 24 | (int) m_Resource.m_DataBuffer[offset++] << 16 | (int) m_Resource.m_DataBuffer[offset++] << 8 | (int) m_Resource.m_DataBuffer[offset++]);
-			m_Refresh = (uint) ((int) m_Resource.m_DataBuffer[offset++] << 24 | (int) m_Resource.m_DataBuffer[offset++] << 16 | (int) m_Resource.m_DataBuffer[offset++] << 8 | (int) m_Resource.m_DataBuffer[offset++]);
-			m_Retry = (uint) ((int) m_Resource.m_DataBuffer[offset++] << 24 | (int) m_Resource.m_DataBuffer[offset++] << 16 | (int) m_Resource.m_DataBuffer[offset++] << 8 | (int) m_Resource.m_DataBuffer[offset++]);
-			m_Expire = (uint) ((int) m_Resource.m_DataBuffer[offset++] << 24 | (int) m_Resource.m_DataBuffer[offset++] << 16 | (int) m_Resource.m_DataBuffer[offset++] << 8 | (int) m_Resource.m_DataBuffer[offset++]);
-			m_Minimum = (uint) ((int) m_Resource.m_DataBuffer[offset++] << 24 | (int) m_Resource.m_DataBuffer[offset++] << 16 | (int) m_Resource.m_DataBuffer[offset++] << 8 | (int) m_Resource.m_DataBuffer[offset++]);
+			m_Serial = (uint) (m_Resource.m_DataBuffer[offset++] << 24 | m_Resource.m_DataBuffer[offset++] << 16 | m_Resource.m_DataBuffer[offset++] << 8 | m_Resource.m_DataBuffer[offset++]);
+			m_Refresh = (uint) (m_Resource.m_DataBuffer[offset++] << 24 | m_Resource.m_DataBuffer[offset++] << 16 | m_Resource.m_DataBuffer[offset++] << 8 | m_Resource.m_DataBuffer[offset++]);
+			m_Retry = (uint) (m_Resource.m_DataBuffer[offset++] << 24 | m_Resource.m_DataBuffer[offset++] << 16 | m_Resource.m_DataBuffer[offset++] << 8 | m_Resource.m_DataBuffer[offset++]);
+			m_Expire = (uint) (m_Resource.m_DataBuffer[offset++] << 24 | m_Resource.m_DataBuffer[offset++] << 16 | m_Resource.m_DataBuffer[offset++] << 8 | m_Resource.m_DataBuffer[offset++]);
+			m_Minimum = (uint) (m_Resource.m_DataBuffer[offset++] << 24 | m_Resource.m_DataBuffer[offset++] << 16 | m_Resource.m_DataBuffer[offset++] << 8 | m_Resource.m_DataBuffer[offset++]);
 		}
 
 		public string Server {
@@ -303,9 +303,9 @@ namespace Belnolia.Client {
 			if (m_Resource.m_DataLength < 8)
 				throw new InvalidOperationException();
 			int offset = m_Resource.m_DataOffset;
-			m_Priority = (ushort) ((int) m_Resource.m_DataBuffer[offset++] << 8 | (int) m_Resource.m_DataBuffer[offset++]);
-			m_Weight = (ushort) ((int) m_Resource.m_DataBuffer[offset++] << 8 | (int) m_Resource.m_DataBuffer[offset++]);
-			m_Port = (ushort) ((int) m_Resource.m_DataBuffer[offset++] << 8 | (int) m_Resource.m_DataBuffer[offset++]);
+			m_Priority = (ushort) (m_Resource.m_DataBuffer[offset++] << 8 | m_Resource.m_DataBuffer[offset++]);
+			m_Weight = (ushort) (m_Resource.m_DataBuffer[offset++] << 8 | m_Resource.m_DataBuffer[offset++]);
+			m_Port = (ushort) (m_Resource.m_DataBuffer[offset++] << 8 | m_Resource.m_DataBuffer[offset++]);
 			// Name pointers are resolved against m_DataBuffer as a whole, not only within this
 			// record's data.
 			m_ServiceName = new DnsName(m_Resource.m_DataBuffer, ref offset);
@@ -313,19 +313,19 @@ namespace Belnolia.Client {
 
 		public int Priority {
 			get {
-				return (int) m_Priority;
+				return m_Priority;
 			}
 		}
 
 		public int Weigth {
 			get {
-				return (int) m_Weight;
+				return m_Weight;
 			}
 		}
 
 		public int Port {
 			get {
-				return (int) m_Port;
+				return m_Port;
 			}
 		}
 
