@@ -73,7 +73,7 @@ namespace Belnolia.Api
 				// The Location header is built from the route named "AdminControllerGetLanguage".
 				// Renaming or removing that route name makes this call fail after the language has
 				// already been created.
-				return CreatedAtRoute("AdminControllerGetLanguage", new { languageId = (string)result.Id }, result);
+				return CreatedAtRoute("AdminControllerGetLanguage", new { languageId = result.Id }, result);
 			}
 			finally
 			{
@@ -149,7 +149,7 @@ namespace Belnolia.Api
 				{
 					// The new id is taken from the result rather than from languageId, so the
 					// Location header follows whatever id the admin API assigned.
-					return CreatedAtRoute("AdminControllerGetLanguage", new { languageId = (string)result.Id }, result);
+					return CreatedAtRoute("AdminControllerGetLanguage", new { languageId = result.Id }, result);
 				}
 			}
 			finally

@@ -23,9 +23,9 @@ namespace Belnolia.Api
         [SwaggerTag("Admin:Teams")]
         [SwaggerResponse(HttpStatusCode.OK, typeof(Models.List<TeamSummary>), Description = "Operation completed successfully")]
         [SwaggerResponse(HttpStatusCode.InternalServerError, typeof(Exception), Description = "An unexpected error condition occured")]
-        [SwaggerResponse(HttpStatusCode.Unauthorized, (Type)null, Description = "Authentication required")]
+        [SwaggerResponse(HttpStatusCode.Unauthorized, null, Description = "Authentication required")]
         public IHttpActionResult GetTeamsList(
-            [Description("Starting item (allowing pagination)")] [DefaultValue((string)null)] string fromMarker = null,
+            [Description("Starting item (allowing pagination)")] [DefaultValue(null)] string fromMarker = null,
             [Description("Specifies if outdated value are accepted.")] [DefaultValue(false)] bool allowOutdated = false)
         {
             // A null sequence means the caller cannot see the list and gives 404. An empty
@@ -47,9 +47,9 @@ namespace Belnolia.Api
         [Description("Gets detailed information about a team")]
         [SwaggerTag("Admin:Teams")]
         [SwaggerResponse(HttpStatusCode.OK, typeof(Admin.Models.Team), Description = "Operation completed successfully")]
-        [SwaggerResponse(HttpStatusCode.NotFound, (Type)null, Description = "Team not found")]
+        [SwaggerResponse(HttpStatusCode.NotFound, null, Description = "Team not found")]
         [SwaggerResponse(HttpStatusCode.InternalServerError, typeof(Exception), Description = "An unexpected error condition occured")]
-        [SwaggerResponse(HttpStatusCode.Unauthorized, (Type)null, Description = "Authentication required")]
+        [SwaggerResponse(HttpStatusCode.Unauthorized, null, Description = "Authentication required")]
         public IHttpActionResult GetTeam(
             [Description("Unique identifier of the team")] string teamId,
             [Description("Specifies if outdated value are accepted.")] [DefaultValue(false)] bool allowOutdated = false)
@@ -73,15 +73,15 @@ namespace Belnolia.Api
         [Description("Updates a team")]
         [SwaggerTag("Admin:Teams")]
         [SwaggerResponse(HttpStatusCode.OK, typeof(Admin.Models.Team), Description = "Team updated successfully")]
-        [SwaggerResponse(HttpStatusCode.NotFound, (Type)null, Description = "Team not found")]
+        [SwaggerResponse(HttpStatusCode.NotFound, null, Description = "Team not found")]
         [SwaggerResponse(HttpStatusCode.InternalServerError, typeof(Exception), Description = "An unexpected error condition occured")]
         [SwaggerResponse(HttpStatusCode.BadRequest, typeof(InvalidModelStateModel), Description = "Invalid request")]
-        [SwaggerResponse(HttpStatusCode.Unauthorized, (Type)null, Description = "Authentication required")]
-        [SwaggerResponse(HttpStatusCode.Forbidden, (Type)null, Description = "The server refuses to fulfill the request (rights)")]
+        [SwaggerResponse(HttpStatusCode.Unauthorized, null, Description = "Authentication required")]
+        [SwaggerResponse(HttpStatusCode.Forbidden, null, Description = "The server refuses to fulfill the request (rights)")]
         public IHttpActionResult PostTeamUpdate(
             [Description("Unique identifier of the team")] string teamId,
             [FromBody] [Description("Data specifying the properties to update")] TeamData data,
-            [Description("Related transaction")] [DefaultValue((string)null)] string transactionId = null)
+            [Description("Related transaction")] [DefaultValue(null)] string transactionId = null)
         {
             // The try wraps the validation as well, so the finally cleanup also runs on the early
             // BadRequest returns.
@@ -156,11 +156,11 @@ namespace Belnolia.Api
         [SwaggerResponse(HttpStatusCode.Created, typeof(Admin.Models.Team), Description = "Team created successfully")]
         [SwaggerResponse(HttpStatusCode.InternalServerError, typeof(Exception), Description = "An unexpected error condition occured")]
         [SwaggerResponse(HttpStatusCode.BadRequest, typeof(InvalidModelStateModel), Description = "Invalid request")]
-        [SwaggerResponse(HttpStatusCode.Unauthorized, (Type)null, Description = "Authentication required")]
-        [SwaggerResponse(HttpStatusCode.Forbidden, (Type)null, Description = "The server refuses to fulfill the request (rights)")]
+        [SwaggerResponse(HttpStatusCode.Unauthorized, null, Description = "Authentication required")]
+        [SwaggerResponse(HttpStatusCode.Forbidden, null, Description = "The server refuses to fulfill the request (rights)")]
         public IHttpActionResult PostTeamCreate(
             [FromBody] [Description("Data specifying the properties of the team to create")] TeamCreationData data,
-            [Description("Related transaction")] [DefaultValue((string)null)] string transactionId = null)
+            [Description("Related transaction")] [DefaultValue(null)] string transactionId = null)
         {
             try
             {
@@ -211,12 +211,12 @@ namespace Belnolia.Api
         [SwaggerResponse(HttpStatusCode.Created, typeof(Admin.Models.Team), Description = "Team created successfully")]
         [SwaggerResponse(HttpStatusCode.InternalServerError, typeof(Exception), Description = "An unexpected error condition occured")]
         [SwaggerResponse(HttpStatusCode.BadRequest, typeof(InvalidModelStateModel), Description = "Invalid request")]
-        [SwaggerResponse(HttpStatusCode.Unauthorized, (Type)null, Description = "Authentication required")]
-        [SwaggerResponse(HttpStatusCode.Forbidden, (Type)null, Description = "The server refuses to fulfill the request (rights)")]
+        [SwaggerResponse(HttpStatusCode.Unauthorized, null, Description = "Authentication required")]
+        [SwaggerResponse(HttpStatusCode.Forbidden, null, Description = "The server refuses to fulfill the request (rights)")]
         public IHttpActionResult PutTeamCreateOrReplace(
             [Description("Unique identifier of the team")] string teamId,
             [FromBody] [Description("Data specifying the properties of the team to create or replace")] TeamCreationData data,
-            [Description("Related transaction")] [DefaultValue((string)null)] string transactionId = null)
+            [Description("Related transaction")] [DefaultValue(null)] string transactionId = null)
         {
             try
             {
@@ -276,11 +276,11 @@ namespace Belnolia.Api
         [SwaggerResponse(HttpStatusCode.Created, typeof(Admin.Models.Team), Description = "Team created successfully")]
         [SwaggerResponse(HttpStatusCode.InternalServerError, typeof(Exception), Description = "An unexpected error condition occured")]
         [SwaggerResponse(HttpStatusCode.BadRequest, typeof(InvalidModelStateModel), Description = "Invalid request")]
-        [SwaggerResponse(HttpStatusCode.Unauthorized, (Type)null, Description = "Authentication required")]
-        [SwaggerResponse(HttpStatusCode.Forbidden, (Type)null, Description = "The server refuses to fulfill the request (rights)")]
+        [SwaggerResponse(HttpStatusCode.Unauthorized, null, Description = "Authentication required")]
+        [SwaggerResponse(HttpStatusCode.Forbidden, null, Description = "The server refuses to fulfill the request (rights)")]
         public IHttpActionResult PutTeamCreate(
             [FromBody] [Description("Data specifying the properties of the team to create")] TeamCreationData data,
-            [Description("Related transaction")] [DefaultValue((string)null)] string transactionId = null)
+            [Description("Related transaction")] [DefaultValue(null)] string transactionId = null)
         {
             // PUT on the collection behaves exactly like POST. It gives the same validation, the
             // same 201 reply and the same cleanup in PostTeamCreate's finally block.
@@ -296,16 +296,16 @@ namespace Belnolia.Api
         [Route("teams/{teamId}")]
         [Description("Deletes a team")]
         [SwaggerTag("Admin:Teams")]
-        [SwaggerResponse(HttpStatusCode.NoContent, (Type)null, Description = "Team deleted successfully")]
+        [SwaggerResponse(HttpStatusCode.NoContent, null, Description = "Team deleted successfully")]
         [SwaggerResponse(HttpStatusCode.InternalServerError, typeof(Exception), Description = "An unexpected error condition occured")]
         [SwaggerResponse(HttpStatusCode.BadRequest, typeof(InvalidModelStateModel), Description = "Invalid request")]
-        [SwaggerResponse(HttpStatusCode.Unauthorized, (Type)null, Description = "Authentication required")]
-        [SwaggerResponse(HttpStatusCode.Forbidden, (Type)null, Description = "The server refuses to fulfill the request (rights)")]
-        [SwaggerResponse(HttpStatusCode.NotFound, (Type)null, Description = "Team not found")]
+        [SwaggerResponse(HttpStatusCode.Unauthorized, null, Description = "Authentication required")]
+        [SwaggerResponse(HttpStatusCode.Forbidden, null, Description = "The server refuses to fulfill the request (rights)")]
+        [SwaggerResponse(HttpStatusCode.NotFound, null, Description = "Team not found")]
         public IHttpActionResult DeleteTeam(
             [Description("Unique identifier of the team")] string teamId,
             [Description("Specifies if related items are affected.")] [DefaultValue(false)] bool cascade = false,
-            [Description("Related transaction")] [DefaultValue((string)null)] string transactionId = null)
+            [Description("Related transaction")] [DefaultValue(null)] string transactionId = null)
         {
             var api = GetAdminApi();
 
@@ -339,9 +339,9 @@ namespace Belnolia.Api
         [Description("Gets the list of agents related to a team")]
         [SwaggerTag("Admin:Teams")]
         [SwaggerResponse(HttpStatusCode.OK, typeof(Models.List<TeamAgentSummary>), Description = "Operation completed successfully")]
-        [SwaggerResponse(HttpStatusCode.NotFound, (Type)null, Description = "Team not found")]
+        [SwaggerResponse(HttpStatusCode.NotFound, null, Description = "Team not found")]
         [SwaggerResponse(HttpStatusCode.InternalServerError, typeof(Exception), Description = "An unexpected error condition occured")]
-        [SwaggerResponse(HttpStatusCode.Unauthorized, (Type)null, Description = "Authentication required")]
+        [SwaggerResponse(HttpStatusCode.Unauthorized, null, Description = "Authentication required")]
         public IHttpActionResult GetTeamAgentsList(
             [Description("Unique identifier of the team")] string teamId,
             [Description("Specifies if outdated value are accepted.")] [DefaultValue(false)] bool allowOutdated = false)
@@ -365,9 +365,9 @@ namespace Belnolia.Api
         [Description("Gets details on agent's knowledge about a team")]
         [SwaggerTag("Admin:Teams")]
         [SwaggerResponse(HttpStatusCode.OK, typeof(Admin.Models.TeamAgent), Description = "Operation completed successfully")]
-        [SwaggerResponse(HttpStatusCode.NotFound, (Type)null, Description = "Agent or team not found")]
+        [SwaggerResponse(HttpStatusCode.NotFound, null, Description = "Agent or team not found")]
         [SwaggerResponse(HttpStatusCode.InternalServerError, typeof(Exception), Description = "An unexpected error condition occured")]
-        [SwaggerResponse(HttpStatusCode.Unauthorized, (Type)null, Description = "Authentication required")]
+        [SwaggerResponse(HttpStatusCode.Unauthorized, null, Description = "Authentication required")]
         public IHttpActionResult GetTeamAgent(
             [Description("Unique identifier of the team")] string teamId,
             [Description("Unique identifier of the agent")] string agentId,
@@ -394,16 +394,16 @@ namespace Belnolia.Api
         [SwaggerTag("Admin:Teams")]
         [SwaggerResponse(HttpStatusCode.OK, typeof(Admin.Models.TeamAgent), Description = "Link between team and agent updated successfully")]
         [SwaggerResponse(HttpStatusCode.Created, typeof(Admin.Models.TeamAgent), Description = "Link between team and agent created successfully")]
-        [SwaggerResponse(HttpStatusCode.NotFound, (Type)null, Description = "Agent or team not found")]
+        [SwaggerResponse(HttpStatusCode.NotFound, null, Description = "Agent or team not found")]
         [SwaggerResponse(HttpStatusCode.BadRequest, typeof(InvalidModelStateModel), Description = "Invalid request")]
         [SwaggerResponse(HttpStatusCode.InternalServerError, typeof(Exception), Description = "An unexpected error condition occured")]
-        [SwaggerResponse(HttpStatusCode.Unauthorized, (Type)null, Description = "Authentication required")]
-        [SwaggerResponse(HttpStatusCode.Forbidden, (Type)null, Description = "The server refuses to fulfill the request (rights)")]
+        [SwaggerResponse(HttpStatusCode.Unauthorized, null, Description = "Authentication required")]
+        [SwaggerResponse(HttpStatusCode.Forbidden, null, Description = "The server refuses to fulfill the request (rights)")]
         public IHttpActionResult PostTeamAgentCreateOrUpdate(
             [Description("Unique identifier of the team")] string teamId,
             [Description("Unique identifier of the agent")] string agentId,
             [FromBody] [Description("Data specifying the properties to update")] TeamAgentData data,
-            [Description("Related transaction")] [DefaultValue((string)null)] string transactionId = null)
+            [Description("Related transaction")] [DefaultValue(null)] string transactionId = null)
         {
             var api = GetAdminApi();
 
@@ -461,16 +461,16 @@ namespace Belnolia.Api
         [SwaggerTag("Admin:Teams")]
         [SwaggerResponse(HttpStatusCode.OK, typeof(Admin.Models.TeamAgent), Description = "Link between team and agent replaced successfully")]
         [SwaggerResponse(HttpStatusCode.Created, typeof(Admin.Models.TeamAgent), Description = "Link between team and agent created successfully")]
-        [SwaggerResponse(HttpStatusCode.NotFound, (Type)null, Description = "Agent or team not found")]
+        [SwaggerResponse(HttpStatusCode.NotFound, null, Description = "Agent or team not found")]
         [SwaggerResponse(HttpStatusCode.BadRequest, typeof(InvalidModelStateModel), Description = "Invalid request")]
         [SwaggerResponse(HttpStatusCode.InternalServerError, typeof(Exception), Description = "An unexpected error condition occured")]
-        [SwaggerResponse(HttpStatusCode.Unauthorized, (Type)null, Description = "Authentication required")]
-        [SwaggerResponse(HttpStatusCode.Forbidden, (Type)null, Description = "The server refuses to fulfill the request (rights)")]
+        [SwaggerResponse(HttpStatusCode.Unauthorized, null, Description = "Authentication required")]
+        [SwaggerResponse(HttpStatusCode.Forbidden, null, Description = "The server refuses to fulfill the request (rights)")]
         public IHttpActionResult PutTeamAgentCreateOrReplace(
             [Description("Unique identifier of the team")] string teamId,
             [Description("Unique identifier of the agent")] string agentId,
             [FromBody] [Description("Data specifying the properties to update")] TeamAgentData data,
-            [Description("Related transaction")] [DefaultValue((string)null)] string transactionId = null)
+            [Description("Related transaction")] [DefaultValue(null)] string transactionId = null)
         {
             // PUT shares the POST logic, so replace and update give identical status codes and
             // errors here.
@@ -486,16 +486,16 @@ namespace Belnolia.Api
         [Route("teams/{teamId}/agents/{agentId}")]
         [Description("Remove agent's knowledge about a team")]
         [SwaggerTag("Admin:Teams")]
-        [SwaggerResponse(HttpStatusCode.NoContent, (Type)null, Description = "Link between team and agent removed successfully")]
-        [SwaggerResponse(HttpStatusCode.NotFound, (Type)null, Description = "Agent or team not found")]
+        [SwaggerResponse(HttpStatusCode.NoContent, null, Description = "Link between team and agent removed successfully")]
+        [SwaggerResponse(HttpStatusCode.NotFound, null, Description = "Agent or team not found")]
         [SwaggerResponse(HttpStatusCode.BadRequest, typeof(InvalidModelStateModel), Description = "Invalid request")]
         [SwaggerResponse(HttpStatusCode.InternalServerError, typeof(Exception), Description = "An unexpected error condition occured")]
-        [SwaggerResponse(HttpStatusCode.Unauthorized, (Type)null, Description = "Authentication required")]
-        [SwaggerResponse(HttpStatusCode.Forbidden, (Type)null, Description = "The server refuses to fulfill the request (rights)")]
+        [SwaggerResponse(HttpStatusCode.Unauthorized, null, Description = "Authentication required")]
+        [SwaggerResponse(HttpStatusCode.Forbidden, null, Description = "The server refuses to fulfill the request (rights)")]
         public IHttpActionResult DeleteTeamAgentCreateOrReplace(
             [Description("Unique identifier of the team")] string teamId,
             [Description("Unique identifier of the agent")] string agentId,
-            [Description("Related transaction")] [DefaultValue((string)null)] string transactionId = null)
+            [Description("Related transaction")] [DefaultValue(null)] string transactionId = null)
         {
             var api = GetAdminApi();
 
@@ -528,9 +528,9 @@ namespace Belnolia.Api
         [Description("Gets the list of queues related to a team")]
         [SwaggerTag("Admin:Teams")]
         [SwaggerResponse(HttpStatusCode.OK, typeof(Models.List<TeamQueueSummary>), Description = "Operation completed successfully")]
-        [SwaggerResponse(HttpStatusCode.NotFound, (Type)null, Description = "Team not found")]
+        [SwaggerResponse(HttpStatusCode.NotFound, null, Description = "Team not found")]
         [SwaggerResponse(HttpStatusCode.InternalServerError, typeof(Exception), Description = "An unexpected error condition occured")]
-        [SwaggerResponse(HttpStatusCode.Unauthorized, (Type)null, Description = "Authentication required")]
+        [SwaggerResponse(HttpStatusCode.Unauthorized, null, Description = "Authentication required")]
         public IHttpActionResult GetTeamQueuesList(
             [Description("Unique identifier of the team")] string teamId,
             [Description("Specifies if outdated value are accepted.")] [DefaultValue(false)] bool allowOutdated = false)
@@ -554,9 +554,9 @@ namespace Belnolia.Api
         [Description("Gets details on a team-queue crosspoint")]
         [SwaggerTag("Admin:Teams")]
         [SwaggerResponse(HttpStatusCode.OK, typeof(Admin.Models.TeamQueue), Description = "Operation completed successfully")]
-        [SwaggerResponse(HttpStatusCode.NotFound, (Type)null, Description = "Queue or team not found")]
+        [SwaggerResponse(HttpStatusCode.NotFound, null, Description = "Queue or team not found")]
         [SwaggerResponse(HttpStatusCode.InternalServerError, typeof(Exception), Description = "An unexpected error condition occured")]
-        [SwaggerResponse(HttpStatusCode.Unauthorized, (Type)null, Description = "Authentication required")]
+        [SwaggerResponse(HttpStatusCode.Unauthorized, null, Description = "Authentication required")]
         public IHttpActionResult GetTeamQueue(
             [Description("Unique identifier of the team")] string teamId,
             [Description("Unique identifier of the queue")] string queueId,
