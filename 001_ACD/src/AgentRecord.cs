@@ -243,7 +243,7 @@ sealed class AgentRecord
                             }
                             else
                             {
-                                ret[i] = (float)(((float)activeSeconds) / tot) + bias;
+                                ret[i] = (float)(activeSeconds / tot) + bias;
                             }
                         }
                         else

@@ -32,7 +32,7 @@ namespace Belnolia.Applications
             string challengeMessage = "Bearer realm=\"" + host + "\"";
             if (request.SessionID != null)
                 challengeMessage += ", session=\"" + (request.SessionID) + "\"";
-            (request.Response as IHttpPacket).Headers.Set(new HttpHeader("WWW-Authenticate", challengeMessage));
+            request.Response.Headers.Set(new HttpHeader("WWW-Authenticate", challengeMessage));
             return 401;
         }
 

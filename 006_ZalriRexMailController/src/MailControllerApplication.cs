@@ -1200,14 +1200,14 @@ namespace ZalriRex.MailController
 
 									if (inboundActivity.ActivityLanguages != null && inboundActivity.ActivityLanguages.Count > 0)
 									{
-										data.Language					= new MailProcessingData.Skill(inboundActivity.ActivityLanguages[0].LanguageId, (int) inboundActivity.ActivityLanguages[0].Level, (int) inboundActivity.ActivityLanguages[0].MinLevel);
+										data.Language					= new MailProcessingData.Skill(inboundActivity.ActivityLanguages[0].LanguageId, inboundActivity.ActivityLanguages[0].Level, inboundActivity.ActivityLanguages[0].MinLevel);
 									}
 
 									if (inboundActivity.ActivitySkills != null)
 									{
 										foreach (ActivitySkill skill in inboundActivity.ActivitySkills)
 										{
-											data.Skills.Add(new MailProcessingData.Skill(skill.SkillId, (int) skill.Level, (int) skill.MinLevel));
+											data.Skills.Add(new MailProcessingData.Skill(skill.SkillId, skill.Level, skill.MinLevel));
 										}
 									}
 

@@ -470,13 +470,13 @@ namespace ZalriRex.SipServer
                                 // The argument order after the connection fields is fixed:
                                 // recording mode, then start command lines, then stop command
                                 // lines.
-                                arguments.Add((int)settings.Mode);//recordingMode
+                                arguments.Add(settings.Mode);//recordingMode
 
                                 // Bit 0x2 of the mode selects unmixed recording. Configured
                                 // commands are split on '\r' into one line per element. The {n}
                                 // placeholders in the defaults are filled by the manager, not
                                 // here.
-                                if (((int)settings.Mode & 0x2) == 0x2)//unmixed mode actions
+                                if ((settings.Mode & 0x2) == 0x2)//unmixed mode actions
                                 {
                                     if (!String.IsNullOrEmpty(settings.RecStartUnmixedCmd))
                                         arguments.Add(settings.RecStartUnmixedCmd.Split('\r'));
@@ -552,7 +552,7 @@ namespace ZalriRex.SipServer
                                     // Single-file mode is bit 0x4 without the unmixed bit. The
                                     // file is then named by the recording id alone, so every start
                                     // writes the same name.
-                                    if (((int)settings.Mode & 0x4) == 0x4 && !ignoreSingleFileMode && ((int)settings.Mode & 0x2) != 0x2)
+                                    if ((settings.Mode & 0x4) == 0x4 && !ignoreSingleFileMode && (settings.Mode & 0x2) != 0x2)
                                     {
 
                                         if (!String.IsNullOrEmpty(recordingFolder))
@@ -593,7 +593,7 @@ namespace ZalriRex.SipServer
                                     // This test checks only bit 0x4, not the unmixed bit. Whenever
                                     // 0x4 is set, statistics get index "0" even though an unmixed
                                     // file carries a numbered name.
-                                    if (((int)settings.Mode & 0x4) == 0x4 && !ignoreSingleFileMode)
+                                    if ((settings.Mode & 0x4) == 0x4 && !ignoreSingleFileMode)
                                     {
                                         Controller.StatPhoneContactRecordingStart(this.Properties["x-cr-con"], physicalFilename, "0");
                                     }

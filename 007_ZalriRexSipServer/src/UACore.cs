@@ -585,7 +585,7 @@ namespace ZalriRex.SipServer
                 {
                     if (lastCategory != p.Value && lastCategory != null)
                     {
-                        sb.Append(string.Format("<TR><TD><A href=\"#\" onclick=\"if(document.getElementById('A_{8}').style.display=='none') {{document.getElementById('A_{8}').style.display = 'table-row-group';}} else {{document.getElementById('A_{8}').style.display = 'none';}} return false;\">{0}</A></TD><TD>{1}</TD><TD>{2}</TD><TD>{3:0.0}</TD><TD>{4}</TD><TD>{5}</TD><TD>{6:0.0}</TD><TD>{7}</TD></TR>", lastCategory, count, ctAquireDur, (Double)ctAquireDur / (Double)count, maxAquireDur, ctDur, (Double)ctDur / (Double)count, maxDur, idx));
+                        sb.Append(string.Format("<TR><TD><A href=\"#\" onclick=\"if(document.getElementById('A_{8}').style.display=='none') {{document.getElementById('A_{8}').style.display = 'table-row-group';}} else {{document.getElementById('A_{8}').style.display = 'none';}} return false;\">{0}</A></TD><TD>{1}</TD><TD>{2}</TD><TD>{3:0.0}</TD><TD>{4}</TD><TD>{5}</TD><TD>{6:0.0}</TD><TD>{7}</TD></TR>", lastCategory, count, ctAquireDur, ctAquireDur / count, maxAquireDur, ctDur, ctDur / count, maxDur, idx));
 
                         sb.Append(string.Format("<TBODY style='display: none' Id='A_{0}'>", idx++));
                         foreach (string reason in reasons)
@@ -622,7 +622,7 @@ namespace ZalriRex.SipServer
                                 maxDur = durMax;
                             }
 
-                            reasons.Add(string.Format("<TR><TD style='padding-left:10px'>{0}</TD><TD>{1}</TD><TD>{2}</TD><TD>{3:0.0}</TD><TD>{4}</TD><TD>{5}</TD><TD>{6:0.0}</TD><TD>{7}</TD></TR>", reason.Key, reason.Value, aquireDur, (Double)aquireDur / (Double)reason.Value, aquireMaxDur, dur, (Double)dur / (Double)reason.Value, durMax));
+                            reasons.Add(string.Format("<TR><TD style='padding-left:10px'>{0}</TD><TD>{1}</TD><TD>{2}</TD><TD>{3:0.0}</TD><TD>{4}</TD><TD>{5}</TD><TD>{6:0.0}</TD><TD>{7}</TD></TR>", reason.Key, reason.Value, aquireDur, aquireDur / reason.Value, aquireMaxDur, dur, dur / reason.Value, durMax));
                         }
                     }
 
@@ -632,7 +632,7 @@ namespace ZalriRex.SipServer
 
                 if (lastCategory != null)
                 {
-                    sb.Append(string.Format("<TR><TD><A href=\"#\" onclick=\"if(document.getElementById('A_{8}').style.display=='none') {{document.getElementById('A_{8}').style.display = 'table-row-group';}} else {{document.getElementById('A_{8}').style.display = 'none';}} return false;\">{0}</A></TD><TD>{1}</TD><TD>{2}</TD><TD>{3:0.0}</TD><TD>{4}</TD><TD>{5}</TD><TD>{6:0.0}</TD><TD>{7}</TD></TR>", lastCategory, count, ctAquireDur, (Double)ctAquireDur / (Double)count, maxAquireDur, ctDur, (Double)ctDur / (Double)count, maxDur, idx));
+                    sb.Append(string.Format("<TR><TD><A href=\"#\" onclick=\"if(document.getElementById('A_{8}').style.display=='none') {{document.getElementById('A_{8}').style.display = 'table-row-group';}} else {{document.getElementById('A_{8}').style.display = 'none';}} return false;\">{0}</A></TD><TD>{1}</TD><TD>{2}</TD><TD>{3:0.0}</TD><TD>{4}</TD><TD>{5}</TD><TD>{6:0.0}</TD><TD>{7}</TD></TR>", lastCategory, count, ctAquireDur, ctAquireDur / count, maxAquireDur, ctDur, ctDur / count, maxDur, idx));
 
                     sb.Append(string.Format("<TBODY style='display: none' Id='A_{0}'>", idx++));
                     foreach (string reason in reasons)
@@ -2666,7 +2666,7 @@ namespace ZalriRex.SipServer
                     break;
                 case SipRequest.Method.INFO:
 
-                    SipDialog dlgInfoClient = (SipDialog)trans.InitialRequest.Dialog;
+                    SipDialog dlgInfoClient = trans.InitialRequest.Dialog;
                     SipCall toTermInfo = null;
 
                     if (dlgInfoClient != null)
@@ -2728,7 +2728,7 @@ namespace ZalriRex.SipServer
                     {
                         if (trans.InitialRequest.Dialog != null)
                         {
-                            DialogTerminated(trans.InitialRequest.Dialog as SipDialog);
+                            DialogTerminated(trans.InitialRequest.Dialog);
                         }
                         else
                         {
@@ -2741,7 +2741,7 @@ namespace ZalriRex.SipServer
                         Monitoring.Log("Received Bye Transaction completed with a non 2xx response", MonitoringLevel.Warning);
                         if (trans.InitialRequest.Dialog != null)
                         {
-                            DialogTerminated(trans.InitialRequest.Dialog as SipDialog);
+                            DialogTerminated(trans.InitialRequest.Dialog);
                         }
                     }
                     break;

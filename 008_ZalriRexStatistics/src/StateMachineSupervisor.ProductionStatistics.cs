@@ -50,12 +50,12 @@ namespace ZalriRex.Statistics
 						if (contact.ContactQualification.Positive > 0)
 						{
 							campaignDescription.Production.AddOneToValue(SupProduction.PositiveCount);
-							campaignDescription.Production.AddToValue((double)contact.ContactQualification.Positive, SupProduction.PositiveSum);
+							campaignDescription.Production.AddToValue(contact.ContactQualification.Positive, SupProduction.PositiveSum);
 						}
 						else if (contact.ContactQualification.Positive < 0)
 						{
 							campaignDescription.Production.AddOneToValue(SupProduction.NegativeCount);
-							campaignDescription.Production.AddToValue((double)contact.ContactQualification.Positive, SupProduction.NegativeSum);
+							campaignDescription.Production.AddToValue(contact.ContactQualification.Positive, SupProduction.NegativeSum);
 						}
 					}
 				}
@@ -113,12 +113,12 @@ namespace ZalriRex.Statistics
 								if (contact.ContactQualification.Positive > 0)
 								{
 									inbound.Production.AddOneToValue(SupProduction.PositiveCount);
-									inbound.Production.AddToValue((double)contact.ContactQualification.Positive, SupProduction.PositiveSum);
+									inbound.Production.AddToValue(contact.ContactQualification.Positive, SupProduction.PositiveSum);
 								}
 								else if (contact.ContactQualification.Positive < 0)
 								{
 									inbound.Production.AddOneToValue(SupProduction.NegativeCount);
-									inbound.Production.AddToValue((double)contact.ContactQualification.Positive, SupProduction.NegativeSum);
+									inbound.Production.AddToValue(contact.ContactQualification.Positive, SupProduction.NegativeSum);
 								}
 							}
 						}
@@ -161,12 +161,12 @@ namespace ZalriRex.Statistics
 							if (contact.ContactQualification.Positive > 0)
 							{
 								outbound.Production.AddOneToValue(SupProduction.PositiveCount);
-								outbound.Production.AddToValue((double)contact.ContactQualification.Positive, SupProduction.PositiveSum);
+								outbound.Production.AddToValue(contact.ContactQualification.Positive, SupProduction.PositiveSum);
 							}
 							else if (contact.ContactQualification.Positive < 0)
 							{
 								outbound.Production.AddOneToValue(SupProduction.NegativeCount);
-								outbound.Production.AddToValue((double)contact.ContactQualification.Positive, SupProduction.NegativeSum);
+								outbound.Production.AddToValue(contact.ContactQualification.Positive, SupProduction.NegativeSum);
 							}
 						}
 					}
@@ -219,12 +219,12 @@ namespace ZalriRex.Statistics
 						if (contact.ContactQualification.Positive > 0)
 						{
 							agent.Production.AddOneToValue(SupProduction.PositiveCount);
-							agent.Production.AddToValue((double)contact.ContactQualification.Positive, SupProduction.PositiveSum);
+							agent.Production.AddToValue(contact.ContactQualification.Positive, SupProduction.PositiveSum);
 						}
 						else if (contact.ContactQualification.Positive < 0)
 						{
 							agent.Production.AddOneToValue(SupProduction.NegativeCount);
-							agent.Production.AddToValue((double)contact.ContactQualification.Positive, SupProduction.NegativeSum);
+							agent.Production.AddToValue(contact.ContactQualification.Positive, SupProduction.NegativeSum);
 						}
 						// Team ids that are not in the team list are skipped silently. A change
 						// event is raised for each team updated, so one contact can notify the
@@ -247,12 +247,12 @@ namespace ZalriRex.Statistics
 								if (contact.ContactQualification.Positive > 0)
 								{
 									team.Production.AddOneToValue(SupProduction.PositiveCount);
-									team.Production.AddToValue((double)contact.ContactQualification.Positive, SupProduction.PositiveSum);
+									team.Production.AddToValue(contact.ContactQualification.Positive, SupProduction.PositiveSum);
 								}
 								else if (contact.ContactQualification.Positive < 0)
 								{
 									team.Production.AddOneToValue(SupProduction.NegativeCount);
-									team.Production.AddToValue((double)contact.ContactQualification.Positive, SupProduction.NegativeSum);
+									team.Production.AddToValue(contact.ContactQualification.Positive, SupProduction.NegativeSum);
 								}
 								OnSupervisionItemChanged(new SupervisionChangeEventArgs(team.Id, SupervisionDataClass.Team, SupervisionRefreshType.Production));
 							}

@@ -175,7 +175,7 @@ namespace ZalriRex.Statistics
             // role change.
             if (base.AgentClientRoles(info))
             {
-                OnSupervisionItemChanged(new SupervisionChangeEventArgs(((AgentEvents)info).AgentId, SupervisionDataClass.Agent, SupervisionRefreshType.Realtime));
+                OnSupervisionItemChanged(new SupervisionChangeEventArgs(info.AgentId, SupervisionDataClass.Agent, SupervisionRefreshType.Realtime));
                 return true;
             }
             return false;
@@ -572,7 +572,7 @@ namespace ZalriRex.Statistics
                     // The dialing mode is converted through the name of the admin enum value.
                     outbound.Mode = ConvertList.DialingModeToOutboundMode(newActivity.Mode.ToString());
                     outbound.Running = !newActivity.Paused;
-                    outbound.MediaType = (MediaType)newActivity.MediaType;
+                    outbound.MediaType = newActivity.MediaType;
                     outbound.PluginId = newActivity.PluginId;
 
                     OnSupervisionItemChanged(new SupervisionChangeEventArgs(newActivity.Id, SupervisionDataClass.Outbound, SupervisionRefreshType.Parameter));
@@ -595,7 +595,7 @@ namespace ZalriRex.Statistics
                 _outboundList[newActivity.Id].GroupKey = newActivity.GroupKey;
                 _outboundList[newActivity.Id].SupGroup = newActivity.SupGroupKey;
                 _outboundList[newActivity.Id].CampaignId = newActivity.CampaignId;
-                _outboundList[newActivity.Id].MediaType = (MediaType)newActivity.MediaType;
+                _outboundList[newActivity.Id].MediaType = newActivity.MediaType;
                 _outboundList[newActivity.Id].PluginId = newActivity.PluginId;
                 _outboundList[newActivity.Id].CampaignName = _campaignList.ContainsKey(newActivity.CampaignId) ? _campaignList[newActivity.CampaignId].Description : A.CO.A(730);
                 _outboundList[newActivity.Id].Mode = ConvertList.DialingModeToOutboundMode(newActivity.Mode.ToString());
@@ -633,7 +633,7 @@ namespace ZalriRex.Statistics
                 outbound.GroupKey = activity.GroupKey;
                 outbound.SupGroup = activity.SupGroupKey;
                 outbound.CampaignId = activity.CampaignId;
-                outbound.MediaType = (MediaType)activity.MediaType;
+                outbound.MediaType = activity.MediaType;
                 outbound.PluginId = activity.PluginId;
                 outbound.CampaignName = _campaignList.ContainsKey(activity.CampaignId) ? _campaignList[activity.CampaignId].Description : A.CO.A(730);
 
@@ -653,7 +653,7 @@ namespace ZalriRex.Statistics
                 _outboundList[activity.Id].CampaignId = activity.CampaignId;
                 _outboundList[activity.Id].Mode = ConvertList.DialingModeToOutboundMode(activity.Mode.ToString());
                 _outboundList[activity.Id].Running = !activity.Paused;
-                _outboundList[activity.Id].MediaType = (MediaType)activity.MediaType;
+                _outboundList[activity.Id].MediaType = activity.MediaType;
                 _outboundList[activity.Id].PluginId = activity.PluginId;
                 _outboundList[activity.Id].CampaignName = _campaignList.ContainsKey(activity.CampaignId) ? _campaignList[activity.CampaignId].Description : A.CO.A(730);
 
@@ -676,7 +676,7 @@ namespace ZalriRex.Statistics
                     inbound.GroupKey = newActivity.GroupKey;
                     inbound.SupGroup = newActivity.SupGroupKey;
                     inbound.CampaignId = newActivity.CampaignId;
-                    inbound.MediaType = (MediaType)newActivity.MediaType;
+                    inbound.MediaType = newActivity.MediaType;
                     inbound.PluginId = newActivity.PluginId;
                     inbound.CampaignName = _campaignList.ContainsKey(newActivity.CampaignId) ? _campaignList[newActivity.CampaignId].Description : A.CO.A(730);
                     inbound.Sla_PercentageHandledInTime = newActivity.SlaPercentageHandledInTime;
@@ -707,7 +707,7 @@ namespace ZalriRex.Statistics
                 _inboundList[newActivity.Id].GroupKey = newActivity.GroupKey;
                 _inboundList[newActivity.Id].SupGroup = newActivity.SupGroupKey;
                 _inboundList[newActivity.Id].CampaignId = newActivity.CampaignId;
-                _inboundList[newActivity.Id].MediaType = (MediaType)newActivity.MediaType;
+                _inboundList[newActivity.Id].MediaType = newActivity.MediaType;
                 _inboundList[newActivity.Id].PluginId = newActivity.PluginId;
                 _inboundList[newActivity.Id].CampaignName = _campaignList.ContainsKey(newActivity.CampaignId) ? _campaignList[newActivity.CampaignId].Description : A.CO.A(730);
                 _inboundList[newActivity.Id].Sla_PercentageHandledInTime = newActivity.SlaPercentageHandledInTime;
@@ -746,7 +746,7 @@ namespace ZalriRex.Statistics
                 inbound.GroupKey = activity.GroupKey;
                 inbound.SupGroup = activity.SupGroupKey;
                 inbound.CampaignId = activity.CampaignId;
-                inbound.MediaType = (MediaType)activity.MediaType;
+                inbound.MediaType = activity.MediaType;
                 inbound.PluginId = activity.PluginId;
                 inbound.CampaignName = _campaignList.ContainsKey(activity.CampaignId) ? _campaignList[activity.CampaignId].Description : A.CO.A(730);
                 inbound.Sla_PercentageHandledInTime = activity.SlaPercentageHandledInTime;
@@ -770,7 +770,7 @@ namespace ZalriRex.Statistics
                 _inboundList[activity.Id].GroupKey = activity.GroupKey;
                 _inboundList[activity.Id].SupGroup = activity.SupGroupKey;
                 _inboundList[activity.Id].CampaignId = activity.CampaignId;
-                _inboundList[activity.Id].MediaType = (MediaType)activity.MediaType;
+                _inboundList[activity.Id].MediaType = activity.MediaType;
                 _inboundList[activity.Id].PluginId = activity.PluginId;
                 _inboundList[activity.Id].CampaignName = _campaignList.ContainsKey(activity.CampaignId) ? _campaignList[activity.CampaignId].Description : A.CO.A(730);
                 _inboundList[activity.Id].Sla_PercentageHandledInTime = activity.SlaPercentageHandledInTime;

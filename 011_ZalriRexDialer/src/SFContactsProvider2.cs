@@ -61,7 +61,7 @@ namespace ZalriRex.Dialer
         {
             get
             {
-                return (int)m_LastExpectedProfits[m_LastExpectedProfitIndex];
+                return m_LastExpectedProfits[m_LastExpectedProfitIndex];
             }
             set
             {
@@ -100,7 +100,7 @@ namespace ZalriRex.Dialer
                 int sum = 0;
                 for (int index = 0; index < m_LastExpectedProfits.Length; index++)
                 {
-                    sum = sum + (int)m_LastExpectedProfits[index];
+                    sum = sum + m_LastExpectedProfits[index];
                 }
                 if (m_LastExpectedProfitsInitialized)
                 {

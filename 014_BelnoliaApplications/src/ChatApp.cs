@@ -647,7 +647,7 @@ namespace Belnolia.Applications
                 values[9] = priority.ToString();
                 values[10] = Belnolia.DispatcherWellKnown.Service.WellKnown.HttpChat.ServiceId;
                 values[11] = activity.PluginId;
-                values[12] = (!string.IsNullOrEmpty(activity.AlternateInitialProfitRule) && !string.IsNullOrEmpty(originator) && Regex.Matches(originator, activity.AlternateInitialProfitRule).Count > 0) ? (object)activity.AlternateInitialProfit : (object)activity.InitialProfit;
+                values[12] = (!string.IsNullOrEmpty(activity.AlternateInitialProfitRule) && !string.IsNullOrEmpty(originator) && Regex.Matches(originator, activity.AlternateInitialProfitRule).Count > 0) ? activity.AlternateInitialProfit : activity.InitialProfit;
                 m_DispatcherClient.SetItemData(D.DispatcherItemTypes.Session, conversation.ConversationId, keys, values);
 
                 if (activity.Reject)

@@ -30,7 +30,7 @@ namespace Belnolia.Plugins
       // Unsubscribes from the previous settings, so a replaced DataContext no longer drives the
       // hint.
       if ( m_Bound != null )
-        ( (ZalriRex.ApplicationServer.HttpApplicationCommonSettings)m_Bound ).PropertyChanged -= this.Settings_PropertyChanged;
+        m_Bound.PropertyChanged -= this.Settings_PropertyChanged;
 
       m_Bound = e.NewValue as InfluxDBSettings;
       if ( m_Bound != null )
@@ -40,7 +40,7 @@ namespace Belnolia.Plugins
         m_SavedServiceUri = m_Bound.ServiceUri;
         m_SavedOrganization = m_Bound.Organization;
         m_SavedToken = m_Bound.Token;
-        ( (ZalriRex.ApplicationServer.HttpApplicationCommonSettings)m_Bound ).PropertyChanged += this.Settings_PropertyChanged;
+        m_Bound.PropertyChanged += this.Settings_PropertyChanged;
       }
 
       this.UpdateUnsavedHint();
@@ -56,7 +56,7 @@ namespace Belnolia.Plugins
       // PropertyChanged may arrive off the UI thread, and the hint may only be touched on it.
       if ( !this.Dispatcher.CheckAccess() )
       {
-        this.Dispatcher.BeginInvoke( (System.Action)this.UpdateUnsavedHint );
+        this.Dispatcher.BeginInvoke( this.UpdateUnsavedHint );
         return;
       }
 

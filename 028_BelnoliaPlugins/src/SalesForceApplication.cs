@@ -103,7 +103,7 @@ namespace Belnolia.Plugins
 
         private void OnContactInitiated(DispatcherItemTypes sourceItem, string sourceId, string triggerId, object parameters)
         {
-            object[] pData = Dispatcher.GetItemData(DispatcherItemTypes.Contact, parameters as string, new string[] { "SalesForceContactId", "SalesForceTaskId" }) as object[];
+            object[] pData = Dispatcher.GetItemData(DispatcherItemTypes.Contact, parameters as string, new string[] { "SalesForceContactId", "SalesForceTaskId" });
             string contactId = pData[0] as string;
             string taskId = pData[1] as string;
 
@@ -126,7 +126,7 @@ namespace Belnolia.Plugins
 
         private void OnContactTerminated(DispatcherItemTypes sourceItem, string sourceId, string triggerId, object parameters)
         {
-            object[] pData = Dispatcher.GetItemData(DispatcherItemTypes.Contact, parameters as string, new string[] { "SalesForceContactId", "SalesForceTaskId" }) as object[];
+            object[] pData = Dispatcher.GetItemData(DispatcherItemTypes.Contact, parameters as string, new string[] { "SalesForceContactId", "SalesForceTaskId" });
             string contactId = pData[0] as string;
             string taskId = pData[1] as string;
 
@@ -152,7 +152,7 @@ namespace Belnolia.Plugins
 
             try
             {
-                object[] pData = Dispatcher.GetItemData(DispatcherItemTypes.Contact, sourceId, new string[] { "SalesForceContactId", "SalesForceTaskId" }) as object[];
+                object[] pData = Dispatcher.GetItemData(DispatcherItemTypes.Contact, sourceId, new string[] { "SalesForceContactId", "SalesForceTaskId" });
                 string taskId = pData[1] as string;
 
                 object[] finishedData = (object[])parameters;
@@ -318,7 +318,7 @@ namespace Belnolia.Plugins
                                     }
                                     else
                                     {
-                                        Dispatcher.SetItemData(DispatcherItemTypes.Contact, qv["contact"], "@@ScriptParams", (object)"/o/Contact/list");
+                                        Dispatcher.SetItemData(DispatcherItemTypes.Contact, qv["contact"], "@@ScriptParams", "/o/Contact/list");
                                     }
 
                                     Monitoring.Log(string.Format("Script params set to {0}", Dispatcher.GetItemData(DispatcherItemTypes.Contact, qv["contact"], "@@ScriptParams")), SalesForce.LogContext, MonitoringLevel.Verbose);

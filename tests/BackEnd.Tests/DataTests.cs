@@ -23,7 +23,7 @@ namespace BackEnd.Tests
                     DbFieldInfoAttribute info = property.GetCustomAttribute<DbFieldInfoAttribute>();
                     if (info == null)
                         continue;
-                    object value = property.PropertyType == typeof(int) ? (object)42 : "x";
+                    object value = property.PropertyType == typeof(int) ? 42 : "x";
                     property.SetValue(row, value);
                     Assert.Equal(value, RowValues(row)[(int)info.FieldType]);
                 }

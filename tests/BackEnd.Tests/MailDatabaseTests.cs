@@ -56,7 +56,7 @@ namespace BackEnd.Tests
 		{
 			var queued = new ConcurrentQueue<string>();
 			var acd = new DispatcherClient(server.Server.Dispatcher, DispatcherItemTypes.Contact, DispatcherEventTypes.All, DispatcherDataModes.Read);
-			acd.RegisterTriggerTarget(DispatcherItemTypes.Contact, "@@QueueContact", (DispatcherTriggerDelegate) ((type, id, trigger, parameters) => queued.Enqueue(id)));
+			acd.RegisterTriggerTarget(DispatcherItemTypes.Contact, "@@QueueContact", ((type, id, trigger, parameters) => queued.Enqueue(id)));
 			return queued;
 		}
 

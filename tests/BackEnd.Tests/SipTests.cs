@@ -357,7 +357,7 @@ namespace BackEnd.Tests
 			{
 				string toTag = AnsweredCall("call7");
 				SipConversation first = Controller.Conversation;
-				ConversationResult result = first.Transfer((ICtiParty)null, new Destination("sip:agent@127.0.0.1:" + agent.Port, PartyRole.Agent, "agent1"), Controller);
+				ConversationResult result = first.Transfer(null, new Destination("sip:agent@127.0.0.1:" + agent.Port, PartyRole.Agent, "agent1"), Controller);
 				Assert.True(result.IsSuccess);
 				Assert.NotSame(first, result.Conversation);
 

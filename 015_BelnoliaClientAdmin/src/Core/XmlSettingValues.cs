@@ -100,7 +100,7 @@ namespace Belnolia.Client.Admin
         protected int? ReadInt()
         {
             string text = ReadText();
-            return text == null ? (int?)null : XmlConvert.ToInt32(text);
+            return text == null ? null : XmlConvert.ToInt32(text);
         }
 
         protected void WriteInt(int? value)
@@ -149,7 +149,7 @@ namespace Belnolia.Client.Admin
             get
             {
                 string text = ReadText();
-                return text == null ? (bool?)null : XmlConvert.ToBoolean(text);
+                return text == null ? null : XmlConvert.ToBoolean(text);
             }
             set { WriteText(value.HasValue ? XmlConvert.ToString(value.Value) : null); }
         }

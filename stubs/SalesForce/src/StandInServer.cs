@@ -86,7 +86,7 @@ namespace SalesForceStub
                 {
                     status = error.Status;
                     reply = context.Request.Url.AbsolutePath == LoginPath
-                        ? (JToken)new JObject { ["error"] = error.Code, ["error_description"] = error.Message }
+                        ? new JObject { ["error"] = error.Code, ["error_description"] = error.Message }
                         : new JArray(new JObject { ["message"] = error.Message, ["errorCode"] = error.Code });
                 }
                 catch (Exception error)

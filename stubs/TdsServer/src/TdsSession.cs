@@ -501,7 +501,7 @@ namespace TdsServer
 					}
 				}
 			}
-			reply.Done(done, (ushort) (DoneMore | DoneCount), 0xC1, rows);
+			reply.Done(done, (DoneMore | DoneCount), 0xC1, rows);
 		}
 
 		private static void Fixed(TokenWriter reply, object value, Func<object, byte[]> bytes)

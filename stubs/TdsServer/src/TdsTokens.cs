@@ -235,7 +235,7 @@ namespace TdsServer
 					if (length == -1)
 						return null;
 					byte[] data = Take(length);
-					return type == 0x63 ? Encoding.Unicode.GetString(data) : type == 0x23 ? (object) Encoding.Default.GetString(data) : data;
+					return type == 0x63 ? Encoding.Unicode.GetString(data) : type == 0x23 ? Encoding.Default.GetString(data) : data;
 				}
 
 				case 0xF1:

@@ -291,7 +291,7 @@ namespace ZalriRex.ACD
             // Callbacks
             _DispatcherClient.ItemExecuted += new DispatcherExecuteDelegate(GetItemDataCallback);
 
-            _DispatcherClient.RegisterDataChangeTarget(DispatcherItemTypes.User, (string)null, A.NB.A(17382), new DispatcherDataDelegate(OnPendingCountChanged));
+            _DispatcherClient.RegisterDataChangeTarget(DispatcherItemTypes.User, null, A.NB.A(17382), new DispatcherDataDelegate(OnPendingCountChanged));
             _DispatcherClient.ItemRemoved += new DispatcherItemDelegate(DispatcherClient_ItemRemoved);
             _Notifier = new DispatcherNotifier(_DispatcherClient);
         }
@@ -4031,11 +4031,11 @@ namespace ZalriRex.ACD
             /// <summary>
             /// A change created without media covers MediaType.All.
             /// </summary>
-            internal AgentChange(string agentId, AgentState action) : this(agentId, action, MediaType.All, (string[])null)
+            internal AgentChange(string agentId, AgentState action) : this(agentId, action, MediaType.All, null)
             {
             }
 
-            internal AgentChange(string agentId, AgentState action, A.A flags) : this(agentId, action, MediaType.All, (string[])null)
+            internal AgentChange(string agentId, AgentState action, A.A flags) : this(agentId, action, MediaType.All, null)
             {
                 Flags = flags;
             }
@@ -4045,7 +4045,7 @@ namespace ZalriRex.ACD
                 Details = details;
             }
 
-            internal AgentChange(string agentId, AgentState action, MediaType media) : this(agentId, action, media, (string[])null)
+            internal AgentChange(string agentId, AgentState action, MediaType media) : this(agentId, action, media, null)
             {
             }
 

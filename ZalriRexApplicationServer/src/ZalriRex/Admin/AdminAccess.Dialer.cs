@@ -70,7 +70,7 @@ namespace ZalriRex.Admin
 		/// <summary>The admin data has no rights: a known agent has every right, an unknown user none (null).</summary>
 		public bool? HasSupervisorFullRight(string userId, AdminObject adminObject)
 		{
-			return GetAgent(userId) != null ? true : (bool?)null;
+			return GetAgent(userId) != null ? true : null;
 		}
 
 		private OutboundActivity ReadOutboundActivity(string key, JObject r)

@@ -305,7 +305,7 @@ namespace ZalriRex.ApplicationServer.Server
 			foreach (var setting in entry.Settings)
 				settings[setting.Key] = setting.Value;
 			if (type.GetConstructor(new[] { typeof(NameValueCollection) }) != null)
-				return Activator.CreateInstance(type, (NameValueCollection)settings);
+				return Activator.CreateInstance(type, settings);
 			return Activator.CreateInstance(type);
 		}
 
