@@ -42,6 +42,9 @@ namespace Belnolia.Applications
 
             // The password arrives URI-escaped, so it is unescaped before use.
             var pass = Uri.UnescapeDataString(password);
+            // An empty password makes an unauthenticated bind, which checks no password, so it is refused.
+            if (string.IsNullOrEmpty(pass))
+                return false;
 
             if (this.Settings["authMode"] == null || this.Settings["authMode"].Equals("DS", StringComparison.OrdinalIgnoreCase))
             {

@@ -25,6 +25,7 @@ namespace BackEnd.Tests
 				var provider = (Belnolia.Applications.BearerAuthenticationProvider)server.Server.DomainSettings.AuthenticationProvider;
 				Assert.Equal("A1", provider.ReadIdentity(alice.Xml().SelectSingleNode("AgentLogin/agent/@token").Value));
 				Assert.Equal(403, server.Send("GET", "ldap/?action=authenticate&username=alice&password=Dir-Bob-1").Status);
+				Assert.Equal(403, server.Send("GET", "ldap/?action=authenticate&username=alice&password=").Status);
 				Assert.Equal("B2", server.Send("GET", "ldap/?action=authenticate&username=bob&password=Dir-Bob-1").Xml().SelectSingleNode("AgentLogin/agent/@id").Value);
 			}
 		}
