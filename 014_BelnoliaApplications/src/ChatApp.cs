@@ -348,7 +348,7 @@ namespace Belnolia.Applications
                             }
                         }
 
-                        StartActivityForContact(conversation, cmds[WellKnown.Settings.Name], mode);
+                        StartActivityForContact(conversation, memberName, mode);
 
                         // Prepare a multiple response if needed
                         string absUriNoQry = request.Url.AbsoluteUri;
@@ -567,7 +567,7 @@ namespace Belnolia.Applications
             catch (Exception exc)
             {
                 Monitoring.Log(exc);
-                request.Reject(0X194, "Exception occurred; " + exc.ToString() + @" to access the conversation pages");
+                request.Reject(0X194, "Exception occurred to access the conversation pages");
             }
         }
 

@@ -62,6 +62,16 @@ namespace BackEnd.Tests
 		}
 
 		[Fact]
+		public void AgentBeginsWithoutAName_TheContactIsOfferedUnderTheAgentsName()
+		{
+			var reply = server.Send("GET", "chat/?cmd=begin&redirect=false&agent=A1");
+			Assert.Equal(200, reply.Status);
+			var offered = updates.OfType<ZalriRex.Data.ChatContactOffered>().Single();
+			Assert.Equal(reply.Body, offered.ContactId);
+			Assert.Equal("Alice Smith", offered.Originator);
+		}
+
+		[Fact]
 		public void VisitorSaysAndPolls_FromTheEventIndex()
 		{
 			string conversation = Begin();
@@ -115,6 +125,9 @@ namespace BackEnd.Tests
 		{
 			Assert.Equal(400, server.Send("GET", "chat/?cmd=say&id=nope").Status);
 			Assert.Equal(400, server.Send("GET", "chat/?cmd=end").Status);
+			var failed = server.Send("GET", "chat/?cmd=join&redirect=false&id=" + Begin());
+			Assert.Equal(404, failed.Status);
+			Assert.DoesNotContain("KeyNotFoundException", failed.Body);
 		}
 
 		[Fact]
