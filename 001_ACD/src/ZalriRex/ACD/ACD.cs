@@ -1654,8 +1654,8 @@ namespace ZalriRex.ACD
                         {
                             if (item.Attributes.ContainsKey(A.NB.A(426)))
                                 eventName = item.Attributes[A.NB.A(426)];
-                            if (!string.IsNullOrEmpty(eventName))
-                                targetType = (DispatcherItemTypes)Enum.Parse(typeof(DispatcherItemTypes), item.Attributes.ContainsKey(A.NB.A(475)) ? item.Attributes[A.NB.A(475)] : null);
+                            if (!string.IsNullOrEmpty(eventName) && item.Attributes.ContainsKey(A.NB.A(475)))
+                                targetType = (DispatcherItemTypes)Enum.Parse(typeof(DispatcherItemTypes), item.Attributes[A.NB.A(475)]);
                         }
                         if (string.IsNullOrEmpty(eventName))
                         {
@@ -2887,7 +2887,7 @@ namespace ZalriRex.ACD
                         if (_ComputeState == ComputeState.Idle)
                         {
                             _ComputeState = ComputeState.Pending;
-                            while (_ComputeState == ComputeState.Pending)
+                            while (_ComputeState != ComputeState.Idle)
                             {
                                 bool flag = thread.Wait(10);
                             }
