@@ -421,14 +421,19 @@ namespace ZalriRex.Statistics
             {
                 case ContactDirection.Inbound:
                     {
-                        UpdateInboundHistory(ac[contact.Parameters.ActivityId], contact);
+                        // An activity not in ac (or ae below) has no history to update.
+                        if (!ac.TryGetValue(contact.Parameters.ActivityId, out Inbound inbound))
+                            break;
+                        UpdateInboundHistory(inbound, contact);
                         OnSupervisionItemChanged(new SupervisionChangeEventArgs(contact.Parameters.ActivityId, SupervisionDataClass.Inbound, SupervisionRefreshType.Realtime | SupervisionRefreshType.History | SupervisionRefreshType.Production));
                         break;
                     }
 
                 case ContactDirection.Outbound:
                     {
-                        UpdateOutboundHistory(ae[contact.Parameters.ActivityId], contact);
+                        if (!ae.TryGetValue(contact.Parameters.ActivityId, out Outbound outbound))
+                            break;
+                        UpdateOutboundHistory(outbound, contact);
                         // The outbound event leaves out Realtime, unlike inbound. A separate
                         // Realtime event follows only when the contact overflowed at least once.
                         OnSupervisionItemChanged(new SupervisionChangeEventArgs(contact.Parameters.ActivityId, SupervisionDataClass.Outbound, SupervisionRefreshType.History | SupervisionRefreshType.Production));

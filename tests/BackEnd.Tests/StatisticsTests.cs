@@ -121,6 +121,13 @@ namespace BackEnd.Tests
             Assert.Equal(0, supervisor.Queue["Q1"].RealTime.Waiting);
             Assert.Equal(TimeSpan.FromSeconds(5), finished[6]);
             Assert.Equal(TimeSpan.FromSeconds(64), finished[7]);
+
+            // An offer without an activity registers none, and its contact still finishes.
+            finished = null;
+            supervisor.ProcessEvent(new PhoneContactOffered { ContactId = "K3", ActivityId = "", CampaignId = "C1", ContactType = MediaType.Voice, UTCDateTime = start });
+            supervisor.ProcessEvent(new ContactDisconnected { ContactId = "K3", UTCDateTime = start.AddSeconds(9) });
+            Assert.True(supervisor.ContactHistoryList.ContainsKey("K3"));
+            Assert.NotNull(finished);
         }
 
         [Fact]
