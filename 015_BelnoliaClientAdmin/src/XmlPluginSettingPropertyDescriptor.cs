@@ -517,9 +517,8 @@ namespace Belnolia.Client.Admin
 		{
 			get
 			{
-				// Unlike Category, this has no fallback: a schema node without a Category
-				// attribute throws here.
-				return new AttributeCollection(new CategoryAttribute(m_SchemaNode.Attributes["Category"].Value));
+				// A schema node without a Category attribute gets the default category.
+				return new AttributeCollection(new CategoryAttribute(this.Category ?? CategoryAttribute.Default.Category));
 			}
 		}
 	}

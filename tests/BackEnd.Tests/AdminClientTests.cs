@@ -19,7 +19,7 @@ namespace BackEnd.Tests
             "  <xs:attribute name='server' type='xs:string' use='required'><xs:annotation><xs:appinfo>" +
             "   <SettingProperty Category='Connection'/></xs:appinfo></xs:annotation></xs:attribute>" +
             "  <xs:attribute name='port' type='xs:int' use='required'><xs:annotation><xs:appinfo>" +
-            "   <SettingProperty Category='Connection'/></xs:appinfo></xs:annotation></xs:attribute>" +
+            "   <SettingProperty/></xs:appinfo></xs:annotation></xs:attribute>" +
             "  <xs:attribute name='retry' type='xs:int' use='required'><xs:annotation><xs:appinfo>" +
             "   <SettingProperty Category='Connection' Type='MinDuration' Level='Advanced'/></xs:appinfo></xs:annotation></xs:attribute>" +
             " </xs:complexType></xs:element>" +
@@ -52,7 +52,9 @@ namespace BackEnd.Tests
             Assert.Equal("server", server.Name);
             Assert.Equal("Connection", server.Category);
             Assert.Equal("srv1", server.GetValue(null));
-            Assert.Equal(5060, Row(plugin, data, "//xs:attribute[@name='port']//SettingProperty").GetValue(null));
+            var port = Row(plugin, data, "//xs:attribute[@name='port']//SettingProperty");
+            Assert.Equal(5060, port.GetValue(null));
+            Assert.Equal(System.ComponentModel.CategoryAttribute.Default, port.Attributes[typeof(System.ComponentModel.CategoryAttribute)]);
             Assert.False(plugin.SettingsModified);
             server.SetValue(null, "srv2");
             Assert.Equal("srv2", data.SelectSingleNode("application/@server").Value);
